@@ -1,0 +1,50 @@
+using System.ServiceProcess;
+using System.Runtime.Versioning;
+using Oblatix.ManicTime.Server.Host.WindowsService;
+using Oblatix.ManicTime.Server.Setup.ErrorMessageHandling;
+using Oblatix.ManicTime.Server.TranslationServices;
+
+namespace Oblatix.ManicTime.Server.Setup.Pages.ConfigPages.InstallAsService;
+
+[SupportedOSPlatform("windows")]
+public class InstallAsServiceConfigSummary : IConfigSummary
+{
+    private readonly TranslationService _translationService;
+
+    public InstallAsServiceConfigSummary(TranslationService translationService)
+    {
+        _translationService = translationService;
+    }
+
+    public async Task<ConfigSummaryViewModel> GetViewModelAsync(CancellationToken cancellationToken)
+    {
+        ServiceController? service = ServiceController.GetServices().FirstOrDefault(s => s.ServiceName == "ManicTime Server");
+        var translation = await _translationService.GetTranslationWithoutInvoice("en", cancellationToken);
+
+        return new ConfigSummaryViewModel(
+            translation.Mapper.GetValueOrDefault("setup.installedAsServiceTitle"),
+            service == null
+                ? translation.Mapper.GetValueOrDefault("no")
+                : translation.Mapper.GetValueOrDefault("yes"),
+            translation.Mapper.GetValueOrDefault("setup.installedAsServiceDescription"),
+            service == null
+                ? _ => Install()
+                : _ => Uninstall(),
+            service == null
+                ? translation.Mapper.GetValueOrDefault("setup.installAsServiceButtonText")
+                : translation.Mapper.GetValueOrDefault("setup.uninstallAsServiceButtonText"),
+            service == null);
+    }
+
+    private static void Install()
+    {
+        if (!WindowsServiceHelper.Install())
+            throw new UserDisplayException("setup.errorInstallingService");
+    }
+
+    private static void Uninstall()
+    {
+        if (!WindowsServiceHelper.Uninstall())
+            throw new UserDisplayException("setup.errorUninstallingService");
+    }
+}

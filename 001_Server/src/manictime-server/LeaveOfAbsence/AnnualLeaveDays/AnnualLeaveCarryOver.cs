@@ -1,0 +1,3 @@
+namespace Oblatix.ManicTime.Server.LeaveOfAbsence.AnnualLeaveDays;
+
+public record AnnualLeaveCarryOver(int Days, DateOnly ExpirationDate);

@@ -1,0 +1,3 @@
+namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Leave.AnnualLeaveModels;
+
+public record UserModel(int Id, string Username, string DisplayName);

@@ -1,0 +1,9 @@
+namespace Oblatix.ManicTime.Server.ClientSettings.Licensing;
+
+internal class ClientSettingsLicenseProtectionKeyProvider
+{
+    public string GetKey()
+    {
+        return "<license-protection-key>";
+    }
+}

@@ -1,0 +1,56 @@
+using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.DataExport;
+using Oblatix.ManicTime.Shared.DataExport.Formatting;
+using Oblatix.ManicTime.Shared.Time;
+using Oblatix.ManicTime.Shared.Display;
+using System;
+using System.Globalization;
+
+namespace Oblatix.ManicTime.Server.DataExport;
+
+public static class ServerExportHelper
+{
+    public static string GetTimeOfDayString(int? value, DisplayHourFormat format)
+    {
+        if (value == null)
+        {
+            return string.Empty;
+        }
+
+        TimeOnly timeOnly = TimeOnly.FromTimeSpan(TimeSpanSeconds.FromSeconds(value.Value));
+        return timeOnly.ToString(format == DisplayHourFormat.Format24 ? "R" : "hh:mm:ss tt", CultureInfo.InvariantCulture);
+    }
+
+    public static string GetTimespanString(int? value, TimeSpanFormat format, string decimalSeparator)
+    {
+        if (value == null)
+        {
+            return string.Empty;
+        }
+
+        if (format == TimeSpanFormat.Decimal)
+        {
+            return TimeSpan.FromSeconds(value.Value).TotalHours.ToString("F", CultureInfo.InvariantCulture).Replace(".", decimalSeparator) + "h";
+        }
+
+        return TimeSpan.FromSeconds(value.Value).ToString(@"hh\:mm");
+    }
+
+    public static string GetDateString(DateTime? value, ExportDateTimeFormat format, string? displayFormat = null)
+    {
+        if (value == null)
+        {
+            return string.Empty;
+        }
+
+        DateOnly dateOnly = new(value.Value.Year, value.Value.Month, value.Value.Day);
+        return format switch
+        {
+            ExportDateTimeFormat.System => dateOnly.ToString("O", CultureInfo.InvariantCulture),
+            ExportDateTimeFormat.SystemCustom when displayFormat != null => dateOnly.ToString(displayFormat, CultureInfo.InvariantCulture),
+            ExportDateTimeFormat.UnixTimestamp => ExportValueFormatHelper.ToUnixTimestamp(value.Value).ToString(CultureInfo.InvariantCulture),
+            _ => throw new ArgumentOutOfRangeException(nameof(format), format, null),
+        };
+    }
+
+}

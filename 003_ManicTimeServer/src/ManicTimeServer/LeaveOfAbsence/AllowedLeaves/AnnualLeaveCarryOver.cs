@@ -1,0 +1,7 @@
+using System.Text.Json.Serialization;
+
+namespace Oblatix.ManicTime.Server.LeaveOfAbsence.AnnualLeaveDays;
+
+public record AnnualLeaveCarryOver(
+    int Days,
+    DateOnly ExpirationDate );

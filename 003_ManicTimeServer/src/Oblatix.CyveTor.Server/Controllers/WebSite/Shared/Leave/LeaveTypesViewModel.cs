@@ -1,0 +1,3 @@
+namespace Oblatix.ManicTime.Server.Controllers.WebSite.Shared.Leave;
+
+public record LeaveTypesViewModel(LeaveTypeModel[] Types);

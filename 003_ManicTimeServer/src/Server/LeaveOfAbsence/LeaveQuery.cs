@@ -1,0 +1,5 @@
+using System;
+
+namespace Oblatix.ManicTime.Server.LeaveOfAbsence;
+
+public record LeaveQuery(int[] UserIds, DateOnly From, DateOnly To, bool OnlyApproved);

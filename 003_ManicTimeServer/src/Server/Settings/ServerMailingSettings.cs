@@ -1,0 +1,57 @@
+using Oblatix.ManicTime.Server.Security.ServerRoles;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Oblatix.ManicTime.Server.Settings
+{
+	public class ServerMailingSettings
+	{
+		public bool MailingEnabled { get; set; }
+		public string ServerUrl { get; set; }
+		public string FromMail { get; set; }
+		public string FromMailAddress { get; set; }
+
+		public int PredefinedSmtpProviderId { get; set; }
+
+		public int? Port { get; set; }
+		public string HostName { get; set; }
+		public bool SslEnabled { get; set; }
+		public bool AuthEnabled { get; set; }
+		public string Username { get; set; }
+		public string Password { get; set; }
+
+		public TimeSpan StartTime { get; set; }
+
+		public List<ServerMailReportSettings> MailReports { get; set; }
+
+		public ServerMailingSettings()
+		{
+			FromMail = "";
+			FromMailAddress = "";
+			HostName = "";
+			Username = "";
+			Password = "";
+			PredefinedSmtpProviderId = PredefinedSmtpProviderDic.Custom;
+			StartTime = new TimeSpan(00, 30, 00);
+			MailReports = new List<ServerMailReportSettings>();
+		}
+
+		public ServerMailingSettings(ServerMailingSettings origSettings)
+		{
+			MailingEnabled = origSettings.MailingEnabled;
+			ServerUrl = origSettings.ServerUrl;
+			FromMail = origSettings.FromMail;
+			FromMailAddress = origSettings.FromMailAddress;
+			PredefinedSmtpProviderId = origSettings.PredefinedSmtpProviderId;
+			Port = origSettings.Port;
+			HostName = origSettings.HostName;
+			SslEnabled = origSettings.SslEnabled;
+			AuthEnabled = origSettings.AuthEnabled;
+			Username = origSettings.Username;
+			Password = origSettings.Password;
+			StartTime = origSettings.StartTime;
+			MailReports = origSettings.MailReports.Select(a => new ServerMailReportSettings(a)).ToList();
+		}
+	}
+}

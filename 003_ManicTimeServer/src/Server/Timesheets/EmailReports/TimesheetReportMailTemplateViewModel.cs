@@ -1,0 +1,3 @@
+namespace Oblatix.ManicTime.Server.Timesheets.EmailReports;
+
+public record TimesheetReportMailTemplateViewModel(string BodyText);

@@ -1,0 +1,34 @@
+using Oblatix.ManicTime.Server.Capacity;
+using Oblatix.ManicTime.Server.Controllers.WebSite.EmailReport.ActivityTime;
+using Oblatix.ManicTime.Server.Controllers.WebSite.Personal.Dashboard;
+using Oblatix.ManicTime.Server.LeaveOfAbsence;
+using Oblatix.ManicTime.Server.WorkFreeDays;
+using Oblatix.ManicTime.Shared.Intervals;
+using Oblatix.ManicTime.Shared.Time;
+using System;
+
+namespace Oblatix.ManicTime.Server.UiHandlers.App.PrivateContent.Components.Personal.Dashboard
+{
+    public record WorkFreeDayModel
+    {
+        public WorkFreeDayModel(DateOnly? Date, string Name)
+        {
+            this.Date = Date;
+            this.Name = Name;
+        }
+
+        public DateOnly? Date { get; init; }
+
+        public string Name { get; init; }
+
+        public static WorkFreeDayModel Create(WorkFreeDay workFreeDay)
+        {
+            if (workFreeDay == null)
+            {
+                return null;
+            }
+
+            return new WorkFreeDayModel(workFreeDay.Date, workFreeDay.Name);
+        }
+    }
+}

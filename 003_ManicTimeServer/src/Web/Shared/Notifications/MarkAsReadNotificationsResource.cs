@@ -1,0 +1,4 @@
+namespace Oblatix.ManicTime.Server.Controllers.WebSite.Shared.Notifications
+{
+    public record MarkAsReadNotificationsResource(int[] NotificationIds);
+}

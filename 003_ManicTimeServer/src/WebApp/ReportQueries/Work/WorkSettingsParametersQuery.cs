@@ -1,0 +1,3 @@
+namespace Oblatix.ManicTime.Server.Reporting.ReportQueries.Work;
+
+public record WorkSettingsParametersQuery(int[] UserIds, DateOnly From, DateOnly To);
