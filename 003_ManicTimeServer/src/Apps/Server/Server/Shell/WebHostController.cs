@@ -141,6 +141,12 @@ namespace Server.Shell
             }
         }
 
+        public bool Start(CancellationToken cancellationToken)
+        {
+            _startupServiceController = _serviceProvider.GetRequiredService<StartupServiceController>();
+            return _webHost.Start() && _startupServiceController.StartAllServicesAsync(cancellationToken).GetAwaiter().GetResult();
+        }
+
         public void Shutdown()
         {
             ApplicationLog.WriteInfo(new ApplicationStopLogEntry());

@@ -1,0 +1,6 @@
+namespace Oblatix.ManicTime.Server.ClientSettings.Dto;
+
+public class ClientSettingsTrackingScheduleDto
+{
+    public ClientSettingsTrackingScheduleDayDto[] Days { get; set; }
+}

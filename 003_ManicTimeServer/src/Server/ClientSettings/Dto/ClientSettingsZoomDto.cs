@@ -1,0 +1,6 @@
+namespace Oblatix.ManicTime.Server.ClientSettings.Dto;
+
+public class ClientSettingsZoomDto
+{
+    public bool? RememberZoomRange { get; set; }
+}

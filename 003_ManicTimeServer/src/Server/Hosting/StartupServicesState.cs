@@ -1,0 +1,9 @@
+namespace Oblatix.ManicTime.Server.Hosting;
+
+public enum StartupServicesState
+{
+    Starting,
+    Started,
+    RestartRequired,
+    Error
+}

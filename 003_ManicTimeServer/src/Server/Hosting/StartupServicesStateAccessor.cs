@@ -1,0 +1,6 @@
+namespace Oblatix.ManicTime.Server.Hosting;
+
+public class StartupServicesStateAccessor
+{
+    public StartupServicesState State { get; set; } = StartupServicesState.Starting;
+}

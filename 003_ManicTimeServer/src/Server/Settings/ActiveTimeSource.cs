@@ -1,0 +1,9 @@
+namespace Oblatix.ManicTime.Server.Settings;
+
+/// <summary>What counts as active (work) time.</summary>
+public enum ActiveTimeSource
+{
+    ComputerUsage,
+    Tags,
+    Both
+}

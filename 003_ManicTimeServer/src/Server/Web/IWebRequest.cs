@@ -1,0 +1,7 @@
+namespace Oblatix.ManicTime.Server.Web;
+
+public interface IWebRequest
+{
+    /// <summary>The client API version the request asks for.</summary>
+    int ApiVersion { get; }
+}

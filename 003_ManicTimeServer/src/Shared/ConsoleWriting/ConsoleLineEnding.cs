@@ -1,0 +1,7 @@
+namespace Oblatix.ManicTime.Shared.ConsoleWriting;
+
+public enum ConsoleLineEnding
+{
+    Endl,
+    Continue
+}

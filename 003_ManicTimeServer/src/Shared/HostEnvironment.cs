@@ -1,0 +1,6 @@
+namespace Oblatix.ManicTime.Shared;
+
+public static class HostEnvironment
+{
+    public static HostEnvironmentType Type { get; set; } = HostEnvironmentType.Console;
+}

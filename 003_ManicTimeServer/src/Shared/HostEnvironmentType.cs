@@ -1,0 +1,8 @@
+namespace Oblatix.ManicTime.Shared;
+
+public enum HostEnvironmentType
+{
+    Console,
+    Service,
+    Iis
+}

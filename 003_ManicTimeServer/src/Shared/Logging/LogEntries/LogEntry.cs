@@ -1,0 +1,6 @@
+namespace Oblatix.ManicTime.Shared.Logging.LogEntries;
+
+public abstract class LogEntry
+{
+    public abstract override string ToString();
+}

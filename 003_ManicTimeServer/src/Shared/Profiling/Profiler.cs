@@ -1,0 +1,16 @@
+using System.Collections.Concurrent;
+using System.Diagnostics;
+
+namespace Oblatix.ManicTime.Shared.Profiling;
+
+/// <summary>Times named tasks: how often each ran and for how long in all.</summary>
+public static class Profiler
+{
+    internal static readonly ConcurrentDictionary<string, (int Count, TimeSpan Total)> Tasks = new();
+
+    public static IDisposable NewTask(string name)
+    {
+        var stopwatch = Stopwatch.StartNew();
+        return new Disposable(() => Tasks.AddOrUpdate(name, (1, stopwatch.Elapsed), (_, t) => (t.Count + 1, t.Total + stopwatch.Elapsed)));
+    }
+}

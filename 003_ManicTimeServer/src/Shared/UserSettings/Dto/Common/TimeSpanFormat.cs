@@ -1,0 +1,8 @@
+namespace Oblatix.ManicTime.Shared.UserSettings.Dto.Common;
+
+/// <summary>How durations are shown: 1:30 or 1.5.</summary>
+public enum TimeSpanFormat
+{
+    HoursMinutes,
+    Decimal
+}

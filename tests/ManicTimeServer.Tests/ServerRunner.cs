@@ -1,0 +1,78 @@
+using CyveTor.Server.Shell;
+using ManicTimeServer;
+using Newtonsoft.Json;
+using Oblatix.ManicTime.Server;
+using Oblatix.ManicTime.Server.Settings;
+using Oblatix.ManicTime.Shared;
+using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.SystemInformation;
+using Server.Shell;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ManicTimeServer.Tests;
+
+/// <summary>
+/// The server in this process, joined as Program joins it: code defaults, the settings file of a temporary
+/// settings folder (data folder beside it, a free port), then WebHostController.
+/// </summary>
+public sealed class ServerRunner : IDisposable
+{
+    private readonly WebHostController _controller;
+
+    private ServerRunner(string rootDir, WebHostController controller, string url)
+    {
+        RootDir = rootDir;
+        _controller = controller;
+        Client = new HttpClient { BaseAddress = new Uri(url) };
+    }
+
+    public string RootDir { get; }
+
+    public HttpClient Client { get; }
+
+    public bool Started { get; private set; }
+
+    public static ServerRunner Start(object settings = null, params string[] args)
+    {
+        var rootDir = Directory.CreateTempSubdirectory("mts-").FullName;
+        var fileSettings = new DynamicSettings(new { paths = new { dataDir = Path.Combine(rootDir, "Data") }, web = new { host = new { portNumber = 0 } } });
+        File.WriteAllText(Path.Combine(rootDir, "ManicTimeServerSettings.json"), fileSettings.Merge(new DynamicSettings(settings)).ToJson());
+
+        MainAssembly.Current = typeof(Program).Assembly;
+        Paths.ApplicationSettingsDir = rootDir;
+        var appSettings = new GlobalAppSettings();
+        appSettings.AddReadOnlySource(new MemorySettingsSource(new DynamicSettings(new ServerDefaultSettings().GetDefaults())));
+        appSettings.AddReadOnlySource(new FileSettingsSource(Paths.GetAbsolutePath("ManicTimeServerSettings.json")));
+        SystemInfo.Current = new DotnetCoreSystemInfo(DateTimeOffset.Now, args, ApplicationName: "ManicTimeServer");
+        appSettings.SetServerDefaults();
+
+        var startupArguments = new ServerStartupArguments(args);
+        var controller = new WebHostController(appSettings, () => TimeSpan.Zero);
+        var url = controller.Initialize<ServerStartup>(startupArguments, new[] { MainAssembly.Current }, new[] { Path.Combine(rootDir, "ManicTimeServerSettings.json") }, true);
+        var runner = new ServerRunner(rootDir, controller, url);
+        runner.Started = controller.Start(CancellationToken.None);
+        return runner;
+    }
+
+    public async Task<T> GetJsonAsync<T>(string path)
+    {
+        var response = await Client.GetAsync(path);
+        response.EnsureSuccessStatusCode();
+        return JsonConvert.DeserializeObject<T>(await response.Content.ReadAsStringAsync());
+    }
+
+    public void Dispose()
+    {
+        _controller.Stop();
+        _controller.Shutdown();
+        Client.Dispose();
+        try
+        {
+            Directory.Delete(RootDir, true);
+        }
+        catch (IOException)
+        {
+        }
+    }
+}
