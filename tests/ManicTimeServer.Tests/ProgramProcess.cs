@@ -12,6 +12,8 @@ public sealed class ProgramProcess : IDisposable
     private readonly List<string> _lines = new();
     private readonly string _dataDir = Directory.CreateTempSubdirectory("mts-").FullName;
 
+    public string DataDir => _dataDir;
+
     public ProgramProcess(params string[] args)
     {
         File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "ManicTimeServerSettings.json"),

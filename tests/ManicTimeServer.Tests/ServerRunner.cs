@@ -18,18 +18,20 @@ namespace ManicTimeServer.Tests;
 /// </summary>
 public sealed class ServerRunner : IDisposable
 {
-    private readonly WebHostController _controller;
+    private readonly string[] _args;
+    private WebHostController _controller;
 
-    private ServerRunner(string rootDir, WebHostController controller, string url)
+    private ServerRunner(string rootDir, string[] args)
     {
         RootDir = rootDir;
-        _controller = controller;
-        Client = new HttpClient { BaseAddress = new Uri(url) };
+        _args = args;
     }
 
     public string RootDir { get; }
 
-    public HttpClient Client { get; }
+    public GlobalAppSettings AppSettings { get; private set; }
+
+    public HttpClient Client { get; private set; }
 
     public bool Started { get; private set; }
 
@@ -38,7 +40,22 @@ public sealed class ServerRunner : IDisposable
         var rootDir = Directory.CreateTempSubdirectory("mts-").FullName;
         var fileSettings = new DynamicSettings(new { paths = new { dataDir = Path.Combine(rootDir, "Data") }, web = new { host = new { portNumber = 0 } } });
         File.WriteAllText(Path.Combine(rootDir, "ManicTimeServerSettings.json"), fileSettings.Merge(new DynamicSettings(settings)).ToJson());
+        var runner = new ServerRunner(rootDir, args);
+        runner.Run();
+        return runner;
+    }
 
+    /// <summary>Stops the server and starts it again on the same settings and data.</summary>
+    public void Restart()
+    {
+        Stop();
+        Run();
+    }
+
+    private void Run()
+    {
+        var rootDir = RootDir;
+        var args = _args;
         MainAssembly.Current = typeof(Program).Assembly;
         Paths.ApplicationSettingsDir = rootDir;
         var appSettings = new GlobalAppSettings();
@@ -50,9 +67,10 @@ public sealed class ServerRunner : IDisposable
         var startupArguments = new ServerStartupArguments(args);
         var controller = new WebHostController(appSettings, () => TimeSpan.Zero);
         var url = controller.Initialize<ServerStartup>(startupArguments, new[] { MainAssembly.Current }, new[] { Path.Combine(rootDir, "ManicTimeServerSettings.json") }, true);
-        var runner = new ServerRunner(rootDir, controller, url);
-        runner.Started = controller.Start(CancellationToken.None);
-        return runner;
+        AppSettings = appSettings;
+        _controller = controller;
+        Client = new HttpClient { BaseAddress = new Uri(url) };
+        Started = controller.Start(CancellationToken.None);
     }
 
     public async Task<T> GetJsonAsync<T>(string path)
@@ -62,11 +80,16 @@ public sealed class ServerRunner : IDisposable
         return JsonConvert.DeserializeObject<T>(await response.Content.ReadAsStringAsync());
     }
 
-    public void Dispose()
+    private void Stop()
     {
         _controller.Stop();
         _controller.Shutdown();
         Client.Dispose();
+    }
+
+    public void Dispose()
+    {
+        Stop();
         try
         {
             Directory.Delete(RootDir, true);

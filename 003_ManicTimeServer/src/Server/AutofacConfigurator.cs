@@ -3,9 +3,11 @@ using Autofac.Extensions.DependencyInjection;
 using Autofac.Features.ResolveAnything;
 using Oblatix.ManicTime.Server.Database;
 using Oblatix.ManicTime.Server.Hosting;
+using Oblatix.ManicTime.Server.Setup.DatabaseConnectionHandling;
 using Oblatix.ManicTime.Server.Web;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.Databases;
 using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.StartupServices;
 
@@ -42,8 +44,9 @@ public class AutofacConfigurator
         builder.RegisterType<StartupServiceController>().SingleInstance();
 
         builder.RegisterAssemblyModules(assembly);
+        SetupDatabaseProviders.Register(builder, _appSettings.GetSnapshot().GetDatabaseProvider());
 
-        var firstStartupServices = new[] { typeof(ServerDatabaseInitializationService) };
+        var firstStartupServices = new[] { typeof(StorageConfigurationStartupService), typeof(ServerDatabaseInitializationService) };
         foreach (var type in firstStartupServices)
             builder.RegisterType(type).As<IStartupService>().AsSelf().SingleInstance();
         builder.RegisterAssemblyTypes(assembly)

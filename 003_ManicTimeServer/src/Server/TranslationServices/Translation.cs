@@ -1,0 +1,15 @@
+namespace Oblatix.ManicTime.Server.TranslationServices;
+
+/// <summary>The texts of a language by key ("setup.initializingDb").</summary>
+public class Translation
+{
+    public Translation(string language, IReadOnlyDictionary<string, string> mapper)
+    {
+        Language = language;
+        Mapper = mapper;
+    }
+
+    public string Language { get; }
+
+    public IReadOnlyDictionary<string, string> Mapper { get; }
+}
