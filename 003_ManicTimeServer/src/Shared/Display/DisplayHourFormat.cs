@@ -1,0 +1,7 @@
+namespace Oblatix.ManicTime.Shared.Display;
+
+public enum DisplayHourFormat
+{
+    Format12,
+    Format24
+}
