@@ -3,6 +3,8 @@ using ManicTimeServer;
 using Newtonsoft.Json;
 using Oblatix.ManicTime.Server;
 using Oblatix.ManicTime.Server.Settings;
+using Oblatix.ManicTime.Server.Setup;
+using Oblatix.ManicTime.Server.Setup.DatabaseConnectionHandling;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.SystemInformation;
@@ -71,6 +73,19 @@ public sealed class ServerRunner : IDisposable
         _controller = controller;
         Client = new HttpClient { BaseAddress = new Uri(url) };
         Started = controller.Start(CancellationToken.None);
+    }
+
+    /// <summary>The server's services over its settings and databases, as setup reaches them.</summary>
+    public async Task<IServiceProvider> CreateServicesAsync()
+    {
+        var initializer = new SetupDatabaseServiceProviderInitializer(new DatabaseServiceProviderFactory(AppSettings, new ServerStartupArguments(_args)));
+        await initializer.InitializeAsync(CancellationToken.None);
+        return initializer;
+    }
+
+    public async Task<HttpResponseMessage> PostJsonAsync(string path, object body)
+    {
+        return await Client.PostAsync(path, new StringContent(JsonConvert.SerializeObject(body), System.Text.Encoding.UTF8, "application/json"));
     }
 
     public async Task<T> GetJsonAsync<T>(string path)

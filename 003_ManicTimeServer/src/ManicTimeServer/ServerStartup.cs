@@ -1,12 +1,18 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.FileProviders;
+using Oblatix.ManicTime.Server.Authentication;
 using Oblatix.ManicTime.Server.Controllers.Api;
+using Oblatix.ManicTime.Server.Demo;
 using Oblatix.ManicTime.Server.ErrorStatusCodePage;
 using Oblatix.ManicTime.Server.ServerVersioning;
+using Oblatix.ManicTime.Server.Users;
 using Oblatix.ManicTime.Server.Web;
+using Oblatix.ManicTime.Server.Web.Errors;
+using Oblatix.ManicTime.Shared.AppSettings;
 
 namespace ManicTimeServer;
 
@@ -16,13 +22,23 @@ public class ServerStartup
     public void ConfigureServices(IServiceCollection services)
     {
         services.AddHttpContextAccessor();
-        services.AddControllers()
+        services.AddControllersWithViews(options => options.Filters.Add<ErrorResponseFilter>())
             .AddJsonOptions(options => options.JsonSerializerOptions.Converters.Add(new JsonStringEnumConverter(JsonNamingPolicy.CamelCase)));
+        services.AddAuthentication(ServerAuthenticationSchemes.Cookies)
+            .AddCookie(ServerAuthenticationSchemes.Cookies, options =>
+            {
+                options.Events.OnRedirectToLogin = context => SetStatusCode(context.Response, StatusCodes.Status401Unauthorized);
+                options.Events.OnRedirectToAccessDenied = context => SetStatusCode(context.Response, StatusCodes.Status403Forbidden);
+            });
+        services.AddAuthorization();
     }
 
     public void Configure(IApplicationBuilder app)
     {
+        var demoEnabled = app.ApplicationServices.GetRequiredService<GlobalAppSettings>().GetSnapshot().DemoEnabled();
+
         app.UseMiddleware<ErrorStatusCodePageMiddleware>();
+        app.UseMiddleware<ErrorResponseMiddleware>();
         app.UseMiddleware<ApiHomeMiddleware>();
         app.UseMiddleware<MinServerVersionCheckMiddleware>();
         app.UseMiddleware<AddServerVersionMiddleware>();
@@ -33,6 +49,19 @@ public class ServerStartup
             app.UseStaticFiles(new StaticFileOptions { FileProvider = fileProvider });
         }
         app.UseRouting();
+        app.UseAuthentication();
+        if (demoEnabled)
+            app.UseMiddleware<DemoUserMiddleware>();
+        else
+            app.UseMiddleware<UserMiddleware>();
+        app.UseMiddleware<SetUserArchivedErrorMiddleware>();
+        app.UseAuthorization();
         app.UseEndpoints(endpoints => endpoints.MapControllers());
+    }
+
+    private static Task SetStatusCode(HttpResponse response, int statusCode)
+    {
+        response.StatusCode = statusCode;
+        return Task.CompletedTask;
     }
 }

@@ -1,13 +1,17 @@
 using Autofac;
 using Autofac.Extensions.DependencyInjection;
 using Autofac.Features.ResolveAnything;
+using Microsoft.Extensions.Logging;
 using Oblatix.ManicTime.Server.Database;
 using Oblatix.ManicTime.Server.Hosting;
+using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Setup.DatabaseConnectionHandling;
+using Oblatix.ManicTime.Server.Users;
 using Oblatix.ManicTime.Server.Web;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Databases;
+using Oblatix.ManicTime.Shared.DocumentDb;
 using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.StartupServices;
 
@@ -15,7 +19,8 @@ namespace Oblatix.ManicTime.Server;
 
 /// <summary>
 /// The application's container: settings, the web host, every Autofac module and every startup service of the
-/// program (storage first, then the -initdb check, then the others), and the program's other classes on demand.
+/// program (storage first, then the -initdb check, then the others), every document store as a single instance,
+/// and the program's other classes on demand.
 /// </summary>
 public class AutofacConfigurator
 {
@@ -30,11 +35,16 @@ public class AutofacConfigurator
 
     public IServiceProvider Configure()
     {
-        ApplicationLog.Initialize(_appSettings.GetSnapshot().LogsDir());
+        var snapshot = _appSettings.GetSnapshot();
+        ApplicationLog.Initialize(snapshot.LogsDir());
+        EncryptionKey.Initialize(snapshot.DataDir());
 
         var assembly = typeof(AutofacConfigurator).Assembly;
         var builder = new ContainerBuilder();
 
+        builder.RegisterInstance(LoggerFactory.Create(logging => logging.AddProvider(new ApplicationLogLoggerProvider(_appSettings)))).As<ILoggerFactory>();
+        builder.RegisterGeneric(typeof(Logger<>)).As(typeof(ILogger<>)).SingleInstance();
+        builder.Register(c => new AutofacServiceProvider(c.Resolve<ILifetimeScope>())).As<IServiceProvider>().ExternallyOwned();
         builder.RegisterInstance(_appSettings);
         builder.RegisterInstance(_startupArguments);
         builder.Register(_ => _appSettings.GetSnapshot()).As<IGlobalAppSettingsSnapshot>().InstancePerDependency();
@@ -44,7 +54,10 @@ public class AutofacConfigurator
         builder.RegisterType<StartupServiceController>().SingleInstance();
 
         builder.RegisterAssemblyModules(assembly);
-        SetupDatabaseProviders.Register(builder, _appSettings.GetSnapshot().GetDatabaseProvider());
+        SetupDatabaseProviders.Register(builder, snapshot.GetDatabaseProvider());
+        UserConfigurationStartupService.Register(builder);
+        foreach (var type in assembly.GetTypes().Where(t => typeof(IDocumentDatabase).IsAssignableFrom(t) && t.IsClass && !t.IsAbstract))
+            builder.RegisterType(type).AsSelf().AsImplementedInterfaces().SingleInstance().IfNotRegistered(type);
 
         var firstStartupServices = new[] { typeof(StorageConfigurationStartupService), typeof(ServerDatabaseInitializationService) };
         foreach (var type in firstStartupServices)
@@ -55,7 +68,9 @@ public class AutofacConfigurator
 
         builder.RegisterSource(new AnyConcreteTypeNotAlreadyRegisteredSource(t => t.Assembly == assembly));
 
-        var container = builder.Build();
+        IContainer container = null;
+        builder.Register(_ => container).As<IContainer>().ExternallyOwned();
+        container = builder.Build();
         return new AutofacServiceProvider(container);
     }
 }

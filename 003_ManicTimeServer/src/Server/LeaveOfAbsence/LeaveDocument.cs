@@ -22,7 +22,7 @@ public record LeaveDocument(
 	public DateTime UpdatedUtcTime { get; set; } = UpdatedUtcTime;
 
 	public Leave CreateLeave(
-		Func<LeaveApprovalStatus?, LeaveApprovalStatus>? approvalStatusTransformation)
+		Func<LeaveApprovalStatus?, LeaveApprovalStatus>? approvalStatusTransformation = null)
 	{
 		if (Enum.TryParse<LeaveApprovalStatus>(ApprovalStatus, out var approvalStatus))
 		{

@@ -5,5 +5,9 @@ namespace Oblatix.ManicTime.Server.Settings;
 /// <summary>Named settings of the server's own types.</summary>
 public static class ServerGlobalAppSettingsExtensions
 {
+    public static List<CustomWorkTimeSettings> GetWorkTimeCustomWorkTime(this IGlobalAppSettingsUpdater updater) => updater.Get<List<CustomWorkTimeSettings>>("workTime.custom") ?? new();
+
+    public static void SetWorkTimeCustomWorkTime(this IGlobalAppSettingsUpdater updater, List<CustomWorkTimeSettings> value) => updater.Update("workTime.custom", value);
+
     public static void SetWorkTimeActiveTime(this IGlobalAppSettingsUpdater updater, ServerActiveTimeSettings value) => updater.Update("workTime.activeTime", value);
 }

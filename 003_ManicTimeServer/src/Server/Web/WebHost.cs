@@ -32,6 +32,8 @@ public class WebHost : IWebHost
 
     public string Url { get; private set; }
 
+    public IServiceProvider Services => _host?.Services;
+
     public void Initialize<TStartup>(Assembly[] additionalControllerAssemblies, IEnumerable<string> configurationFiles) where TStartup : class
     {
         var snapshot = _appSettings.GetSnapshot();

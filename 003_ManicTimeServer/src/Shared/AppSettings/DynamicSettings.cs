@@ -96,5 +96,7 @@ public class DynamicSettings
         return _root.ToString();
     }
 
+    public string Serialize() => _root.ToString(Newtonsoft.Json.Formatting.None);
+
     public override string ToString() => ToJson();
 }

@@ -1,18 +1,24 @@
 namespace Oblatix.ManicTime.Shared.AsyncHelpers;
 
-/// <summary>One lock a key; a key's lock is dropped when nobody holds or waits for it (usePool).</summary>
+/// <summary>
+/// One lock a key; a key's lock is dropped when nobody holds or waits for it (usePool). A null key is refused,
+/// or taken as the empty key with useDefaultWhenNoKeyProvided.
+/// </summary>
 public class AsyncLockWithKey
 {
     private readonly bool _usePool;
+    private readonly bool _useDefaultWhenNoKeyProvided;
     private readonly Dictionary<string, (SemaphoreSlim Semaphore, int Users)> _locks = new();
 
-    public AsyncLockWithKey(bool usePool = true)
+    public AsyncLockWithKey(bool usePool = true, bool useDefaultWhenNoKeyProvided = false)
     {
         _usePool = usePool;
+        _useDefaultWhenNoKeyProvided = useDefaultWhenNoKeyProvided;
     }
 
     public async Task<IDisposable> LockAsync(string key, CancellationToken cancellationToken = default)
     {
+        key ??= _useDefaultWhenNoKeyProvided ? "" : throw new ArgumentNullException(nameof(key));
         SemaphoreSlim semaphore;
         lock (_locks)
         {

@@ -4,5 +4,7 @@ public enum ConsoleWriterEntryType
 {
     Info,
     Error,
+    Success,
+    Warning,
     Debug
 }

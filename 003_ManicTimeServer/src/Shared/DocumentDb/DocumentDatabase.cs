@@ -200,7 +200,7 @@ public class DocumentDatabase
     private static DocumentMetadata ToMetadata(DocumentRow row)
     {
         return new DocumentMetadata(row.Id, row.IndexValue, row.Owner, row.KeyValue, row.Timestamp,
-            row.UpdatedUtcTime == null ? null : DateTime.Parse(row.UpdatedUtcTime, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind));
+            row.UpdatedUtcTime == null ? default : DateTime.Parse(row.UpdatedUtcTime, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind));
     }
 
     internal sealed class DocumentRow

@@ -8,6 +8,8 @@ public static class Profiler
 {
     internal static readonly ConcurrentDictionary<string, (int Count, TimeSpan Total)> Tasks = new();
 
+    public static IDisposable Task(string name) => NewTask(name);
+
     public static IDisposable NewTask(string name)
     {
         var stopwatch = Stopwatch.StartNew();

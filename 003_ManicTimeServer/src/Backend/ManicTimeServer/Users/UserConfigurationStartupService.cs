@@ -1,6 +1,5 @@
 using Autofac;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.Ioc.Autofac;
 using Oblatix.ManicTime.Shared.StartupServices;
 using System.Threading;
 using System.Threading.Tasks;
@@ -22,12 +21,13 @@ namespace Oblatix.ManicTime.Server.Users
 
         public Task<StartupServiceStartResult> StartAsync(CancellationToken cancellationToken)
         {
-            var builder = new ContainerBuilder();
-            builder.RegisterType<UserService>().As<IUserService>().AsSelf().SingleInstance();
-
-            builder.UpdateContainer(_container);
-
             return Task.FromResult(StartupServiceStartResult.Success);
+        }
+
+        // A built container can't be updated: the container registers UserService while it is built.
+        public static void Register(ContainerBuilder builder)
+        {
+            builder.RegisterType<UserService>().As<IUserService>().AsSelf().SingleInstance();
         }
 
         public Task StopAsync(CancellationToken cancellationToken)

@@ -5,9 +5,9 @@ using Oblatix.ManicTime.Server.TranslationServices;
 
 namespace Oblatix.ManicTime.Server.Controllers.WebSite.Shared.Notifications
 {
-    public class NotificationExtensions
+    public static class NotificationExtensions
     {
-        public static string GetTranslatedMessageFromValues(Translation translation, string contentTranslationKey, ReadOnlyDictionary<string, string> translationValues)
+        public static string GetTranslatedMessageFromValues(this Translation translation, string contentTranslationKey, ReadOnlyDictionary<string, string> translationValues)
         {
             var translatedMessage = translation.Mapper.GetValueOrDefault(contentTranslationKey) ?? contentTranslationKey;
 

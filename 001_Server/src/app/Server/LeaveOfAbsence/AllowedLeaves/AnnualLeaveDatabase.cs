@@ -1,9 +1,9 @@
-using Oblatix.CyveTor.Server.Security;
-using Oblatix.CyveTor.Shared;
-using Oblatix.CyveTor.Shared.AsyncHelpers;
-using Oblatix.CyveTor.Shared.DocumentDb;
-using Oblatix.CyveTor.Shared.Multitenancy;
-using Oblatix.CyveTor.Shared.Profiling;
+using Oblatix.ManicTime.Server.Security;
+using Oblatix.ManicTime.Shared;
+using Oblatix.ManicTime.Shared.AsyncHelpers;
+using Oblatix.ManicTime.Shared.DocumentDb;
+using Oblatix.ManicTime.Shared.Multitenancy;
+using Oblatix.ManicTime.Shared.Profiling;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -11,7 +11,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 
-namespace Oblatix.CyveTor.Server.LeaveOfAbsence.AllowedLeaves
+namespace Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves
 {
     public class AnnualLeaveDatabase : IDocumentDatabase
     {

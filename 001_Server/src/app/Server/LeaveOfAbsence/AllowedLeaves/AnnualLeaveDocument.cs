@@ -1,8 +1,8 @@
-using Oblatix.CyveTor.Server.LeaveOfAbsence.AnnualLeaveDays;
-using Oblatix.CyveTor.Shared;
+using Oblatix.ManicTime.Server.LeaveOfAbsence.AnnualLeaveDays;
+using Oblatix.ManicTime.Shared;
 using System;
 
-namespace Oblatix.CyveTor.Server.LeaveOfAbsence.AllowedLeaves
+namespace Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves
 {
     public class AnnualLeaveDocument
     {
@@ -45,15 +45,15 @@ namespace Oblatix.CyveTor.Server.LeaveOfAbsence.AllowedLeaves
         public AnnualLeave CreateFromDocument()
         {
             return new AnnualLeave(
-                id: Id,
-                userId: UserId,
-                year: Year,
-                numberOfDays: Days,
-                carryOver: CarryOverDays != null && CarryOverExpirationDate != null
+                Id: Id,
+                UserId: UserId,
+                Year: Year,
+                Days: Days,
+                CarryOver: CarryOverDays != null && CarryOverExpirationDate != null
                     ? new AnnualLeaveCarryOver(CarryOverDays.Value, CarryOverExpirationDate.Value)
                     : null,
-                timestamp: RandomSequence.Parse(Timestamp),
-                updatedUtcTime: UpdatedUtcTime);
+                Timestamp: RandomSequence.Parse(Timestamp),
+                UpdatedUtcTime: UpdatedUtcTime);
         }
 
         public static AnnualLeaveDocument Create(AnnualLeave allowedLeave)

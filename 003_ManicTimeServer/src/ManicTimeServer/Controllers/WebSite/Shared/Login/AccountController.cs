@@ -7,6 +7,7 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Oblatix.ManicTime.Server.Authentication;
+using Oblatix.ManicTime.Shared;
 
 
 namespace Oblatix.ManicTime.Server.Controllers.WebSite.Shared.Login
@@ -20,6 +21,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Shared.Login
         private readonly PasswordHasher _passwordHasher;
         private readonly Server.PasswordPolicy.PasswordValidator _passwordValidator;
         private readonly IUserAccessor _userAccessor;
+        private readonly IUserDatabase _userDatabase;
 
         public AccountController(
             AccountControllerService accountControllerService,
@@ -27,7 +29,8 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Shared.Login
             TokenGenerator tokenGenerator,
             PasswordHasher passwordHasher,
             Server.PasswordPolicy.PasswordValidator passwordValidator,
-            IUserAccessor userAccessor)
+            IUserAccessor userAccessor,
+            IUserDatabase userDatabase)
         {
             _accountControllerService = accountControllerService;
             _userService = userService;
@@ -35,6 +38,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Shared.Login
             _passwordHasher = passwordHasher;
             _passwordValidator = passwordValidator;
             _userAccessor = userAccessor;
+            _userDatabase = userDatabase;
         }
 
         [HttpPost]
@@ -85,6 +89,75 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Shared.Login
                 );
 
             return new ObjectResult(null);
+        }
+
+        [HttpPost]
+        [Route("login")]
+        public async Task<IActionResult> Login([FromBody] LoginViewModel loginModel, CancellationToken cancellationToken)
+        {
+            if (_accountControllerService.IsForbidden())
+                return new StatusCodeResult(StatusCodes.Status403Forbidden);
+
+            var user = await _userService.GetAsync(_userService.CreateUserSource(loginModel.Username ?? ""), cancellationToken);
+            if (user == null || user.Deleted || user.LockSecret != null || !_passwordHasher.VerifyHashedPassword(user.Password, loginModel.Password))
+                return Unauthorized();
+
+            await _accountControllerService.SignInAsync(loginModel.RememberMe, user.UserKey, user.DisplayName, CookieSecretHasher.Hash(user.CookieSecret));
+            return new ObjectResult(null);
+        }
+
+        [HttpPost]
+        [Route("logout")]
+        public async Task<IActionResult> Logout()
+        {
+            await HttpContext.SignOutAsync(ServerAuthenticationSchemes.Cookies);
+            return new ObjectResult(null);
+        }
+
+        [HttpPost]
+        [Route("forgotPassword")]
+        public async Task<IActionResult> ForgotPassword([FromBody] ResetPasswordModel resetPasswordModel, CancellationToken cancellationToken)
+        {
+            if (_accountControllerService.IsForbidden())
+                return new StatusCodeResult(StatusCodes.Status403Forbidden);
+
+            var user = new ManicTimeUser(resetPasswordModel.Email, null, null, null, null, null, _tokenGenerator.Generate()) { PasswordResetDate = DateTime.Now };
+            await _userService.ForgetPasswordAsync(user, cancellationToken);
+            return new ObjectResult(null);
+        }
+
+        [HttpPost]
+        [Route("setPassword")]
+        public async Task<IActionResult> SetPassword(string secret, [FromBody] SetPasswordModel setPasswordModel, CancellationToken cancellationToken)
+        {
+            if (_accountControllerService.IsForbidden())
+                return new StatusCodeResult(StatusCodes.Status403Forbidden);
+
+            var encryptedSecret = EncryptionHelper.Encrypt(secret ?? "");
+            var user = (await _userDatabase.GetAsync(UserDatabaseQuery.All, cancellationToken))
+                .FirstOrDefault(u => u.UserType == "ManicTime" && (u.LockSecret == encryptedSecret || u.PasswordResetSecret == encryptedSecret));
+            if (user == null)
+                return NotFound();
+            if (!_accountControllerService.ValidateSetPasswordModelAsync(setPasswordModel, user.Username))
+                return new StatusCodeResult(StatusCodes.Status400BadRequest);
+
+            var isActivation = user.LockSecret == encryptedSecret;
+            var manicTimeUser = new ManicTimeUser(user.Username, user.DisplayName, setPasswordModel.Password, _tokenGenerator.Generate(), _tokenGenerator.Generate(),
+                isActivation ? secret : null, isActivation ? null : secret);
+            var serverUser = isActivation
+                ? await _userService.UnlockUserAsync(manicTimeUser, cancellationToken)
+                : await _userService.ResetPasswordAsync(manicTimeUser, cancellationToken);
+
+            await _accountControllerService.SignInAsync(false, serverUser.UserKey, serverUser.DisplayName, CookieSecretHasher.Hash(serverUser.CookieSecret));
+            return new ObjectResult(null);
+        }
+
+        [HttpPost]
+        [Route("validatePassword")]
+        public ValidatePasswordResponseModel ValidatePassword([FromBody] ValidatePasswordModel validatePasswordModel)
+        {
+            var result = _passwordValidator.Validate(validatePasswordModel.Password, validatePasswordModel.Username);
+            return new ValidatePasswordResponseModel { Success = result.Success, Message = result.Message };
         }
     }
 }

@@ -1,0 +1,6 @@
+namespace Oblatix.ManicTime.Server.Authentication;
+
+public static class ServerAuthenticationSchemes
+{
+    public const string Cookies = "Cookies";
+}

@@ -1,0 +1,7 @@
+namespace Oblatix.ManicTime.Server;
+
+public enum LicenseEditionType
+{
+    Trial,
+    Professional
+}

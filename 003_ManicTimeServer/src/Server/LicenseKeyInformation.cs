@@ -1,0 +1,4 @@
+namespace Oblatix.ManicTime.Server;
+
+/// <summary>What a licence key grants.</summary>
+public record LicenseKeyInformation(bool HasExpired, DateOnly? FreeUpgradeExpirationDate, int? Quantity);

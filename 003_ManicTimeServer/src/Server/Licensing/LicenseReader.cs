@@ -1,0 +1,14 @@
+namespace Oblatix.ManicTime.Server.Licensing;
+
+public class LicenseReader
+{
+    private readonly WebSiteLicenseReader _webSiteLicenseReader;
+
+    public LicenseReader(WebSiteLicenseReader webSiteLicenseReader)
+    {
+        _webSiteLicenseReader = webSiteLicenseReader;
+    }
+
+    /// <summary>The stored licence, or null without one.</summary>
+    public License GetCurrent() => _webSiteLicenseReader.GetLicense() is { } license ? new License(license.Type, license.LicenseKey) : null;
+}

@@ -1,0 +1,3 @@
+namespace Oblatix.ManicTime.Server.PasswordPolicy;
+
+public record PasswordValidationResult(bool Success, string Message);

@@ -1,0 +1,9 @@
+namespace Oblatix.ManicTime.Server.Security;
+
+public enum AddAdministratorResult
+{
+    Created,
+    NotFound,
+    InvalidUsername,
+    InvalidPassword
+}

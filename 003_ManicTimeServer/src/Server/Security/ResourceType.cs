@@ -1,0 +1,7 @@
+namespace Oblatix.ManicTime.Server.Security;
+
+public enum ResourceType
+{
+    Server = 0,
+    Team = 1
+}

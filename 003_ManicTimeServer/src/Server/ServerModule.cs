@@ -1,0 +1,30 @@
+using System.Reactive.Subjects;
+using Autofac;
+using Oblatix.ManicTime.Server.Helpers;
+using Oblatix.ManicTime.Server.Mailing;
+using Oblatix.ManicTime.Server.Mailing.Smtp;
+using Oblatix.ManicTime.Server.Security;
+using Oblatix.ManicTime.Server.TranslationServices;
+using Oblatix.ManicTime.Server.Web.ScopedTasks;
+using Oblatix.ManicTime.Shared.Multitenancy;
+using Oblatix.ManicTime.Shared.Users.Caching;
+
+namespace Oblatix.ManicTime.Server;
+
+/// <summary>The server's own services that no module of the first commit registers.</summary>
+public class ServerModule : Module
+{
+    protected override void Load(ContainerBuilder builder)
+    {
+        builder.RegisterGeneric(typeof(Subject<>)).As(typeof(IObserver<>), typeof(IObservable<>)).SingleInstance();
+        builder.RegisterType<UserContextScope>().As<IUserContextScopeFactory, IUserAccessor, IAuthorizationTokenAccessor>().SingleInstance();
+        builder.RegisterType<ScopedTaskRunner>().As<IScopedTaskRunner>().SingleInstance();
+        builder.RegisterType<MultitenancySettings>().As<IMultitenancySettings>().SingleInstance();
+        builder.RegisterType<TenantAccessor>().As<ITenantAccessor>().SingleInstance();
+        builder.RegisterType<UserCache>().SingleInstance();
+        builder.RegisterType<TranslationService>().SingleInstance();
+        builder.RegisterType<SmtpMailSender>().As<IMailSender>().SingleInstance();
+        builder.RegisterType<RefusingLicenseDataProvider>().As<LicenseDataProviderBase>().SingleInstance();
+        builder.RegisterType<RefusingServerVersionService>().As<IServerVersionService>().SingleInstance();
+    }
+}

@@ -1,0 +1,6 @@
+namespace Oblatix.ManicTime.Server.Users;
+
+public static class ArchivedUserErrorCodes
+{
+    public const string UserArchived = "UserArchived";
+}

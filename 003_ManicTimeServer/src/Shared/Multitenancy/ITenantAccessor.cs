@@ -1,0 +1,6 @@
+namespace Oblatix.ManicTime.Shared.Multitenancy;
+
+public interface ITenantAccessor
+{
+    Tenant Tenant { get; }
+}

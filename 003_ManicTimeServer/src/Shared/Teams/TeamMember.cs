@@ -1,0 +1,3 @@
+namespace Oblatix.ManicTime.Shared.Teams;
+
+public record TeamMember(int UserId);

@@ -1,0 +1,7 @@
+namespace Oblatix.ManicTime.Shared.Users;
+
+/// <summary>ServerUser.ActiveStatus values under their older names.</summary>
+public static class UserStatus
+{
+    public const int Locked = (int)ServerUserStatus.Archived;
+}
