@@ -13,9 +13,9 @@ public class AccountTests
 {
     private const string Admin = "admin@example.com";
 
-    private static async Task<ServerRunner> StartWithAdministratorAsync()
+    private static async Task<ServerRunner> StartWithAdministratorAsync(object demo = null)
     {
-        var server = ServerRunner.Start(new { web = new { authentication = new { type = "ManicTime" } } });
+        var server = ServerRunner.Start(new { web = new { authentication = new { type = "ManicTime" } }, demo });
         var services = await server.CreateServicesAsync();
         Assert.Equal(AddAdministratorResult.Created,
             await services.GetRequiredService<SecurityServiceFactory>().Create("ManicTime").AddAdministratorAsync(Admin, "First1pass", CancellationToken.None));
@@ -101,5 +101,32 @@ public class AccountTests
         Assert.Equal(HttpStatusCode.BadRequest, post.StatusCode);
         Assert.Equal(HttpStatusCode.NoContent, afterKey.StatusCode);
         Assert.Equal("trial", (string)(await server.GetJsonAsync<JObject>("ui-api/license"))["licenseType"]);
+    }
+
+    [Fact]
+    public async Task DemoVisitorsReadButChangeNothingUnlessTheyHaveTheAdminKey()
+    {
+        using var server = await StartWithAdministratorAsync(new { enabled = true, adminKey = "letmein" });
+
+        Assert.Equal(HttpStatusCode.NoContent, (await server.Client.GetAsync("ui-api/license")).StatusCode);
+        await server.PostJsonAsync("ui-api/license", new { licenseType = "trial" });
+        Assert.Equal(HttpStatusCode.NoContent, (await server.Client.GetAsync("ui-api/license")).StatusCode);
+
+        using var admin = new HttpClient { BaseAddress = server.Client.BaseAddress };
+        await admin.GetAsync("ui-api/license?demoAdminKey=letmein");
+        await admin.PostAsync("ui-api/license", new StringContent("{\"licenseType\":\"trial\"}", System.Text.Encoding.UTF8, "application/json"));
+        Assert.Equal("trial", (string)JObject.Parse(await admin.GetStringAsync("ui-api/license"))["licenseType"]);
+    }
+
+    [Fact]
+    public async Task TheTestUserHeaderNamesAUserOnlyInTestMode()
+    {
+        using var testMode = ServerRunner.Start(null, "-testmode");
+        using var normal = ServerRunner.Start();
+        HttpRequestMessage Request() => new(HttpMethod.Get, "ui-api/license") { Headers = { { "Test-User", "tester" } } };
+
+        Assert.Equal(HttpStatusCode.NoContent, (await testMode.Client.SendAsync(Request())).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await testMode.Client.GetAsync("ui-api/license")).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await normal.Client.SendAsync(Request())).StatusCode);
     }
 }

@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
@@ -8,6 +9,7 @@ using Oblatix.ManicTime.Server.Authentication;
 using Oblatix.ManicTime.Server.Controllers.Api;
 using Oblatix.ManicTime.Server.Demo;
 using Oblatix.ManicTime.Server.ErrorStatusCodePage;
+using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.ServerVersioning;
 using Oblatix.ManicTime.Server.Users;
 using Oblatix.ManicTime.Server.Web;
@@ -30,7 +32,10 @@ public class ServerStartup
                 options.Events.OnRedirectToLogin = context => SetStatusCode(context.Response, StatusCodes.Status401Unauthorized);
                 options.Events.OnRedirectToAccessDenied = context => SetStatusCode(context.Response, StatusCodes.Status403Forbidden);
             });
-        services.AddAuthorization();
+        // [Authorize] asks for a user context, which UserMiddleware (or DemoUserMiddleware) makes for the request
+        services.AddAuthorization(options => options.DefaultPolicy = new AuthorizationPolicyBuilder()
+            .RequireAssertion(context => context.Resource is HttpContext httpContext && httpContext.RequestServices.GetRequiredService<IUserAccessor>().HasValue)
+            .Build());
     }
 
     public void Configure(IApplicationBuilder app)

@@ -14,6 +14,7 @@ public class UserDatabase : IUserDatabase, IDocumentDatabase
     {
         _documentDatabase = documentDatabase;
         _userCache = userCache;
+        userCache.SetLoader(() => GetAsync(UserDatabaseQuery.All, CancellationToken.None));
     }
 
     public async Task<ServerUser[]> GetAsync(UserDatabaseQuery query, CancellationToken cancellationToken)
