@@ -12,8 +12,6 @@ public class AuthorizationToken
         _operations = operations.ToHashSet();
     }
 
-    public IReadOnlyCollection<Operation> Operations => _operations;
-
     public bool IsAuthorized(Operation operation) => _operations.Contains(operation);
 
     public void AssertAuthorized(Operation operation)

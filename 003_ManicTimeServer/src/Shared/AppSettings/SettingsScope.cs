@@ -6,6 +6,4 @@ public record SettingsScope(string Type, string Id)
     public const string GlobalType = "Global";
 
     public static readonly SettingsScope Global = new(GlobalType, null);
-
-    public override string ToString() => Id == null ? Type : Type + "/" + Id;
 }

@@ -5,6 +5,5 @@ public enum ConsoleWriterEntryType
     Info,
     Error,
     Success,
-    Warning,
-    Debug
+    Warning
 }

@@ -8,8 +8,6 @@ public class ServerRole
     public static readonly ServerRole AnonymousAdmin = new(4, "AnonymousAdmin");
     public static readonly ServerRole AnonymousRegular = new(5, "AnonymousRegular");
 
-    public static readonly ServerRole[] All = { Administrator, RegularUser, NoUiPermissions, AnonymousAdmin, AnonymousRegular };
-
     private ServerRole(int serverRoleId, string name)
     {
         ServerRoleId = serverRoleId;
