@@ -1,4 +1,4 @@
 namespace Oblatix.ManicTime.Server.Licensing;
 
 /// <summary>The server's licence: as entered (Input) and what it grants (Data).</summary>
-public record License(LicenseInformation Input, LicenseKeyInformation Data);
+public record License(LicenseInput Input, LicenseKeyInformation Data);

@@ -10,5 +10,7 @@ public class LicenseReader
     }
 
     /// <summary>The stored licence, or null without one.</summary>
-    public License GetCurrent() => _webSiteLicenseReader.GetLicense() is { } license ? new License(license.Type, license.LicenseKey) : null;
+    public License GetCurrent() => _webSiteLicenseReader.GetLicense() is { } license
+        ? new License(new LicenseInput(license.Type.Edition, license.Type.Name, license.Type.Key), license.LicenseKey)
+        : null;
 }
