@@ -43,13 +43,6 @@ public class DocumentDatabase
         return rows.Select(row => (ToMetadata(row), ToDocument(configuration, row))).ToArray();
     }
 
-    public async Task<T[]> GetAllAsync<T>(CancellationToken cancellationToken = default) => await GetAsync<T>(DocumentQuery.All, cancellationToken).ConfigureAwait(false);
-
-    public async Task<T> GetSingleAsync<T>(string id, CancellationToken cancellationToken = default)
-    {
-        return (await GetAsync<T>(DocumentQuery.All.WithIds(id), cancellationToken).ConfigureAwait(false)).SingleOrDefault();
-    }
-
     public async Task<DocumentMetadata[]> GetMetadataAsync<T>(DocumentQuery query, CancellationToken cancellationToken = default)
     {
         var rows = await QueryAsync(GetConfiguration<T>().DocumentType, query, "DocumentType, Id, IndexValue, Owner, KeyValue, Timestamp, UpdatedUtcTime", cancellationToken).ConfigureAwait(false);

@@ -15,8 +15,6 @@ public class TeamDatabase : IDocumentDatabase
 
     public Task<Team[]> GetAllAsync(CancellationToken cancellationToken) => _documentDatabase.GetAsync<Team>(DocumentQuery.All, cancellationToken);
 
-    public Task<Team> GetAsync(int teamId, CancellationToken cancellationToken) => _documentDatabase.GetSingleAsync<Team>(teamId.ToString(CultureInfo.InvariantCulture), cancellationToken);
-
     public async Task<Team> SaveAsync(Team team, CancellationToken cancellationToken)
     {
         return team.TeamId == 0
