@@ -37,14 +37,36 @@ public sealed class ServerRunner : IDisposable
 
     public bool Started { get; private set; }
 
-    public static ServerRunner Start(object settings = null, params string[] args)
+    public static ServerRunner Start(object settings = null, params string[] args) => StartIn(CreateSettingsDir(settings), args);
+
+    /// <summary>The server of a settings folder that <see cref="CreateSettingsDir"/> made.</summary>
+    public static ServerRunner StartIn(string rootDir, params string[] args)
+    {
+        var runner = new ServerRunner(rootDir, args);
+        runner.Run();
+        return runner;
+    }
+
+    /// <summary>A temporary settings folder whose settings file names a data folder beside it and a free port.</summary>
+    public static string CreateSettingsDir(object settings = null)
     {
         var rootDir = Directory.CreateTempSubdirectory("mts-").FullName;
         var fileSettings = new DynamicSettings(new { paths = new { dataDir = Path.Combine(rootDir, "Data") }, web = new { host = new { portNumber = 0 } } });
         File.WriteAllText(Path.Combine(rootDir, "ManicTimeServerSettings.json"), fileSettings.Merge(new DynamicSettings(settings)).ToJson());
-        var runner = new ServerRunner(rootDir, args);
-        runner.Run();
-        return runner;
+        return rootDir;
+    }
+
+    /// <summary>The settings of a settings folder, layered as Program layers them.</summary>
+    public static GlobalAppSettings CreateAppSettings(string rootDir, string[] args)
+    {
+        MainAssembly.Current = typeof(Program).Assembly;
+        Paths.ApplicationSettingsDir = rootDir;
+        var appSettings = new GlobalAppSettings();
+        appSettings.AddReadOnlySource(new MemorySettingsSource(new DynamicSettings(new ServerDefaultSettings().GetDefaults())));
+        appSettings.AddReadOnlySource(new FileSettingsSource(Paths.GetAbsolutePath("ManicTimeServerSettings.json")));
+        SystemInfo.Current = new DotnetCoreSystemInfo(DateTimeOffset.Now, args, ApplicationName: "ManicTimeServer");
+        appSettings.SetServerDefaults();
+        return appSettings;
     }
 
     /// <summary>Stops the server and starts it again on the same settings and data.</summary>
@@ -58,13 +80,7 @@ public sealed class ServerRunner : IDisposable
     {
         var rootDir = RootDir;
         var args = _args;
-        MainAssembly.Current = typeof(Program).Assembly;
-        Paths.ApplicationSettingsDir = rootDir;
-        var appSettings = new GlobalAppSettings();
-        appSettings.AddReadOnlySource(new MemorySettingsSource(new DynamicSettings(new ServerDefaultSettings().GetDefaults())));
-        appSettings.AddReadOnlySource(new FileSettingsSource(Paths.GetAbsolutePath("ManicTimeServerSettings.json")));
-        SystemInfo.Current = new DotnetCoreSystemInfo(DateTimeOffset.Now, args, ApplicationName: "ManicTimeServer");
-        appSettings.SetServerDefaults();
+        var appSettings = CreateAppSettings(rootDir, args);
 
         var startupArguments = new ServerStartupArguments(args);
         var controller = new WebHostController(appSettings, () => TimeSpan.Zero);

@@ -26,6 +26,7 @@ public class ServerStartup
         services.AddHttpContextAccessor();
         services.AddControllersWithViews(options => options.Filters.Add<ErrorResponseFilter>())
             .AddJsonOptions(options => options.JsonSerializerOptions.Converters.Add(new JsonStringEnumConverter(JsonNamingPolicy.CamelCase)));
+        NewtonsoftJsonResultExecutor.Register(services);
         services.AddAuthentication(ServerAuthenticationSchemes.Cookies)
             .AddCookie(ServerAuthenticationSchemes.Cookies, options =>
             {

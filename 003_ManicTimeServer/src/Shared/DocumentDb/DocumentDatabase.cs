@@ -140,16 +140,21 @@ public class DocumentDatabase
         var parameters = new DynamicParameters(new { DocumentType = documentType });
         var where = "DocumentType = @DocumentType";
         if (query.Ids != null)
-        {
-            where += " AND Id IN @Ids";
-            parameters.Add("Ids", query.Ids.DefaultIfEmpty("\0").ToArray());
-        }
+            where += " AND Id IN " + InList(parameters, "Id", query.Ids);
         if (query.Indexes != null)
-        {
-            where += " AND IndexValue IN @Indexes";
-            parameters.Add("Indexes", query.Indexes.DefaultIfEmpty("\0").ToArray());
-        }
+            where += " AND IndexValue IN " + InList(parameters, "Index", query.Indexes);
         return (where, parameters);
+    }
+
+    /// <summary>"(@Id0, @Id1, ...)": one parameter a value, as every provider takes it.</summary>
+    private static string InList(DynamicParameters parameters, string name, string[] values)
+    {
+        var names = values.DefaultIfEmpty("\0").Select((value, i) =>
+        {
+            parameters.Add(name + i, value);
+            return "@" + name + i;
+        });
+        return "(" + string.Join(", ", names) + ")";
     }
 
     private static async Task EnsureKeyIsFreeAsync(DbConnection connection, DocumentRow row, CancellationToken cancellationToken)

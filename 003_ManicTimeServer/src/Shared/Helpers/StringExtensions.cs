@@ -6,4 +6,9 @@ public static class StringExtensions
     {
         return string.Equals(value, other, StringComparison.OrdinalIgnoreCase);
     }
+
+    public static string[] SplitIntoLines(this string value, StringSplitOptions options)
+    {
+        return value.Split(new[] { "\r\n", "\n", "\r" }, options);
+    }
 }

@@ -90,7 +90,7 @@ public class Https : ComponentBase
 
             using var updater = await SettingsFileUpdater.GetUpdaterAsync();
             updater.Update("web.host.protocol",
-                protocol, UpdateOptions.StopAtFirstError);
+                protocol, UpdateOptions.RemoveIfNull);
             await updater.CommitAsync();
 
             if (!string.IsNullOrEmpty(CertificateTitle) && protocol != null)

@@ -1,4 +1,5 @@
 using System.Xml.Serialization;
+using Oblatix.ManicTime.Shared.UserSettings.Dto.Common;
 
 namespace Oblatix.ManicTime.Shared.UserSettings.Dto;
 
@@ -6,6 +7,21 @@ public class LegacyTrackingScheduleDto
 {
     [XmlArrayItem("Day")]
     public LegacyDay[] ScheduledDays { get; set; }
+
+    public static LegacyTrackingScheduleDto ToLegacyTrackingSchedule(TrackingScheduleDto schedule)
+    {
+        if (schedule == null)
+            return null;
+
+        return new LegacyTrackingScheduleDto
+        {
+            ScheduledDays = schedule.Days?.Select(day => new LegacyDay
+            {
+                DayOfWeek = (DayOfWeek)day.DayOfWeek,
+                TrackingEnabled = day.TrackingEnabled?.Select(period => new LegacyTrackingEnabledDto { From = TimeSpan.Parse(period.From), To = TimeSpan.Parse(period.To) }).ToArray()
+            }).ToArray()
+        };
+    }
 }
 
 public class LegacyDay

@@ -1,4 +1,5 @@
 using System.Xml.Serialization;
+using Oblatix.ManicTime.Shared.UserSettings.Dto.Common;
 
 namespace Oblatix.ManicTime.Shared.UserSettings.Dto;
 
@@ -8,11 +9,13 @@ public class ManicTimeSettings
 {
     public ManicTimeSettingsUpgrade Upgrade { get; set; }
 
-    public ManicTimeSettingsPassword Password { get; set; }
+    public ManicTimeSettingsValue Password { get; set; }
 
-    public ManicTimeSettingsUserSettings UserSettings { get; set; }
+    public ManicTimeSettingsValue License { get; set; }
 
-    public ManicTimeSettingsPath DataDirectory { get; set; }
+    public UserSettingsDto UserSettings { get; set; }
+
+    public ManicTimeSettingsDataDirectory DataDirectory { get; set; }
 
     public ManicTimeSettingsTrayIcon TrayIcon { get; set; }
 
@@ -27,12 +30,12 @@ public class ManicTimeSettingsUpgrade
     public bool? Check { get; set; }
 }
 
-public class ManicTimeSettingsPassword
+public class ManicTimeSettingsValue
 {
     public string Value { get; set; }
 }
 
-public class ManicTimeSettingsPath
+public class ManicTimeSettingsDataDirectory
 {
     public string Path { get; set; }
 }
@@ -47,7 +50,7 @@ public class ManicTimeSettingsTimelinePublisher
     public int? PublishInterval { get; set; }
 }
 
-public class ManicTimeSettingsUserSettings
+public class UserSettingsDto
 {
     public bool? AllowEdit { get; set; }
 

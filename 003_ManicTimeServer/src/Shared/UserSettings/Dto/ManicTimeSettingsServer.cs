@@ -10,13 +10,16 @@ public class ManicTimeSettingsServer
 
     public string Password { get; set; }
 
-    public bool? PublishScreenshots { get; set; }
+    public bool PublishScreenshots { get; set; }
+
+    /// <summary>How the client treats server tags: display, highlight or allowOnly.</summary>
+    public string Tags { get; set; }
 
     [XmlArrayItem("Timeline")]
-    public ManicTimeSettingsPublishedTimeline[] PublishedTimelines { get; set; }
+    public ManicTimeSettingsServerPublishedTimeline[] PublishedTimelines { get; set; }
 }
 
-public class ManicTimeSettingsPublishedTimeline
+public class ManicTimeSettingsServerPublishedTimeline
 {
     public string TimelineType { get; set; }
 

@@ -1,8 +1,6 @@
-using Oblatix.ManicTime.Server.Models.Users;
 using Oblatix.ManicTime.Server.Setup.DatabaseConnectionHandling;
 using Oblatix.ManicTime.Server.Setup.DatabaseHandling;
 using Oblatix.ManicTime.Server.Setup.ErrorMessageHandling;
-using Oblatix.ManicTime.Server.Setup.Logging;
 using Oblatix.ManicTime.Server.Setup.Pages.Layouts;
 using Oblatix.ManicTime.Server.TranslationServices;
 using Microsoft.AspNetCore.Components;

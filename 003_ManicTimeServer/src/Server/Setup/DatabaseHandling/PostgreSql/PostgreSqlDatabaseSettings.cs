@@ -1,6 +1,6 @@
 using Oblatix.ManicTime.Server.Setup.Pages.ConfigPages.Database;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.Databases;
+using DatabaseProviders = Oblatix.ManicTime.Shared.Databases.DatabaseProviders;
 
 namespace Oblatix.ManicTime.Server.Setup.DatabaseHandling.PostgreSql;
 

@@ -1,18 +1,17 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.CyveTor.Server.Setup.DatabaseConnectionHandling;
-using Oblatix.CyveTor.Server.Setup.DatabaseHandling;
-using Oblatix.CyveTor.Server.Setup.Pages.Layouts;
-using Oblatix.CyveTor.Server.TranslationServices;
-using Oblatix.CyveTor.Shared.AppSettings;
-using Oblatix.CyveTor.Shared.Databases;
-using Oblatix.CyveTor.Shared.Databases.Sql;
+using Oblatix.ManicTime.Server.Setup.DatabaseConnectionHandling;
+using Oblatix.ManicTime.Server.Setup.DatabaseHandling;
+using Oblatix.ManicTime.Server.Setup.Pages.Layouts;
+using Oblatix.ManicTime.Server.TranslationServices;
+using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.Databases;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.Extensions.Logging;
 
-namespace Oblatix.CyveTor.Server.Setup.Pages.ConfigPages.Database;
+namespace Oblatix.ManicTime.Server.Setup.Pages.ConfigPages.Database;
 
 [Route("/databaseProviders")]
 public class DatabaseProviders : ComponentBase
@@ -265,7 +264,7 @@ public class DatabaseProviders : ComponentBase
         content.AddAttribute(122, CssScope);
         content.OpenElement(123, "i");
         content.AddAttribute(124, CssScope);
-        content.AddContent(125, DatabaseTypeFullName.CyveTorCore);
+        content.AddContent(125, DatabaseTypeFullName.ManicTimeCore);
         content.CloseElement();
         content.CloseElement();
         content.AddMarkupContent(126, "\r\n                        ");
@@ -273,7 +272,7 @@ public class DatabaseProviders : ComponentBase
         content.AddAttribute(128, CssScope);
         content.OpenElement(129, "i");
         content.AddAttribute(130, CssScope);
-        content.AddContent(131, DatabaseTypeFullName.CyveTorReports);
+        content.AddContent(131, DatabaseTypeFullName.ManicTimeReports);
         content.CloseElement();
         content.CloseElement();
         content.CloseElement();

@@ -11,7 +11,7 @@ using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Users;
 using Microsoft.Extensions.DependencyInjection;
 
-namespace Oblatix.ManicTime.Server.Setup.Pages.ConfigPages.Administrators;
+namespace Oblatix.ManicTime.Server.Setup.Pages.Services;
 
 public class SetupAdministrationService
 {

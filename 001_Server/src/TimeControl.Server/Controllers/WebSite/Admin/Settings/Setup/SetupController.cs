@@ -3,6 +3,7 @@ using System.DirectoryServices.AccountManagement;
 using System.Reflection;
 using System.Runtime.Versioning;
 using Oblatix.ManicTime.Server.ClientSettings;
+using Oblatix.ManicTime.Server.ClientSettings.Dto;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.SetupObsolete;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Shared;
@@ -45,7 +46,7 @@ public class SetupController : Controller
     {
         _authorizationTokenAccessor.Token.AssertAuthorized(Operation.CreateSetup);
         var content = _globalAppSettings.GetSnapshot().GetDeploymentContent();
-        ClientSettingsTransformer.TransformBackJson(content, sendPlainText: true);
+        ClientSettingsTransformer.TransformBackJson(content, true);
         return content;
     }
 
@@ -82,7 +83,7 @@ public class SetupController : Controller
             if (!updateClientPassword)
             {
                 var deploymentFile = currentSettings.GetDeploymentFile();
-                ClientSettingsTransformer.TransformBackJson(deploymentFile, sendPlainText: false);
+                ClientSettingsTransformer.TransformBackJson(deploymentFile, false);
                 clientPassword = deploymentFile?.Server?.Password;
             } 
 
@@ -146,7 +147,7 @@ public class SetupController : Controller
                         else
                         {
                             var deploymentFile = _globalAppSettings.GetSnapshot().GetDeploymentContent();
-                            ClientSettingsTransformer.TransformBackJson(deploymentFile, sendPlainText: false);
+                            ClientSettingsTransformer.TransformBackJson(deploymentFile, false);
                             jsonServer.Password = deploymentFile?.Server?.Password;
                         }
                     }

@@ -1,7 +1,9 @@
-namespace Oblatix.ManicTime.Shared.UserSettings.Dto;
+namespace Oblatix.ManicTime.Shared.UserSettings.Dto.Common;
 
 public class TrackingListsDto
 {
+    public bool? IncludeChildProcesses { get; set; }
+
     public string[] ProcessWhitelist { get; set; }
 
     public string[] ProcessBlacklist { get; set; }
