@@ -1,12 +1,16 @@
 using System.Reactive.Subjects;
 using Autofac;
 using Oblatix.ManicTime.Server.Helpers;
+using Oblatix.ManicTime.Server.Links;
 using Oblatix.ManicTime.Server.Mailing;
 using Oblatix.ManicTime.Server.Mailing.Smtp;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.TranslationServices;
 using Oblatix.ManicTime.Server.Web.ScopedTasks;
 using Oblatix.ManicTime.Shared.Multitenancy;
+using Oblatix.ManicTime.Shared.Reporting.ActivityReport;
+using Oblatix.ManicTime.Shared.Reporting.ActivityReport.ActivityReader;
+using Oblatix.ManicTime.Shared.Timelines.Locking;
 using Oblatix.ManicTime.Shared.Users.Caching;
 
 namespace Oblatix.ManicTime.Server;
@@ -26,5 +30,9 @@ public class ServerModule : Module
         builder.RegisterType<SmtpMailSender>().As<IMailSender>().SingleInstance();
         builder.RegisterType<RefusingLicenseDataProvider>().As<LicenseDataProviderBase>().SingleInstance();
         builder.RegisterType<RefusingServerVersionService>().As<IServerVersionService>().SingleInstance();
+        builder.RegisterType<TimelineLockService>().SingleInstance();
+        builder.RegisterType<RequestUris>().As<IUris>().SingleInstance();
+        builder.RegisterType<ActivityReportDatabase>().As<IActivityReportDatabase>().SingleInstance();
+        builder.RegisterType<ActivityReader>().As<IActivityReader>().SingleInstance();
     }
 }

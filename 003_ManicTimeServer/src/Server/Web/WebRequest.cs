@@ -12,5 +12,7 @@ public class WebRequest : IWebRequest
         _httpContextAccessor = httpContextAccessor;
     }
 
+    public string ClientAddress => _httpContextAccessor.HttpContext?.Connection.RemoteIpAddress?.ToString();
+
     public int ApiVersion => _httpContextAccessor.HttpContext?.Request.GetApiVersionOrDefault() ?? ApiHelper.DefaultApiVersion;
 }

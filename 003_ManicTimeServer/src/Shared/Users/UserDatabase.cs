@@ -26,7 +26,7 @@ public class UserDatabase : IUserDatabase, IDocumentDatabase
 
     public Task<ServerUser[]> GetUsersAsync(CancellationToken cancellationToken, params int[] userIds) => GetAsync(UserDatabaseQuery.All.WithUserIds(userIds), cancellationToken);
 
-    public async Task<IEnumerable<ServerUser>> GetAllUsersAsync(CancellationToken cancellationToken) => await GetAsync(UserDatabaseQuery.All, cancellationToken).ConfigureAwait(false);
+    public Task<ServerUser[]> GetAllUsersAsync(CancellationToken cancellationToken) => GetAsync(UserDatabaseQuery.All, cancellationToken);
 
     public async Task<ServerUser> SaveAsync(ServerUser user, CancellationToken cancellationToken)
     {

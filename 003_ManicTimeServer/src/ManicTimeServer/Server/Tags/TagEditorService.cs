@@ -49,28 +49,28 @@ public class TagEditorService
             var tags = activityReportActivities
                 .SelectMany(a => a.GroupList.Groups.Where(g => !g.Name.Contains(TagLabels.Billable)).Select(g => (group: g, start: a.StartTime, end: a.EndTime)))
                 .GroupBy(a => a.group.Name)
-                .Select(a => new TagEditorTagsModel(id: a.First().group.Key, displayName: a.Key,
-                    lastTracked: JsonHelper.ToJsonDateTime(a.Max(g => g.start)),
-                    occurences: a.Count(),
-                    timeInHours: a.Sum(d => (d.end - d.start).TotalHours),
-                    groupId: a.First().group.GroupId,
-                    color: a.First().group.Color,
-                    reportGroupType: a.First().group.ReportGroupType,
-                    icon: a.First().group?.Icon16 == null ? 
+                .Select(a => new TagEditorTagsModel(a.First().group.Key, a.Key,
+                    JsonHelper.ToJsonDateTime(a.Max(g => g.start)),
+                    a.Count(),
+                    a.Sum(d => (d.end - d.start).TotalHours),
+                    a.First().group.GroupId,
+                    a.First().group.Color,
+                    a.First().group.ReportGroupType,
+                    a.First().group?.Icon16 == null ? 
                         TagUtil.GetColor(a.First().group.Color, new [] {a.First().group}, e => e.Color, f => f.SkipColor) : HashHelper.GetIconHash(a.First().group.Icon16))).ToArray();
 
             var tagCombinations = activityReportActivities.GroupBy(a => a.Name)
-                .Select(a => new TagEditorTagCombinationsModel(tag: new TagEditorTagCombinationsTagModel(a.First().GroupList.Key,
-                    displayName: string.Join(", ", TagUtil.GetDisplayNameWithoutLabels(TagUtil.GetAllSingleTagsInSingleCasingFromTagCombination(a.Key))),
-                    billable: TagLabels.IsBillable(a.Key),
-                    color: "#" + TagUtil.GetColor(a.First().GroupList.Color, a.First().GroupList.Groups, c => c.Color, d => d.SkipColor),
-                    reportGroupType: a.First().GroupList.ReportGroupType,
-                    icon: a.First().Group?.Icon16 == null ?
+                .Select(a => new TagEditorTagCombinationsModel(new TagEditorTagCombinationsTagModel(a.First().GroupList.Key,
+                    string.Join(", ", TagUtil.GetDisplayNameWithoutLabels(TagUtil.GetAllSingleTagsInSingleCasingFromTagCombination(a.Key))),
+                    TagLabels.IsBillable(a.Key),
+                    "#" + TagUtil.GetColor(a.First().GroupList.Color, a.First().GroupList.Groups, c => c.Color, d => d.SkipColor),
+                    a.First().GroupList.ReportGroupType,
+                    a.First().Group?.Icon16 == null ?
                         TagUtil.GetColor(a.First().GroupList.Color, a.First().GroupList.Groups, e => e.Color, f => f.SkipColor): HashHelper.GetIconHash(a.First().Group.Icon16)),
-                    lastTracked: JsonHelper.ToJsonDateTime(a.Max(g => g.StartTime)),
-                    occurences: a.Count(),
-                    timeInHours: a.Sum(i => (i.EndTime - i.StartTime).TotalHours),
-                    combinationId: a.First().GroupListId)).ToArray();
+                    JsonHelper.ToJsonDateTime(a.Max(g => g.StartTime)),
+                    a.Count(),
+                    a.Sum(i => (i.EndTime - i.StartTime).TotalHours),
+                    a.First().GroupListId)).ToArray();
             return new TagEditorModel(tagCombinations, tags);
         }
         return null;

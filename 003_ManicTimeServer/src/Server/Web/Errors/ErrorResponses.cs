@@ -11,6 +11,7 @@ public static class ErrorResponses
         OperationValidationException => StatusCodes.Status400BadRequest,
         NotFoundException => StatusCodes.Status404NotFound,
         UnauthorizedAccessException => StatusCodes.Status403Forbidden,
+        System.Security.SecurityException => StatusCodes.Status403Forbidden,
         _ => null
     };
 

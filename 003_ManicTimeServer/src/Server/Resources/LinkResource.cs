@@ -1,0 +1,3 @@
+namespace Oblatix.ManicTime.Server.Resources;
+
+public record LinkResource(string Rel, string Href);

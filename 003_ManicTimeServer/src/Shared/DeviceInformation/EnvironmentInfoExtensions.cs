@@ -1,0 +1,9 @@
+using Oblatix.ManicTime.Shared.AppSettings;
+
+namespace Oblatix.ManicTime.Shared.DeviceInformation;
+
+public static class EnvironmentInfoExtensions
+{
+    public static EnvironmentInfo GetEnvironment(this IGlobalAppSettingsSnapshot snapshot) =>
+        new(snapshot.GetEnvironmentEnvironmentId(), snapshot.GetEnvironmentDeviceName());
+}

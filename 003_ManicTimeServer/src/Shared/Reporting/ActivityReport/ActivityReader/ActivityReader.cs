@@ -1,0 +1,100 @@
+using System.Runtime.CompilerServices;
+using Oblatix.ManicTime.Shared.Timelines;
+using Oblatix.ManicTime.Shared.Timelines.ChangeLogs;
+using Oblatix.ManicTime.Shared.Timelines.ChangeLogs.Schema;
+
+namespace Oblatix.ManicTime.Shared.Reporting.ActivityReport.ActivityReader;
+
+/// <summary>
+/// Reads activities from the report of their timelines, with their groups and group lists. A query's times are the
+/// local clock times of the devices that tracked the activities.
+/// </summary>
+public class ActivityReader : IActivityReader
+{
+    // a local time is at most 14 hours from UTC
+    private static readonly TimeSpan LocalTimeMargin = TimeSpan.FromHours(14);
+
+    private readonly ITimelineService _timelineService;
+    private readonly EntityReportDatabase _entityReportDatabase;
+
+    public ActivityReader(ITimelineService timelineService, EntityReportDatabase entityReportDatabase)
+    {
+        _timelineService = timelineService;
+        _entityReportDatabase = entityReportDatabase;
+    }
+
+    public async IAsyncEnumerable<ActivityReportActivity> GetAsync(GetActivitiesQuery query, [EnumeratorCancellation] CancellationToken cancellationToken)
+    {
+        var general = (GetActivitiesQuery.General)query;
+        var timelines = await _timelineService.GetTimelinesAsync(cancellationToken).ConfigureAwait(false);
+        foreach (var timeline in timelines.Where(t => general.TimelineKeys.Contains(t.TimelineKey)))
+        {
+            foreach (var activity in await GetTimelineActivitiesAsync(timeline, general.From, general.To, cancellationToken).ConfigureAwait(false))
+                yield return activity;
+        }
+    }
+
+    private async Task<ActivityReportActivity[]> GetTimelineActivitiesAsync(Timeline timeline, DateTime? from, DateTime? to, CancellationToken cancellationToken)
+    {
+        var groupType = GetReportGroupType(timeline.Schema);
+        var groups = (await _entityReportDatabase.GetEntitiesAsync(timeline.PublishKey, EntityTypes.Group, null, null, cancellationToken).ConfigureAwait(false))
+            .ToDictionary(g => g.EntityId, g => new ReportGroup
+            {
+                GroupId = g.EntityId,
+                Name = g.Values.Get<string>("name"),
+                Key = g.Values.Get<string>("key") ?? g.Values.Get<string>("name"),
+                Color = g.Values.Get<string>("color"),
+                SkipColor = g.Values.Get<bool>("skipColor"),
+                Icon16 = g.Values.Get<string>("icon16"),
+                FolderId = g.Values.Get<int?>("folderId"),
+                ReportGroupType = (byte)groupType
+            });
+        var groupLists = (await _entityReportDatabase.GetEntitiesAsync(timeline.PublishKey, EntityTypes.GroupList, null, null, cancellationToken).ConfigureAwait(false))
+            .ToDictionary(l => l.EntityId, l =>
+            {
+                var listGroups = (l.Values.Get<int[]>("groupIds") ?? Array.Empty<int>()).Where(groups.ContainsKey).Select(id => groups[id]).ToArray();
+                return new ReportGroupList
+                {
+                    GroupListId = l.EntityId,
+                    Key = string.Join(", ", listGroups.Select(g => g.Key)),
+                    Color = l.Values.Get<string>("color"),
+                    ReportGroupType = (byte)groupType,
+                    Groups = listGroups
+                };
+            });
+
+        var activities = await _entityReportDatabase.GetEntitiesAsync(timeline.PublishKey, EntityTypes.Activity,
+            from == null ? null : new DateTimeOffset(from.Value.Ticks, TimeSpan.Zero) - LocalTimeMargin,
+            to == null ? null : new DateTimeOffset(to.Value.Ticks, TimeSpan.Zero) + LocalTimeMargin, cancellationToken).ConfigureAwait(false);
+        return activities.Select(a =>
+            {
+                var interval = a.Values.Get<ActivityTimeInterval>(ActivityTimeInterval.FieldName);
+                var groupId = a.Values.Get<int?>("groupId");
+                var groupListId = a.Values.Get<int?>("groupListId");
+                var group = groupId == null ? null : groups.GetValueOrDefault(groupId.Value);
+                var groupList = groupListId == null ? null : groupLists.GetValueOrDefault(groupListId.Value);
+                return new ActivityReportActivity
+                {
+                    ActivityId = a.EntityId,
+                    Timeline = timeline,
+                    Name = a.Values.Get<string>("name") ?? (groupList == null ? group?.Name : string.Join(", ", groupList.Groups.Select(g => g.Name))),
+                    GroupId = groupId,
+                    Group = group,
+                    GroupListId = groupListId,
+                    GroupList = groupList,
+                    StartTime = interval.Start,
+                    EndTime = interval.End,
+                    IsActive = a.Values.Get<bool?>("isActive") ?? true,
+                    Values = a.Values
+                };
+            })
+            .Where(a => (from == null || a.EndTime.DateTime > from) && (to == null || a.StartTime.DateTime < to))
+            .ToArray();
+    }
+
+    public static ReportGroupType GetReportGroupType(ChangeLogSchema schema) => schema.Type.IsOrInherits(ChangeLogSchemas.Application.Type.Name) ? ReportGroupType.Application
+        : schema.Type.IsOrInherits(ChangeLogSchemas.Document.Type.Name) ? ReportGroupType.Document
+        : schema.Type.IsOrInherits(ChangeLogSchemas.ComputerUsage.Type.Name) ? ReportGroupType.ComputerUsage
+        : schema.Type.IsOrInherits(ChangeLogSchemas.GroupList.Type.Name) ? ReportGroupType.Tag
+        : ReportGroupType.Generic;
+}

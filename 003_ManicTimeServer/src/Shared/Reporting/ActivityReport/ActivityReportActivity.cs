@@ -1,0 +1,36 @@
+using Oblatix.ManicTime.Shared.Timelines;
+using Oblatix.ManicTime.Shared.Timelines.ChangeLogs;
+
+namespace Oblatix.ManicTime.Shared.Reporting.ActivityReport;
+
+/// <summary>An activity of a timeline's report, with its group or group list.</summary>
+public class ActivityReportActivity
+{
+    public int ActivityId { get; init; }
+
+    public Timeline Timeline { get; init; }
+
+    public string TimelineKey => Timeline.TimelineKey;
+
+    public string TimelinePublishKey => Timeline.PublishKey;
+
+    /// <summary>Its own name, else its tag combination's or its group's.</summary>
+    public string Name { get; init; }
+
+    public int? GroupId { get; init; }
+
+    public ReportGroup Group { get; init; }
+
+    public int? GroupListId { get; init; }
+
+    public ReportGroupList GroupList { get; init; }
+
+    public DateTimeOffset StartTime { get; init; }
+
+    public DateTimeOffset EndTime { get; init; }
+
+    public bool IsActive { get; init; }
+
+    /// <summary>All its values, as its change log left them.</summary>
+    public EntityValues Values { get; init; }
+}

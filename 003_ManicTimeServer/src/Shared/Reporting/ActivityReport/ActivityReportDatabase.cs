@@ -1,0 +1,11 @@
+namespace Oblatix.ManicTime.Shared.Reporting.ActivityReport;
+
+public class ActivityReportDatabase : IActivityReportDatabase
+{
+    public ActivityReportDatabase(EntityReportDatabase entityReportDatabase)
+    {
+        EntityReportDatabase = entityReportDatabase;
+    }
+
+    public EntityReportDatabase EntityReportDatabase { get; }
+}

@@ -1,0 +1,21 @@
+namespace Oblatix.ManicTime.Shared.Reporting.ActivityReport;
+
+/// <summary>A group of a timeline's report: an application, a document, a tag...</summary>
+public class ReportGroup
+{
+    public int GroupId { get; init; }
+
+    public string Name { get; init; }
+
+    public string Key { get; init; }
+
+    public string Color { get; init; }
+
+    public bool SkipColor { get; init; }
+
+    public string Icon16 { get; init; }
+
+    public int? FolderId { get; init; }
+
+    public byte ReportGroupType { get; init; }
+}

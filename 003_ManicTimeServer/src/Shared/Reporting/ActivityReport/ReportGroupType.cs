@@ -1,0 +1,11 @@
+namespace Oblatix.ManicTime.Shared.Reporting.ActivityReport;
+
+/// <summary>What a report group is, by the schema of its timeline.</summary>
+public enum ReportGroupType : byte
+{
+    Generic = 0,
+    Application = 1,
+    Document = 2,
+    ComputerUsage = 3,
+    Tag = 4
+}
