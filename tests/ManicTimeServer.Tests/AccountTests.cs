@@ -13,7 +13,7 @@ public class AccountTests
 {
     private const string Admin = "admin@example.com";
 
-    private static async Task<ServerRunner> StartWithAdministratorAsync(object demo = null)
+    internal static async Task<ServerRunner> StartWithAdministratorAsync(object demo = null)
     {
         var server = ServerRunner.Start(new { web = new { authentication = new { type = "ManicTime" } }, demo });
         var services = await server.CreateServicesAsync();
@@ -22,7 +22,7 @@ public class AccountTests
         return server;
     }
 
-    private static Task<HttpResponseMessage> LoginAsync(ServerRunner server, string username, string password) =>
+    internal static Task<HttpResponseMessage> LoginAsync(ServerRunner server, string username, string password) =>
         server.PostJsonAsync("ui-api/account/login", new { username, password, rememberMe = false });
 
     [Fact]

@@ -31,7 +31,7 @@ public class ServerModule : Module
         builder.RegisterType<RefusingLicenseDataProvider>().As<LicenseDataProviderBase>().SingleInstance();
         builder.RegisterType<RefusingServerVersionService>().As<IServerVersionService>().SingleInstance();
         builder.RegisterType<TimelineLockService>().SingleInstance();
-        builder.RegisterType<RequestUris>().As<IUris>().SingleInstance();
+        builder.RegisterType<RequestUris>().As<IUris>().InstancePerLifetimeScope();
         builder.RegisterType<ActivityReportDatabase>().As<IActivityReportDatabase>().SingleInstance();
         builder.RegisterType<ActivityReader>().As<IActivityReader>().SingleInstance();
     }

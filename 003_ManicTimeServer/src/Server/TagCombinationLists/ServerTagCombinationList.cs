@@ -49,5 +49,5 @@ public class ServerTagCombinationList
             null, null), StoreId, cancellationToken);
 
     private static string[] Normalize(IEnumerable<string> tagCombinations) =>
-        (tagCombinations ?? Array.Empty<string>()).Select(c => string.Join(", ", TagUtil.GetAllSingleTagsInSingleCasingFromTagCombination(c))).Where(c => c.Length > 0).Distinct().ToArray();
+        (tagCombinations ?? Array.Empty<string>()).Select(c => string.Join(", ", TagUtil.GetAllSingleTagsInSingleCasingFromTagCombination(c))).Where(c => c.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
 }

@@ -1,4 +1,3 @@
-using Newtonsoft.Json.Linq;
 using Oblatix.ManicTime.Shared.DeviceInformation;
 using Oblatix.ManicTime.Shared.Json;
 
@@ -15,16 +14,12 @@ public class SystemEnvironment
 
     public string ApplicationName { get; set; }
 
-    /// <summary>An API v2 client's environment: {databaseId, deviceName, deviceAddress}.</summary>
+    /// <summary>An API v2 client's environment: {databaseId, deviceName, deviceAddress} (a JSON object read into a dictionary).</summary>
     public static SystemEnvironment CreateFromLegacy(dynamic clientEnvironment)
     {
-        var json = JObject.FromObject((object)clientEnvironment);
-        return new SystemEnvironment
-        {
-            EnvironmentId = (string)json["databaseId"],
-            DeviceName = (string)json["deviceName"],
-            DeviceAddress = (string)json["deviceAddress"]
-        };
+        var values = (IDictionary<string, object>)clientEnvironment;
+        string Value(string name) => values.TryGetValue(name, out var value) ? value?.ToString() : null;
+        return new SystemEnvironment { EnvironmentId = Value("databaseId"), DeviceName = Value("deviceName"), DeviceAddress = Value("deviceAddress") };
     }
 
     /// <summary>This server as an environment of its own timelines.</summary>

@@ -1,6 +1,5 @@
 using System.Dynamic;
 using Microsoft.AspNetCore.Mvc;
-using Newtonsoft.Json.Linq;
 using Oblatix.ManicTime.Server.LegacyTimelines;
 using Oblatix.ManicTime.Server.Links;
 using Oblatix.ManicTime.Server.Resources;
@@ -87,7 +86,7 @@ public class TimelineHandlerHelper
                     continue;
                 }
 
-                var values = EntityValues.FromJson(JObject.Parse(change.Values?.ToJsonString() ?? "{}"));
+                var values = EntityValues.Parse(change.Values?.ToJsonString() ?? "{}");
                 if (change.EntityId == null)
                     changes.Create(change.EntityType, values);
                 else

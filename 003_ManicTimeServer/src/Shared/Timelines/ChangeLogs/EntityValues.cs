@@ -1,3 +1,4 @@
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Oblatix.ManicTime.Shared.Json;
 
@@ -21,9 +22,14 @@ public class EntityValues
         return new EntityValues(json);
     }
 
-    public static EntityValues FromJson(JObject values) => new((JObject)values.DeepClone());
-
-    public static EntityValues Parse(string json) => json == null ? null : new EntityValues(JObject.Parse(json));
+    /// <summary>Reads JSON values; a time stays as written, with its offset.</summary>
+    public static EntityValues Parse(string json)
+    {
+        if (json == null)
+            return null;
+        using var reader = new JsonTextReader(new StringReader(json)) { DateParseHandling = DateParseHandling.None };
+        return new EntityValues(JObject.Load(reader));
+    }
 
     public IEnumerable<string> Names => _values.Properties().Select(p => p.Name);
 
@@ -40,5 +46,5 @@ public class EntityValues
 
     public JObject ToJObject() => (JObject)_values.DeepClone();
 
-    public string ToJson() => _values.ToString(Newtonsoft.Json.Formatting.None);
+    public string ToJson() => _values.ToString(Formatting.None);
 }
