@@ -4,4 +4,8 @@ namespace Oblatix.ManicTime.Shared;
 public readonly record struct Date(int Year, int Month, int Day)
 {
     public DateTime StartDateTime() => new(Year, Month, Day);
+
+    public static Date Max(Date a, Date b) => a.StartDateTime() >= b.StartDateTime() ? a : b;
+
+    public static Date Min(Date a, Date b) => a.StartDateTime() <= b.StartDateTime() ? a : b;
 }

@@ -1,15 +1,17 @@
 namespace Oblatix.ManicTime.Server.Security;
 
-/// <summary>The operations a request may do.</summary>
+/// <summary>The operations a request may do, on the server and on each team.</summary>
 public class AuthorizationToken
 {
     public static readonly AuthorizationToken NotSet = new(Array.Empty<Operation>());
 
     private readonly HashSet<Operation> _operations;
+    private readonly ILookup<Operation, int> _teamIdsByOperation;
 
-    public AuthorizationToken(IEnumerable<Operation> operations)
+    public AuthorizationToken(IEnumerable<Operation> operations, ILookup<Operation, int> teamIdsByOperation = null)
     {
         _operations = operations.ToHashSet();
+        _teamIdsByOperation = teamIdsByOperation ?? Array.Empty<int>().ToLookup(_ => default(Operation));
     }
 
     public bool IsAuthorized(Operation operation) => _operations.Contains(operation);
@@ -19,4 +21,7 @@ public class AuthorizationToken
         if (!IsAuthorized(operation))
             throw new UnauthorizedAccessException("Not allowed: " + operation);
     }
+
+    /// <summary>The teams on which the operation is allowed.</summary>
+    public int[] GetAuthorizedTeamIds(Operation operation) => _teamIdsByOperation[operation].ToArray();
 }

@@ -1,7 +1,9 @@
+using Oblatix.ManicTime.Shared.TranslationServices;
+
 namespace Oblatix.ManicTime.Server.TranslationServices;
 
 /// <summary>The texts of a language by key ("setup.initializingDb").</summary>
-public class Translation
+public class Translation : ITranslation
 {
     public Translation(string language, IReadOnlyDictionary<string, string> mapper)
     {
@@ -12,4 +14,6 @@ public class Translation
     public string Language { get; }
 
     public IReadOnlyDictionary<string, string> Mapper { get; }
+
+    public string Translate(string key) => Mapper.GetValueOrDefault(key) ?? key;
 }

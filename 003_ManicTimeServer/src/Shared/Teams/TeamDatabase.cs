@@ -15,6 +15,9 @@ public class TeamDatabase : IDocumentDatabase
 
     public Task<Team[]> GetAllAsync(CancellationToken cancellationToken) => _documentDatabase.GetAsync<Team>(DocumentQuery.All, cancellationToken);
 
+    public async Task<Team> GetAsync(int teamId, CancellationToken cancellationToken) =>
+        (await _documentDatabase.GetAsync<Team>(DocumentQuery.All.WithIds(teamId.ToString(CultureInfo.InvariantCulture)), cancellationToken).ConfigureAwait(false)).SingleOrDefault();
+
     public async Task<Team> SaveAsync(Team team, CancellationToken cancellationToken)
     {
         return team.TeamId == 0

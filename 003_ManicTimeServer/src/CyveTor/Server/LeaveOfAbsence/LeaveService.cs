@@ -284,7 +284,7 @@ public class LeaveService
 		await _leaveNotificationSender.SendLeaveDeleteApprovedNotificationsAsync(leave, cancellationToken);
 	}
 
-	public async Task DeleteAsync(int leaveId, bool force, CancellationToken cancellationToken)
+	public async Task DeleteAsync(int leaveId, bool force, CancellationToken cancellationToken = default)
 	{
 		if (!force)
 		{

@@ -22,11 +22,11 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Leave
         private readonly LeaveControllerService _leaveControllerService;
         private readonly IAuthorizationTokenAccessor _authorizationTokenAccessor;
         private readonly AuthorizationReader _authorizationReader;
-        private readonly Shared.Users.IUserDatabase _userDatabase;
+        private readonly Oblatix.ManicTime.Shared.Users.IUserDatabase _userDatabase;
 
         public LeaveController(IUserAccessor userAccessor, LeaveService leaveService, LeaveControllerService leaveControllerService,
             IAuthorizationTokenAccessor authorizationTokenAccessor,
-            AuthorizationReader authorizationReader, Shared.Users.IUserDatabase userDatabase)
+            AuthorizationReader authorizationReader, Oblatix.ManicTime.Shared.Users.IUserDatabase userDatabase)
         {
             _userAccessor = userAccessor;
             _leaveService = leaveService;

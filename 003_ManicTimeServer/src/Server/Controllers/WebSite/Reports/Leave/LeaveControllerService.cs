@@ -13,7 +13,6 @@ using Oblatix.ManicTime.Server.LeaveOfAbsence;
 using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Settings;
-using Oblatix.ManicTime.Server.Teams;
 using Oblatix.ManicTime.Server.TranslationServices;
 using Oblatix.ManicTime.Server.WorkFreeDays;
 using Oblatix.ManicTime.Shared;
@@ -372,7 +371,7 @@ public class LeaveControllerService
 		}
 
 		return users.Select(a => new { User = a, Leaves = leavesByUserIds.GetValueOrDefault(a.UserId) })
-			.Where(a => LeaveUserHelper.ShouldDisplayUser(a.User.ActiveStatus == LeaveUserActiveStatus.HasLeaves, false, a.Leaves != null))
+			.Where(a => LeaveUserHelper.ShouldDisplayUser(a.User.ActiveStatus == (int)ServerUserStatus.Archived, false, a.Leaves != null))
 			.Select(a =>
 			{
 				var user = LeaveUserModel.Create(a.User);

@@ -39,7 +39,7 @@ public class LeaveRequestsControllerService
         var leaves = allLeaves
             .Where(a => a.ApproverId == currentUserId && a.ApprovalStatus is LeaveApprovalStatus.Pending or LeaveApprovalStatus.DeleteRequested);
 
-        var translation = await _translationCache.GetTranslationAsync(translated: false, cancellationToken).ConfigureAwait(false);
+        var translation = await _translationCache.GetTranslationAsync(skipCache: false, cancellationToken).ConfigureAwait(false);
 
         var rangeService = _rangeServiceProvider.Create();
 
