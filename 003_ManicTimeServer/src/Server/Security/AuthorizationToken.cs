@@ -3,7 +3,11 @@ namespace Oblatix.ManicTime.Server.Security;
 /// <summary>The operations a request may do, on the server and on each team.</summary>
 public class AuthorizationToken
 {
-    public static readonly AuthorizationToken NotSet = new(Array.Empty<Operation>());
+    /// <summary>No user's rights apply: work the server does on its own, such as removing a deleted user's data.</summary>
+    public static readonly AuthorizationToken NotSet = new(Enum.GetValues<Operation>().Where(o => o != Operation.ModifyNotAllowed));
+
+    /// <summary>A request without a user.</summary>
+    public static readonly AuthorizationToken None = new(Array.Empty<Operation>());
 
     private readonly HashSet<Operation> _operations;
     private readonly ILookup<Operation, int> _teamIdsByOperation;

@@ -25,5 +25,5 @@ public class UserContextScope : IUserContextScopeFactory, IUserAccessor, IAuthor
 
     public ServerUser User => Current.Value?.User;
 
-    public AuthorizationToken Token => Current.Value?.AuthorizationToken ?? AuthorizationToken.NotSet;
+    public AuthorizationToken Token => Current.Value?.AuthorizationToken ?? AuthorizationToken.None;
 }

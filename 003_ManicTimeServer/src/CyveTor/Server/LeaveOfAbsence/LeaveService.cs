@@ -101,7 +101,7 @@ public class LeaveService
 		if (result.LeaveExist)
 			return null;
 
-		await _leaveNotificationSender.SendLeaveCreatedNotificationsAsync(leave, _userAccessor.User.UserId, cancellationToken);
+		await _leaveNotificationSender.SendLeaveCreatedNotificationsAsync(result.SavedLeave, _userAccessor.User.UserId, cancellationToken);
 
 		return result.SavedLeave;
 
@@ -130,7 +130,7 @@ public class LeaveService
 			                  throw new NotFoundException($"Leave with id {leaveId} was not found");
 
 			if (!timestamp.Equals(leaveBefore.Timestamp))
-				throw new ConcurrencyException($"Leave with id {leaveBefore.Id} was already updated");
+				throw new DBConcurrencyException($"Leave with id {leaveBefore.Id} was already updated");
 
 			var approvalStatus = leaveBefore.From == from && leaveBefore.To == to && leaveBefore.LeaveTypeId == typeId
 				? leaveBefore.ApprovalStatus
@@ -174,7 +174,7 @@ public class LeaveService
 			            throw new NotFoundException($"Leave with id {leaveId} was not found");
 
 			if (!timestamp.Equals(leave.Timestamp))
-				throw new ConcurrencyException($"Leave with id {leave.Id} was already updated");
+				throw new DBConcurrencyException($"Leave with id {leave.Id} was already updated");
 
 			if (leave.UserId != _userAccessor.User.UserId || leave.ApprovalStatus != LeaveApprovalStatus.Approved)
 				throw new InvalidOperationException();
@@ -217,7 +217,7 @@ public class LeaveService
 			            throw new NotFoundException($"Leave with id {leaveId} was not found");
 
 			if (!timestamp.Equals(leave.Timestamp))
-				throw new ConcurrencyException($"Leave with id {leave.Id} was already updated");
+				throw new DBConcurrencyException($"Leave with id {leave.Id} was already updated");
 
 			if (leave.UserId != _userAccessor.User.UserId || leave.ApprovalStatus != LeaveApprovalStatus.DeleteRequested)
 				throw new InvalidOperationException();
