@@ -192,6 +192,7 @@ public class LeaveTests
         var types = (await office.GetAsync(Employee, "ui-api/leaveType/all"))["types"];
         var annual = types.First();
 
+        Assert.False((await office.SendAsync(Employee, HttpMethod.Post, "ui-api/leaveType/edit?name=Mine&color=%23123456")).IsSuccessStatusCode);
         await office.PostAsync(Approver, "ui-api/leaveType/edit?name=Training&color=%23123456");
         var training = await office.TypeIdAsync("Training");
         await office.PostAsync(Approver, $"ui-api/leaveType/edit?id={training}&name=Courses&color=%23654321");
