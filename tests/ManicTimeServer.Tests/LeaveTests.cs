@@ -182,6 +182,8 @@ public class LeaveTests
         Assert.Equal(104 + 5, chart["items"].Count());
         Assert.Equal(5, (int)summary.Single(s => (string)s["user"]["username"] == "employee")["totalLeaveDays"]);
         Assert.Equal(17, (int)remaining.Single()["remainingDays"]);
+        Assert.Equal(DateTime.UtcNow.Year, (int)(await office.GetAsync(Employee, "ui-api/leave/leaveLegendForUsers?year=0"))["annualLeaveRemaining"]["year"]);
+        Assert.Contains(await office.GetAsync(Approver, "ui-api/leave/leaveSummaryForYear?year=0"), s => (int)s["annualLeaveRemaining"]["year"] == DateTime.UtcNow.Year);
         Assert.False((await office.SendAsync(Employee, HttpMethod.Get, "ui-api/leave/leaveSummaryForYear?year=2025")).IsSuccessStatusCode);
     }
 

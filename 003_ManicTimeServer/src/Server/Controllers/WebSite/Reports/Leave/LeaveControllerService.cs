@@ -160,7 +160,7 @@ public class LeaveControllerService
 		if (_globalAppSettings.GetSnapshot().GetAnnualLeaveAllowanceEnabled())
 		{
 			var annualLeaves = await _annualLeaveDatabase.GetAllAsync(CancellationToken.None).ConfigureAwait(false);
-			var allocatedAnnualLeaveForUser = annualLeaves.SingleOrDefault(a => a.Year == year && a.UserId == userId);
+			var allocatedAnnualLeaveForUser = annualLeaves.SingleOrDefault(a => a.Year == from.Year && a.UserId == userId);
 			var specialLeaveType = SpecialLeaveType.AnnualLeave.ToString();
 
 			var leavesForUser = leaves.Where(a => a.LeaveType.SpecialType == specialLeaveType)
@@ -168,7 +168,7 @@ public class LeaveControllerService
 
 			var workFreeDays = new HashSet<DateOnly>(rangeService.WorkFreeDays.Select(a => a.ToDateOnly()));
 			legend.AnnualLeaveRemaining =
-				YearAnnualLeaveRemainingModel.Create(year, allocatedAnnualLeaveForUser, leavesForUser, workFreeDays);
+				YearAnnualLeaveRemainingModel.Create(from.Year, allocatedAnnualLeaveForUser, leavesForUser, workFreeDays);
 		}
 
 		legend.WeekendsCount = rangeService.GetWeekendDays(from.ToDate(), to.ToDate()).Length;
@@ -354,7 +354,7 @@ public class LeaveControllerService
 		if (_globalAppSettings.GetSnapshot().GetAnnualLeaveAllowanceEnabled())
 		{
 			var annualLeaves = await _annualLeaveDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false);
-			var annualLeaveByUserId = annualLeaves.Where(a => a.Year == year).ToDictionary(a => a.UserId);
+			var annualLeaveByUserId = annualLeaves.Where(a => a.Year == from.Year).ToDictionary(a => a.UserId);
 
 			var annualLeaveType = SpecialLeaveType.AnnualLeave.ToString();
 			var leavesByUserId = leavesByUserIds.ToDictionary(a => a.Key,
@@ -364,7 +364,7 @@ public class LeaveControllerService
 
 			createAnnualLeaveRemainingForUser = a =>
 			{
-				return YearAnnualLeaveRemainingModel.Create(year,
+				return YearAnnualLeaveRemainingModel.Create(from.Year,
 					annualLeaveByUserId.GetValueOrDefault(a),
 					leavesByUserId.GetValueOrDefault(a) ?? [], workFreeDays);
 			};
