@@ -13,7 +13,6 @@ using Oblatix.ManicTime.Server.LeaveOfAbsence;
 using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Settings;
-using Oblatix.ManicTime.Server.Teams;
 using Oblatix.ManicTime.Server.TranslationServices;
 using Oblatix.ManicTime.Server.WorkFreeDays;
 using Oblatix.ManicTime.Shared;
@@ -161,7 +160,7 @@ public class LeaveControllerService
 		if (_globalAppSettings.GetSnapshot().GetAnnualLeaveAllowanceEnabled())
 		{
 			var annualLeaves = await _annualLeaveDatabase.GetAllAsync(CancellationToken.None).ConfigureAwait(false);
-			var allocatedAnnualLeaveForUser = annualLeaves.SingleOrDefault(a => a.Year == year && a.UserId == userId);
+			var allocatedAnnualLeaveForUser = annualLeaves.SingleOrDefault(a => a.Year == from.Year && a.UserId == userId);
 			var specialLeaveType = SpecialLeaveType.AnnualLeave.ToString();
 
 			var leavesForUser = leaves.Where(a => a.LeaveType.SpecialType == specialLeaveType)
@@ -169,7 +168,7 @@ public class LeaveControllerService
 
 			var workFreeDays = new HashSet<DateOnly>(rangeService.WorkFreeDays.Select(a => a.ToDateOnly()));
 			legend.AnnualLeaveRemaining =
-				YearAnnualLeaveRemainingModel.Create(year, allocatedAnnualLeaveForUser, leavesForUser, workFreeDays);
+				YearAnnualLeaveRemainingModel.Create(from.Year, allocatedAnnualLeaveForUser, leavesForUser, workFreeDays);
 		}
 
 		legend.WeekendsCount = rangeService.GetWeekendDays(from.ToDate(), to.ToDate()).Length;
@@ -355,7 +354,7 @@ public class LeaveControllerService
 		if (_globalAppSettings.GetSnapshot().GetAnnualLeaveAllowanceEnabled())
 		{
 			var annualLeaves = await _annualLeaveDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false);
-			var annualLeaveByUserId = annualLeaves.Where(a => a.Year == year).ToDictionary(a => a.UserId);
+			var annualLeaveByUserId = annualLeaves.Where(a => a.Year == from.Year).ToDictionary(a => a.UserId);
 
 			var annualLeaveType = SpecialLeaveType.AnnualLeave.ToString();
 			var leavesByUserId = leavesByUserIds.ToDictionary(a => a.Key,
@@ -365,14 +364,14 @@ public class LeaveControllerService
 
 			createAnnualLeaveRemainingForUser = a =>
 			{
-				return YearAnnualLeaveRemainingModel.Create(year,
+				return YearAnnualLeaveRemainingModel.Create(from.Year,
 					annualLeaveByUserId.GetValueOrDefault(a),
 					leavesByUserId.GetValueOrDefault(a) ?? [], workFreeDays);
 			};
 		}
 
 		return users.Select(a => new { User = a, Leaves = leavesByUserIds.GetValueOrDefault(a.UserId) })
-			.Where(a => LeaveUserHelper.ShouldDisplayUser(a.User.ActiveStatus == LeaveUserActiveStatus.HasLeaves, false, a.Leaves != null))
+			.Where(a => LeaveUserHelper.ShouldDisplayUser(a.User.ActiveStatus == (int)ServerUserStatus.Archived, false, a.Leaves != null))
 			.Select(a =>
 			{
 				var user = LeaveUserModel.Create(a.User);
