@@ -6,6 +6,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.FileProviders;
 using Oblatix.ManicTime.Server.Authentication;
+using Oblatix.ManicTime.Server.ClientSettings;
 using Oblatix.ManicTime.Server.Controllers.Api;
 using Oblatix.ManicTime.Server.Demo;
 using Oblatix.ManicTime.Server.ErrorStatusCodePage;
@@ -61,6 +62,7 @@ public class ServerStartup
         else
             app.UseMiddleware<UserMiddleware>();
         app.UseMiddleware<SetUserArchivedErrorMiddleware>();
+        app.UseMiddleware<AddClientSettingsEtagMiddleware>();
         app.UseAuthorization();
         app.UseEndpoints(endpoints => endpoints.MapControllers());
     }

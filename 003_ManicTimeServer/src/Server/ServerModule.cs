@@ -1,9 +1,11 @@
 using System.Reactive.Subjects;
 using Autofac;
+using Microsoft.AspNetCore.Http;
 using Oblatix.ManicTime.Server.Helpers;
 using Oblatix.ManicTime.Server.Links;
 using Oblatix.ManicTime.Server.Mailing;
 using Oblatix.ManicTime.Server.Mailing.Smtp;
+using Oblatix.ManicTime.Server.Screenshots;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.TranslationServices;
 using Oblatix.ManicTime.Server.Web.ScopedTasks;
@@ -31,8 +33,11 @@ public class ServerModule : Module
         builder.RegisterType<RefusingLicenseDataProvider>().As<LicenseDataProviderBase>().SingleInstance();
         builder.RegisterType<RefusingServerVersionService>().As<IServerVersionService>().SingleInstance();
         builder.RegisterType<TimelineLockService>().SingleInstance();
+        builder.RegisterType<HttpContextAccessor>().As<IHttpContextAccessor>().SingleInstance();
         builder.RegisterType<RequestUris>().As<IUris>().SingleInstance();
         builder.RegisterType<ActivityReportDatabase>().As<IActivityReportDatabase>().SingleInstance();
         builder.RegisterType<ActivityReader>().As<IActivityReader>().SingleInstance();
+        builder.RegisterType<ScreenshotListUpdateStateService>().SingleInstance();
+        builder.RegisterType<ScreenshotUrlProvider>().As<IScreenshotUrlProvider>().SingleInstance();
     }
 }

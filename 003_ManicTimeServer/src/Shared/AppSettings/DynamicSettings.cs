@@ -10,6 +10,10 @@ public class DynamicSettings
 
     public static DynamicSettings Empty => new(new JObject());
 
+    public DynamicSettings() : this(null)
+    {
+    }
+
     public DynamicSettings(object value)
     {
         _root = value switch

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Reactive;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.Json;
 using Newtonsoft.Json;
 
 namespace Oblatix.ManicTime.Server.ClientSettings

@@ -1,15 +1,8 @@
 using System;
-using Oblatix.ManicTime.Server.ApplicationSettings;
 using Oblatix.ManicTime.Server.ClientSettings.Dto;
-using Oblatix.ManicTime.Server.OverrideSettings;
-using Oblatix.ManicTime.Server.SettingsValues;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.Counting;
 using Oblatix.ManicTime.Shared.DataExport;
-using Oblatix.ManicTime.Shared.Publishing;
 using Oblatix.ManicTime.Shared.Tagging;
-using Oblatix.ManicTime.Shared.Toolset.Services.Texts;
-using Oblatix.ManicTime.Shared.TrackedData;
 using Oblatix.ManicTime.Shared.UserSettings.Dto;
 using Oblatix.ManicTime.Shared.UserSettings.Dto.Common;
 using Oblatix.ManicTime.Shared.Users;

@@ -1,6 +1,5 @@
 using System;
 using Oblatix.ManicTime.Server.ClientSettings.Dto;
-using Oblatix.ManicTime.Server.OverrideSettings;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.DataExport;
 using Oblatix.ManicTime.Shared.UserSettings.Dto.Common;

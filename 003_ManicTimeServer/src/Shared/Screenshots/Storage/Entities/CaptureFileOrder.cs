@@ -1,0 +1,7 @@
+namespace Oblatix.ManicTime.Shared.Screenshots.Storage.Entities;
+
+public enum CaptureFileOrder
+{
+    Unknown,
+    Ascending
+}
