@@ -1,22 +1,34 @@
+using Microsoft.Extensions.DependencyInjection;
 using System.Net.Http.Headers;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace ManicTimeServer.Tests;
 
-/// <summary>A desktop client of the signed-in administrator: its environment headers, and calls in API version 2 or 3.</summary>
+/// <summary>
+/// A server with screenshots enabled and an administrator signed in, called as a desktop client of one environment
+/// (API v3 unless a call names its version).
+/// </summary>
 public static class ClientApi
 {
-    public const string EnvironmentId = "env-test-1";
+    public const string Environment = "env-1";
 
     public static async Task<ServerRunner> StartSignedInAsync()
     {
-        var server = await AccountTests.StartWithAdministratorAsync();
-        await AccountTests.LoginAsync(server, "admin@example.com", "First1pass");
-        server.Client.DefaultRequestHeaders.Add("ManicTime-Env-EnvironmentId", EnvironmentId);
-        server.Client.DefaultRequestHeaders.Add("ManicTime-Env-DeviceName", "TESTPC");
+        var server = ServerRunner.Start(new { web = new { authentication = new { type = "ManicTime" } }, screenshots = new { enabled = true } });
+        var services = await server.CreateServicesAsync();
+        await services.GetRequiredService<Oblatix.ManicTime.Server.Security.SecurityServiceFactory>().Create("ManicTime").AddAdministratorAsync("admin@example.com", "First1pass", CancellationToken.None);
+        (await AccountTests.LoginAsync(server, "admin@example.com", "First1pass")).EnsureSuccessStatusCode();
+        var headers = server.Client.DefaultRequestHeaders;
+        headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/vnd.manictime.v3+json"));
+        headers.Add("ManicTime-Env-EnvironmentId", Environment);
+        headers.Add("ManicTime-Env-DeviceName", "TESTPC");
         return server;
     }
+
+    /// <summary>Publishes a timeline of the client's environment, which makes the environment the user's.</summary>
+    public static async Task PublishTimelineAsync(ServerRunner server) =>
+        (await server.PostJsonAsync("api/timelines", new { timelineKey = "apps-1", name = "Applications", schema = new { name = "ManicTime/Applications" } })).EnsureSuccessStatusCode();
 
     public static async Task<(int Status, JToken Body)> SendAsync(this ServerRunner server, int version, HttpMethod method, string path, object body = null)
     {

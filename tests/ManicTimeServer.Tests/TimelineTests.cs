@@ -82,7 +82,7 @@ public class TimelineTests
         var services = await server.CreateServicesAsync();
         await services.GetRequiredService<Oblatix.ManicTime.Server.Security.SecurityServiceFactory>().Create("ManicTime").AddAdministratorAsync("admin@example.com", "First1pass", CancellationToken.None);
         await AccountTests.LoginAsync(server, "admin@example.com", "First1pass");
-        server.Client.DefaultRequestHeaders.Add("ManicTime-Env-EnvironmentId", ClientApi.EnvironmentId);
+        server.Client.DefaultRequestHeaders.Add("ManicTime-Env-EnvironmentId", ClientApi.Environment);
         return server;
     }
 
