@@ -63,6 +63,12 @@ public sealed class ProgramProcess : IDisposable
         Process.Start("kill", new[] { "-INT", _process.Id.ToString() }).WaitForExit();
     }
 
+    /// <summary>What a service manager or `kill` sends.</summary>
+    public void Terminate()
+    {
+        Process.Start("kill", new[] { "-TERM", _process.Id.ToString() }).WaitForExit();
+    }
+
     public void Dispose()
     {
         if (!_process.HasExited)

@@ -17,6 +17,18 @@ public class ProgramTests
     }
 
     [Fact]
+    public void SigTermStopsTheServer()
+    {
+        using var program = new ProgramProcess();
+        program.WaitForLine(l => l == "Press Ctrl+C to stop.");
+
+        program.Terminate();
+
+        Assert.Equal(0, program.WaitForExit());
+        Assert.Contains(program.Lines, l => l.StartsWith("ManicTime Server ") && l.EndsWith(" stopped."));
+    }
+
+    [Fact]
     public void InstallIsRefusedOffWindowsInJsonLines()
     {
         using var program = new ProgramProcess("-install", "-consoleOutputFormat", "json");

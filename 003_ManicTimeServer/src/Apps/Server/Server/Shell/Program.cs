@@ -255,6 +255,8 @@ namespace CyveTor.Server.Shell
 
                         shutdownWaitHandle.WaitOne();
                     };
+                    // since .NET 10, SIGTERM raises Unloading only by exiting on it
+                    using var sigTermRegistration = PosixSignalRegistration.Create(PosixSignal.SIGTERM, _ => Environment.Exit(0));
 
                     if (url != null)
                     {
