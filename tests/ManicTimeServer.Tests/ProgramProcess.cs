@@ -17,7 +17,7 @@ public sealed class ProgramProcess : IDisposable
     public ProgramProcess(params string[] args)
     {
         File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "ManicTimeServerSettings.json"),
-            $$"""{ "paths": { "dataDir": {{Newtonsoft.Json.JsonConvert.ToString(_dataDir)}} }, "web": { "host": { "portNumber": 0 } } }""");
+            $$"""{ "paths": { "dataDir": {{Newtonsoft.Json.JsonConvert.ToString(_dataDir)}} }, "web": { "host": { "portNumber": 0 } }, "automaticVersionCheck": { "enabled": false } }""");
         var startInfo = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = AppContext.BaseDirectory };
         startInfo.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "ManicTimeServer.dll"));
         foreach (var arg in args)
@@ -54,7 +54,8 @@ public sealed class ProgramProcess : IDisposable
                 break;
             Thread.Sleep(100);
         }
-        throw new TimeoutException("No such line in: " + string.Join(Environment.NewLine, Lines));
+        if (_process.HasExited) _process.WaitForExit();
+        throw new TimeoutException("No such line (exit " + (_process.HasExited ? _process.ExitCode : "-") + ") in: " + string.Join(Environment.NewLine, Lines));
     }
 
     /// <summary>What Ctrl+C sends.</summary>

@@ -47,11 +47,11 @@ public sealed class ServerRunner : IDisposable
         return runner;
     }
 
-    /// <summary>A temporary settings folder whose settings file names a data folder beside it and a free port.</summary>
+    /// <summary>A temporary settings folder whose settings file names a data folder beside it and a free port (and asks no vendor for versions).</summary>
     public static string CreateSettingsDir(object settings = null)
     {
         var rootDir = Directory.CreateTempSubdirectory("mts-").FullName;
-        var fileSettings = new DynamicSettings(new { paths = new { dataDir = Path.Combine(rootDir, "Data") }, web = new { host = new { portNumber = 0 } } });
+        var fileSettings = new DynamicSettings(new { paths = new { dataDir = Path.Combine(rootDir, "Data") }, web = new { host = new { portNumber = 0 } }, automaticVersionCheck = new { enabled = false } });
         File.WriteAllText(Path.Combine(rootDir, "ManicTimeServerSettings.json"), fileSettings.Merge(new DynamicSettings(settings)).ToJson());
         return rootDir;
     }

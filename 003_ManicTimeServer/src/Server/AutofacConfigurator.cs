@@ -13,6 +13,7 @@ using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Databases;
 using Oblatix.ManicTime.Shared.DocumentDb;
 using Oblatix.ManicTime.Shared.Logging;
+using Oblatix.ManicTime.Shared.PublicServer;
 using Oblatix.ManicTime.Shared.StartupServices;
 
 namespace Oblatix.ManicTime.Server;
@@ -38,6 +39,7 @@ public class AutofacConfigurator
         var snapshot = _appSettings.GetSnapshot();
         ApplicationLog.Initialize(snapshot.LogsDir());
         EncryptionKey.Initialize(snapshot.DataDir());
+        ServiceUrls.Initialize(snapshot);
 
         var assembly = typeof(AutofacConfigurator).Assembly;
         var builder = new ContainerBuilder();

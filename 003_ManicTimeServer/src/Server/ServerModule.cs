@@ -6,7 +6,10 @@ using Oblatix.ManicTime.Server.Mailing.Smtp;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.TranslationServices;
 using Oblatix.ManicTime.Server.Web.ScopedTasks;
+using Oblatix.ManicTime.Shared.Http.HttpRequestSending;
 using Oblatix.ManicTime.Shared.Multitenancy;
+using Oblatix.ManicTime.Shared.Reporting.ActivityReport;
+using Oblatix.ManicTime.Shared.Timelines;
 using Oblatix.ManicTime.Shared.Users.Caching;
 
 namespace Oblatix.ManicTime.Server;
@@ -26,5 +29,8 @@ public class ServerModule : Module
         builder.RegisterType<SmtpMailSender>().As<IMailSender>().SingleInstance();
         builder.RegisterType<RefusingLicenseDataProvider>().As<LicenseDataProviderBase>().SingleInstance();
         builder.RegisterType<RefusingServerVersionService>().As<IServerVersionService>().SingleInstance();
+        builder.RegisterType<HttpRequestSenderCache>().SingleInstance();
+        builder.RegisterType<TimelineDatabase>().As<ITimelineDatabase>().SingleInstance();
+        builder.RegisterType<ActivityReportDatabase>().As<IActivityReportDatabase>().SingleInstance();
     }
 }

@@ -18,6 +18,13 @@ public class DatabaseConnectionFactory
 
     public IDatabaseProvider GetProvider(DatabaseTypes databaseType) => DatabaseProviders.Get(GetConnectionInfo(databaseType).Provider);
 
+    /// <summary>The database server: provider and version, e.g. "PostgreSql 16.4".</summary>
+    public async Task<string> GetServerAsync(DatabaseTypes databaseType, CancellationToken cancellationToken)
+    {
+        await using var connection = await OpenAsync(databaseType, cancellationToken).ConfigureAwait(false);
+        return GetConnectionInfo(databaseType).Provider + " " + connection.ServerVersion;
+    }
+
     public async Task<DbConnection> OpenAsync(DatabaseTypes databaseType, CancellationToken cancellationToken)
     {
         var connectionInfo = GetConnectionInfo(databaseType);

@@ -1,0 +1,12 @@
+using System.Collections.Specialized;
+
+namespace Oblatix.ManicTime.Shared;
+
+public static class QueryStringHelper
+{
+    /// <summary>name=value pairs joined by '&amp;', both escaped; a null value gives an empty one.</summary>
+    public static string CreateQueryString(NameValueCollection values)
+    {
+        return string.Join("&", values.AllKeys.Select(key => Uri.EscapeDataString(key) + "=" + Uri.EscapeDataString(values[key] ?? "")));
+    }
+}
