@@ -54,7 +54,8 @@ public sealed class ProgramProcess : IDisposable
                 break;
             Thread.Sleep(100);
         }
-        if (_process.HasExited) _process.WaitForExit();
+        if (_process.HasExited)
+            _process.WaitForExit();
         throw new TimeoutException("No such line (exit " + (_process.HasExited ? _process.ExitCode : "-") + ") in: " + string.Join(Environment.NewLine, Lines));
     }
 
