@@ -9,9 +9,11 @@ using Oblatix.ManicTime.Server.Screenshots;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.TranslationServices;
 using Oblatix.ManicTime.Server.Web.ScopedTasks;
+using Oblatix.ManicTime.Shared.Http.HttpRequestSending;
 using Oblatix.ManicTime.Shared.Multitenancy;
 using Oblatix.ManicTime.Shared.Reporting.ActivityReport;
 using Oblatix.ManicTime.Shared.Reporting.ActivityReport.ActivityReader;
+using Oblatix.ManicTime.Shared.Timelines;
 using Oblatix.ManicTime.Shared.Timelines.Locking;
 using Oblatix.ManicTime.Shared.Users.Caching;
 
@@ -39,5 +41,7 @@ public class ServerModule : Module
         builder.RegisterType<ActivityReader>().As<IActivityReader>().SingleInstance();
         builder.RegisterType<ScreenshotListUpdateStateService>().SingleInstance();
         builder.RegisterType<ScreenshotUrlProvider>().As<IScreenshotUrlProvider>().SingleInstance();
+        builder.RegisterType<HttpRequestSenderCache>().SingleInstance();
+        builder.RegisterType<TimelineDatabase>().As<ITimelineDatabase>().SingleInstance();
     }
 }
