@@ -41,6 +41,26 @@ public class NotificationService : IDocumentDatabase
             : await _documentDatabase.UpdateAsync(notification, cancellationToken).ConfigureAwait(false);
     }
 
+    /// <summary>The user's notifications and the system ones.</summary>
+    public async Task<Notification[]> GetAllForUserAsync(int userId, CancellationToken cancellationToken)
+    {
+        var notifications = await _documentDatabase.GetAsync<Notification>(DocumentQuery.All, cancellationToken).ConfigureAwait(false);
+        return notifications.Where(n => n.UserId == userId || n.UserId == 0).ToArray();
+    }
+
+    public async Task MarkAsReadForUser(int userId, int[] notificationIds, CancellationToken cancellationToken)
+    {
+        var ids = notificationIds.Select(i => i.ToString(CultureInfo.InvariantCulture)).ToArray();
+        foreach (var notification in await _documentDatabase.GetAsync<Notification>(DocumentQuery.All.WithIds(ids), cancellationToken).ConfigureAwait(false))
+        {
+            if (notification.IsNew && (notification.UserId == userId || notification.UserId == 0))
+            {
+                notification.IsNew = false;
+                await _documentDatabase.UpdateAsync(notification, cancellationToken).ConfigureAwait(false);
+            }
+        }
+    }
+
     public async Task DeleteAllForUser(int userId, CancellationToken cancellationToken)
     {
         var ids = (await _documentDatabase.GetAsync<Notification>(DocumentQuery.All, cancellationToken).ConfigureAwait(false))
