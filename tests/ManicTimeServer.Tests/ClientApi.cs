@@ -2,6 +2,7 @@ using Microsoft.Extensions.DependencyInjection;
 using System.Net.Http.Headers;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Oblatix.ManicTime.Shared.AppSettings;
 
 namespace ManicTimeServer.Tests;
 
@@ -13,9 +14,9 @@ public static class ClientApi
 {
     public const string Environment = "env-1";
 
-    public static async Task<ServerRunner> StartSignedInAsync()
+    public static async Task<ServerRunner> StartSignedInAsync(object settings = null)
     {
-        var server = ServerRunner.Start(new { web = new { authentication = new { type = "ManicTime" } }, screenshots = new { enabled = true } });
+        var server = ServerRunner.Start(new DynamicSettings(new { web = new { authentication = new { type = "ManicTime" } }, screenshots = new { enabled = true } }).Merge(new DynamicSettings(settings)));
         var services = await server.CreateServicesAsync();
         await services.GetRequiredService<Oblatix.ManicTime.Server.Security.SecurityServiceFactory>().Create("ManicTime").AddAdministratorAsync("admin@example.com", "First1pass", CancellationToken.None);
         (await AccountTests.LoginAsync(server, "admin@example.com", "First1pass")).EnsureSuccessStatusCode();

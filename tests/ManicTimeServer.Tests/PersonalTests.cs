@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.Net;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Oblatix.ManicTime.Server.Notifications;
@@ -31,5 +32,37 @@ public class PersonalTests
 
         Assert.All(JArray.Parse(await server.Client.GetStringAsync("ui-api/notifications")), n => Assert.False((bool)n["isNew"]));
         Assert.True((await notifications.GetAllForUserAsync(userId + 1, CancellationToken.None)).Single(n => n.Id == othersId).IsNew);
+    }
+
+    [Fact]
+    public async Task TheWebUiReadsItsGeneralSettingsByETagAndSavesTheTheme()
+    {
+        using var server = await ClientApi.StartSignedInAsync("{ \"FeatureManagement\": { \"Beta\": true } }");
+        await ClientApi.PublishTimelineAsync(server);
+
+        var first = await server.Client.GetAsync("ui-api/generalSettings");
+        var settings = JObject.Parse(await first.Content.ReadAsStringAsync());
+        Assert.Equal(new[] { "Beta" }, settings["features"].Select(f => (string)f));
+        Assert.True((bool)settings["isOwnTrackerConnected"]);
+        Assert.Equal(JTokenType.Null, settings["darkTheme"].Type);
+        var unchanged = new HttpRequestMessage(HttpMethod.Get, "ui-api/generalSettings") { Headers = { IfNoneMatch = { first.Headers.ETag } } };
+        Assert.Equal(HttpStatusCode.NotModified, (await server.Client.SendAsync(unchanged)).StatusCode);
+
+        (await server.Client.PostAsync("ui-api/generalSettings/saveTheme?darkTheme=true", null)).EnsureSuccessStatusCode();
+        var changed = await server.Client.SendAsync(new HttpRequestMessage(HttpMethod.Get, "ui-api/generalSettings") { Headers = { IfNoneMatch = { first.Headers.ETag } } });
+        Assert.True((bool)JObject.Parse(await changed.Content.ReadAsStringAsync())["darkTheme"]);
+        Assert.NotEqual(first.Headers.ETag, changed.Headers.ETag);
+    }
+
+    [Fact]
+    public async Task TheTimeZoneListOffersTheSystemDefaultAndThePlacesZones()
+    {
+        using var server = await ClientApi.StartSignedInAsync();
+
+        var zones = JArray.Parse(await server.Client.GetStringAsync("ui-api/generalSettings/timeZones"));
+
+        Assert.Equal(JTokenType.Null, zones[0]["id"].Type);
+        Assert.Contains(zones, z => (string)z["id"] == "Europe/Ljubljana");
+        Assert.DoesNotContain(zones, z => (string)z["id"] is "UTC" or "Etc/GMT+5");
     }
 }

@@ -5,6 +5,7 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.FileProviders;
+using Microsoft.FeatureManagement;
 using Oblatix.ManicTime.Server.Authentication;
 using Oblatix.ManicTime.Server.ClientSettings;
 using Oblatix.ManicTime.Server.Controllers.Api;
@@ -28,6 +29,7 @@ public class ServerStartup
         services.AddControllersWithViews(options => options.Filters.Add<ErrorResponseFilter>())
             .AddJsonOptions(options => options.JsonSerializerOptions.Converters.Add(new JsonStringEnumConverter(JsonNamingPolicy.CamelCase)));
         NewtonsoftJsonResultExecutor.Register(services);
+        services.AddFeatureManagement();
         services.AddAuthentication(ServerAuthenticationSchemes.Cookies)
             .AddCookie(ServerAuthenticationSchemes.Cookies, options =>
             {

@@ -9,5 +9,9 @@ public static class ServerGlobalAppSettingsExtensions
 
     public static void SetWorkTimeCustomWorkTime(this IGlobalAppSettingsUpdater updater, List<CustomWorkTimeSettings> value) => updater.Update("workTime.custom", value);
 
+    public static RequiredPresenceSettings GetWorkTimeRequiredPresence(this IGlobalAppSettingsSnapshot snapshot) => snapshot.Get<RequiredPresenceSettings>("workTime.requiredPresence");
+
+    public static ExpectedWorkHoursSettings GetWorkTimeExpectedWorkHours(this IGlobalAppSettingsSnapshot snapshot) => snapshot.Get<ExpectedWorkHoursSettings>("workTime.expectedWorkHours");
+
     public static void SetWorkTimeActiveTime(this IGlobalAppSettingsUpdater updater, ServerActiveTimeSettings value) => updater.Update("workTime.activeTime", value);
 }

@@ -13,4 +13,14 @@ public static class TimeZoneHelper
             return TimeZoneInfo.FindSystemTimeZoneById(windowsId);
         throw new TimeZoneNotFoundException("Unknown time zone: " + id);
     }
+
+    public static string GetIanaIdOrNull(this TimeZoneInfo timeZone)
+    {
+        if (timeZone.HasIanaId)
+            return timeZone.Id;
+        return TimeZoneInfo.TryConvertWindowsIdToIanaId(timeZone.Id, out var ianaId) ? ianaId : null;
+    }
+
+    /// <summary>A zone of a fixed offset or an abbreviation (Etc/GMT+5, UTC, EST5EDT), not of a place.</summary>
+    public static bool IsGenericTimeZone(string ianaId) => ianaId.StartsWith("Etc/", StringComparison.Ordinal) || !ianaId.Contains('/');
 }

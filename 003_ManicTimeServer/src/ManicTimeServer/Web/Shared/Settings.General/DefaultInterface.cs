@@ -1,8 +1,8 @@
 using System;
+using Oblatix.ManicTime.Server.ClientSettings;
 using Oblatix.ManicTime.Server.Settings;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.DataExport;
-using Oblatix.ManicTime.Shared.DayStartShifting;
 using Oblatix.ManicTime.Shared.Display;
 using Oblatix.ManicTime.Shared.Multitenancy;
 using Oblatix.ManicTime.Shared.Screenshots.Settings;
@@ -24,7 +24,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Shared.Settings.General
 
             ShiftDayStart = dayStartShift;
             FirstDayOfWeek = settings.GetGeneralFirstDayOfWeek();
-            HourFormat24 = settings.GetDisplayHourFormat() == DisplayHourFormat.Hours24;
+            HourFormat24 = settings.GetDisplayHourFormat() == DisplayHourFormat.Format24;
             DecimalSeparator = settings.GetDisplayDecimalSeparator();
             DateFormat = settings.GetDisplayDateFormat();
             UseDecimalHourFormat = settings.GetDisplayStatisticsTimeSpanFormat() == TimeSpanFormat.Decimal;

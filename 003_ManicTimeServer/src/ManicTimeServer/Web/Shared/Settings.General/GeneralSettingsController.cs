@@ -3,6 +3,7 @@ using System.Threading.Tasks;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.Json;
 using Oblatix.ManicTime.Shared.UserSettings.Dto.Common;
 
 using Microsoft.AspNetCore.Authorization;
@@ -36,6 +37,11 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Shared.Settings.General
             Response.Headers.Add(HeaderNames.ETag, serverSettingsHash);
             return serverSettingsHash == Request.Headers[HeaderNames.IfNoneMatch] ? (IActionResult)new StatusCodeResult(304) : new ObjectResult(serverSettings);
         }
+
+        [Authorize]
+        [HttpGet]
+        [Route("timeZones")]
+        public Task<Admin.Settings.General.Models.TimeZoneViewModel[]> GetTimeZones(CancellationToken cancellationToken) => _generalSettingsControllerService.GetTimeZones(cancellationToken);
 
         [Authorize]
         [HttpPost]
