@@ -65,4 +65,32 @@ public class PersonalTests
         Assert.Contains(zones, z => (string)z["id"] == "Europe/Ljubljana");
         Assert.DoesNotContain(zones, z => (string)z["id"] is "UTC" or "Etc/GMT+5");
     }
+
+    [Fact]
+    public async Task AnAdministratorFetchesACountrysPublicHolidaysAndSavesThemAsWorkFreeDays()
+    {
+        using var stub = new PublicHolidaysStub();
+        using var server = await ClientApi.StartSignedInAsync(new { workFreeDays = new { serviceUrl = stub.Url } });
+
+        var page = JObject.Parse(await server.Client.GetStringAsync("ui-api/workFreeDays"));
+        Assert.Equal("Other", (string)page["selectedCountry"]["countryCode"]);
+        Assert.Equal(new[] { "Germany", "Slovenia", "United Kingdom", "United States" }, page["allCountries"].Select(c => (string)c["name"]));
+
+        var holidays = JArray.Parse(await server.Client.GetStringAsync("ui-api/workFreeDays/forYears?country=GB&fromYear=2025&toYear=2026"));
+        Assert.Equal(16, holidays.Count);
+        Assert.Contains(holidays, h => (string)h["date"] == "2026-04-03" && (string)h["name"] == "Good Friday");
+
+        var days = holidays.Select(h => new { date = (string)h["date"], name = (string)h["name"] }).Append(new { date = "2025-12-31", name = "Office closed" });
+        Assert.True(bool.Parse(await (await server.PostJsonAsync("ui-api/workFreeDays/saveWorkFreeDays", new { days, manualEntryYears = new[] { 2025 }, selectedCountryCode = "GB" })).Content.ReadAsStringAsync()));
+
+        page = JObject.Parse(await server.Client.GetStringAsync("ui-api/workFreeDays"));
+        Assert.Equal("GB", (string)page["selectedCountry"]["countryCode"]);
+        Assert.Equal(new[] { 2025 }, page["manualEntryYears"].Select(y => (int)y));
+        Assert.Equal(17, page["workFreeDays"].Count());
+        Assert.Equal("Office closed", (string)page["workFreeDays"].Single(d => (string)d["date"] == "2025-12-31")["name"]);
+
+        await server.PostJsonAsync("ui-api/workFreeDays/saveWorkFreeDays", new { days = Array.Empty<object>(), manualEntryYears = Array.Empty<int>(), selectedCountryCode = "Other" });
+        Assert.Empty(JArray.Parse(await server.Client.GetStringAsync("ui-api/workFreeDays/savedWorkFreeDays")));
+        Assert.Equal("Other", (string)JObject.Parse(await server.Client.GetStringAsync("ui-api/workFreeDays"))["selectedCountry"]["countryCode"]);
+    }
 }
