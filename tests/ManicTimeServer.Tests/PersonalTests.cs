@@ -3,6 +3,7 @@ using System.Net;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Oblatix.ManicTime.Server.Notifications;
+using Oblatix.ManicTime.Server.Users;
 using Oblatix.ManicTime.Shared.Users;
 
 namespace ManicTimeServer.Tests;
@@ -92,5 +93,45 @@ public class PersonalTests
         await server.PostJsonAsync("ui-api/workFreeDays/saveWorkFreeDays", new { days = Array.Empty<object>(), manualEntryYears = Array.Empty<int>(), selectedCountryCode = "Other" });
         Assert.Empty(JArray.Parse(await server.Client.GetStringAsync("ui-api/workFreeDays/savedWorkFreeDays")));
         Assert.Equal("Other", (string)JObject.Parse(await server.Client.GetStringAsync("ui-api/workFreeDays"))["selectedCountry"]["countryCode"]);
+    }
+
+    [Fact]
+    public async Task TheCalendarShowsLeavesInWorkDaysAndEveryDayOfTheRange()
+    {
+        using var server = await ClientApi.StartSignedInAsync(new { workFreeDays = new { days = new[] { new { date = "2025-03-05", name = "Office closed" } } } });
+        var other = (int)JObject.Parse(await server.Client.GetStringAsync("ui-api/leaveType/all"))["types"].Single(t => (string)t["name"] == "Other")["id"];
+        (await server.Client.PostAsync($"ui-api/leave/edit?from=2025-03-03&to=2025-03-09&typeId={other}", null)).EnsureSuccessStatusCode();
+
+        var calendar = JObject.Parse(await server.Client.GetStringAsync("ui-api/calendar?from=2025-03-01&to=2025-03-31"));
+
+        var leave = calendar["leaves"].Single();
+        Assert.Equal(4, (int)leave["noOfWorkingDays"]);
+        Assert.Equal("Other", (string)leave["leaveType"]["name"]);
+        Assert.Equal("admin@example.com", (string)calendar["users"].Single()["username"]);
+        var dates = calendar["dates"].ToDictionary(d => ((DateTime)d["date"]).ToString("yyyy-MM-dd"));
+        Assert.Equal(395, dates.Count);
+        Assert.Equal("Office closed", (string)dates["2025-03-05"]["workFreeDay"]["name"]);
+        Assert.True((bool)dates["2025-03-09"]["isWeekend"]);
+        Assert.False((bool)dates["2025-03-10"]["isWeekend"]);
+    }
+
+    [Fact]
+    public async Task PinnedArchivedUsersShowInTheCalendarInPinOrder()
+    {
+        using var server = await ClientApi.StartSignedInAsync();
+        var userService = (await server.CreateServicesAsync()).GetRequiredService<IUserService>();
+        var ids = new List<int>();
+        foreach (var name in new[] { "Bea", "Cid" })
+            ids.Add((await userService.CreateUserAsync(userService.CreateUserSource($"{name}@example.com", name, lockSecret: name), CancellationToken.None)).UserId);
+        async Task<string[]> UsersAsync() => JObject.Parse(await server.Client.GetStringAsync("ui-api/calendar?from=2025-03-01&to=2025-03-31"))["users"].Select(u => (string)u["displayName"]).ToArray();
+
+        Assert.Equal(new[] { "Admin" }, await UsersAsync());
+        foreach (var id in ids)
+            (await server.Client.PostAsync($"ui-api/calendar/addOrRemovePinnedItem?itemId={id}", null)).EnsureSuccessStatusCode();
+        Assert.Equal(new[] { "Admin", "Bea", "Cid" }, await UsersAsync());
+        (await server.Client.PostAsync($"ui-api/calendar/reorderPinnedItems?itemIds={ids[1]},{ids[0]}", null)).EnsureSuccessStatusCode();
+        Assert.Equal(new[] { "Admin", "Cid", "Bea" }, await UsersAsync());
+        (await server.Client.PostAsync($"ui-api/calendar/addOrRemovePinnedItem?itemId={ids[1]}", null)).EnsureSuccessStatusCode();
+        Assert.Equal(new[] { "Admin", "Bea" }, await UsersAsync());
     }
 }

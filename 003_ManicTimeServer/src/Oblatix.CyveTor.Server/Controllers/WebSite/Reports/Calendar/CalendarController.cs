@@ -9,7 +9,6 @@ using Oblatix.ManicTime.Server.Settings;
 using Oblatix.ManicTime.Server.WorkFreeDays;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.Configuration;
 using Oblatix.ManicTime.Shared.Helpers;
 using Oblatix.ManicTime.Shared.Intervals;
 using Oblatix.ManicTime.Shared.Multitenancy;
@@ -85,7 +84,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Calendar
         {
           User = a,
           Position = positionByUserId?.GetValueOrDefault(a.UserId),
-          Archived = a.ActiveStatus == UserActiveStatus.Archived
+          Archived = a.ActiveStatus == (int)ServerUserStatus.Archived
         })
         .Where(a => LeaveUserHelper.ShouldDisplayUser(a.Archived,
           a.Position != null,
