@@ -1,5 +1,6 @@
 using Newtonsoft.Json.Linq;
 using Npgsql;
+using Oblatix.ManicTime.Server;
 using Oblatix.ManicTime.Server.Settings;
 using Oblatix.ManicTime.Shared.AppSettings;
 

@@ -1,13 +1,13 @@
 namespace Oblatix.ManicTime.Shared.Time;
 
-/// <summary>The hour at which a day starts; times before it belong to the day before.</summary>
-public enum DayStartShift
+/// <summary>The hour at which a day starts (0 to 6); times before it belong to the day before.</summary>
+public readonly record struct DayStartShift(int Hours)
 {
-    Zero = 0,
-    One = 1,
-    Two = 2,
-    Three = 3,
-    Four = 4,
-    Five = 5,
-    Six = 6
+    public static readonly DayStartShift Zero = new(0);
+
+    public static implicit operator TimeSpan(DayStartShift shift) => TimeSpan.FromHours(shift.Hours);
+
+    public static explicit operator int(DayStartShift shift) => shift.Hours;
+
+    public static explicit operator sbyte(DayStartShift shift) => (sbyte)shift.Hours;
 }

@@ -7,7 +7,6 @@ using Oblatix.ManicTime.Server.Settings;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.DayStartShifting;
 using Oblatix.ManicTime.Shared.Time;
-using Oblatix.Shared.Extensions;
 namespace Oblatix.ManicTime.Server.Reporting.ReportQueries.Work;
 
 public class WorkSettingsParametersReader

@@ -1,4 +1,4 @@
-namespace Oblatix.ManicTime.Server.Settings;
+namespace Oblatix.ManicTime.Server;
 
 /// <summary>What counts as active (work) time.</summary>
 public enum ActiveTimeSource

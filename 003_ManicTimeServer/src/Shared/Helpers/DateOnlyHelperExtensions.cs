@@ -1,0 +1,17 @@
+namespace Oblatix.ManicTime.Shared.Helpers;
+
+public static class DateOnlyHelperExtensions
+{
+    public static bool IsWeekend(this DateOnly date) => date.DayOfWeek is DayOfWeek.Saturday or DayOfWeek.Sunday;
+
+    /// <summary>The days from this one up to <paramref name="last"/>, both included.</summary>
+    public static IEnumerable<DateOnly> Through(this DateOnly first, DateOnly last)
+    {
+        for (var day = first; day <= last; day = day.AddDays(1))
+            yield return day;
+    }
+
+    public static DateOnly MonthStart(this DateOnly date) => new(date.Year, date.Month, 1);
+
+    public static DateOnly MonthEnd(this DateOnly date) => date.MonthStart().AddMonths(1).AddDays(-1);
+}
