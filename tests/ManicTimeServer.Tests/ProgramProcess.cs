@@ -17,7 +17,7 @@ public sealed class ProgramProcess : IDisposable
     public ProgramProcess(params string[] args)
     {
         File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "ManicTimeServerSettings.json"),
-            $$"""{ "paths": { "dataDir": {{Newtonsoft.Json.JsonConvert.ToString(_dataDir)}} }, "web": { "host": { "portNumber": 0 } } }""");
+            $$"""{ "paths": { "dataDir": {{Newtonsoft.Json.JsonConvert.ToString(_dataDir)}} }, "web": { "host": { "portNumber": 0 } }, "automaticVersionCheck": { "enabled": false } }""");
         var startInfo = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = AppContext.BaseDirectory };
         startInfo.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "ManicTimeServer.dll"));
         foreach (var arg in args)
@@ -54,13 +54,21 @@ public sealed class ProgramProcess : IDisposable
                 break;
             Thread.Sleep(100);
         }
-        throw new TimeoutException("No such line in: " + string.Join(Environment.NewLine, Lines));
+        if (_process.HasExited)
+            _process.WaitForExit();
+        throw new TimeoutException("No such line (exit " + (_process.HasExited ? _process.ExitCode : "-") + ") in: " + string.Join(Environment.NewLine, Lines));
     }
 
     /// <summary>What Ctrl+C sends.</summary>
     public void Interrupt()
     {
         Process.Start("kill", new[] { "-INT", _process.Id.ToString() }).WaitForExit();
+    }
+
+    /// <summary>What a service manager or `kill` sends.</summary>
+    public void Terminate()
+    {
+        Process.Start("kill", new[] { "-TERM", _process.Id.ToString() }).WaitForExit();
     }
 
     public void Dispose()
