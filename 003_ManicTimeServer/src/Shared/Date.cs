@@ -1,9 +1,28 @@
 namespace Oblatix.ManicTime.Shared;
 
 /// <summary>A calendar day.</summary>
-public readonly record struct Date(int Year, int Month, int Day)
+public readonly record struct Date(int Year, int Month, int Day) : IComparable<Date>
 {
     public DateTime StartDateTime() => new(Year, Month, Day);
+
+    public DayOfWeek DayOfWeek => StartDateTime().DayOfWeek;
+
+    /// <summary>This day and each day after it up to <paramref name="to"/>.</summary>
+    public IEnumerable<Date> Through(Date to)
+    {
+        for (var day = StartDateTime(); day <= to.StartDateTime(); day = day.AddDays(1))
+            yield return new Date(day.Year, day.Month, day.Day);
+    }
+
+    public int CompareTo(Date other) => StartDateTime().CompareTo(other.StartDateTime());
+
+    public static bool operator <(Date a, Date b) => a.CompareTo(b) < 0;
+
+    public static bool operator >(Date a, Date b) => a.CompareTo(b) > 0;
+
+    public static bool operator <=(Date a, Date b) => a.CompareTo(b) <= 0;
+
+    public static bool operator >=(Date a, Date b) => a.CompareTo(b) >= 0;
 
     public static Date Max(Date a, Date b) => a.StartDateTime() >= b.StartDateTime() ? a : b;
 

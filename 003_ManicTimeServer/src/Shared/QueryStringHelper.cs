@@ -9,4 +9,7 @@ public static class QueryStringHelper
     {
         return string.Join("&", values.AllKeys.Select(key => Uri.EscapeDataString(key) + "=" + Uri.EscapeDataString(values[key] ?? "")));
     }
+
+    /// <summary>The text of an escaped query-string value ('+' is a space).</summary>
+    public static string UrlDecode(string value) => Uri.UnescapeDataString(value.Replace('+', ' '));
 }

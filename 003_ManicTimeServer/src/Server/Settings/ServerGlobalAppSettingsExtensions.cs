@@ -5,6 +5,17 @@ namespace Oblatix.ManicTime.Server.Settings;
 /// <summary>Named settings of the server's own types.</summary>
 public static class ServerGlobalAppSettingsExtensions
 {
+    public static RequiredPresenceSettings GetWorkTimeRequiredPresence(this IGlobalAppSettingsSnapshot snapshot) => snapshot.Get<RequiredPresenceSettings>("workTime.requiredPresence") ?? new();
+
+    public static ExpectedWorkHoursSettings GetWorkTimeExpectedWorkHours(this IGlobalAppSettingsSnapshot snapshot) => snapshot.Get<ExpectedWorkHoursSettings>("workTime.expectedWorkHours") ?? new();
+
+    public static ServerActiveTimeSettings GetWorkTimeActiveTime(this IGlobalAppSettingsSnapshot snapshot) => snapshot.Get<ServerActiveTimeSettings>("workTime.activeTime") ?? new();
+
+    public static List<CustomWorkTimeSettings> GetWorkTimeCustomWorkTime(this IGlobalAppSettingsSnapshot snapshot) => snapshot.Get<List<CustomWorkTimeSettings>>("workTime.custom") ?? new();
+
+    /// <summary>Whether the server's settings hold the users' own work times (the "workTime.custom" setting).</summary>
+    public static bool CanUpdateWorkTimeCustomWorkTime(this IGlobalAppSettingsSnapshot snapshot) => snapshot.Get<List<CustomWorkTimeSettings>>("workTime.custom") != null;
+
     public static List<CustomWorkTimeSettings> GetWorkTimeCustomWorkTime(this IGlobalAppSettingsUpdater updater) => updater.Get<List<CustomWorkTimeSettings>>("workTime.custom") ?? new();
 
     public static void SetWorkTimeCustomWorkTime(this IGlobalAppSettingsUpdater updater, List<CustomWorkTimeSettings> value) => updater.Update("workTime.custom", value);

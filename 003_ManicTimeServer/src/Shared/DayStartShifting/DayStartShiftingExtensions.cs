@@ -1,15 +1,10 @@
+using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Time;
 
 namespace Oblatix.ManicTime.Shared.DayStartShifting;
 
-/// <summary>Times of a day that starts at its shift hour, counted from that start.</summary>
 public static class DayStartShiftingExtensions
 {
-    public static TimeOnlySeconds DayStartTime(this DayStartShift dayStartShift) => new(dayStartShift.Hours * 3600L);
-
-    public static TimeSpanSeconds StartTimeToElapsedSinceDayStart(this TimeOnlySeconds time, DayStartShift dayStartShift) => new(time.ElapsedSinceDayStart(dayStartShift));
-
-    /// <summary>An end at the day's start hour is the day's last moment (24 hours after its start).</summary>
-    public static TimeSpanSeconds EndTimeToElapsedSinceDayStart(this TimeOnlySeconds time, DayStartShift dayStartShift) =>
-        new(time.ElapsedSinceDayStart(dayStartShift) is 0 ? TimeOnlySeconds.SecondsPerDay : time.ElapsedSinceDayStart(dayStartShift));
+    /// <summary>The hour at which the users' days start.</summary>
+    public static DayStartShift GetDayStartShift(this IGlobalAppSettingsSnapshot snapshot) => new(snapshot.Get<int>("general.dayStartShift"));
 }

@@ -65,20 +65,6 @@ public static class TimeOnlyIntervalExtensions
         return byDay.ToDictionary(d => d.Key, d => d.Value.OrderBy(i => i.Start).Select(i => FromElapsed(i, dayStartShift)).ToArray());
     }
 
-    /// <summary>The average start time, in the day's order, of the items that have one.</summary>
-    public static TimeOnlySeconds? AverageStartTime<T>(this IEnumerable<T> items, Func<T, TimeOnlySeconds?> getTime, DayStartShift dayStartShift) =>
-        Average(items.Select(getTime).Where(t => t != null).Select(t => t.Value.ElapsedSinceDayStart(dayStartShift)), dayStartShift);
-
-    /// <summary>The average end time, in the day's order (a day's end, 00:00 of its start hour, counting as its last moment).</summary>
-    public static TimeOnlySeconds? AverageEndTime<T>(this IEnumerable<T> items, Func<T, TimeOnlySeconds?> getTime, DayStartShift dayStartShift) =>
-        Average(items.Select(getTime).Where(t => t != null).Select(t => t.Value.ElapsedSinceDayStart(dayStartShift) is 0 ? TimeOnlySeconds.SecondsPerDay : t.Value.ElapsedSinceDayStart(dayStartShift)), dayStartShift);
-
-    private static TimeOnlySeconds? Average(IEnumerable<long> elapsed, DayStartShift dayStartShift)
-    {
-        var values = elapsed.ToArray();
-        return values.Length == 0 ? null : TimeOnlyInterval.FromElapsed((long)Math.Round(values.Average()), dayStartShift);
-    }
-
     private static (long Start, long End) Elapsed(TimeOnlyInterval interval, DayStartShift dayStartShift) =>
         (interval.Start.ElapsedSinceDayStart(dayStartShift), TimeOnlyInterval.ElapsedEnd(interval.End, interval.Start, dayStartShift));
 

@@ -8,7 +8,7 @@ public static class TagUtil
     public static string[] GetAllSingleTagsInSingleCasingFromTagCombination(string tagCombination) =>
         (tagCombination ?? "").Split(',').Select(t => t.Trim()).Where(t => t.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
 
-    public static IEnumerable<string> GetDisplayNameWithoutLabels(IEnumerable<string> tags) => tags.Where(t => !TagLabels.All.Contains(t, StringComparer.OrdinalIgnoreCase));
+    public static string[] GetDisplayNameWithoutLabels(IEnumerable<string> tags) => tags.Where(t => !TagLabels.All.Contains(t, StringComparer.OrdinalIgnoreCase)).ToArray();
 
     /// <summary>The color of a tag combination or tag: its own, else that of the first of its groups that has one and does not skip it.</summary>
     public static string GetColor<T>(string color, IEnumerable<T> groups, Func<T, string> getColor, Func<T, bool> skipColor) =>

@@ -7,6 +7,8 @@ public readonly record struct TimeSpanSeconds(long Seconds) : IComparable<TimeSp
 
     public static TimeSpanSeconds FromSeconds(long seconds) => new(seconds);
 
+    public long TotalSeconds => Seconds;
+
     public int CompareTo(TimeSpanSeconds other) => Seconds.CompareTo(other.Seconds);
 
     public static TimeSpanSeconds operator +(TimeSpanSeconds a, TimeSpanSeconds b) => new(a.Seconds + b.Seconds);
@@ -14,6 +16,8 @@ public readonly record struct TimeSpanSeconds(long Seconds) : IComparable<TimeSp
     public static TimeSpanSeconds operator -(TimeSpanSeconds a, TimeSpanSeconds b) => new(a.Seconds - b.Seconds);
 
     public static TimeSpanSeconds operator -(TimeSpanSeconds a) => new(-a.Seconds);
+
+    public static TimeSpanSeconds operator -(long a, TimeSpanSeconds b) => new(a - b.Seconds);
 
     public static bool operator <(TimeSpanSeconds a, TimeSpanSeconds b) => a.Seconds < b.Seconds;
 
@@ -25,7 +29,7 @@ public readonly record struct TimeSpanSeconds(long Seconds) : IComparable<TimeSp
 
     public static explicit operator long(TimeSpanSeconds value) => value.Seconds;
 
-    public static explicit operator int(TimeSpanSeconds value) => (int)value.Seconds;
+    public static implicit operator int(TimeSpanSeconds value) => (int)value.Seconds;
 
     public static explicit operator double(TimeSpanSeconds value) => value.Seconds;
 

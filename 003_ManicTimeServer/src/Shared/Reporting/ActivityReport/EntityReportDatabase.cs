@@ -72,6 +72,20 @@ public class EntityReportDatabase
         return rows.Select(r => (r.EntityId, EntityValues.Parse(r.EntityValues))).ToArray();
     }
 
+    /// <summary>The start of the timeline's first activity and the end of its last, as they were tracked (null when it has none).</summary>
+    public async Task<(DateTimeOffset? FirstStart, DateTimeOffset? LastEnd)> GetActivityBoundsAsync(string publishKey, CancellationToken cancellationToken)
+    {
+        await using var connection = await _connectionFactory.OpenAsync(DatabaseTypes.Reporting, cancellationToken).ConfigureAwait(false);
+        async Task<ActivityTimeInterval> GetAsync(string column, string aggregate) => (await connection.QueryAsync<string>(new CommandDefinition(
+                $"SELECT EntityValues FROM ReportEntities WHERE PublishKey = @PublishKey AND EntityType = @EntityType AND {column} = " +
+                $"(SELECT {aggregate}({column}) FROM ReportEntities WHERE PublishKey = @PublishKey AND EntityType = @EntityType)",
+                new { PublishKey = publishKey, EntityType = EntityTypes.Activity }, cancellationToken: cancellationToken)).ConfigureAwait(false))
+            .Select(v => EntityValues.Parse(v).Get<ActivityTimeInterval>(ActivityTimeInterval.FieldName)).FirstOrDefault();
+        var first = await GetAsync("StartTicks", "MIN").ConfigureAwait(false);
+        var last = await GetAsync("EndTicks", "MAX").ConfigureAwait(false);
+        return (first?.Start, last?.End);
+    }
+
     public async Task DeleteAsync(string publishKey, CancellationToken cancellationToken)
     {
         await using var connection = await _connectionFactory.OpenAsync(DatabaseTypes.Reporting, cancellationToken).ConfigureAwait(false);

@@ -7,4 +7,10 @@ public interface IActivityReportDatabase
 
     /// <summary>Its database server, e.g. "PostgreSql 16.4".</summary>
     Task<string> GetDatabaseServerAsync(CancellationToken cancellationToken);
+
+    /// <summary>The groups of a type with the keys, from all timelines' reports, one of each key.</summary>
+    Task<ReportGroup[]> GetCommonGroupsAsync(ReportGroupType reportGroupType, string[] keys, CancellationToken cancellationToken);
+
+    /// <summary>The group lists (tag combinations) of a type whose names start with the prefix, from all timelines' reports, one of each name.</summary>
+    Task<ReportGroupList[]> GetCommonGroupListsAsync(ReportGroupType reportGroupType, string prefix, CancellationToken cancellationToken);
 }

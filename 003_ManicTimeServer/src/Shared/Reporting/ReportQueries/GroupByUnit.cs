@@ -4,7 +4,11 @@ namespace Oblatix.ManicTime.Shared.Reporting.ReportQueries;
 public enum GroupByUnit
 {
     None = 0,
+    All = None,
     Team = 1,
+    Group = Team,
+    Teams = Team,
     User = 2,
-    TeamMember = 3
+    TeamMember = 3,
+    Day = 4
 }

@@ -34,7 +34,8 @@ public class ActivityReader : IActivityReader
         }
     }
 
-    private async Task<ActivityReportActivity[]> GetTimelineActivitiesAsync(Timeline timeline, DateTime? from, DateTime? to, CancellationToken cancellationToken)
+    /// <summary>The groups and the group lists of the timeline's report, by their ids.</summary>
+    public async Task<(Dictionary<int, ReportGroup> Groups, Dictionary<int, ReportGroupList> GroupLists)> GetGroupsAsync(Timeline timeline, CancellationToken cancellationToken)
     {
         var groupType = GetReportGroupType(timeline.Schema);
         var groups = (await _entityReportDatabase.GetEntitiesAsync(timeline.PublishKey, EntityTypes.Group, null, null, cancellationToken).ConfigureAwait(false))
@@ -57,11 +58,18 @@ public class ActivityReader : IActivityReader
                 {
                     GroupListId = l.EntityId,
                     Key = string.Join(", ", listGroups.Select(g => g.Key)),
+                    Name = string.Join(", ", listGroups.Select(g => g.Name)),
                     Color = l.Values.Get<string>("color"),
                     ReportGroupType = (byte)groupType,
                     Groups = listGroups
                 };
             });
+        return (groups, groupLists);
+    }
+
+    private async Task<ActivityReportActivity[]> GetTimelineActivitiesAsync(Timeline timeline, DateTime? from, DateTime? to, CancellationToken cancellationToken)
+    {
+        var (groups, groupLists) = await GetGroupsAsync(timeline, cancellationToken).ConfigureAwait(false);
 
         var activities = await _entityReportDatabase.GetEntitiesAsync(timeline.PublishKey, EntityTypes.Activity,
             from == null ? null : new DateTimeOffset(from.Value.Ticks, TimeSpan.Zero) - LocalTimeMargin,
@@ -77,7 +85,7 @@ public class ActivityReader : IActivityReader
                 {
                     ActivityId = a.EntityId,
                     Timeline = timeline,
-                    Name = a.Values.Get<string>("name") ?? (groupList == null ? group?.Name : string.Join(", ", groupList.Groups.Select(g => g.Name))),
+                    Name = a.Values.Get<string>("name") ?? groupList?.Name ?? group?.Name,
                     GroupId = groupId,
                     Group = group,
                     GroupListId = groupListId,

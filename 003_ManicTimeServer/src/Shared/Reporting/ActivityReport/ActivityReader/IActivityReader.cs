@@ -1,6 +1,9 @@
+using Oblatix.ManicTime.Shared.Timelines;
 namespace Oblatix.ManicTime.Shared.Reporting.ActivityReport.ActivityReader;
 
 public interface IActivityReader
 {
     IAsyncEnumerable<ActivityReportActivity> GetAsync(GetActivitiesQuery query, CancellationToken cancellationToken);
+
+    Task<(Dictionary<int, ReportGroup> Groups, Dictionary<int, ReportGroupList> GroupLists)> GetGroupsAsync(Timeline timeline, CancellationToken cancellationToken);
 }

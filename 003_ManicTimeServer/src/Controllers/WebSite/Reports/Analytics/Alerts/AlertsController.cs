@@ -125,17 +125,17 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Alerts 
                                                     Dictionary<ServerUser, DayWorkSummary[]> data,
                                                     DayStartShift dayStartShift) {
             AlertGroupViewModel[] lateArrivalAlerts = data.Select(s => {
-                int? customRequiredPresenceFrom = CustomWorkTimeSettingsHelper.GetRequiredPresenceToForUser(s.Key.UserId, expectedPresenceByUser);
+                int? customRequiredPresenceFrom = CustomWorkTimeSettingsHelper.GetRequiredPresenceFromForUser(s.Key.UserId, expectedPresenceByUser);
                 int userRequiredPresenceFrom = customRequiredPresenceFrom ?? expectedPresenceFrom;
 
-                return AlertGroupViewModel.CreateEarlyLeaveAlertGroup(s.Key.UserId.ToString(),
+                return AlertGroupViewModel.CreateLateArrivalAlertGroup(s.Key.UserId.ToString(),
                                                             s.Key.DisplayName,
                                                             userRequiredPresenceFrom,
                                                             s.Value
                                                              .Where(x => x.ShouldBeAtWork && x.ActiveTime > TimeSpanSeconds.Zero)
                                                              .Where(y => rangeService.IsWorkDay(y.Date.ToDate()))
                                                              .Where(g => (int)g.ActiveStart!.Value.StartTimeToElapsedSinceDayStart(dayStartShift) > userRequiredPresenceFrom - (int)dayStartShift.DayStartTime().ToTimeSpanSeconds())
-                                                             .Select(r => AlertGroupItemViewModel.CreateEarlyLeaveAlertItem(r.Date.ToDateTime(), (int)r.ActiveEnd!.Value.ToTimeSpanSeconds()))
+                                                             .Select(r => AlertGroupItemViewModel.CreateLateArrivalAlertItem(r.Date.ToDateTime(), (int)r.ActiveStart!.Value.ToTimeSpanSeconds()))
                                                              .ToArray());
             }).ToArray();
 

@@ -1,5 +1,6 @@
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.Helpers;
+using Oblatix.ManicTime.Shared.Time;
 
 namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics;
 
@@ -37,4 +38,23 @@ public class RangeService
     public bool IsWeekend(DateTime day) => day.DayOfWeek is DayOfWeek.Saturday or DayOfWeek.Sunday;
 
     public bool IsWorkFreeDay(DateTime day, bool showAcceptedLeaveOfAbsenceDaysAsWorkDays) => WorkFreeDays.Contains(day.ToDate());
+
+    public bool IsWeekend(Date day) => IsWeekend(day.StartDateTime());
+
+    public bool IsWorkFreeDay(Date day, bool showAcceptedLeaveOfAbsenceDaysAsWorkDays) => IsWorkFreeDay(day.StartDateTime(), showAcceptedLeaveOfAbsenceDaysAsWorkDays);
+
+    /// <summary>Neither a weekend nor a work-free day.</summary>
+    public bool IsWorkDay(DateTime day) => !IsWeekend(day) && !IsWorkFreeDay(day, true);
+
+    public bool IsWorkDay(Date day) => IsWorkDay(day.StartDateTime());
+
+    public bool IsWorkDay(DateOnly day) => IsWorkDay(day.ToDateTime(TimeOnly.MinValue));
+
+    /// <summary>Seconds from start to end, times of day in seconds; an end before the start lies in the next day. Null when either is missing.</summary>
+    public static int? GetDuration(int? start, int? end) =>
+        start == null || end == null ? null : end.Value >= start.Value ? end.Value - start.Value : end.Value + 86400 - start.Value;
+
+    public static int? GetDuration(TimeSpan? start, TimeSpan? end) => GetDuration((int?)start?.TotalSeconds, (int?)end?.TotalSeconds);
+
+    public static int? GetDuration(TimeSpanSeconds start, TimeSpanSeconds end) => GetDuration((int)start, (int)end);
 }

@@ -10,4 +10,4 @@ public record GroupDayWorkSummaryQuery(
     Func<Timeline, bool> TimelineFilter,
     GroupByUnit GroupBy,
     IReadOnlySet<DayOfWeek> DaysOfWeek,
-    TimeOnlyHoursInterval HoursOfDay);
+    TimeOnlyHoursInterval HoursOfDay = null);

@@ -68,7 +68,7 @@ public class OvertimeControllerService
     {
         var result = await GetOvertimeResultAsync(from, to, teamId, userIds, groupBy, daysOfWeek, today, cancellationToken);
 
-        if (groupBy == GroupByUnit.User && teamId.HasValue)
+        if (groupBy == GroupByUnit.Team && teamId.HasValue)
         {
             result = result with { GroupedDayWorkSummaries = result.GroupedDayWorkSummaries.Where(g => g.Key.GroupId == teamId.Value.ToString()).ToDictionary(g => g.Key, g => g.Value) };
         }

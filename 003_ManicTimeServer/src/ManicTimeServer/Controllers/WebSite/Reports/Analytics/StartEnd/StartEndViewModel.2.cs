@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Shared;
-using Oblatix.ManicTime.Server.Controllers.WebSite.Shared.DateRange;
 using Oblatix.ManicTime.Server.Reporting.ReportQueries.GroupWork;
 using Oblatix.ManicTime.Shared.Time;
 

@@ -6,7 +6,6 @@ using Oblatix.ManicTime.Server.Reporting.ReportQueries.GroupWork;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Settings;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.Extensions;
 using Oblatix.ManicTime.Shared.Helpers;
 using Oblatix.ManicTime.Shared.Reporting.ReportQueries;
 using Oblatix.ManicTime.Shared.Timelines;

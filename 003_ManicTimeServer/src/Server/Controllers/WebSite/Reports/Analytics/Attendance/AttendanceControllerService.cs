@@ -1,7 +1,6 @@
 using System.Runtime.CompilerServices;
 using System.Threading;
 using Autofac.Core;
-using Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Crunching;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Leave;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Leave.Models;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Shared;

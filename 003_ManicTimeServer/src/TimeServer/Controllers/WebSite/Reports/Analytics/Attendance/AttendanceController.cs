@@ -4,6 +4,7 @@ using Oblatix.ManicTime.Shared.DataExport;
 using Oblatix.ManicTime.Shared.DataExport.File;
 using Oblatix.ManicTime.Shared.Helpers;
 using Oblatix.ManicTime.Shared.Reporting;
+using Oblatix.ManicTime.Shared.Reporting.ReportQueries;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 
@@ -37,7 +38,7 @@ public class AttendanceController : Controller
     public async Task<object> Get(string from, string to, int? teamId, string[] userIds, int groupBy, string daysOfWeek, string hoursOfDay,
                                   string attendanceFilter, string today, CancellationToken cancellationToken)
     {
-        return await _attendanceControllerService.GetAttendanceAndLeaveAsync(from.ToDate(), to.ToDate(), teamId, userIds, (ReportQueries.GroupByUnit)groupBy,
+        return await _attendanceControllerService.GetAttendanceAndLeaveAsync(from.ToDate(), to.ToDate(), teamId, userIds, (GroupByUnit)groupBy,
                                                                               AnalyticsService.ParseDaysOfWeek(daysOfWeek), AnalyticsService.ParseHoursOfDays(hoursOfDay),
                                                                               attendanceFilter, today.ToDate(), _userAccessor.User.UserId, cancellationToken);
     }
@@ -47,7 +48,7 @@ public class AttendanceController : Controller
     public async Task<object> GetDetails(string from, string to, int? teamId, string[] userIds, int groupBy, string daysOfWeek, string hoursOfDay,
                                          string attendanceFilter, bool singleUserDetails, string today, CancellationToken cancellationToken)
     {
-        var result = await _attendanceControllerService.GetAttendanceAndLeaveDetailsAsync(from.ToDate(), to.ToDate(), teamId, userIds, (ReportQueries.GroupByUnit)groupBy,
+        var result = await _attendanceControllerService.GetAttendanceAndLeaveDetailsAsync(from.ToDate(), to.ToDate(), teamId, userIds, (GroupByUnit)groupBy,
                                                                                            AnalyticsService.ParseDaysOfWeek(daysOfWeek), AnalyticsService.ParseHoursOfDays(hoursOfDay),
                                                                                            attendanceFilter, singleUserDetails, today.ToDate(), false, _userAccessor.User.UserId, cancellationToken);
 
@@ -61,7 +62,7 @@ public class AttendanceController : Controller
         var exportTypeAsEnum = Enum.Parse<ExportType>(exportType, true);
 
         var data = _attendanceControllerService.GetExportTableWithOvertimeDetailsForUsersAsync(from.ToDate(), to.ToDate(), teamIds,
-                                                                                               userIds, (ReportQueries.GroupByUnit)groupBy,
+                                                                                               userIds, (GroupByUnit)groupBy,
                                                                                                AnalyticsService.ParseDaysOfWeek(daysOfWeek), AnalyticsService.ParseHoursOfDays(hoursOfDay),
                                                                                                attendanceFilter, today.ToDate(), _userAccessor.User.UserId, cancellationToken);
 

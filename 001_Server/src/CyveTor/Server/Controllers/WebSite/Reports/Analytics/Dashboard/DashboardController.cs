@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Personal.Dashboard;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Shared;
 using Oblatix.ManicTime.Server.LeaveOfAbsence;
-using Oblatix.ManicTime.Server.Localization;
 using Oblatix.ManicTime.Server.Reporting.ReportQueries;
 using Oblatix.ManicTime.Server.Reporting.ReportQueries.Work;
 using Oblatix.ManicTime.Server.Security;

@@ -1,5 +1,4 @@
 using System.Runtime.CompilerServices;
-using Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Applications;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Shared;
 using Oblatix.ManicTime.Server.LeaveOfAbsence;
 using Oblatix.ManicTime.Server.Reporting.ReportQueries.GroupWork;

@@ -1,4 +1,4 @@
-namespace Oblatix.ManicTime.Shared.Reporting.ActivityReport;
+namespace Oblatix.ManicTime.Shared.Reporting;
 
 /// <summary>What a report group is, by the schema of its timeline.</summary>
 public enum ReportGroupType : byte
@@ -7,5 +7,6 @@ public enum ReportGroupType : byte
     Application = 1,
     Document = 2,
     ComputerUsage = 3,
-    Tag = 4
+    Tag = 4,
+    Tags = Tag
 }

@@ -1,4 +1,4 @@
-namespace Oblatix.ManicTime.Shared.Reporting.ActivityReport;
+namespace Oblatix.ManicTime.Shared.Reporting;
 
 /// <summary>A list of groups of a timeline's report: a tag combination.</summary>
 public class ReportGroupList
@@ -7,6 +7,9 @@ public class ReportGroupList
 
     /// <summary>The keys of its groups, joined with ", ".</summary>
     public string Key { get; init; }
+
+    /// <summary>The names of its groups, joined with ", ".</summary>
+    public string Name { get; init; }
 
     public string Color { get; init; }
 

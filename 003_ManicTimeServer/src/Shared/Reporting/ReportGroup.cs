@@ -1,4 +1,4 @@
-namespace Oblatix.ManicTime.Shared.Reporting.ActivityReport;
+namespace Oblatix.ManicTime.Shared.Reporting;
 
 /// <summary>A group of a timeline's report: an application, a document, a tag...</summary>
 public class ReportGroup

@@ -1,0 +1,9 @@
+namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Alerts;
+
+public enum AlertType
+{
+    EarlyLeave,
+    LateArrive,
+    ExpectedDuration,
+    AbsentDays
+}

@@ -1,0 +1,28 @@
+using Oblatix.ManicTime.Shared.Intervals;
+using Oblatix.ManicTime.Shared.Time;
+
+namespace Oblatix.ManicTime.Server.Reporting.ReportQueries.Work;
+
+public static class WorkTimelineTimesExtensions
+{
+    /// <summary>The times of several devices as one: their intervals joined, the earliest first and the latest last activity.</summary>
+    public static WorkTimelineTimes JoinTimes(this WorkTimelineTimes[] times) =>
+        new(times.Min(t => t.FirstActivityStartDate),
+            times.Max(t => t.LastActivityEndDate),
+            times.SelectMany(t => t.ActiveTimes).JoinIntervals(),
+            times.All(t => t.TaggedTimes == null) ? null : times.SelectMany(t => t.TaggedTimes ?? Array.Empty<Interval<DateTimeSeconds>>()).JoinIntervals());
+
+    /// <summary>The intervals in order, those that overlap or touch joined into one.</summary>
+    public static Interval<DateTimeSeconds>[] JoinIntervals(this IEnumerable<Interval<DateTimeSeconds>> intervals)
+    {
+        var joined = new List<Interval<DateTimeSeconds>>();
+        foreach (var interval in intervals.OrderBy(i => i.Start))
+        {
+            if (joined.Count > 0 && interval.Start <= joined[^1].End)
+                joined[^1] = joined[^1] with { End = interval.End > joined[^1].End ? interval.End : joined[^1].End };
+            else
+                joined.Add(interval);
+        }
+        return joined.ToArray();
+    }
+}
