@@ -26,7 +26,12 @@ public class ServerStartup
     {
         services.AddHttpContextAccessor();
         services.AddControllersWithViews(options => options.Filters.Add<ErrorResponseFilter>())
-            .AddJsonOptions(options => options.JsonSerializerOptions.Converters.Add(new JsonStringEnumConverter(JsonNamingPolicy.CamelCase)));
+            .AddJsonOptions(options =>
+            {
+                options.JsonSerializerOptions.Converters.Add(new JsonStringEnumConverter(JsonNamingPolicy.CamelCase));
+                // the web UI's request models (e.g. ExportData) have public fields
+                options.JsonSerializerOptions.IncludeFields = true;
+            });
         NewtonsoftJsonResultExecutor.Register(services);
         services.AddAuthentication(ServerAuthenticationSchemes.Cookies)
             .AddCookie(ServerAuthenticationSchemes.Cookies, options =>

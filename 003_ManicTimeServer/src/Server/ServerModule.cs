@@ -9,6 +9,7 @@ using Oblatix.ManicTime.Server.Screenshots;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.TranslationServices;
 using Oblatix.ManicTime.Server.Web.ScopedTasks;
+using Oblatix.ManicTime.Shared.DataExport.File;
 using Oblatix.ManicTime.Shared.Http.HttpRequestSending;
 using Oblatix.ManicTime.Shared.Multitenancy;
 using Oblatix.ManicTime.Shared.Reporting.ActivityReport;
@@ -43,5 +44,6 @@ public class ServerModule : Module
         builder.RegisterType<ScreenshotUrlProvider>().As<IScreenshotUrlProvider>().SingleInstance();
         builder.RegisterType<HttpRequestSenderCache>().SingleInstance();
         builder.RegisterType<TimelineDatabase>().As<ITimelineDatabase>().SingleInstance();
+        builder.RegisterType<FileDataExportService>().SingleInstance();
     }
 }

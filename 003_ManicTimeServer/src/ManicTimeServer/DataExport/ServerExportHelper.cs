@@ -10,18 +10,18 @@ namespace Oblatix.ManicTime.Server.DataExport;
 
 public static class ServerExportHelper
 {
-    public static string GetTimeOfDayString(int? value, DisplayHourFormat format)
+    public static string GetTimeOfDayString(this int? value, DisplayHourFormat format)
     {
         if (value == null)
         {
             return string.Empty;
         }
 
-        TimeOnly timeOnly = TimeOnly.FromTimeSpan(TimeSpanSeconds.FromSeconds(value.Value));
+        TimeOnly timeOnly = TimeOnly.FromTimeSpan((TimeSpan)TimeSpanSeconds.FromSeconds(value.Value));
         return timeOnly.ToString(format == DisplayHourFormat.Format24 ? "R" : "hh:mm:ss tt", CultureInfo.InvariantCulture);
     }
 
-    public static string GetTimespanString(int? value, TimeSpanFormat format, string decimalSeparator)
+    public static string GetTimespanString(this int? value, TimeSpanFormat format, string decimalSeparator)
     {
         if (value == null)
         {

@@ -1,4 +1,4 @@
-namespace Oblatix.ManicTime.Shared.UserSettings.Dto.Common;
+namespace Oblatix.ManicTime.Shared.AppSettings;
 
 /// <summary>How durations are shown: 1:30 or 1.5.</summary>
 public enum TimeSpanFormat
