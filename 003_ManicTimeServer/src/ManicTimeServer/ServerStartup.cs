@@ -3,12 +3,15 @@ using System.Text.Json.Serialization;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc.Controllers;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.FileProviders;
 using Oblatix.ManicTime.Server.Authentication;
 using Oblatix.ManicTime.Server.Controllers.Api;
 using Oblatix.ManicTime.Server.Demo;
 using Oblatix.ManicTime.Server.ErrorStatusCodePage;
+using Oblatix.ManicTime.Server.Plugins;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.ServerVersioning;
 using Oblatix.ManicTime.Server.Users;
@@ -27,6 +30,7 @@ public class ServerStartup
         services.AddControllersWithViews(options => options.Filters.Add<ErrorResponseFilter>())
             .AddJsonOptions(options => options.JsonSerializerOptions.Converters.Add(new JsonStringEnumConverter(JsonNamingPolicy.CamelCase)));
         NewtonsoftJsonResultExecutor.Register(services);
+        services.Replace(ServiceDescriptor.Singleton<IControllerActivator, PluginControllerActivator>());
         services.AddAuthentication(ServerAuthenticationSchemes.Cookies)
             .AddCookie(ServerAuthenticationSchemes.Cookies, options =>
             {

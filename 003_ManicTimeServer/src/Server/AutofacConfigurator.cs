@@ -4,6 +4,8 @@ using Autofac.Features.ResolveAnything;
 using Microsoft.Extensions.Logging;
 using Oblatix.ManicTime.Server.Database;
 using Oblatix.ManicTime.Server.Hosting;
+using Oblatix.ManicTime.Server.Plugins.Scheduler;
+using Oblatix.ManicTime.Server.Plugins.TagCombinationsStore;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Setup.DatabaseConnectionHandling;
 using Oblatix.ManicTime.Server.Users;
@@ -13,6 +15,7 @@ using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Databases;
 using Oblatix.ManicTime.Shared.DocumentDb;
 using Oblatix.ManicTime.Shared.Logging;
+using Oblatix.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using Oblatix.ManicTime.Shared.StartupServices;
 
 namespace Oblatix.ManicTime.Server;
@@ -62,9 +65,13 @@ public class AutofacConfigurator
         var firstStartupServices = new[] { typeof(StorageConfigurationStartupService), typeof(ServerDatabaseInitializationService) };
         foreach (var type in firstStartupServices)
             builder.RegisterType(type).As<IStartupService>().AsSelf().SingleInstance();
+        // plug-ins last: the store joins their services before they are made, their schedulers start once they are
+        var lastStartupServices = new[] { typeof(TagCombinationPluginStoreRegistryStartupService), typeof(PluginManager), typeof(PluginSchedulersStartUpService) };
         builder.RegisterAssemblyTypes(assembly)
-            .Where(t => typeof(IStartupService).IsAssignableFrom(t) && !t.IsAbstract && !firstStartupServices.Contains(t))
+            .Where(t => typeof(IStartupService).IsAssignableFrom(t) && !t.IsAbstract && !firstStartupServices.Contains(t) && !lastStartupServices.Contains(t))
             .As<IStartupService>().AsSelf().SingleInstance();
+        foreach (var type in lastStartupServices)
+            builder.RegisterType(type).As<IStartupService>().AsSelf().SingleInstance();
 
         builder.RegisterSource(new AnyConcreteTypeNotAlreadyRegisteredSource(t => t.Assembly == assembly));
 

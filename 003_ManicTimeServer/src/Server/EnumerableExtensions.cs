@@ -6,5 +6,13 @@ namespace Oblatix.ManicTime.Server {
     public static bool IsNullOrEmpty<T>([NotNullWhen(false)] this IList<T>? collection) {
       return collection == null || collection.Count == 0;
     }
+
+    public static bool IsNullOrEmpty<T>([NotNullWhen(false)] this ICollection<T>? collection) {
+      return collection == null || collection.Count == 0;
+    }
+
+    public static bool IsNullOrEmpty([NotNullWhen(false)] this string? value) {
+      return string.IsNullOrEmpty(value);
+    }
   }
 }

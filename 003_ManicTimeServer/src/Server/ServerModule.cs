@@ -7,6 +7,7 @@ using Oblatix.ManicTime.Server.Mailing.Smtp;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.TranslationServices;
 using Oblatix.ManicTime.Server.Web.ScopedTasks;
+using Oblatix.ManicTime.Shared.Http.HttpRequestSending;
 using Oblatix.ManicTime.Shared.Multitenancy;
 using Oblatix.ManicTime.Shared.Reporting.ActivityReport;
 using Oblatix.ManicTime.Shared.Reporting.ActivityReport.ActivityReader;
@@ -34,5 +35,6 @@ public class ServerModule : Module
         builder.RegisterType<RequestUris>().As<IUris>().InstancePerLifetimeScope();
         builder.RegisterType<ActivityReportDatabase>().As<IActivityReportDatabase>().SingleInstance();
         builder.RegisterType<ActivityReader>().As<IActivityReader>().SingleInstance();
+        builder.RegisterType<HttpRequestSenderCache>().SingleInstance();
     }
 }

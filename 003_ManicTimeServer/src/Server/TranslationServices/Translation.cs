@@ -1,3 +1,5 @@
+using System.Collections.ObjectModel;
+
 namespace Oblatix.ManicTime.Server.TranslationServices;
 
 /// <summary>The texts of a language by key ("setup.initializingDb").</summary>
@@ -6,10 +8,10 @@ public class Translation
     public Translation(string language, IReadOnlyDictionary<string, string> mapper)
     {
         Language = language;
-        Mapper = mapper;
+        Mapper = new ReadOnlyDictionary<string, string>(mapper.ToDictionary(text => text.Key, text => text.Value));
     }
 
     public string Language { get; }
 
-    public IReadOnlyDictionary<string, string> Mapper { get; }
+    public ReadOnlyDictionary<string, string> Mapper { get; }
 }

@@ -3,4 +3,10 @@ namespace Oblatix.ManicTime.Shared.Helpers;
 public static class EnumerableHelper
 {
     public static IEnumerable<T[]> Batch<T>(IEnumerable<T> items, int batchSize) => items.Chunk(batchSize);
+
+    public static void Each<T>(this IEnumerable<T> items, Action<T> action)
+    {
+        foreach (var item in items)
+            action(item);
+    }
 }

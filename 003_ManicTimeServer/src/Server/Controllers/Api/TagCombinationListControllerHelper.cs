@@ -2,6 +2,7 @@ using System.Security.Cryptography;
 using System.Text;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
+using Oblatix.ManicTime.Server.Plugins.TagSources;
 using Oblatix.ManicTime.Server.Resources.V3;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.TagCombinationLists;
@@ -10,7 +11,7 @@ using Oblatix.ManicTime.Shared.AppSettings;
 namespace Oblatix.ManicTime.Server.Controllers.Api;
 
 /// <summary>
-/// The tag combinations desktop clients offer: the server's list, with an ETag; a client whose copy is current
+/// The tag combinations desktop clients offer: the server's list and the plug-ins' tag sources', with an ETag; a client whose copy is current
 /// gets 304 unless it asks for all. The list is posted only when its source is Service, by an administrator.
 /// </summary>
 public class TagCombinationListControllerHelper
@@ -18,9 +19,11 @@ public class TagCombinationListControllerHelper
     private readonly ServerTagCombinationList _serverTagCombinationList;
     private readonly GlobalAppSettings _appSettings;
     private readonly IAuthorizationTokenAccessor _authorizationTokenAccessor;
+    private readonly TagSourceService _tagSourceService;
 
-    public TagCombinationListControllerHelper(ServerTagCombinationList serverTagCombinationList, GlobalAppSettings appSettings, IAuthorizationTokenAccessor authorizationTokenAccessor)
+    public TagCombinationListControllerHelper(ServerTagCombinationList serverTagCombinationList, GlobalAppSettings appSettings, IAuthorizationTokenAccessor authorizationTokenAccessor, TagSourceService tagSourceService)
     {
+        _tagSourceService = tagSourceService;
         _serverTagCombinationList = serverTagCombinationList;
         _appSettings = appSettings;
         _authorizationTokenAccessor = authorizationTokenAccessor;
@@ -28,7 +31,9 @@ public class TagCombinationListControllerHelper
 
     public async Task<IActionResult> GetTagCombinationListAsync(bool? getAll, HttpContext httpContext, CancellationToken cancellationToken)
     {
-        var (tagCombinations, _) = await _serverTagCombinationList.GetAsync(cancellationToken).ConfigureAwait(false);
+        var (serverTagCombinations, _) = await _serverTagCombinationList.GetAsync(cancellationToken).ConfigureAwait(false);
+        var pluginTagCombinations = await _tagSourceService.GetTagCombinationsAsync(cancellationToken).Select(c => string.Join(", ", c.Tags)).ToArrayAsync(cancellationToken).ConfigureAwait(false);
+        var tagCombinations = serverTagCombinations.Concat(pluginTagCombinations).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
         var etag = "\"" + Convert.ToBase64String(SHA256.HashData(Encoding.UTF8.GetBytes(string.Join("\n", tagCombinations)))) + "\"";
         httpContext.Response.Headers.ETag = etag;
         if (getAll != true && httpContext.Request.Headers.IfNoneMatch == etag)

@@ -19,6 +19,7 @@ using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.ConsoleWriting;
 using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.Logging.LogEntries;
+using Oblatix.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Screenshots;
 using Oblatix.ManicTime.Shared.StartupServices;
@@ -117,7 +118,8 @@ namespace Server.Shell
                 _serviceProvider = AutofacConfiguratorFactory.Create(_appSettings, startupArguments).Configure();
                 _webHost = _serviceProvider.GetRequiredService<IWebHost>();
 
-                _webHost.Initialize<TStartup>(additionalControllerAssemblies, configurationFiles);
+                var pluginAssemblies = _serviceProvider.GetRequiredService<PluginManager>().Assemblies;
+                _webHost.Initialize<TStartup>(additionalControllerAssemblies.Concat(pluginAssemblies).ToArray(), configurationFiles);
 
                 if (start && _webHost.Start())
                 {

@@ -31,7 +31,7 @@ public class JiraAuthentication
     {
         try
         {
-            HttpContent content = new StringContent(new GetTokenFromCodeRequest(code).ToJson(), Encoding.UTF8, "application/json");
+            HttpContent content = new StringContent(new GetTokenFromCodeRequest(code, _globalAppSettings.GetSnapshot().GetJiraApp()).ToJson(), Encoding.UTF8, "application/json");
             string response = await SendAsync(HttpMethod.Post, "oauth/token", content).ConfigureAwait(false);
             JiraCredentialsDto credentialsDto = JsonConvert.DeserializeObject<JiraCredentialsDto>(response, JsonSettings.Default);
 
@@ -55,7 +55,7 @@ public class JiraAuthentication
     {
         try
         {
-            HttpContent content = new StringContent(new GetTokenFromRefreshTokenRequest(refreshToken).ToJson(), Encoding.UTF8, "application/json");
+            HttpContent content = new StringContent(new GetTokenFromRefreshTokenRequest(refreshToken, _globalAppSettings.GetSnapshot().GetJiraApp()).ToJson(), Encoding.UTF8, "application/json");
             string response = await SendAsync(HttpMethod.Post, "oauth/token", content).ConfigureAwait(false);
             JiraCredentialsDto credentialsDto = JsonConvert.DeserializeObject<JiraCredentialsDto>(response, JsonSettings.Default);
 
@@ -99,7 +99,7 @@ public class JiraAuthentication
 
     private async Task<string> SendRequestForIdAsync(string accessToken, string url)
     {
-        HttpRequestMessage requestMessage = new(HttpMethod.Get, "https://api.atlassian.com" + url);
+        HttpRequestMessage requestMessage = new(HttpMethod.Get, _globalAppSettings.GetSnapshot().GetJiraApp().ApiUrl + url);
         requestMessage.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
 
         HttpResponseMessage response;
@@ -119,7 +119,7 @@ public class JiraAuthentication
 
     private async Task<string> SendAsync(HttpMethod method, string url, HttpContent? content = null)
     {
-        HttpRequestMessage requestMessage = new(method, "https://auth.atlassian.com/" + url);
+        HttpRequestMessage requestMessage = new(method, _globalAppSettings.GetSnapshot().GetJiraApp().AuthUrl + url);
         if (content != null)
         {
             requestMessage.Content = content;

@@ -1,0 +1,3 @@
+namespace Oblatix.ManicTime.Server.Plugins.Connections.Forms;
+
+public record ConnectionOption(string Text, object Value);

@@ -1,0 +1,8 @@
+namespace Oblatix.ManicTime.Server.Plugins.Connections;
+
+public enum MessageType
+{
+    Normal,
+    Success,
+    Error
+}
