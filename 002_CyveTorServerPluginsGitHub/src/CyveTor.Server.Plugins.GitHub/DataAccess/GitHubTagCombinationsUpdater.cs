@@ -96,7 +96,7 @@ public class GitHubTagCombinationsUpdater
         await foreach (var issue in GetNewIssuesAsync(_dataProvider.GetIssueForSelectedRepositoriesForAllForLastHourAsync, default))
         {
             tagCombinationsByIssueId[issue.Id] = new(CreateTagListFromIssue(issue).ToList(),
-                customData: new GithubTagCombinationCustomData(issue.Id,
+                null, new GithubTagCombinationCustomData(issue.Id,
                         issue.Assignees.Select(x => x.Id).ToArray())
                     .ToJson());
             anyNewData = true;
@@ -192,7 +192,7 @@ public class GitHubTagCombinationsUpdater
 
         var storedTagCombinations =
             tagCombinations.Select(x => new StoredTagCombination(CreateTagListFromIssue(x).ToList(),
-                    customData: new GithubTagCombinationCustomData(x.Id,
+                    null, new GithubTagCombinationCustomData(x.Id,
                             x.Assignees.Select(i => i.Id).ToArray())
                         .ToJson()))
                 .ToArray();

@@ -1,21 +1,20 @@
 using System.Runtime.CompilerServices;
 using System.Web;
-using Oblatix.CyveTor.Server;
-using Oblatix.CyveTor.Server.AppSettings;
-using Oblatix.CyveTor.Server.Plugins.Connections;
-using Oblatix.CyveTor.Server.Plugins.Connections.Forms;
-using Oblatix.CyveTor.Server.Security;
-using Oblatix.CyveTor.Server.TranslationServices;
-using Oblatix.CyveTor.Server.Web;
-using Oblatix.CyveTor.Shared.AppSettings;
-using Oblatix.CyveTor.Shared.Multitenancy;
-using Oblatix.CyveTor.Shared.Users;
+using Oblatix.ManicTime.Server;
+using Oblatix.ManicTime.Server.AppSettings;
+using Oblatix.ManicTime.Server.Plugins.Connections;
+using Oblatix.ManicTime.Server.Plugins.Connections.Forms;
+using Oblatix.ManicTime.Server.Security;
+using Oblatix.ManicTime.Server.TranslationServices;
+using Oblatix.ManicTime.Server.Web;
+using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.Multitenancy;
+using Oblatix.ManicTime.Shared.Users;
 using CyveTor.Server.Plugins.GitHub.Authentication;
 using CyveTor.Server.Plugins.GitHub.DataAccess;
 using CyveTor.Server.Plugins.GitHub.DataAccess.Models;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
-using Microsoft.IdentityModel.Tokens;
 
 namespace CyveTor.Server.Plugins.GitHub.Settings;
 
@@ -274,7 +273,7 @@ public class SettingsService
 
         return new ConnectionAction(
             "remove all",
-            type: ConnectionActionType.Remove);
+            null, ConnectionActionType.Remove);
     }
 
     public async Task<object> GetSettingsFormAsync(CancellationToken cancellationToken)
@@ -444,7 +443,7 @@ public class SettingsService
             await _tagCombinationsCache.DeleteFromCacheAndDatabaseAsync(_userAccessor.User.UserId).ConfigureAwait(false);
         }
         
-        return new ConnectionAction("disconnected", type: ConnectionActionType.Remove);
+        return new ConnectionAction("disconnected", null, ConnectionActionType.Remove);
     }
 
     private async Task SaveConfigurationSync(Configuration configuration)

@@ -1,0 +1,3 @@
+namespace CyveTor.Server.Plugins.GitHub.DataAccess.Models;
+
+public record Repository(int Id, string Name, string FullName);
