@@ -3,15 +3,11 @@ using System.Net;
 
 namespace Oblatix.ManicTime.Shared.Http.HttpRequestSending;
 
-/// <summary>The clients of outgoing HTTP requests, one for each credentials (null: none), kept for the program's life.</summary>
+/// <summary>Senders of outgoing requests, sharing one connection handler per set of credentials (none: null).</summary>
 public class HttpRequestSenderCache
 {
-    private static readonly object NoCredentials = new();
+    private readonly ConcurrentDictionary<object, HttpMessageHandler> _handlers = new();
 
-    private readonly ConcurrentDictionary<object, HttpClient> _senders = new();
-
-    public HttpClient Get(ICredentials credentials)
-    {
-        return _senders.GetOrAdd(credentials ?? NoCredentials, _ => new HttpClient(new HttpClientHandler { Credentials = credentials }));
-    }
+    public IHttpRequestSender Get(ICredentials credentials) =>
+        new HttpRequestSender(_handlers.GetOrAdd(credentials ?? (object)this, _ => new SocketsHttpHandler { Credentials = credentials }));
 }
