@@ -1,4 +1,5 @@
 using Oblatix.ManicTime.Shared.TranslationServices;
+using System.Collections.ObjectModel;
 
 namespace Oblatix.ManicTime.Server.TranslationServices;
 
@@ -8,12 +9,12 @@ public class Translation : ITranslation
     public Translation(string language, IReadOnlyDictionary<string, string> mapper)
     {
         Language = language;
-        Mapper = mapper;
+        Mapper = new ReadOnlyDictionary<string, string>(mapper.ToDictionary(text => text.Key, text => text.Value));
     }
 
     public string Language { get; }
 
-    public IReadOnlyDictionary<string, string> Mapper { get; }
+    public ReadOnlyDictionary<string, string> Mapper { get; }
 
     public string Translate(string key) => Mapper.GetValueOrDefault(key) ?? key;
 }
