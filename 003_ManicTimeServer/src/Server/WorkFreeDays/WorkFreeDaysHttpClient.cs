@@ -28,7 +28,7 @@ public class WorkFreeDaysHttpClient
     private async Task<T> GetAsync<T>(string path, CancellationToken cancellationToken)
     {
         var serviceUrl = _appSettings.GetSnapshot().Get<string>("workFreeDays.serviceUrl") ?? throw new InvalidOperationException("No public-holiday service: workFreeDays.serviceUrl is not set.");
-        using var response = await _httpRequestSenderCache.Get(credentials: null).GetAsync(serviceUrl.TrimEnd('/') + "/" + path, cancellationToken).ConfigureAwait(false);
+        using var response = await _httpRequestSenderCache.Get(credentials: null).SendAsync(new HttpRequestMessage(HttpMethod.Get, serviceUrl.TrimEnd('/') + "/" + path), cancellationToken).ConfigureAwait(false);
         response.EnsureSuccessStatusCode();
         return JsonConvert.DeserializeObject<T>(await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false));
     }

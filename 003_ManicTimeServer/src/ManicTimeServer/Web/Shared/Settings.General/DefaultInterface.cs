@@ -3,6 +3,7 @@ using Oblatix.ManicTime.Server.ClientSettings;
 using Oblatix.ManicTime.Server.Settings;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.DataExport;
+using Oblatix.ManicTime.Shared.DayStartShifting;
 using Oblatix.ManicTime.Shared.Display;
 using Oblatix.ManicTime.Shared.Multitenancy;
 using Oblatix.ManicTime.Shared.Screenshots.Settings;
