@@ -134,4 +134,32 @@ public class PersonalTests
         (await server.Client.PostAsync($"ui-api/calendar/addOrRemovePinnedItem?itemId={ids[1]}", null)).EnsureSuccessStatusCode();
         Assert.Equal(new[] { "Admin", "Bea" }, await UsersAsync());
     }
+
+    [Fact]
+    public async Task TheAddTagDialogOffersTheApprovedTagsUsedLatelyThroughTheUiRequestEndpoint()
+    {
+        using var server = await ClientApi.StartSignedInAsync();
+        var tags = (string)(await server.SendAsync(3, HttpMethod.Post, "api/timelines", new { name = "Tags", schema = new { name = "ManicTime/Tags" } })).Body["timelineKey"];
+        object Activity(int groupListId, string day, string notes = null) =>
+            new { entityType = "activity", values = new { groupListId, notes, timeInterval = new { start = day + "T09:00:00+01:00", end = day + "T10:00:00+01:00" } } };
+        await server.SendAsync(3, HttpMethod.Post, $"api/timelines/{tags}/changes", new
+        {
+            lastChangeId = (string)null,
+            changes = new[]
+            {
+                new { entityType = "group", values = new { name = "Acme" } }, new { entityType = "groupList", values = new { groupIds = new[] { 1 } } },
+                Activity(2, "2026-12-07", "home page"), Activity(2, "2026-12-08", "home page"),
+                new { entityType = "group", values = new { name = "Internal" } }, new { entityType = "groupList", values = new { groupIds = new[] { 5 } } }, Activity(6, "2026-12-09")
+            }
+        });
+        async Task<JToken[]> OfferedAsync() => JObject.Parse(await (await server.PostJsonAsync("ui-api/uiRequest/GetTagsRequest", new { })).Content.ReadAsStringAsync())["tags"].ToArray();
+
+        Assert.Equal(new[] { "Internal", "Acme" }, (await OfferedAsync()).Select(t => (string)t["tagCombination"]));
+        (await server.PostJsonAsync("ui-api/tags/edit", new { sourceType = "manual", manualTags = new[] { "acme" } })).EnsureSuccessStatusCode();
+        var acme = Assert.Single(await OfferedAsync());
+        Assert.Equal(("home page", 2), ((string)acme["notes"], (int)acme["useCount"]));
+        Assert.Equal(HttpStatusCode.NotFound, (await server.PostJsonAsync("ui-api/uiRequest/GetPersonalTagsRequest", new { })).StatusCode);
+        using var anonymous = new HttpClient { BaseAddress = server.Client.BaseAddress };
+        Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.PostAsync("ui-api/uiRequest/GetTagsRequest", new StringContent("{}", System.Text.Encoding.UTF8, "application/json"))).StatusCode);
+    }
 }

@@ -11,6 +11,7 @@ using Oblatix.ManicTime.Server.TranslationServices;
 using Oblatix.ManicTime.Server.Web.ScopedTasks;
 using Oblatix.ManicTime.Shared.DataExport.File;
 using Oblatix.ManicTime.Shared.Http.HttpRequestSending;
+using Oblatix.ManicTime.Shared.Mediator;
 using Oblatix.ManicTime.Shared.Multitenancy;
 using Oblatix.ManicTime.Shared.Reporting.ActivityReport;
 using Oblatix.ManicTime.Shared.Reporting.ActivityReport.ActivityReader;
@@ -44,6 +45,7 @@ public class ServerModule : Module
         builder.RegisterType<ScreenshotUrlProvider>().As<IScreenshotUrlProvider>().SingleInstance();
         builder.RegisterType<HttpRequestSenderCache>().SingleInstance();
         builder.RegisterType<TimelineDatabase>().As<ITimelineDatabase>().SingleInstance();
+        builder.RegisterAssemblyTypes(ThisAssembly).AsClosedTypesOf(typeof(IRequestHandler<,>));
         builder.RegisterType<FileDataExportService>().SingleInstance();
     }
 }

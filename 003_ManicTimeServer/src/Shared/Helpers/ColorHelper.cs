@@ -5,5 +5,5 @@ namespace Oblatix.ManicTime.Shared.Helpers;
 public static class ColorHelper
 {
     /// <summary>The colour as "rrggbb".</summary>
-    public static string ToRgbString(Color color) => $"{color.R:x2}{color.G:x2}{color.B:x2}";
+    public static string ToRgbString(this Color color) => $"{color.R:x2}{color.G:x2}{color.B:x2}";
 }

@@ -5,8 +5,14 @@ namespace Oblatix.ManicTime.Shared.Tags;
 /// <summary>Tag combinations are tags joined with ", "; a tag is the same tag whatever its casing.</summary>
 public static class TagUtil
 {
-    public static string[] GetAllSingleTagsInSingleCasingFromTagCombination(string tagCombination) =>
+    public static string[] GetAllSingleTagsInSingleCasingFromTagCombination(this string tagCombination) =>
         (tagCombination ?? "").Split(',').Select(t => t.Trim()).Where(t => t.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
+
+    /// <summary>The tag combination of the tags: the tags joined with ", ".</summary>
+    public static string GetDisplayKey(this IEnumerable<string> tags) => string.Join(", ", tags);
+
+    /// <summary>The tag combination a name (tags as typed) stands for: its tags trimmed, each once.</summary>
+    public static string GetTagCombinationDisplayKeyFromName(this string name) => name.GetAllSingleTagsInSingleCasingFromTagCombination().GetDisplayKey();
 
     public static string[] GetDisplayNameWithoutLabels(IEnumerable<string> tags) => tags.Where(t => !TagLabels.All.Contains(t, StringComparer.OrdinalIgnoreCase)).ToArray();
 
