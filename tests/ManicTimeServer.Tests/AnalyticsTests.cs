@@ -2,8 +2,10 @@ using System.Text;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Oblatix.ManicTime.Server;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Security.ServerRoles;
+using Oblatix.ManicTime.Server.Settings;
 using Oblatix.ManicTime.Shared.Users;
 
 namespace ManicTimeServer.Tests;
@@ -88,5 +90,141 @@ public class AnalyticsTests
         Assert.Equal(1, (int)dashboard["noOfWorkDaysNotWorked"]);
         Assert.Equal(1, (int)dashboard["noOfLateArrivalDays"]);
         Assert.Equal("Bea Boss", (string)dashboard["mostOnTheJob"]["name"]);
+    }
+
+    [Fact]
+    public async Task EachAlertListsTheDaysThatBrokeItsRule()
+    {
+        using var team = await StartAsync();
+        async Task<string> AlertsAsync(string type) => string.Join(" ", (await team.GetAsync($"ui-api/analytics/alerts?{Range}&alertType={type}"))["groups"]
+            .SelectMany(g => g["alerts"].Select(a => $"{g["name"]} {(DateTime)a["date"]:yyyy-MM-dd} {a["startTime"]}{a["endTime"]}{a["duration"]}")));
+
+        Assert.Equal("Bea Boss 2026-12-08 36000", await AlertsAsync("LateArrive"));
+        Assert.Equal("Bea Boss 2026-12-08 54000", await AlertsAsync("EarlyLeave"));
+        Assert.Equal("Bea Boss 2026-12-09 ", await AlertsAsync("AbsentDays"));
+        Assert.Equal("Bea Boss 2026-12-08 18000", await AlertsAsync("ExpectedDuration"));
+    }
+
+    [Fact]
+    public async Task AttendanceCountsTheWorkdaysWorkedAndExportsEachDaysStatus()
+    {
+        using var team = await StartAsync();
+
+        var attendance = await team.GetAsync($"ui-api/analytics/attendance?{Range}&groupBy=2&today=2026-12-10");
+        Assert.Equal(new[] { "Bea Boss 2/1", "Ed Worker 1/2" },
+            attendance["items"].Select(i => $"{i["groupName"]} {i["activeWorkdayCount"]}/{i["absentWorkdayCount"]}"));
+        var details = await team.GetAsync($"ui-api/analytics/attendance/getDetails?{Range}&groupBy=2&today=2026-12-10&userIds=1&singleUserDetails=true");
+        Assert.Equal(new[] { "active", "active", "absent" }, details["items"].Select(d => (string)d["users"].Single()["attendanceStatus"]));
+
+        var export = await team.SendAsync(Bea, HttpMethod.Post, $"ui-api/analytics/attendance/exportDetailsForUsers?{Range}&groupBy=2&today=2026-12-10&exportType=csv");
+        var lines = (await export.Content.ReadAsStringAsync()).TrimStart('\uFEFF').Split("\r\n");
+        Assert.Equal("Name,Date,Status", lines[0]);
+        Assert.Equal("Ed Worker,2026-12-08,Absent", lines[5]);
+    }
+
+    [Fact]
+    public async Task StartAndEndTimesAreAveragedPerUserAndDay()
+    {
+        using var team = await StartAsync();
+
+        var startEnd = await team.GetAsync($"ui-api/analytics/startEnd?{Range}&groupBy=2");
+        Assert.Equal(new[] { "Bea Boss 32400-56700 1/1", "Ed Worker 32400-61200 0/0" },
+            startEnd["items"].Select(i => $"{i["groupName"]} {i["averageStartTime"]}-{i["averageEndTime"]} {i["daysLateForWork"]}/{i["daysEarlyLeave"]}"));
+        var details = await team.GetAsync($"ui-api/analytics/startEnd/details?{Range}&groupBy=2&userIds=1");
+        Assert.Equal(new[] { "28800-59400", "36000-54000", "-" }, details["items"].Select(d => $"{d["startTime"]}-{d["endTime"]}"));
+
+        var export = await team.SendAsync(Bea, HttpMethod.Post, $"ui-api/analytics/startEnd/exportDetailsForUsers?{Range}&groupBy=2&exportType=csv");
+        Assert.Contains("Bea Boss,2026-12-07,08:00:00,16:30:00,08:00,00:30,08:30", await export.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task TotalHoursSumTheWorkTimeOfEachGroup()
+    {
+        using var team = await StartAsync();
+
+        Assert.Equal(new[] { "Bea Boss 46800", "Ed Worker 28800" },
+            (await team.GetAsync($"ui-api/analytics/totalHours?{Range}&groupBy=2")).Select(i => $"{i["groupName"]} {i["totalWorkTime"]}"));
+        Assert.Equal(new[] { "Bea Boss 46800" },
+            (await team.GetAsync($"ui-api/analytics/totalHours?{Range}&groupBy=2&daysOfWeek=1,2&userIds=1")).Select(i => $"{i["groupName"]} {i["totalWorkTime"]}"));
+        Assert.Equal(new int?[] { 28800, 18000, null },
+            (await team.GetAsync($"ui-api/analytics/totalHours/details?{Range}&groupBy=2&userIds=1")).Select(d => (int?)d["totalWorkTime"]));
+
+        // counting computer usage alone, a day's work time runs from its first start to its last end, breaks included
+        using (var updater = await team.Server.AppSettings.GetUpdaterForGlobalScopeAsync())
+        {
+            updater.SetWorkTimeActiveTime(new ServerActiveTimeSettings { Source = ActiveTimeSource.ComputerUsage });
+            await updater.CommitAsync();
+        }
+        Assert.Equal(30600, (int)(await team.GetAsync($"ui-api/analytics/totalHours/details?{Range}&groupBy=2&userIds=1"))[0]["totalWorkTime"]);
+    }
+
+    [Fact]
+    public async Task OvertimeLeavesOutTodayWhoseWorkIsNotDone()
+    {
+        using var team = await StartAsync();
+
+        var overtime = await team.GetAsync($"ui-api/analytics/overtime?{Range}&groupBy=2&today=2026-12-10");
+        Assert.Equal(new[] { "Bea Boss -39600", "Ed Worker 0" }, overtime["items"].Select(i => $"{i["groupName"]} {i["overtime"]}"));
+        // on Tuesday only Monday is done
+        var monday = await team.GetAsync($"ui-api/analytics/overtime?{Range}&groupBy=2&today=2026-12-08");
+        Assert.Equal(0, (int)monday["overtime"]);
+        var details = await team.GetAsync($"ui-api/analytics/overtime/details?{Range}&groupBy=2&today=2026-12-10&userIds=1");
+        Assert.Equal(new[] { 0, -10800, -28800 }, details["Bea Boss"].Select(d => (int)d["overtime"]));
+
+        var export = await team.SendAsync(Bea, HttpMethod.Post, $"ui-api/analytics/overtime/exportDetailsForUsers?{Range}&groupBy=2&today=2026-12-10&exportType=csv");
+        Assert.Contains("Bea Boss,2026-12-08,10:00:00,15:00:00,05:00", await export.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task UsageCountsActiveAndAwayTimeAndInterruptionsPerDevice()
+    {
+        using var team = await StartAsync();
+
+        var usage = (await team.GetAsync($"ui-api/analytics/usage?{Range}&groupBy=3"))[""];
+        Assert.Equal(new[] { "1;pc-bea 46800/1800/1", "2;pc-ed 28800/0/0" },
+            usage["usageGridData"]["items"].Select(i => $"{i["groupId"]} {i["totalActiveTime"]}/{i["totalAwayTime"]}/{i["totalInterruptions"]}"));
+        // 8:00-9:00 was active on one of the three days with activity
+        Assert.Equal(1200, (int)usage["usageChartData"]["activeTimes"][8]);
+        var details = await team.GetAsync($"ui-api/analytics/usage/details?{Range}&groupBy=3");
+        Assert.Equal(new int?[] { 28800, 18000, null }, details["Bea Boss - PC-BEA"]["usageDetailsGridData"]["items"].Select(d => (int?)d["active"]));
+
+        var export = await team.SendAsync(Bea, HttpMethod.Post, $"ui-api/analytics/usage/exportDetailsForUsers?{Range}&groupBy=2&exportType=csv");
+        Assert.Contains("Bea Boss,2026-12-07,08:00,1,00:30,6%", await export.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task ServerFoldersHoldGroupsUnderTheirNames()
+    {
+        using var team = await StartAsync();
+        var post = (string path) => team.SendAsync(Bea, HttpMethod.Post, "ui-api/analytics/serverFolders/" + path);
+
+        await post("setServerFolder?folderName=Productive&type=1&displayKey=code.exe&name=Code");
+        await post("setServerFolder?folderName=Games&type=1&displayKey=solitaire.exe&name=Solitaire");
+        Assert.Equal(new[] { "Productive", "Neutral" }, (await team.GetAsync("ui-api/analytics/serverFolders/getDefaults")).Select(c => (string)c["name"]));
+        await post("updateServerFolder?displayKey=Games&newName=Fun");
+        Assert.Equal("Fun", (string)(await team.GetAsync("ui-api/analytics/serverFolders/getSingle?displayKey=fun"))["name"]);
+        await post("deleteServerFolder?displayKey=Fun");
+        Assert.Equal(new[] { "Productive" }, (await team.GetAsync("ui-api/analytics/serverFolders/getAll")).Select(c => (string)c["name"]));
+    }
+
+    [Fact]
+    public async Task TheTagPickerAndTitlesReadTheTagsOfAllTimelines()
+    {
+        using var team = await StartAsync();
+        (await team.SendAsync(Bea, HttpMethod.Post, "api/timelines", new { timelineKey = "tags-bea", name = "Tags", schema = new { name = "ManicTime/Tags" } }, "pc-bea")).EnsureSuccessStatusCode();
+        (await team.SendAsync(Bea, HttpMethod.Post, "api/timelines/tags-bea/changes", new
+        {
+            lastChangeId = (string)null,
+            changes = new object[]
+            {
+                new { entityType = "group", values = new { name = "ProjectA" } }, new { entityType = "group", values = new { name = "Design" } },
+                new { entityType = "group", values = new { name = "Build" } },
+                new { entityType = "groupList", values = new { groupIds = new[] { 1, 2 } } }, new { entityType = "groupList", values = new { groupIds = new[] { 1, 3 } } }
+            }
+        }, "pc-bea")).EnsureSuccessStatusCode();
+
+        Assert.Equal(new[] { "Build", "Design" },
+            (await team.GetAsync("ui-api/analytics/tagPicker/get?startTags=ProjectA&sortAscending=true"))["tags"].Select(t => (string)t["name"]));
+        Assert.Equal("ProjectA,Design", (string)(await team.GetAsync("ui-api/analytics/usageSingle/getTitle?type=4&groupKeys=ProjectA,Design"))["title"]);
     }
 }
