@@ -172,7 +172,7 @@ public class AnalyticsTests
         Assert.Equal(new[] { 0, -10800, -28800 }, details["Bea Boss"].Select(d => (int)d["overtime"]));
 
         var export = await team.SendAsync(Bea, HttpMethod.Post, $"ui-api/analytics/overtime/exportDetailsForUsers?{Range}&groupBy=2&today=2026-12-10&exportType=csv");
-        Assert.Contains("Bea Boss,2026-12-08,10:00:00,15:00:00,05:00", await export.Content.ReadAsStringAsync());
+        Assert.Contains("Bea Boss,2026-12-08,10:00:00,15:00:00,05:00,-03:00", await export.Content.ReadAsStringAsync());
     }
 
     [Fact]

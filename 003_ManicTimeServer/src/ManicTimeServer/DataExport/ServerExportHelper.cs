@@ -33,7 +33,7 @@ public static class ServerExportHelper
             return TimeSpan.FromSeconds(value.Value).TotalHours.ToString("F", CultureInfo.InvariantCulture).Replace(".", decimalSeparator) + "h";
         }
 
-        return TimeSpan.FromSeconds(value.Value).ToString(@"hh\:mm");
+        return (value.Value < 0 ? "-" : "") + TimeSpan.FromSeconds(value.Value).ToString(@"hh\:mm");
     }
 
     public static string GetDateString(DateTime? value, ExportDateTimeFormat format, string? displayFormat = null)
