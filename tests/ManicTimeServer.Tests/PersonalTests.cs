@@ -162,4 +162,21 @@ public class PersonalTests
         using var anonymous = new HttpClient { BaseAddress = server.Client.BaseAddress };
         Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.PostAsync("ui-api/uiRequest/GetTagsRequest", new StringContent("{}", System.Text.Encoding.UTF8, "application/json"))).StatusCode);
     }
+
+    [Fact]
+    public async Task ThePersonalDashboardSumsTheWeekAndRatesEachDayOfWork()
+    {
+        using var server = await ClientApi.StartSignedInAsync();
+        await server.SendAsync(3, HttpMethod.Post, "api/timelines", new { timelineKey = "usage", name = "Computer usage", schema = new { name = "ManicTime/ComputerUsage" } });
+        object Active(string day, string from, string to) => new { entityType = "activity", values = new { isActive = true, timeInterval = new { start = $"{day}T{from}:00+01:00", end = $"{day}T{to}:00+01:00" } } };
+        await server.SendAsync(3, HttpMethod.Post, "api/timelines/usage/changes", new { lastChangeId = (string)null, changes = new[] { Active("2026-12-07", "08:00", "17:00"), Active("2026-12-08", "09:00", "14:00"), Active("2026-12-10", "09:15", "11:00") } });
+
+        var dashboard = JObject.Parse(await (await server.PostJsonAsync("ui-api/uiRequest/GetPersonalDashboardRequest", new { date = "2026-12-10" })).Content.ReadAsStringAsync());
+
+        Assert.Equal(("2026-12-07", 56700, -58500), ((string)dashboard["headerData"]["from"], (int)dashboard["headerData"]["workTime"]["seconds"], (int)dashboard["headerData"]["overtime"]["seconds"]));
+        Assert.Equal(9 * 3600 + 15 * 60, (int)dashboard["progressData"]["startTime"]["seconds"]);
+        var history = dashboard["workHistoryData"]["days"].ToDictionary(d => (string)d["date"], d => (string)d["workHistoryType"]);
+        Assert.Equal(("notInsideFirstActiveTime", "expectedWorktimeAchieved", "expectedWorktimeNotAchieved", "unknown", "noStatus"),
+            (history["2026-12-04"], history["2026-12-07"], history["2026-12-08"], history["2026-12-09"], history["2026-12-11"]));
+    }
 }

@@ -1,4 +1,5 @@
 using System;
+using Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.General.Models;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Personal.Dashboard;
 using Oblatix.ManicTime.Shared.Time;
 

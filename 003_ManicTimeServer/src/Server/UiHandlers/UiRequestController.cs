@@ -37,10 +37,19 @@ public class UiRequestController : Controller
         if (requestType.Access == UiRequestAccess.SignedInUser && !_userAccessor.HasValue)
             return Unauthorized();
 
+        object uiRequest;
+        try
+        {
+            uiRequest = request.Deserialize(requestType.Request, _jsonSerializerOptions);
+        }
+        catch (JsonException e)
+        {
+            return BadRequest(e.Message);
+        }
+
         var handlerType = typeof(IRequestHandler<,>).MakeGenericType(requestType.Request, requestType.Response);
         var handler = HttpContext.RequestServices.GetService(handlerType);
-        var response = (Task)handlerType.GetMethod(nameof(IRequestHandler<IRequest<object>, object>.Handle))!
-            .Invoke(handler, new[] { request.Deserialize(requestType.Request, _jsonSerializerOptions), cancellationToken })!;
+        var response = (Task)handlerType.GetMethod(nameof(IRequestHandler<IRequest<object>, object>.Handle))!.Invoke(handler, new[] { uiRequest, cancellationToken })!;
         await response.ConfigureAwait(false);
         return new ObjectResult(response.GetType().GetProperty(nameof(Task<object>.Result))!.GetValue(response));
     }

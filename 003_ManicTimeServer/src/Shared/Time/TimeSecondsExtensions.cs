@@ -13,6 +13,9 @@ public static class TimeSecondsExtensions
         return durations.Length == 0 ? null : new TimeSpanSeconds(durations.Sum(d => d.Value.Seconds));
     }
 
+    public static TimeSpanSeconds Average<T>(this IEnumerable<T> items, Func<T, TimeSpanSeconds> getDuration) =>
+        (TimeSpanSeconds)items.Average(i => (double)getDuration(i).Seconds);
+
     /// <summary>The average of the durations there are; null when there is none.</summary>
     public static TimeSpanSeconds? Average<T>(this IEnumerable<T> items, Func<T, TimeSpanSeconds?> getDuration)
     {

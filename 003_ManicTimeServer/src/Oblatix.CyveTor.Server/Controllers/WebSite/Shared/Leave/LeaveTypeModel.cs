@@ -20,4 +20,8 @@ leaveType.SpecialType?.ToString(),
 leaveType.SpecialType == null);
 }
 
+/// <summary>The type under its stored name.</summary>
+[return: NotNullIfNotNull("leaveType")]
+public static LeaveTypeModel? Create(LeaveType? leaveType) => leaveType == null ? null : new LeaveTypeModel(leaveType.Id, leaveType.Name, leaveType.Color, leaveType.SpecialType?.ToString(), leaveType.SpecialType == null);
+
 }

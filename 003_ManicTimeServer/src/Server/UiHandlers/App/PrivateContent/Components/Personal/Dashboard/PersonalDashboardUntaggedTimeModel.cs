@@ -1,4 +1,5 @@
 using Oblatix.ManicTime.Server.Controllers.WebSite.Personal.Dashboard;
+using Oblatix.ManicTime.Shared.Helpers;
 using Oblatix.ManicTime.Shared.Intervals;
 using Oblatix.ManicTime.Shared.Time;
 using System;

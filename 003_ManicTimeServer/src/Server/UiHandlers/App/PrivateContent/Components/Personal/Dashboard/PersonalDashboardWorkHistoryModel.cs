@@ -1,8 +1,9 @@
-using Oblatix.ManicTime.Server.Capacity;
-using Oblatix.ManicTime.Server.Controllers.WebSite.EmailReport.ActivityTime;
+using Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.General.Models;
+using Oblatix.ManicTime.Server.Controllers.WebSite.Shared.Leave;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Personal.Dashboard;
 using Oblatix.ManicTime.Server.LeaveOfAbsence;
 using Oblatix.ManicTime.Server.WorkFreeDays;
+using Oblatix.ManicTime.Shared.Helpers;
 using Oblatix.ManicTime.Shared.Intervals;
 using Oblatix.ManicTime.Shared.Time;
 using System;

@@ -1,5 +1,5 @@
-using Oblatix.ManicTime.Server.Capacity;
-using Oblatix.ManicTime.Server.Controllers.WebSite.EmailReport.ActivityTime;
+using Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.General.Models;
+using Oblatix.ManicTime.Server.Controllers.WebSite.Shared.Leave;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Personal.Dashboard;
 using Oblatix.ManicTime.Server.LeaveOfAbsence;
 using Oblatix.ManicTime.Server.WorkFreeDays;
@@ -9,6 +9,16 @@ using System;
 
 namespace Oblatix.ManicTime.Server.UiHandlers.App.PrivateContent.Components.Personal.Dashboard
 {
+    public enum PersonalDashboardWorkHistoryType
+    {
+        NoStatus,
+        Leave,
+        NotInsideFirstActiveTime,
+        ExpectedWorktimeAchieved,
+        ExpectedWorktimeNotAchieved,
+        Unknown
+    }
+
     public static class PersonalDashboardWorkHistoryTypeFactory
     {
         public static PersonalDashboardWorkHistoryType Create(DayWorkSummary ds, DateOnly today)
