@@ -173,8 +173,8 @@ public class PersonalTests
 
         var dashboard = JObject.Parse(await (await server.PostJsonAsync("ui-api/uiRequest/GetPersonalDashboardRequest", new { date = "2026-12-10" })).Content.ReadAsStringAsync());
 
-        Assert.Equal(("2026-12-07", 56700, -58500), ((string)dashboard["headerData"]["from"], (int)dashboard["headerData"]["workTime"]["seconds"], (int)dashboard["headerData"]["overtime"]["seconds"]));
-        Assert.Equal(9 * 3600 + 15 * 60, (int)dashboard["progressData"]["startTime"]["seconds"]);
+        Assert.Equal(("2026-12-07", 56700, -58500), ((string)dashboard["headerData"]["from"], (int)dashboard["headerData"]["workTime"], (int)dashboard["headerData"]["overtime"]));
+        Assert.Equal(9 * 3600 + 15 * 60, (int)dashboard["progressData"]["startTime"]);
         var history = dashboard["workHistoryData"]["days"].ToDictionary(d => (string)d["date"], d => (string)d["workHistoryType"]);
         Assert.Equal(("notInsideFirstActiveTime", "expectedWorktimeAchieved", "expectedWorktimeNotAchieved", "unknown", "noStatus"),
             (history["2026-12-04"], history["2026-12-07"], history["2026-12-08"], history["2026-12-09"], history["2026-12-11"]));

@@ -1,6 +1,7 @@
 namespace Oblatix.ManicTime.Shared.Time;
 
 /// <summary>A time of day in whole seconds after midnight (0 to 86399); a day's end, 24:00, is 00:00.</summary>
+[System.Text.Json.Serialization.JsonConverter(typeof(Json.TimeOnlySecondsJsonConverter))]
 public readonly record struct TimeOnlySeconds : IComparable<TimeOnlySeconds>
 {
     public const long SecondsPerDay = 86400;

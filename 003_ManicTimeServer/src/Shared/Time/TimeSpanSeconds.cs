@@ -1,6 +1,7 @@
 namespace Oblatix.ManicTime.Shared.Time;
 
 /// <summary>A duration in whole seconds.</summary>
+[System.Text.Json.Serialization.JsonConverter(typeof(Json.TimeSpanSecondsJsonConverter))]
 public readonly record struct TimeSpanSeconds(long Seconds) : IComparable<TimeSpanSeconds>
 {
     public static readonly TimeSpanSeconds Zero = new(0);
