@@ -5,6 +5,9 @@ publicServer.url points at it (e.g. "http://127.0.0.1:18095").
 GET  /ServerVersions/Latest?currentVersion=...  answers the latest server version as a JSON string: the one
      --latest-version names, else the version the request says is running (so there is no newer one).
 POST /ErrorReports/save  receives an error report (XML): prints it and keeps it as report-<n>.xml in --reports-dir.
+POST /Mail/send  the web mailing service (the server's setting mailing.url names it): receives a mail as JSON
+     {from, to, subject, htmlContent, isAutomated, attachments}, prints who it is for and keeps it as mail-<n>.json
+     in --reports-dir.
 
     python3 stubs/vendor_services.py [--port 18095] [--latest-version 2.0.0.0] [--reports-dir DIR]
 
@@ -19,10 +22,10 @@ from urllib.parse import parse_qs, urlsplit
 
 
 def main():
-    parser = argparse.ArgumentParser(description="Stand-in for the vendor's version and error-report services.")
+    parser = argparse.ArgumentParser(description="Stand-in for the vendor's version, error-report and mailing services.")
     parser.add_argument("--port", type=int, default=18095)
     parser.add_argument("--latest-version", help="the version to answer as the latest (default: the running one)")
-    parser.add_argument("--reports-dir", default="error-reports", help="where received error reports are kept")
+    parser.add_argument("--reports-dir", default="error-reports", help="where received error reports and mails are kept")
     args = parser.parse_args()
     os.makedirs(args.reports_dir, exist_ok=True)
 
@@ -37,7 +40,10 @@ def main():
             self.answer(200, "application/json", json.dumps(latest).encode())
 
         def do_POST(self):
-            if urlsplit(self.path).path != "/ErrorReports/save":
+            path = urlsplit(self.path).path
+            if path == "/Mail/send":
+                return self.receive_mail(self.rfile.read(int(self.headers.get("Content-Length", 0))))
+            if path != "/ErrorReports/save":
                 return self.answer(404, "text/plain", b"Not found")
             report = self.rfile.read(int(self.headers.get("Content-Length", 0)))
             path = os.path.join(args.reports_dir, f"report-{len(os.listdir(args.reports_dir)) + 1}.xml")
@@ -45,6 +51,15 @@ def main():
                 file.write(report)
             print(f"error report ({self.headers.get('Content-Type')}) kept as {path}:", flush=True)
             print(report.decode("utf-8", "replace"), flush=True)
+            self.answer(200, "text/plain", b"")
+
+        def receive_mail(self, body):
+            mail = json.loads(body)
+            path = os.path.join(args.reports_dir, f"mail-{len(os.listdir(args.reports_dir)) + 1}.json")
+            with open(path, "wb") as file:
+                file.write(body)
+            print(f"mail from {mail['from']['address']} to {', '.join(mail['to'])}: {mail['subject']} "
+                  f"({len(mail['attachments'])} attachments), kept as {path}", flush=True)
             self.answer(200, "text/plain", b"")
 
         def answer(self, status, content_type, body):

@@ -11,7 +11,7 @@ public class VendorServicesTests
     private static ServerRunner StartVersionCheckingAgainst(VendorServicesStub stub) =>
         ServerRunner.Start(new { automaticVersionCheck = new { enabled = true }, publicServer = new { url = stub.Url } });
 
-    private static async Task WaitForLogLineAsync(ServerRunner server, string text)
+    internal static async Task WaitForLogLineAsync(ServerRunner server, string text)
     {
         for (var i = 0; i < 100; i++)
         {

@@ -12,6 +12,7 @@ using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Databases;
 using Oblatix.ManicTime.Shared.DocumentDb;
+using Oblatix.ManicTime.Shared.Ioc.Autofac;
 using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.PublicServer;
 using Oblatix.ManicTime.Shared.StartupServices;
@@ -68,6 +69,9 @@ public class AutofacConfigurator
             .Where(t => typeof(IStartupService).IsAssignableFrom(t) && !t.IsAbstract && !firstStartupServices.Contains(t))
             .As<IStartupService>().AsSelf().SingleInstance();
 
+        var containerUpdates = new ContainerUpdates();
+        builder.RegisterSource(containerUpdates);
+        builder.RegisterServiceMiddlewareSource(containerUpdates);
         builder.RegisterSource(new AnyConcreteTypeNotAlreadyRegisteredSource(t => t.Assembly == assembly));
 
         IContainer container = null;

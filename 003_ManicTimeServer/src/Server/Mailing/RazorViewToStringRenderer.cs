@@ -11,9 +11,11 @@ using Oblatix.ManicTime.Server.Web;
 
 namespace Oblatix.ManicTime.Server.Mailing;
 
-/// <summary>Renders the mail views (Razor, compiled with the server) to HTML with the web host's view engine.</summary>
+/// <summary>Renders the mail views (Razor, compiled with the server from Views beside this file) to HTML with the web host's view engine.</summary>
 public class RazorViewToStringRenderer
 {
+    private const string ViewsPath = "/003_ManicTimeServer/src/Server/Mailing/Views/";
+
     private readonly IWebHost _webHost;
 
     public RazorViewToStringRenderer(IWebHost webHost)
@@ -25,7 +27,7 @@ public class RazorViewToStringRenderer
     {
         var services = _webHost.Services ?? throw new InvalidOperationException("Mail views need the web host running.");
         var actionContext = new ActionContext(new DefaultHttpContext { RequestServices = services }, new RouteData(), new ActionDescriptor());
-        var viewResult = services.GetRequiredService<IRazorViewEngine>().FindView(actionContext, viewName, isMainPage: true);
+        var viewResult = services.GetRequiredService<IRazorViewEngine>().GetView(null, ViewsPath + viewName + ".cshtml", isMainPage: true);
         if (!viewResult.Success)
             throw new InvalidOperationException($"Mail view {viewName} not found (searched {string.Join(", ", viewResult.SearchedLocations)}).");
 

@@ -63,8 +63,9 @@ public class SmtpMailSender : IMailSender
         var body = new BodyBuilder { HtmlBody = mail.HtmlContent };
         foreach (var attachment in mail.Attachments)
         {
-            attachment.ContentStream.Position = 0;
-            body.Attachments.Add(attachment.Name, attachment.ContentStream, ContentType.Parse(attachment.ContentType.ToString()));
+            var part = (attachment.IsInline ? body.LinkedResources : body.Attachments)
+                .Add(attachment.Name ?? Path.GetFileName(attachment.FileName), File.ReadAllBytes(attachment.FileName), ContentType.Parse(attachment.ContentType));
+            part.ContentId = attachment.ContentId;
         }
         message.Body = body.ToMessageBody();
         return message;
