@@ -3,13 +3,16 @@ using System.Text.Json.Serialization;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc.Controllers;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.FileProviders;
 using Oblatix.ManicTime.Server.Authentication;
 using Oblatix.ManicTime.Server.ClientSettings;
 using Oblatix.ManicTime.Server.Controllers.Api;
 using Oblatix.ManicTime.Server.Demo;
 using Oblatix.ManicTime.Server.ErrorStatusCodePage;
+using Oblatix.ManicTime.Server.Plugins;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.ServerVersioning;
 using Oblatix.ManicTime.Server.Users;
@@ -26,8 +29,14 @@ public class ServerStartup
     {
         services.AddHttpContextAccessor();
         services.AddControllersWithViews(options => options.Filters.Add<ErrorResponseFilter>())
-            .AddJsonOptions(options => options.JsonSerializerOptions.Converters.Add(new JsonStringEnumConverter(JsonNamingPolicy.CamelCase)));
+            .AddJsonOptions(options =>
+            {
+                options.JsonSerializerOptions.Converters.Add(new JsonStringEnumConverter(JsonNamingPolicy.CamelCase));
+                // the web UI's request models (e.g. ExportData) have public fields
+                options.JsonSerializerOptions.IncludeFields = true;
+            });
         NewtonsoftJsonResultExecutor.Register(services);
+        services.Replace(ServiceDescriptor.Singleton<IControllerActivator, PluginControllerActivator>());
         services.AddAuthentication(ServerAuthenticationSchemes.Cookies)
             .AddCookie(ServerAuthenticationSchemes.Cookies, options =>
             {
