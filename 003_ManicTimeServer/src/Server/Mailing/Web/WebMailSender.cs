@@ -37,8 +37,12 @@ public class WebMailSender : IMailSender
             IsAutomated = isAutomated,
             Attachments = mail.Attachments.Select(a => new { Name = a.Name ?? Path.GetFileName(a.FileName), a.ContentType, a.ContentId, a.IsInline, Content = File.ReadAllBytes(a.FileName) })
         };
-        using var body = new StringContent(JsonConvert.SerializeObject(content, JsonSettings), Encoding.UTF8, MediaTypes.ApplicationJson);
-        using var response = await _senders.Get(null).PostAsync(_appSettings.GetSnapshot().MailingUrl(), body, cancellationToken).ConfigureAwait(false);
+        using var request = new HttpRequestMessage(HttpMethod.Post, _appSettings.GetSnapshot().MailingUrl())
+        {
+            Content = new StringContent(JsonConvert.SerializeObject(content, JsonSettings), Encoding.UTF8, MediaTypes.ApplicationJson)
+        };
+        using var sender = _senders.Get(null);
+        using var response = await sender.SendAsync(request, cancellationToken).ConfigureAwait(false);
         if (!response.IsSuccessStatusCode)
             throw new MailSendException(new[] { new HttpRequestException($"The mailing service answered {(int)response.StatusCode} {response.ReasonPhrase}.") }, Array.Empty<MailAddress>());
     }
