@@ -38,6 +38,40 @@ public class MailingTests
         return JArray.Parse(await employee.GetStringAsync("ui-api/leave/currentUserAll?year=2025")).Single();
     }
 
+    /// <summary>
+    /// The administrator's last week: the computer in use Monday 9:00-17:00 and Tuesday 9:00-12:00; on Monday Word
+    /// 9:00-11:00 (Report.docx) and Chrome 11:00-12:00 (Inbox), Word in the server folder Productive, tagged ProjectA
+    /// 9:00-12:00. That Monday.
+    /// </summary>
+    private static async Task<DateOnly> PublishLastWeekAsync(ServerRunner server)
+    {
+        var monday = DateOnly.FromDateTime(DateTime.Now).AddDays(-7);
+        monday = monday.AddDays(-(((int)monday.DayOfWeek + 6) % 7));
+        object Interval(int day, int from, int to) => new { start = $"{monday.AddDays(day):yyyy-MM-dd}T{from:00}:00:00+00:00", end = $"{monday.AddDays(day):yyyy-MM-dd}T{to:00}:00:00+00:00" };
+        async Task PostAsync(string path, object body)
+        {
+            var request = new HttpRequestMessage(HttpMethod.Post, path) { Content = new StringContent(JObject.FromObject(body).ToString(), System.Text.Encoding.UTF8, "application/vnd.manictime.v3+json") };
+            request.Headers.Add("Accept", "application/vnd.manictime.v3+json");
+            request.Headers.Add("ManicTime-Env-EnvironmentId", "pc-1");
+            request.Headers.Add("ManicTime-Env-DeviceName", "PC-1");
+            (await server.Client.SendAsync(request)).EnsureSuccessStatusCode();
+        }
+        async Task PublishAsync(string key, string schema, params object[] changes)
+        {
+            await PostAsync("api/timelines", new { timelineKey = key, name = key, schema = new { name = schema } });
+            await PostAsync($"api/timelines/{key}/changes", new { lastChangeId = (string)null, changes });
+        }
+        await PublishAsync("usage", "ManicTime/ComputerUsage", new { entityType = "activity", values = new { isActive = true, timeInterval = Interval(0, 9, 17) } },
+            new { entityType = "activity", values = new { isActive = true, timeInterval = Interval(1, 9, 12) } });
+        await PublishAsync("apps", "ManicTime/Applications", new { entityType = "group", values = new { name = "Word" } }, new { entityType = "group", values = new { name = "Chrome" } },
+            new { entityType = "activity", values = new { name = "Report.docx", groupId = 1, timeInterval = Interval(0, 9, 11) } },
+            new { entityType = "activity", values = new { name = "Inbox", groupId = 2, timeInterval = Interval(0, 11, 12) } });
+        await PublishAsync("tags", "ManicTime/Tags", new { entityType = "group", values = new { name = "ProjectA" } }, new { entityType = "groupList", values = new { groupIds = new[] { 1 } } },
+            new { entityType = "activity", values = new { groupListId = 2, timeInterval = Interval(0, 9, 12) } });
+        (await server.Client.PostAsync("ui-api/analytics/serverFolders/setServerFolder?folderName=Productive&type=1&displayKey=Word&name=Word", null)).EnsureSuccessStatusCode();
+        return monday;
+    }
+
     [Fact]
     public async Task LeaveStepsMailTheApproverAndTheEmployee()
     {
@@ -58,7 +92,7 @@ public class MailingTests
     }
 
     [Fact]
-    public async Task AMailThatCannotGoIsLoggedAndTheStepStands()
+    public async Task AMailThatCannotGoAnswersTheReasonOrIsLoggedAndTheStepStands()
     {
         int closedPort;
         using (var closed = new SmtpSink())
@@ -66,6 +100,10 @@ public class MailingTests
         var (server, employee) = await StartWithEmployeeAsync(new { leave = new { approvalRequired = true }, email = new { hostName = "127.0.0.1", port = closedPort } });
         using var _ = server;
 
+        var testMail = await server.Client.PostAsync("ui-api/emailSettings/sendTestMail?recipients=ann%40example.com", null);
+
+        Assert.Equal(System.Net.HttpStatusCode.BadRequest, testMail.StatusCode);
+        Assert.Contains("Connection refused", (string)JObject.Parse(await testMail.Content.ReadAsStringAsync())["message"]);
         Assert.Equal("pending", (string)(await RequestLeaveAsync(server, employee))["approved"]);
         await VendorServicesTests.WaitForLogLineAsync(server, "Connection refused");
     }
@@ -85,5 +123,78 @@ public class MailingTests
         Assert.Equal(new[] { Admin }, mail["to"].ToObject<string[]>());
         Assert.Equal("New leave request from Ed Employee", (string)mail["subject"]);
         Assert.Contains("Ed Employee", (string)mail["htmlContent"]);
+    }
+
+    [Fact]
+    public async Task TheTestMailShowsTheLogo()
+    {
+        using var sink = new SmtpSink();
+        var (server, _) = await StartWithEmployeeAsync(new { email = new { hostName = "127.0.0.1", port = sink.Port } });
+        using var _ = server;
+
+        (await server.Client.PostAsync("ui-api/emailSettings/sendTestMail?recipients=ann%40example.com%0Abob%40example.com", null)).EnsureSuccessStatusCode();
+        var mails = new[] { await sink.NextAsync(), await sink.NextAsync() };
+
+        Assert.Equal(new[] { "ann@example.com", "bob@example.com" }, mails.Select(m => m.To.Mailboxes.Single().Address).Order());
+        Assert.Equal("ManicTime Server test mail", mails[0].Subject);
+        Assert.Contains("src=\"cid:logo\"", mails[0].HtmlBody);
+        Assert.Equal("image/png", mails[0].BodyParts.Single(p => p.ContentId == "logo").ContentType.MimeType);
+    }
+
+    [Fact]
+    public async Task AForgottenPasswordMailLinksToSettingANewOne()
+    {
+        using var sink = new SmtpSink();
+        var (server, employee) = await StartWithEmployeeAsync(new { email = new { hostName = "127.0.0.1", port = sink.Port } });
+        using var _ = server;
+
+        (await employee.PostAsync("ui-api/account/forgotPassword", System.Net.Http.Json.JsonContent.Create(new { email = "ed@example.com" }))).EnsureSuccessStatusCode();
+        var mail = await sink.NextAsync();
+        var secret = System.Text.RegularExpressions.Regex.Match(mail.HtmlBody, "/public/set-password\\?secret=([^\"]+)\"").Groups[1].Value;
+        var setPassword = await employee.PostAsync($"ui-api/account/setPassword?secret={secret}", System.Net.Http.Json.JsonContent.Create(new { password = "Third3pass", confirmPassword = "Third3pass" }));
+
+        Assert.Equal(("ed@example.com", "ManicTime Server - Password reset"), (mail.To.Mailboxes.Single().Address, mail.Subject));
+        Assert.Equal(System.Net.HttpStatusCode.NoContent, setPassword.StatusCode);
+        Assert.Equal(System.Net.HttpStatusCode.NoContent, (await AccountTests.LoginAsync(server, "ed@example.com", "Third3pass")).StatusCode);
+    }
+
+    [Fact]
+    public async Task AReportSentNowShowsLastWeeksWork()
+    {
+        using var sink = new SmtpSink();
+        var (server, _) = await StartWithEmployeeAsync(new { email = new { hostName = "127.0.0.1", port = sink.Port } });
+        using var _ = server;
+        var monday = await PublishLastWeekAsync(server);
+
+        var report = new { recipients = "boss@example.com", teamId = 0, subjectTemplate = "Weekly report [range]", isWeeklySelected = true, isMonthlySelected = false, isAnnualSelected = false };
+        (await server.PostJsonAsync("ui-api/emailSettings/sendNow", report)).EnsureSuccessStatusCode();
+        var mail = await sink.NextAsync();
+        var html = System.Net.WebUtility.HtmlDecode(mail.HtmlBody);
+        string Row(string title) => System.Text.RegularExpressions.Regex.Match(html, $"<td>{title} </td>\\s*<td[^>]*><a[^>]*>([^<]*)</a>").Groups[1].Value;
+        string Item(string name) => System.Text.RegularExpressions.Regex.Match(html, $"<td>{name}</td>\\s*<td[^>]*>([^<]*)</td>").Groups[1].Value;
+
+        Assert.Equal($"Weekly report {monday:M/d/yyyy} - {monday.AddDays(6):M/d/yyyy}", mail.Subject);
+        Assert.Equal(("11:00", "2d", "09:00"), (Row("Total work hours"), Row("Total workdays"), Row("Average start time")));
+        Assert.Equal(("66.7%", "66.7%", "33.3%"), (Item("Word"), Item("Report.docx"), Item("Inbox")));
+        Assert.Equal(("3:00", "66.7%"), (Item("ProjectA"), Item("Productive")));
+    }
+
+    [Fact]
+    public async Task AScheduledReportGoesOncePerPeriod()
+    {
+        using var sink = new SmtpSink();
+        var reports = new[] { new { id = "r1", isWeeklySelected = true, recipients = new[] { "boss@example.com" }, subject = "Weekly report [range]", timeOfDay = "00:00:00" } };
+        var (server, _) = await StartWithEmployeeAsync(new { email = new { hostName = "127.0.0.1", port = sink.Port }, emailReporting = new { reports }, emailReportingState = new { reports = new[] { new { id = "r1" } } } });
+        using var _ = server;
+        var monday = await PublishLastWeekAsync(server);
+        var runner = server.Services.GetRequiredService<Oblatix.ManicTime.Server.Web.ScopedTasks.IScopedTaskRunner>();
+
+        await runner.ExecuteAsync<Oblatix.ManicTime.Server.Mailing.Mailer>(m => m.SendMailsAsync(CancellationToken.None));
+        var mail = await sink.NextAsync();
+        await runner.ExecuteAsync<Oblatix.ManicTime.Server.Mailing.Mailer>(m => m.SendMailsAsync(CancellationToken.None));
+
+        Assert.Equal($"Weekly report {monday:M/d/yyyy} - {monday.AddDays(6):M/d/yyyy}", mail.Subject);
+        Assert.Equal(DateTime.Now.Date, server.AppSettings.GetSnapshot().GetEmailReportingStateReports().Single().WeeklyLastSent?.Date);
+        Assert.False(sink.HasMail);
     }
 }

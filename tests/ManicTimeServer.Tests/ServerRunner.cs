@@ -37,6 +37,9 @@ public sealed class ServerRunner : IDisposable
 
     public bool Started { get; private set; }
 
+    /// <summary>The running server's services (those of <see cref="CreateServicesAsync"/> have no web host).</summary>
+    public IServiceProvider Services => (IServiceProvider)typeof(WebHostController).GetField("_serviceProvider", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(_controller);
+
     public static ServerRunner Start(object settings = null, params string[] args) => StartIn(CreateSettingsDir(settings), args);
 
     /// <summary>The server of a settings folder that <see cref="CreateSettingsDir"/> made.</summary>

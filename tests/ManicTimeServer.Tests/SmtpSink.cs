@@ -20,6 +20,9 @@ public sealed class SmtpSink : IDisposable
 
     public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
 
+    /// <summary>Whether a mail came that <see cref="NextAsync"/> did not take yet.</summary>
+    public bool HasMail => _mails.Reader.Count > 0;
+
     /// <summary>The next mail received (within ten seconds).</summary>
     public async Task<MimeMessage> NextAsync()
     {

@@ -3,6 +3,10 @@ namespace Oblatix.ManicTime.Shared;
 /// <summary>A calendar day.</summary>
 public readonly record struct Date(int Year, int Month, int Day) : IComparable<Date>
 {
+    public Date(DateTime dateTime) : this(dateTime.Year, dateTime.Month, dateTime.Day)
+    {
+    }
+
     public DateTime StartDateTime() => new(Year, Month, Day);
 
     public DayOfWeek DayOfWeek => StartDateTime().DayOfWeek;

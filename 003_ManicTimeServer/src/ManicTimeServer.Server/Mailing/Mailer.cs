@@ -85,7 +85,7 @@ namespace Oblatix.ManicTime.Server.Mailing
         private async Task<Tuple<Date, Date>?> GetActiveTimeRangeAsync(CancellationToken cancellationToken)
         {
             var reportGroupTypes = _analyticsService.GetActiveTimeReportGroupTypes();
-            var reportQuery = await _analyticsService.CreateReportQueryAsync(reportGroupTypes, null, null, cancellationToken)
+            var reportQuery = await _analyticsService.CreateReportQueryAsync(reportGroupTypes, null, null, cancellationToken, isMailing: true)
                 .ConfigureAwait(false);
 
             var getActiveTimeQuery = _analyticsService.CreateGetLastActiveTimeQuery(GroupByUnit.None, reportQuery);

@@ -1,6 +1,4 @@
 using System.Globalization;
-using Oblatix.ManicTime.Server.Commands.Reporting.Activity;
-using Oblatix.ManicTime.Server.CommonMapper;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Dashboard;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Usage;
@@ -12,7 +10,6 @@ using Oblatix.ManicTime.Server.TimeZone;
 using Oblatix.ManicTime.Server.TranslationServices;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.DataRangeValidation;
 using Oblatix.ManicTime.Shared.DayStartShifting;
 using Oblatix.ManicTime.Shared.Display;
 using Oblatix.ManicTime.Shared.Helpers;
@@ -24,8 +21,8 @@ using Oblatix.ManicTime.Shared.Reporting.ReportQueries.Tags;
 using Oblatix.ManicTime.Shared.Tags;
 using Oblatix.ManicTime.Shared.Teams;
 using Oblatix.ManicTime.Shared.Time;
+using Oblatix.ManicTime.Shared.Timelines;
 using Oblatix.ManicTime.Shared.Users;
-using static Oblatix.ManicTime.Server.Controllers.WebSite.Personal.PersonalAnalyticsService;
 
 namespace Oblatix.ManicTime.Server.Mailing
 {
@@ -565,7 +562,8 @@ namespace Oblatix.ManicTime.Server.Mailing
                 ReportGroupType.Tag,
                 _teamId,
                 null,
-                cancellationToken)
+                cancellationToken,
+                isMailing: true)
                 .ConfigureAwait(false);
 
             var reportResult = await _tagReports.GetAsync(

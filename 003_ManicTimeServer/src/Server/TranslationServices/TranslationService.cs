@@ -30,8 +30,9 @@ public class TranslationService
             if (stream == null)
                 return new Dictionary<string, string>();
             using var reader = new StreamReader(stream);
+            // keys are the property names joined with ".", as they stand ("ManicTime/Tags" too)
             return JObject.Parse(reader.ReadToEnd()).Descendants().OfType<JValue>()
-                .ToDictionary(v => v.Path, v => v.ToString());
+                .ToDictionary(v => string.Join(".", v.Ancestors().OfType<JProperty>().Reverse().Select(p => p.Name)), v => v.ToString());
         });
     }
 }

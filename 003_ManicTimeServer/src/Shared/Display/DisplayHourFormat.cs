@@ -3,5 +3,6 @@ namespace Oblatix.ManicTime.Shared.Display;
 public enum DisplayHourFormat
 {
     Format12,
-    Format24
+    Format24,
+    H24 = Format24
 }

@@ -8,5 +8,8 @@ public enum ReportGroupType : byte
     Document = 2,
     ComputerUsage = 3,
     Tag = 4,
-    Tags = Tag
+    Tags = Tag,
+
+    /// <summary>In reports only: the activities' own names of application timelines, their window titles.</summary>
+    Title = 5
 }

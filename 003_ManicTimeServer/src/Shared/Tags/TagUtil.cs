@@ -5,7 +5,7 @@ namespace Oblatix.ManicTime.Shared.Tags;
 /// <summary>Tag combinations are tags joined with ", "; a tag is the same tag whatever its casing.</summary>
 public static class TagUtil
 {
-    public static string[] GetAllSingleTagsInSingleCasingFromTagCombination(string tagCombination) =>
+    public static string[] GetAllSingleTagsInSingleCasingFromTagCombination(this string tagCombination) =>
         (tagCombination ?? "").Split(',').Select(t => t.Trim()).Where(t => t.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
 
     public static string[] GetDisplayNameWithoutLabels(IEnumerable<string> tags) => tags.Where(t => !TagLabels.All.Contains(t, StringComparer.OrdinalIgnoreCase)).ToArray();

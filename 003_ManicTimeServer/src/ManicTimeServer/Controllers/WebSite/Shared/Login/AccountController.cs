@@ -7,6 +7,7 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Oblatix.ManicTime.Server.Authentication;
+using Oblatix.ManicTime.Server.Mailing;
 using Oblatix.ManicTime.Shared;
 
 
@@ -22,6 +23,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Shared.Login
         private readonly Server.PasswordPolicy.PasswordValidator _passwordValidator;
         private readonly IUserAccessor _userAccessor;
         private readonly IUserDatabase _userDatabase;
+        private readonly Mailer _mailer;
 
         public AccountController(
             AccountControllerService accountControllerService,
@@ -30,7 +32,8 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Shared.Login
             PasswordHasher passwordHasher,
             Server.PasswordPolicy.PasswordValidator passwordValidator,
             IUserAccessor userAccessor,
-            IUserDatabase userDatabase)
+            IUserDatabase userDatabase,
+            Mailer mailer)
         {
             _accountControllerService = accountControllerService;
             _userService = userService;
@@ -39,6 +42,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Shared.Login
             _passwordValidator = passwordValidator;
             _userAccessor = userAccessor;
             _userDatabase = userDatabase;
+            _mailer = mailer;
         }
 
         [HttpPost]
@@ -122,7 +126,8 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Shared.Login
                 return new StatusCodeResult(StatusCodes.Status403Forbidden);
 
             var user = new ManicTimeUser(resetPasswordModel.Email, null, null, null, null, null, _tokenGenerator.Generate()) { PasswordResetDate = DateTime.Now };
-            await _userService.ForgetPasswordAsync(user, cancellationToken);
+            if (await _userService.ForgetPasswordAsync(user, cancellationToken) is { } serverUser)
+                await _mailer.SendPasswordResetMailForForgottenPasswordAsync(serverUser.Username, user.PasswordResetSecret, cancellationToken);
             return new ObjectResult(null);
         }
 

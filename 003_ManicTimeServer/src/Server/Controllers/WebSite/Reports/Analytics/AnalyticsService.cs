@@ -6,6 +6,8 @@ using Oblatix.ManicTime.Shared.Reporting;
 using Oblatix.ManicTime.Shared.Reporting.ActivityReport;
 using Oblatix.ManicTime.Shared.Reporting.ActivityReport.ActivityReader;
 using Oblatix.ManicTime.Shared.Reporting.CommonQueries;
+using Oblatix.ManicTime.Shared.Reporting.ReportQueries;
+using Oblatix.ManicTime.Shared.Reporting.ReportQueries.LastActiveTime;
 using Oblatix.ManicTime.Shared.Time;
 using Oblatix.ManicTime.Shared.Timelines;
 using Oblatix.ManicTime.Shared.Users;
@@ -53,6 +55,12 @@ public class AnalyticsService
     public async Task<CommonReportQuery> CreateReportQueryAsync(ReportGroupType[] types, int? teamId = null, string[] userIds = null,
         CancellationToken cancellationToken = default, bool isMailing = false) =>
         new(await GetTimelinesAsync(types, teamId, userIds, cancellationToken, isMailing).ConfigureAwait(false));
+
+    public Task<CommonReportQuery> CreateReportQueryAsync(ReportGroupType type, int? teamId, string[] userIds, CancellationToken cancellationToken, bool isMailing = false) =>
+        CreateReportQueryAsync(new[] { type }, teamId, userIds, cancellationToken, isMailing);
+
+    /// <summary>A query of the first and last activity of the query's timelines, by group.</summary>
+    public GetLastActiveTimeQuery CreateGetLastActiveTimeQuery(GroupByUnit groupBy, CommonReportQuery query) => new(groupBy, query);
 
     public async Task<CommonReportTimeline[]> GetTimelinesAsync(ReportGroupType[] types, int? teamId, string[] userIds, CancellationToken cancellationToken,
         bool isMailing = false)

@@ -1,0 +1,9 @@
+namespace Oblatix.ManicTime.Server.Mailing;
+
+/// <summary>The periods a scheduled activity report mail covers.</summary>
+public enum MailReportType
+{
+    Weekly,
+    Monthly,
+    Annual
+}
