@@ -7,6 +7,7 @@ using Microsoft.AspNetCore.Mvc.Controllers;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.FileProviders;
+using Microsoft.FeatureManagement;
 using Oblatix.ManicTime.Server.Authentication;
 using Oblatix.ManicTime.Server.ClientSettings;
 using Oblatix.ManicTime.Server.Controllers.Api;
@@ -36,6 +37,7 @@ public class ServerStartup
                 options.JsonSerializerOptions.IncludeFields = true;
             });
         NewtonsoftJsonResultExecutor.Register(services);
+        services.AddFeatureManagement();
         services.Replace(ServiceDescriptor.Singleton<IControllerActivator, PluginControllerActivator>());
         services.AddAuthentication(ServerAuthenticationSchemes.Cookies)
             .AddCookie(ServerAuthenticationSchemes.Cookies, options =>

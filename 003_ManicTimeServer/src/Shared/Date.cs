@@ -9,6 +9,12 @@ public readonly record struct Date(int Year, int Month, int Day) : IComparable<D
 
     public DateTime StartDateTime() => new(Year, Month, Day);
 
+    public Date AddMonths(int months)
+    {
+        var date = StartDateTime().AddMonths(months);
+        return new Date(date.Year, date.Month, date.Day);
+    }
+
     public DayOfWeek DayOfWeek => StartDateTime().DayOfWeek;
 
     /// <summary>This day and each day after it up to <paramref name="to"/>.</summary>

@@ -1,4 +1,5 @@
 using System;
+using Oblatix.ManicTime.Server.ClientSettings;
 using Oblatix.ManicTime.Server.Settings;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.DataExport;
@@ -24,7 +25,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Shared.Settings.General
 
             ShiftDayStart = dayStartShift;
             FirstDayOfWeek = settings.GetGeneralFirstDayOfWeek();
-            HourFormat24 = settings.GetDisplayHourFormat() == DisplayHourFormat.Hours24;
+            HourFormat24 = settings.GetDisplayHourFormat() == DisplayHourFormat.Format24;
             DecimalSeparator = settings.GetDisplayDecimalSeparator();
             DateFormat = settings.GetDisplayDateFormat();
             UseDecimalHourFormat = settings.GetDisplayStatisticsTimeSpanFormat() == TimeSpanFormat.Decimal;
