@@ -2,5 +2,5 @@ using Oblatix.ManicTime.Shared.Reporting.CommonQueries;
 
 namespace Oblatix.ManicTime.Shared.Reporting.ReportQueries.LastActiveTime;
 
-/// <summary>The first and last activity of the query's timelines, by group: all together, by team, or by user.</summary>
-public record GetLastActiveTimeQuery(GroupByUnit GroupBy, CommonReportQuery Query);
+/// <summary>When each group of the report's timelines was first and last active, over all their time.</summary>
+public record GetLastActiveTimeQuery(GroupByUnit GroupBy, CommonReportQuery ReportQuery);

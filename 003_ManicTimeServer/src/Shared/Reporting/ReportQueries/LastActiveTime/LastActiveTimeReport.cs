@@ -4,6 +4,7 @@ using Oblatix.ManicTime.Shared.Teams;
 
 namespace Oblatix.ManicTime.Shared.Reporting.ReportQueries.LastActiveTime;
 
+/// <summary>When each group ("0" for all together, else the team's or the user's id) was first and last active, by the bounds of its timelines' activities.</summary>
 public class LastActiveTimeReport
 {
     private readonly EntityReportDatabase _entityReportDatabase;
@@ -19,7 +20,7 @@ public class LastActiveTimeReport
     {
         var teams = query.GroupBy == GroupByUnit.Team ? await _teamDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false) : null;
         var bounds = new List<(string GroupId, DateTime? First, DateTime? Last)>();
-        foreach (var timeline in query.Query.Timelines)
+        foreach (var timeline in query.ReportQuery.Timelines)
         {
             var (first, last) = await _entityReportDatabase.GetActivityBoundsAsync(timeline.Timeline.PublishKey, cancellationToken).ConfigureAwait(false);
             var userId = timeline.Owner.UserId;
@@ -31,6 +32,6 @@ public class LastActiveTimeReport
             };
             bounds.AddRange(groupIds.Select(g => (g, first?.DateTime, last?.DateTime)));
         }
-        return bounds.GroupBy(b => b.GroupId).Select(g => new GetLastActiveTimeGroup(g.Key, g.Min(b => b.First), g.Max(b => b.Last))).ToArray();
+        return bounds.GroupBy(b => b.GroupId).Select(g => new GetLastActiveTimeGroup { GroupId = g.Key, FirstActiveTime = g.Min(b => b.First), LastActiveTime = g.Max(b => b.Last) }).ToArray();
     }
 }

@@ -59,9 +59,6 @@ public class AnalyticsService
     public Task<CommonReportQuery> CreateReportQueryAsync(ReportGroupType type, int? teamId, string[] userIds, CancellationToken cancellationToken, bool isMailing = false) =>
         CreateReportQueryAsync(new[] { type }, teamId, userIds, cancellationToken, isMailing);
 
-    /// <summary>A query of the first and last activity of the query's timelines, by group.</summary>
-    public GetLastActiveTimeQuery CreateGetLastActiveTimeQuery(GroupByUnit groupBy, CommonReportQuery query) => new(groupBy, query);
-
     public async Task<CommonReportTimeline[]> GetTimelinesAsync(ReportGroupType[] types, int? teamId, string[] userIds, CancellationToken cancellationToken,
         bool isMailing = false)
     {
@@ -73,6 +70,8 @@ public class AnalyticsService
             .Select(t => new CommonReportTimeline(t, users[t.OwnerId]))
             .ToArray();
     }
+
+    public GetLastActiveTimeQuery CreateGetLastActiveTimeQuery(GroupByUnit groupBy, CommonReportQuery reportQuery) => new(groupBy, reportQuery);
 
     private static int[] ParseNumbers(string value) =>
         value.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Select(int.Parse).ToArray();
