@@ -14,6 +14,7 @@ using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Databases;
 using Oblatix.ManicTime.Shared.DocumentDb;
+using Oblatix.ManicTime.Shared.Ioc.Autofac;
 using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.PublicServer;
 using Oblatix.ManicTime.Shared.Plugins.ServiceProviders.Manager;
@@ -75,6 +76,9 @@ public class AutofacConfigurator
         foreach (var type in lastStartupServices)
             builder.RegisterType(type).As<IStartupService>().AsSelf().SingleInstance();
 
+        var containerUpdates = new ContainerUpdates();
+        builder.RegisterSource(containerUpdates);
+        builder.RegisterServiceMiddlewareSource(containerUpdates);
         builder.RegisterSource(new AnyConcreteTypeNotAlreadyRegisteredSource(t => t.Assembly == assembly));
 
         IContainer container = null;

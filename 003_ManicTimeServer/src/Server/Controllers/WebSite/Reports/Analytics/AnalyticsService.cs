@@ -6,6 +6,8 @@ using Oblatix.ManicTime.Shared.Reporting;
 using Oblatix.ManicTime.Shared.Reporting.ActivityReport;
 using Oblatix.ManicTime.Shared.Reporting.ActivityReport.ActivityReader;
 using Oblatix.ManicTime.Shared.Reporting.CommonQueries;
+using Oblatix.ManicTime.Shared.Reporting.ReportQueries;
+using Oblatix.ManicTime.Shared.Reporting.ReportQueries.LastActiveTime;
 using Oblatix.ManicTime.Shared.Time;
 using Oblatix.ManicTime.Shared.Timelines;
 using Oblatix.ManicTime.Shared.Users;
@@ -54,6 +56,9 @@ public class AnalyticsService
         CancellationToken cancellationToken = default, bool isMailing = false) =>
         new(await GetTimelinesAsync(types, teamId, userIds, cancellationToken, isMailing).ConfigureAwait(false));
 
+    public Task<CommonReportQuery> CreateReportQueryAsync(ReportGroupType type, int? teamId, string[] userIds, CancellationToken cancellationToken, bool isMailing = false) =>
+        CreateReportQueryAsync(new[] { type }, teamId, userIds, cancellationToken, isMailing);
+
     public async Task<CommonReportTimeline[]> GetTimelinesAsync(ReportGroupType[] types, int? teamId, string[] userIds, CancellationToken cancellationToken,
         bool isMailing = false)
     {
@@ -65,6 +70,8 @@ public class AnalyticsService
             .Select(t => new CommonReportTimeline(t, users[t.OwnerId]))
             .ToArray();
     }
+
+    public GetLastActiveTimeQuery CreateGetLastActiveTimeQuery(GroupByUnit groupBy, CommonReportQuery reportQuery) => new(groupBy, reportQuery);
 
     private static int[] ParseNumbers(string value) =>
         value.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Select(int.Parse).ToArray();
