@@ -34,6 +34,8 @@ public class ServerStartup
                 options.JsonSerializerOptions.Converters.Add(new JsonStringEnumConverter(JsonNamingPolicy.CamelCase));
                 // the web UI's request models (e.g. ExportData) have public fields
                 options.JsonSerializerOptions.IncludeFields = true;
+                // the view models' ratios of nothing (e.g. today's percent away of a user absent all day) are NaN, as Newtonsoft wrote it
+                options.JsonSerializerOptions.NumberHandling = JsonNumberHandling.AllowNamedFloatingPointLiterals;
             });
         NewtonsoftJsonResultExecutor.Register(services);
         services.Replace(ServiceDescriptor.Singleton<IControllerActivator, PluginControllerActivator>());

@@ -1,6 +1,7 @@
 using System.Reactive.Subjects;
 using Autofac;
 using Microsoft.AspNetCore.Http;
+using Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Timelines.ViewProperties;
 using Oblatix.ManicTime.Server.Helpers;
 using Oblatix.ManicTime.Server.Links;
 using Oblatix.ManicTime.Server.Mailing;
@@ -11,6 +12,7 @@ using Oblatix.ManicTime.Server.TranslationServices;
 using Oblatix.ManicTime.Server.Web.ScopedTasks;
 using Oblatix.ManicTime.Shared.DataExport.File;
 using Oblatix.ManicTime.Shared.Http.HttpRequestSending;
+using Oblatix.ManicTime.Shared.ManicTimeGrammar.QueryEvaluation;
 using Oblatix.ManicTime.Shared.Multitenancy;
 using Oblatix.ManicTime.Shared.Reporting.ActivityReport;
 using Oblatix.ManicTime.Shared.Reporting.ActivityReport.ActivityReader;
@@ -45,5 +47,7 @@ public class ServerModule : Module
         builder.RegisterType<HttpRequestSenderCache>().SingleInstance();
         builder.RegisterType<TimelineDatabase>().As<ITimelineDatabase>().SingleInstance();
         builder.RegisterType<FileDataExportService>().SingleInstance();
+        builder.RegisterType<TimelineViewPropertiesReader>().As<ITimelineViewPropertiesReader>().SingleInstance();
+        builder.RegisterType<QueryEvaluationService>().As<IQueryEvaluationService>().SingleInstance();
     }
 }

@@ -3,6 +3,14 @@ namespace Oblatix.ManicTime.Shared;
 /// <summary>A calendar day.</summary>
 public readonly record struct Date(int Year, int Month, int Day) : IComparable<Date>
 {
+    public Date(DateTime dateTime) : this(dateTime.Year, dateTime.Month, dateTime.Day)
+    {
+    }
+
+    public static Date Today => new(DateTime.Today);
+
+    public bool IsWeekDay => DayOfWeek is not (DayOfWeek.Saturday or DayOfWeek.Sunday);
+
     public DateTime StartDateTime() => new(Year, Month, Day);
 
     public DayOfWeek DayOfWeek => StartDateTime().DayOfWeek;

@@ -4,6 +4,6 @@ namespace Oblatix.ManicTime.Shared.DeviceInformation;
 
 public static class EnvironmentInfoExtensions
 {
-    public static EnvironmentInfo GetEnvironment(this IGlobalAppSettingsSnapshot snapshot) =>
+    public static DeviceInfo GetEnvironment(this IGlobalAppSettingsSnapshot snapshot) =>
         new(snapshot.GetEnvironmentEnvironmentId(), snapshot.GetEnvironmentDeviceName());
 }

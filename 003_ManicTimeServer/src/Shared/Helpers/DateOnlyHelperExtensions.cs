@@ -11,7 +11,12 @@ public static class DateOnlyHelperExtensions
             yield return day;
     }
 
+    /// <summary>The first day of the date's week, the week starting on <paramref name="firstDayOfWeek"/>.</summary>
+    public static DateOnly WeekStart(this DateOnly date, DayOfWeek firstDayOfWeek) => date.AddDays(-(((int)date.DayOfWeek - (int)firstDayOfWeek + 7) % 7));
+
     public static DateOnly MonthStart(this DateOnly date) => new(date.Year, date.Month, 1);
+
+    public static DateOnly YearStart(this DateOnly date) => new(date.Year, 1, 1);
 
     public static DateOnly MonthEnd(this DateOnly date) => date.MonthStart().AddMonths(1).AddDays(-1);
 }

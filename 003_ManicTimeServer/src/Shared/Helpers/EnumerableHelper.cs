@@ -9,4 +9,11 @@ public static class EnumerableHelper
         foreach (var item in items)
             action(item);
     }
+
+    public static void Each<T>(this IEnumerable<T> items, Action<T, int> action)
+    {
+        var index = 0;
+        foreach (var item in items)
+            action(item, index++);
+    }
 }

@@ -1,3 +1,5 @@
+using Oblatix.ManicTime.Shared.Tags.Labels;
+
 namespace Oblatix.ManicTime.Shared.Reporting;
 
 /// <summary>A group of a timeline's report: an application, a document, a tag...</summary>
@@ -18,4 +20,10 @@ public class ReportGroup
     public int? FolderId { get; init; }
 
     public byte ReportGroupType { get; init; }
+
+    /// <summary>The timeline whose report it is of.</summary>
+    public string TimelineKey { get; init; }
+
+    /// <summary>Of a tag: whether it is the billable label.</summary>
+    public bool? IsBillable => ReportGroupType == (byte)Reporting.ReportGroupType.Tag ? TagLabels.Billable.Equals(Key, StringComparison.OrdinalIgnoreCase) : null;
 }

@@ -15,5 +15,7 @@ public class ReportGroupList
 
     public byte ReportGroupType { get; init; }
 
-    public ReportGroup[] Groups { get; init; }
+    public ReportGroup[] Groups { get; set; }
+
+    public int[] GroupIds => Groups?.Select(g => g.GroupId).ToArray();
 }

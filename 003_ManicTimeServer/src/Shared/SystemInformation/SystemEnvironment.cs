@@ -23,7 +23,7 @@ public class SystemEnvironment
     }
 
     /// <summary>This server as an environment of its own timelines.</summary>
-    public static SystemEnvironment CreateCurrent(SystemInfo systemInfo, EnvironmentInfo environmentInfo) => new()
+    public static SystemEnvironment CreateCurrent(SystemInfo systemInfo, DeviceInfo environmentInfo) => new()
     {
         EnvironmentId = environmentInfo.EnvironmentId,
         DeviceName = environmentInfo.DeviceName ?? Environment.MachineName,

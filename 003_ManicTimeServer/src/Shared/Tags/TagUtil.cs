@@ -8,6 +8,11 @@ public static class TagUtil
     public static string[] GetAllSingleTagsInSingleCasingFromTagCombination(string tagCombination) =>
         (tagCombination ?? "").Split(',').Select(t => t.Trim()).Where(t => t.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
 
+    /// <summary>The tags of a combination as shown: without labels, joined with ", ".</summary>
+    public static string GetDisplayName(IEnumerable<string> tags) => string.Join(", ", GetDisplayNameWithoutLabels(tags));
+
+    public static string GetTagCombinationDisplayName(string tagCombination) => GetDisplayName(GetAllSingleTagsInSingleCasingFromTagCombination(tagCombination));
+
     public static string[] GetDisplayNameWithoutLabels(IEnumerable<string> tags) => tags.Where(t => !TagLabels.All.Contains(t, StringComparer.OrdinalIgnoreCase)).ToArray();
 
     /// <summary>The color of a tag combination or tag: its own, else that of the first of its groups that has one and does not skip it.</summary>

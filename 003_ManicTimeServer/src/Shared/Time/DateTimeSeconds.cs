@@ -35,5 +35,8 @@ public readonly record struct DateTimeSeconds : IComparable<DateTimeSeconds>
     /// <summary>The date of the day that starts at the shift hour and holds this time.</summary>
     public DateOnly ShiftedStartDate(DayStartShift dayStartShift) => DateOnly.FromDateTime(Value - (TimeSpan)dayStartShift);
 
+    /// <summary>The date of the day that starts at the shift hour and that this time ends: an end at the hour ends the day before.</summary>
+    public DateOnly ShiftedEndDate(DayStartShift dayStartShift) => DateOnly.FromDateTime(Value - (TimeSpan)dayStartShift - TimeSpan.FromSeconds(1));
+
     public override string ToString() => Value.ToString("s");
 }

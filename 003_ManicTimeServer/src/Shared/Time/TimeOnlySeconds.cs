@@ -16,6 +16,8 @@ public readonly record struct TimeOnlySeconds : IComparable<TimeOnlySeconds>
 
     public TimeSpanSeconds ToTimeSpanSeconds() => new(Seconds);
 
+    public TimeSpan ToTimeSpan() => (TimeSpan)this;
+
     public int CompareTo(TimeOnlySeconds other) => Seconds.CompareTo(other.Seconds);
 
     /// <summary>The time from <paramref name="b"/> forward to <paramref name="a"/>, over midnight when a is earlier.</summary>

@@ -4,4 +4,6 @@ namespace Oblatix.ManicTime.Shared.Users;
 public static class UserStatus
 {
     public const int Locked = (int)ServerUserStatus.Archived;
+
+    public const int Archived = (int)ServerUserStatus.Archived;
 }

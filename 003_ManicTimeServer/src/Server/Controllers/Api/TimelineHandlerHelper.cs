@@ -13,6 +13,7 @@ using Oblatix.ManicTime.Shared.Timelines.ChangeLogs;
 using Oblatix.ManicTime.Shared.Timelines.ChangeLogs.Schema;
 using Oblatix.ManicTime.Shared.Timelines.Diagnostics;
 using Oblatix.ManicTime.Shared.Timelines.Locking;
+using Oblatix.ManicTime.Shared.Users;
 
 namespace Oblatix.ManicTime.Server.Controllers.Api;
 
@@ -37,11 +38,13 @@ public class TimelineHandlerHelper
     private readonly IUserAccessor _userAccessor;
     private readonly IAuthorizationTokenAccessor _authorizationTokenAccessor;
     private readonly IUris _uris;
+    private readonly IUserDatabase _userDatabase;
 
     public TimelineHandlerHelper(ITimelineService timelineService, TimelineEnvironmentDatabase timelineEnvironmentDatabase, TimelineLockService timelineLockService,
         TimelineServiceHelper timelineServiceHelper, EntityReportDatabase entityReportDatabase, IUserAccessor userAccessor,
-        IAuthorizationTokenAccessor authorizationTokenAccessor, IUris uris)
+        IAuthorizationTokenAccessor authorizationTokenAccessor, IUris uris, IUserDatabase userDatabase)
     {
+        _userDatabase = userDatabase;
         _timelineService = timelineService;
         _timelineEnvironmentDatabase = timelineEnvironmentDatabase;
         _timelineLockService = timelineLockService;
@@ -213,6 +216,24 @@ public class TimelineHandlerHelper
             ? (await _timelineService.UpdateTimelineAsync(timeline, cancellationToken).ConfigureAwait(false), Array.Empty<Change>())
             : await _timelineService.AddChangesAsync(timeline, changes.Changes, cancellationToken).ConfigureAwait(false);
         return new ObjectResult(createResult(updated, stored));
+    }
+
+    /// <summary>
+    /// The timeline with its owner and environment, or null when there is none (or it is of an outside source, unless
+    /// asked for); a SecurityException when the user may not access it so.
+    /// </summary>
+    public async Task<TimelineHandlerResult> GetTimelineAsync(Timeline timeline, TimelineAccessType accessType, bool includeExternalSourceTimeline,
+        CancellationToken cancellationToken)
+    {
+        if (timeline == null || !includeExternalSourceTimeline && timeline.IsTimelinePrivate())
+            return null;
+
+        var environment = await _timelineEnvironmentDatabase.GetAsync(timeline.EnvironmentId, cancellationToken).ConfigureAwait(false);
+        if (!await _timelineServiceHelper.HasAccessToTimelineAsync(timeline.OwnerId, timeline.GetDeviceDisplayName(environment), timeline.EnvironmentId, accessType, cancellationToken)
+                .ConfigureAwait(false))
+            throw new System.Security.SecurityException("User does not have access to timeline.");
+        var owner = (await _userDatabase.GetUsersAsync(cancellationToken, timeline.OwnerId).ConfigureAwait(false)).Single();
+        return new TimelineHandlerResult(timeline, owner, environment);
     }
 
     private async Task<(Timeline Timeline, IActionResult Error)> GetTimelineAsync(string timelineKey, TimelineAccessType accessType, CancellationToken cancellationToken)

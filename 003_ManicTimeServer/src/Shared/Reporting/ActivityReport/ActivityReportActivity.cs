@@ -6,13 +6,17 @@ namespace Oblatix.ManicTime.Shared.Reporting.ActivityReport;
 /// <summary>An activity of a timeline's report, with its group or group list.</summary>
 public class ActivityReportActivity
 {
+    private readonly string _timelineKey;
+    private readonly string _timelinePublishKey;
+
     public int ActivityId { get; init; }
 
     public Timeline Timeline { get; init; }
 
-    public string TimelineKey => Timeline.TimelineKey;
+    /// <summary>Its timeline's key: of <see cref="Timeline"/> unless given (an outside source's activity).</summary>
+    public string TimelineKey { get => _timelineKey ?? Timeline?.TimelineKey; init => _timelineKey = value; }
 
-    public string TimelinePublishKey => Timeline.PublishKey;
+    public string TimelinePublishKey { get => _timelinePublishKey ?? Timeline?.PublishKey; init => _timelinePublishKey = value; }
 
     /// <summary>Its own name, else its tag combination's or its group's.</summary>
     public string Name { get; init; }

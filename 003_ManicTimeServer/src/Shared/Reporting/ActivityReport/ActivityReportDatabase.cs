@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 using Oblatix.ManicTime.Shared.Databases;
 using Oblatix.ManicTime.Shared.Reporting.ActivityReport.ActivityReader;
 using Oblatix.ManicTime.Shared.Timelines;
@@ -36,6 +37,16 @@ public class ActivityReportDatabase : IActivityReportDatabase
         .Where(l => l.Name.StartsWith(prefix ?? "", StringComparison.OrdinalIgnoreCase))
         .DistinctBy(l => l.Name, StringComparer.OrdinalIgnoreCase)
         .ToArray();
+
+    public async IAsyncEnumerable<TimelineActivitySummary> GetTimelineActivitySummaries(string[] publishKeys, [EnumeratorCancellation] CancellationToken cancellationToken)
+    {
+        foreach (var publishKey in publishKeys)
+        {
+            var (first, last) = await EntityReportDatabase.GetActivityBoundsAsync(publishKey, cancellationToken).ConfigureAwait(false);
+            if (first != null && last != null)
+                yield return new TimelineActivitySummary(publishKey, first.Value.DateTime, last.Value.DateTime);
+        }
+    }
 
     private async Task<List<(Dictionary<int, ReportGroup> Groups, Dictionary<int, ReportGroupList> GroupLists)>> GetGroupsAsync(ReportGroupType reportGroupType,
         CancellationToken cancellationToken)

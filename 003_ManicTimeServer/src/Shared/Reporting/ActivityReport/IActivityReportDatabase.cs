@@ -13,4 +13,7 @@ public interface IActivityReportDatabase
 
     /// <summary>The group lists (tag combinations) of a type whose names start with the prefix, from all timelines' reports, one of each name.</summary>
     Task<ReportGroupList[]> GetCommonGroupListsAsync(ReportGroupType reportGroupType, string prefix, CancellationToken cancellationToken);
+
+    /// <summary>When each of the timelines' first activity started and last ended; none for a timeline without activities.</summary>
+    IAsyncEnumerable<TimelineActivitySummary> GetTimelineActivitySummaries(string[] publishKeys, CancellationToken cancellationToken);
 }

@@ -1,7 +1,9 @@
 using System.Globalization;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Screenshots.Settings;
+using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.Screenshots.Storage.Entities;
+using Oblatix.ManicTime.Shared.Screenshots.Storage.Events;
 using Oblatix.ManicTime.Shared.Screenshots.Storage.Helpers;
 using SkiaSharp;
 
@@ -34,9 +36,13 @@ public class ScreenshotCaptureFileService
                 continue;
             foreach (var path in Directory.EnumerateFiles(dayDir))
             {
-                if (CaptureFileHelper.TryParseFileName(Path.GetFileName(path), out var time, out _, out _, out var incrementalId, out _, out _, out var isThumbnail)
+                if (CaptureFileHelper.TryParseFileName(Path.GetFileName(path), out var time, out _, out _, out var incrementalId, out var applicationChanged, out _, out var isThumbnail)
                     && !isThumbnail && time.DateTime >= from && time.DateTime < to)
-                    files.Add(new CaptureFile(new ScreenshotKey(time, incrementalId) { Path = path }));
+                {
+                    using var codec = SKCodec.Create(path);
+                    files.Add(new CaptureFile(new ScreenshotKey(time, incrementalId)
+                        { Path = path, Width = codec?.Info.Width, Height = codec?.Info.Height, ApplicationChanged = applicationChanged }));
+                }
             }
         }
         return Task.FromResult((order == CaptureFileOrder.Ascending ? files.OrderBy(f => f.Key.Time.DateTime).ThenBy(f => f.Key.Sequence) : files.AsEnumerable()).ToArray());
@@ -90,6 +96,18 @@ public class ScreenshotCaptureFileService
         File.Delete(Path.Combine(dayDir, CaptureFileHelper.GetThumbnailFileName(fileName)));
         return new CaptureFile(new ScreenshotKey(time, incrementalId) { Path = path });
     }
+
+    /// <summary>Deletes a screenshot's image and thumbnail, for the reason logged.</summary>
+    public Task DeleteCaptureFileAsync(CaptureFile captureFile, ScreenshotDeleteReason reason, CancellationToken cancellationToken)
+    {
+        File.Delete(captureFile.Path);
+        File.Delete(captureFile.ThumbnailPath);
+        ApplicationLog.WriteInfo($"Screenshot {captureFile.FileName} deleted ({reason}).");
+        return Task.CompletedTask;
+    }
+
+    /// <summary>The path of a screenshot file of the given local date.</summary>
+    public string GetScreenshotPath(int userId, string storageId, DateTime date, string fileName) => Path.Combine(GetDayDir(userId, storageId, date), fileName);
 
     private string GetDayDir(int userId, string storageId, DateTime date) =>
         Path.Combine(_appSettings.GetSnapshot().ScreenshotsDir(), userId.ToString(CultureInfo.InvariantCulture), storageId, date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));

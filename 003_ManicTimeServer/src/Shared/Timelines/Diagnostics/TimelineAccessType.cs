@@ -4,5 +4,9 @@ namespace Oblatix.ManicTime.Shared.Timelines.Diagnostics;
 public enum TimelineAccessType
 {
     Read,
-    EditContent
+    EditContent,
+    /// <summary>Deleting the owner's own content.</summary>
+    Write,
+    /// <summary>Deleting another user's content.</summary>
+    Admin
 }

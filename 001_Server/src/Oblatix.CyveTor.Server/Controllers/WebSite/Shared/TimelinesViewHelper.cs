@@ -7,6 +7,7 @@ using Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Timelines.V
 using Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Personal.DayView;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Shared.EnvironmentDisplay;
 using Oblatix.ManicTime.Server.Screenshots;
+using Oblatix.ManicTime.Server.Timelines;
 using Oblatix.ManicTime.Server.TranslationServices;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
@@ -69,7 +70,7 @@ public class TimelinesViewHelper
 
     private async Task Init(TranslationCache cache)
     {
-        Translation translation = await cache.GetTranslationAsync(denormalized: false, CancellationToken.None).ConfigureAwait(false);
+        Translation translation = await cache.GetTranslationAsync(false, CancellationToken.None).ConfigureAwait(false);
         _translation = translation;
     }
 
@@ -223,7 +224,7 @@ public class TimelinesViewHelper
 
         var archivedTimelineKeysWithNoData = await GetArchivedTimelinesWithNoDataAsync(timelineKeys, date, cancellationToken)
             .Select(t => t.TimelineKey)
-            .ToHashSetAsync(cancellationToken).ConfigureAwait(false);
+            .ToHashSetAsync(cancellationToken: cancellationToken).ConfigureAwait(false);
 
         return FilterOutArchivedUsersWithNoData(userViewModels, archivedTimelineKeysWithNoData);
     }

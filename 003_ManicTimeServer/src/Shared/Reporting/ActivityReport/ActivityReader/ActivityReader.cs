@@ -48,7 +48,8 @@ public class ActivityReader : IActivityReader
                 SkipColor = g.Values.Get<bool>("skipColor"),
                 Icon16 = g.Values.Get<string>("icon16"),
                 FolderId = g.Values.Get<int?>("folderId"),
-                ReportGroupType = (byte)groupType
+                ReportGroupType = (byte)groupType,
+                TimelineKey = timeline.TimelineKey
             });
         var groupLists = (await _entityReportDatabase.GetEntitiesAsync(timeline.PublishKey, EntityTypes.GroupList, null, null, cancellationToken).ConfigureAwait(false))
             .ToDictionary(l => l.EntityId, l =>
@@ -65,6 +66,43 @@ public class ActivityReader : IActivityReader
                 };
             });
         return (groups, groupLists);
+    }
+
+    /// <summary>The activities, groups and group lists the timeline's changes after the query's last change created, changed or deleted.</summary>
+    public async Task<ActivityUpdateResult> GetUpdatesAsync(GetUpdatesQuery query, GetUpdatesOptions options, CancellationToken cancellationToken)
+    {
+        var timeline = await _timelineService.GetTimelineAsync(query.TimelineKey, cancellationToken).ConfigureAwait(false);
+        var current = query.CurrentChange;
+        var changes = (await _timelineService.GetChangesAsync(timeline, query.LastChange, cancellationToken).ConfigureAwait(false))
+            .Where(c => current == null || c.ChangeId.Random != current.Value.Random || c.ChangeId.Sequence <= current.Value.Sequence)
+            .GroupBy(c => (c.EntityType, c.EntityId))
+            .Select(c => c.Last())
+            .ToArray();
+        HashSet<int> Changed(string entityType) => changes.Where(c => c.EntityType == entityType && !c.IsDelete).Select(c => c.EntityId).ToHashSet();
+
+        var (groups, groupLists) = await GetGroupsAsync(timeline, cancellationToken).ConfigureAwait(false);
+        var activityIds = Changed(EntityTypes.Activity);
+        var activities = (await GetTimelineActivitiesAsync(timeline, query.OnlyInRange ? query.From : null, query.OnlyInRange ? query.To : null, cancellationToken)
+                .ConfigureAwait(false))
+            .Where(a => activityIds.Contains(a.ActivityId))
+            .ToDictionary(a => a.ActivityId);
+        var groupIds = Changed(EntityTypes.Group);
+        var groupListIds = Changed(EntityTypes.GroupList);
+        if (options.IncludeRelatedGroups)
+        {
+            groupIds.UnionWith(activities.Values.Where(a => a.GroupId != null).Select(a => a.GroupId.Value));
+            groupListIds.UnionWith(activities.Values.Where(a => a.GroupListId != null).Select(a => a.GroupListId.Value));
+            groupIds.UnionWith(groupListIds.Where(groupLists.ContainsKey).SelectMany(id => groupLists[id].GroupIds));
+        }
+
+        return new ActivityUpdateResult
+        {
+            CreatedOrUpdatedActivities = activities,
+            CreatedOrUpdatedGroups = groups.Where(g => groupIds.Contains(g.Key)).ToDictionary(g => g.Key, g => g.Value),
+            CreatedOrUpdatedGroupLists = groupLists.Where(l => groupListIds.Contains(l.Key)).ToDictionary(l => l.Key, l => l.Value),
+            DeletedActivityIds = changes.Where(c => c.IsDelete && c.EntityType == EntityTypes.Activity).Select(c => c.EntityId).ToArray(),
+            DeletedGroupIds = changes.Where(c => c.IsDelete && c.EntityType is EntityTypes.Group or EntityTypes.GroupList).Select(c => c.EntityId).ToArray()
+        };
     }
 
     private async Task<ActivityReportActivity[]> GetTimelineActivitiesAsync(Timeline timeline, DateTime? from, DateTime? to, CancellationToken cancellationToken)

@@ -5,5 +5,7 @@ public interface IActivityReader
 {
     IAsyncEnumerable<ActivityReportActivity> GetAsync(GetActivitiesQuery query, CancellationToken cancellationToken);
 
+    Task<ActivityUpdateResult> GetUpdatesAsync(GetUpdatesQuery query, GetUpdatesOptions options, CancellationToken cancellationToken);
+
     Task<(Dictionary<int, ReportGroup> Groups, Dictionary<int, ReportGroupList> GroupLists)> GetGroupsAsync(Timeline timeline, CancellationToken cancellationToken);
 }

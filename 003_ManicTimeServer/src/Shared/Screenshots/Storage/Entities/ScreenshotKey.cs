@@ -7,4 +7,13 @@ public record ScreenshotKey(DateTimeOffset Time, long? Sequence)
 {
     [JsonIgnore]
     public string Path { get; init; }
+
+    [JsonIgnore]
+    public int? Width { get; init; }
+
+    [JsonIgnore]
+    public int? Height { get; init; }
+
+    [JsonIgnore]
+    public bool ApplicationChanged { get; init; }
 }

@@ -47,6 +47,11 @@ public static class CaptureFileHelper
         return true;
     }
 
+    /// <summary>The file name <see cref="TryParseFileName"/> reads these parts from.</summary>
+    public static string GetFileName(DateTimeOffset time, int colorCode, int monitorNumber, long incrementalId, bool applicationChanged, string fileExtension) =>
+        string.Create(CultureInfo.InvariantCulture,
+            $"{time:yyyy-MM-dd_HH-mm-ss}_{(time.Offset < TimeSpan.Zero ? '-' : '+')}{time.Offset:hh\\-mm}_{colorCode}_{monitorNumber}_{incrementalId}_{(applicationChanged ? 1 : 0)}{fileExtension}");
+
     public static string GetThumbnailFileName(string fileName) =>
         Path.GetFileNameWithoutExtension(fileName) + ThumbnailSuffix + Path.GetExtension(fileName);
 }

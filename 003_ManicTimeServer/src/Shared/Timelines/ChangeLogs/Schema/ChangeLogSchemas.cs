@@ -23,6 +23,15 @@ public static class ChangeLogSchemas
 
     private static readonly ChangeLogSchema[] All = { Group, GroupList, Application, Document, ComputerUsage, Tag, AutoTag };
 
+    private static readonly Dictionary<string, string> DisplayNames = new()
+    {
+        [Application.Type.Name] = "Applications", [Document.Type.Name] = "Documents", [ComputerUsage.Type.Name] = "Computer usage", [Tag.Type.Name] = "Tags",
+        [AutoTag.Type.Name] = "Auto tags"
+    };
+
+    /// <summary>The name a built-in schema's timelines are shown under, or null.</summary>
+    public static string GetDisplayName(string name) => DisplayNames.GetValueOrDefault(name);
+
     /// <summary>A built-in schema by name, or null.</summary>
     public static ChangeLogSchema Get(string name) => All.FirstOrDefault(s => s.Type.Name == name);
 }

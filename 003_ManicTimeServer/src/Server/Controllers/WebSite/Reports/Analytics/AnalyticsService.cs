@@ -1,11 +1,15 @@
 using Oblatix.ManicTime.Server.Controllers.WebSite.Shared;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Settings;
+using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Reporting;
 using Oblatix.ManicTime.Shared.Reporting.ActivityReport;
 using Oblatix.ManicTime.Shared.Reporting.ActivityReport.ActivityReader;
 using Oblatix.ManicTime.Shared.Reporting.CommonQueries;
+using Oblatix.ManicTime.Shared.Reporting.ReportQueries;
+using Oblatix.ManicTime.Shared.Reporting.ReportQueries.ActiveTime;
+using Oblatix.ManicTime.Shared.Reporting.ReportQueries.LastActiveTime;
 using Oblatix.ManicTime.Shared.Time;
 using Oblatix.ManicTime.Shared.Timelines;
 using Oblatix.ManicTime.Shared.Users;
@@ -65,6 +69,11 @@ public class AnalyticsService
             .Select(t => new CommonReportTimeline(t, users[t.OwnerId]))
             .ToArray();
     }
+
+    public GetActiveTimeQuery CreateGetActiveTimeQuery(Date from, Date to, DayOfWeek[] daysOfWeek, int[] hoursOfDay, GroupByUnit groupBy, CommonReportQuery reportQuery) =>
+        new(from, to, daysOfWeek, hoursOfDay, groupBy, reportQuery);
+
+    public GetLastActiveTimeQuery CreateGetLastActiveTimeQuery(GroupByUnit groupBy, CommonReportQuery reportQuery) => new(groupBy, reportQuery);
 
     private static int[] ParseNumbers(string value) =>
         value.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Select(int.Parse).ToArray();

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 
 using Oblatix.ManicTime.Server.TranslationServices;
+using Oblatix.ManicTime.Shared.Helpers;
 using Oblatix.ManicTime.Shared.Time;
 using Oblatix.ManicTime.Shared.TimeSheet;
 

@@ -4,6 +4,7 @@ using System.Linq;
 
 using Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Timelines.ViewProperties;
 using Oblatix.ManicTime.Shared.AutoTags;
+using Oblatix.ManicTime.Shared.AutoTags.AutoTagFactory;
 using Oblatix.ManicTime.Shared.Helpers;
 using Oblatix.ManicTime.Shared.Timelines;
 using Oblatix.ManicTime.Shared.Time;
@@ -88,7 +89,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Timelin
             return AutoTagSettingsHelper.CreateAutoTagPrivateSettingsFromProperty(autoTagPrivateSettingsProperty);
         }
 
-        public static Timeline[] MatchTimelineRule(this Timeline[] timelines, AutoTagFactory.ClientAutoTagSettings clientSettings, AutoTagRuleTimeline timeline, ITimelineViewPropertiesReader viewPropertiesReader)
+        public static Timeline[] MatchTimelineRule(this Timeline[] timelines, ClientAutoTagSettings clientSettings, AutoTagRuleTimeline timeline, ITimelineViewPropertiesReader viewPropertiesReader)
         {
             if (timeline == null)
             {

@@ -1,0 +1,3 @@
+namespace Oblatix.ManicTime.Shared.AutoTags;
+
+public record AutoTagTimelineWhitelistItem(string TimelineKey);
