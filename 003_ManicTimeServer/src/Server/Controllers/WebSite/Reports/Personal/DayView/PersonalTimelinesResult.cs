@@ -1,3 +1,4 @@
+using System.Text.Json.Serialization;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Timelines;
 using Oblatix.ManicTime.Shared.Time;
 
@@ -8,7 +9,12 @@ public class PersonalTimelinesResult
 {
     public UserDetailsViewModel[] Users { get; set; }
 
+    [JsonIgnore]
     public DayStartShift ShiftDayStart { get; set; }
+
+    /// <summary>The hour, as the timelines view gives it.</summary>
+    [JsonPropertyName("shiftDayStart")]
+    public int ShiftDayStartHours => ShiftDayStart.Hours;
 
     public bool ServerTimelineExists { get; set; }
 }
