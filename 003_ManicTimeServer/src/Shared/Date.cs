@@ -7,6 +7,10 @@ public readonly record struct Date(int Year, int Month, int Day) : IComparable<D
     {
     }
 
+    public static Date Today => new(DateTime.Today);
+
+    public bool IsWeekDay => DayOfWeek is not (DayOfWeek.Saturday or DayOfWeek.Sunday);
+
     public DateTime StartDateTime() => new(Year, Month, Day);
 
     public Date AddMonths(int months)

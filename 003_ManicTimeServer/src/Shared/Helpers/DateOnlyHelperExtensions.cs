@@ -16,5 +16,7 @@ public static class DateOnlyHelperExtensions
 
     public static DateOnly MonthStart(this DateOnly date) => new(date.Year, date.Month, 1);
 
+    public static DateOnly YearStart(this DateOnly date) => new(date.Year, 1, 1);
+
     public static DateOnly MonthEnd(this DateOnly date) => date.MonthStart().AddMonths(1).AddDays(-1);
 }

@@ -8,6 +8,11 @@ public static class TagUtil
     public static string[] GetAllSingleTagsInSingleCasingFromTagCombination(this string tagCombination) =>
         (tagCombination ?? "").Split(',').Select(t => t.Trim()).Where(t => t.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
 
+    /// <summary>The tags of a combination as shown: without labels, joined with ", ".</summary>
+    public static string GetDisplayName(IEnumerable<string> tags) => string.Join(", ", GetDisplayNameWithoutLabels(tags));
+
+    public static string GetTagCombinationDisplayName(string tagCombination) => GetDisplayName(GetAllSingleTagsInSingleCasingFromTagCombination(tagCombination));
+
     /// <summary>The tag combination of the tags: the tags joined with ", ".</summary>
     public static string GetDisplayKey(this IEnumerable<string> tags) => string.Join(", ", tags);
 

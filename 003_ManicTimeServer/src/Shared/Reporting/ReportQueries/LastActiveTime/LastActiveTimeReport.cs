@@ -1,37 +1,41 @@
-using System.Globalization;
-using Oblatix.ManicTime.Shared.Reporting.ActivityReport;
+using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.DayStartShifting;
+using Oblatix.ManicTime.Shared.Reporting.ActivityReport.ActivityReader;
 using Oblatix.ManicTime.Shared.Teams;
 
 namespace Oblatix.ManicTime.Shared.Reporting.ReportQueries.LastActiveTime;
 
-/// <summary>When each group ("0" for all together, else the team's or the user's id) was first and last active, by the bounds of its timelines' activities.</summary>
+/// <summary>When each group was first and last active: its activities (of computer usage those that are active), grouped by their day for a grouping by day.</summary>
 public class LastActiveTimeReport
 {
-    private readonly EntityReportDatabase _entityReportDatabase;
+    private readonly IActivityReader _activityReader;
     private readonly TeamDatabase _teamDatabase;
+    private readonly GlobalAppSettings _appSettings;
 
-    public LastActiveTimeReport(EntityReportDatabase entityReportDatabase, TeamDatabase teamDatabase)
+    public LastActiveTimeReport(IActivityReader activityReader, TeamDatabase teamDatabase, GlobalAppSettings appSettings)
     {
-        _entityReportDatabase = entityReportDatabase;
+        _activityReader = activityReader;
         _teamDatabase = teamDatabase;
+        _appSettings = appSettings;
     }
 
     public async Task<GetLastActiveTimeGroup[]> GetAsync(GetLastActiveTimeQuery query, CancellationToken cancellationToken)
     {
-        var teams = query.GroupBy == GroupByUnit.Team ? await _teamDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false) : null;
-        var bounds = new List<(string GroupId, DateTime? First, DateTime? Last)>();
+        TimeSpan shift = _appSettings.GetSnapshot().GetDayStartShift();
+        var teams = query.GroupBy == GroupByUnit.Team ? await _teamDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false) : Array.Empty<Team>();
+        var spans = new Dictionary<string, (DateTime First, DateTime Last)>();
         foreach (var timeline in query.ReportQuery.Timelines)
         {
-            var (first, last) = await _entityReportDatabase.GetActivityBoundsAsync(timeline.Timeline.PublishKey, cancellationToken).ConfigureAwait(false);
-            var userId = timeline.Owner.UserId;
-            var groupIds = query.GroupBy switch
+            await foreach (var activity in _activityReader.GetAsync(new GetActivitiesQuery.General(new[] { timeline.TimelineKey }), cancellationToken).ConfigureAwait(false))
             {
-                GroupByUnit.None => new[] { "0" },
-                GroupByUnit.Team => teams.Where(t => t.Members.Any(m => m.UserId == userId)).Select(t => t.TeamId.ToString(CultureInfo.InvariantCulture)).ToArray(),
-                _ => new[] { userId.ToString(CultureInfo.InvariantCulture) }
-            };
-            bounds.AddRange(groupIds.Select(g => (g, first?.DateTime, last?.DateTime)));
+                if (!activity.IsActive)
+                    continue;
+                var (start, end) = (activity.StartTime.DateTime, activity.EndTime.DateTime);
+                foreach (var groupId in ReportQueryGroups.GetGroupIds(timeline, query.GroupBy, teams, new Date(start - shift)))
+                    spans[groupId] = spans.TryGetValue(groupId, out var span) ? (start < span.First ? start : span.First, end > span.Last ? end : span.Last) : (start, end);
+            }
         }
-        return bounds.GroupBy(b => b.GroupId).Select(g => new GetLastActiveTimeGroup { GroupId = g.Key, FirstActiveTime = g.Min(b => b.First), LastActiveTime = g.Max(b => b.Last) }).ToArray();
+
+        return spans.Select(s => new GetLastActiveTimeGroup { GroupId = s.Key, FirstActiveTime = s.Value.First, LastActiveTime = s.Value.Last }).ToArray();
     }
 }
