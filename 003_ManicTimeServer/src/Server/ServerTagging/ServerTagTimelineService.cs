@@ -1,3 +1,4 @@
+using System.Data;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.DeviceInformation;
 using Oblatix.ManicTime.Shared.SystemInformation;
@@ -28,6 +29,23 @@ public class ServerTagTimelineService
         var environment = SystemEnvironment.CreateCurrent(SystemInfo.Current, _globalAppSettings.GetSnapshot().GetEnvironment());
         return _timelineService.CreateTimelineAsync(CreateTimeline.ServerMaster(Guid.NewGuid().ToString(), GetSingleInstanceKey(user.UserId), environment, user.UserId,
             null, ChangeLogSchemas.Tag, properties, createdFromEnvironment ?? environment), cancellationToken);
+    }
+
+    /// <summary>The user's server tag timeline, made when the user has none.</summary>
+    public async Task<Timeline> EnsureServerTagTimelineCreatedForUserAsync(ServerUser userId, CancellationToken cancellationToken = default)
+    {
+        var timeline = await GetServerTagTimelineAsync(userId.UserId, cancellationToken).ConfigureAwait(false);
+        if (timeline != null)
+            return timeline;
+        try
+        {
+            return await CreateServerTagTimelineAsync(userId, null, Array.Empty<TimelineProperty>(), cancellationToken).ConfigureAwait(false);
+        }
+        catch (DBConcurrencyException)
+        {
+            // made at the same time by another request
+            return await GetServerTagTimelineAsync(userId.UserId, cancellationToken).ConfigureAwait(false);
+        }
     }
 
     public async Task<Timeline> GetServerTagTimelineAsync(int userId, CancellationToken cancellationToken)

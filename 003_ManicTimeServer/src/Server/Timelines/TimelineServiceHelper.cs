@@ -27,7 +27,7 @@ public class TimelineServiceHelper
     public Task<Timeline[]> GetTimelinesVisibleToCurrentUserAsync(Timeline[] timelines, CancellationToken cancellationToken) =>
         Task.FromResult(timelines.Where(t => t.OwnerId == _userAccessor.User.UserId || !t.IsTimelinePrivate() && IsAuthorized(Operation.ViewTimelines)).ToArray());
 
-    public Task<bool> HasAccessToTimelineAsync(int ownerId, string deviceDisplayName, string environmentId, TimelineAccessType accessType, CancellationToken cancellationToken) =>
+    public Task<bool> HasAccessToTimelineAsync(int ownerId, string deviceDisplayName, string environmentId, TimelineAccessType accessType, CancellationToken cancellationToken = default) =>
         Task.FromResult(ownerId == _userAccessor.User.UserId || IsAuthorized(accessType == TimelineAccessType.Read ? Operation.ViewTimelines : Operation.EditContent));
 
     /// <summary>The timelines on which the user may do <paramref name="operation"/>: their own, or all with it.</summary>

@@ -11,5 +11,8 @@ public enum ReportGroupType : byte
     Tags = Tag,
 
     /// <summary>In reports only: the activities' own names of application timelines, their window titles.</summary>
-    Title = 5
+    Title = 5,
+
+    /// <summary>Tickets of an issue tracker; no built-in schema holds them.</summary>
+    Ticket = 6
 }

@@ -68,6 +68,17 @@ public class ActivityService
             : await _timelineService.AddChangesAsync(timeline, changes.Changes, cancellationToken).ConfigureAwait(false);
     }
 
+    /// <summary>Deletes the activities by id. Returns the timeline and the changes.</summary>
+    public async Task<(Timeline, Change[])> DeleteActivitiesAsync(Timeline timeline, int[] activityIds, CancellationToken cancellationToken = default)
+    {
+        if (activityIds.Length == 0)
+            return (timeline, Array.Empty<Change>());
+        var changes = new ChangeLogBuilder(timeline);
+        foreach (var activityId in activityIds)
+            changes.Delete(EntityTypes.Activity, activityId);
+        return await _timelineService.AddChangesAsync(timeline, changes.Changes, cancellationToken).ConfigureAwait(false);
+    }
+
     private static (DateTimeOffset Start, DateTimeOffset End) Interval(EntityValues values)
     {
         var interval = values.Get<ActivityTimeInterval>(ActivityTimeInterval.FieldName);

@@ -35,6 +35,9 @@ public class ActivityReportActivity
 
     public bool IsActive { get; init; }
 
+    /// <summary>Of a tagged activity: whether its tags hold the billable label.</summary>
+    public bool? IsBillable => GroupList?.Groups.Any(g => g.IsBillable == true);
+
     /// <summary>All its values, as its change log left them.</summary>
     public EntityValues Values { get; init; }
 }

@@ -22,6 +22,9 @@ public class ActivityReportDatabase : IActivityReportDatabase
 
     public EntityReportDatabase EntityReportDatabase { get; }
 
+    public Task<EntityReport> GetReportAsync(string publishKey, CancellationToken cancellationToken = default) =>
+        EntityReportDatabase.GetReportAsync(publishKey, cancellationToken);
+
     public Task<string> GetDatabaseServerAsync(CancellationToken cancellationToken) => _databaseConnectionFactory.GetServerAsync(DatabaseTypes.Reporting, cancellationToken);
 
     public async Task<ReportGroup[]> GetCommonGroupsAsync(ReportGroupType reportGroupType, string[] keys, CancellationToken cancellationToken) =>

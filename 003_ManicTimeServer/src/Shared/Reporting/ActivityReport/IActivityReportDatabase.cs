@@ -5,6 +5,9 @@ public interface IActivityReportDatabase
 {
     EntityReportDatabase EntityReportDatabase { get; }
 
+    /// <summary>The timeline's report (the change it is current with), or null when it has none yet.</summary>
+    Task<EntityReport> GetReportAsync(string publishKey, CancellationToken cancellationToken = default);
+
     /// <summary>Its database server, e.g. "PostgreSql 16.4".</summary>
     Task<string> GetDatabaseServerAsync(CancellationToken cancellationToken);
 

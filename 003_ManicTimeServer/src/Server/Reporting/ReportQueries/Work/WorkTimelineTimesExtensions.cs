@@ -11,18 +11,4 @@ public static class WorkTimelineTimesExtensions
             times.Max(t => t.LastActivityEndDate),
             times.SelectMany(t => t.ActiveTimes).JoinIntervals(),
             times.All(t => t.TaggedTimes == null) ? null : times.SelectMany(t => t.TaggedTimes ?? Array.Empty<Interval<DateTimeSeconds>>()).JoinIntervals());
-
-    /// <summary>The intervals in order, those that overlap or touch joined into one.</summary>
-    public static Interval<DateTimeSeconds>[] JoinIntervals(this IEnumerable<Interval<DateTimeSeconds>> intervals)
-    {
-        var joined = new List<Interval<DateTimeSeconds>>();
-        foreach (var interval in intervals.OrderBy(i => i.Start))
-        {
-            if (joined.Count > 0 && interval.Start <= joined[^1].End)
-                joined[^1] = joined[^1] with { End = interval.End > joined[^1].End ? interval.End : joined[^1].End };
-            else
-                joined.Add(interval);
-        }
-        return joined.ToArray();
-    }
 }

@@ -34,6 +34,20 @@ public class ActivityReader : IActivityReader
         }
     }
 
+    public async Task<ActivityBatch> GetBatchAsync(GetActivitiesQuery query, CancellationToken cancellationToken)
+    {
+        var activities = await GetAsync(query, cancellationToken).ToArrayAsync(cancellationToken).ConfigureAwait(false);
+        var groupLists = activities.Where(a => a.GroupList != null).Select(a => a.GroupList).DistinctBy(l => l.GroupListId).ToArray();
+        return new ActivityBatch
+        {
+            Query = query,
+            Activities = activities.ToDictionary(a => a.ActivityId),
+            Groups = activities.Where(a => a.Group != null).Select(a => a.Group).Concat(groupLists.SelectMany(l => l.Groups))
+                .DistinctBy(g => g.GroupId).ToDictionary(g => g.GroupId),
+            GroupLists = groupLists.ToDictionary(l => l.GroupListId)
+        };
+    }
+
     /// <summary>The groups and the group lists of the timeline's report, by their ids.</summary>
     public async Task<(Dictionary<int, ReportGroup> Groups, Dictionary<int, ReportGroupList> GroupLists)> GetGroupsAsync(Timeline timeline, CancellationToken cancellationToken)
     {
@@ -136,6 +150,20 @@ public class ActivityReader : IActivityReader
             })
             .Where(a => (from == null || a.EndTime.DateTime > from) && (to == null || a.StartTime.DateTime < to))
             .ToArray();
+    }
+
+    /// <summary>The order in which activities are enumerated.</summary>
+    public record EnumerateActivitiesOrder(EnumerateActivitiesOrderField Field, EnumerateActivitiesOrderDirection Direction);
+
+    public enum EnumerateActivitiesOrderField
+    {
+        EndTime
+    }
+
+    public enum EnumerateActivitiesOrderDirection
+    {
+        Ascending,
+        Descending
     }
 
     public static ReportGroupType GetReportGroupType(ChangeLogSchema schema) => schema.Type.IsOrInherits(ChangeLogSchemas.Application.Type.Name) ? ReportGroupType.Application

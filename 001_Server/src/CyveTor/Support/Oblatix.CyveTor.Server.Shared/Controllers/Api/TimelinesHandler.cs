@@ -40,8 +40,8 @@ public class TimelinesHandlerHelper
     }
 
     public async Task<GetTimelinesResult> GetTimelinesAsync(string timelineKey, bool ownedOnly, string[] environmentIds,
-        string schemaName,
-        bool includeTimelinesWithoutPublicChangeLog, CancellationToken cancellationToken)
+        string schemaName = null,
+        bool includeTimelinesWithoutPublicChangeLog = false, CancellationToken cancellationToken = default)
     {
         using (Profiler.Task("TimelinesHandlerHelper.GetTimelines"))
         {

@@ -9,6 +9,7 @@ using Oblatix.ManicTime.Shared.DayStartShifting;
 using Oblatix.ManicTime.Shared.Intervals;
 using Oblatix.ManicTime.Shared.Reporting;
 using Oblatix.ManicTime.Shared.Reporting.ActivityReport;
+using Oblatix.ManicTime.Shared.Reporting.ActivityReport.ActivityReader;
 using Oblatix.ManicTime.Shared.Searching;
 using Oblatix.ManicTime.Shared.Tagging;
 using Oblatix.ManicTime.Shared.Tags;

@@ -8,7 +8,6 @@ using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.ServerTagging;
 using Oblatix.ManicTime.Server.ServerTagging.Validation;
 using Oblatix.ManicTime.Server.Settings;
-using Oblatix.ManicTime.Server.Shared;
 using Oblatix.ManicTime.Server.Timelines;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
@@ -329,7 +328,7 @@ public class DayViewController : Controller
         var date = string.IsNullOrEmpty(dayDate) ? Date.Today : dayDate.ToDate();
         var timelines = await GetTimelinesAsync(userId ?? _userAccessor.User.UserId, cancellationToken);
 
-        var reports = timelines.Where(a => a.GetLastChangeId() is not null).Select(a => _reportService.WaitForReportAsync("Activity", a.PublishKey, a.GetLastChangeId()!.Sequence, TimeSpan.FromSeconds(5), cancellationToken)).ToArray();
+        var reports = timelines.Where(a => a.GetLastChangeId() is not null).Select(a => _reportService.WaitForReportAsync("Activity", a.PublishKey, a.GetLastChangeId()!.Value.Sequence, TimeSpan.FromSeconds(5), cancellationToken)).ToArray();
 
         await Task.WhenAll(reports);
 

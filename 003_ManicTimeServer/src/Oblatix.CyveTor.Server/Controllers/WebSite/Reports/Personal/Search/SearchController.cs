@@ -56,7 +56,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Personal.Search
             var exportPath = Path.Combine(Path.GetTempPath(),
                 Guid.NewGuid().ToString("N") + Path.GetExtension(Path.GetFileName(fileName ?? string.Empty)));
             await _searchService.ExportAsync(
-                new SearchQuery(_userAccessor.User.UserId, device, timelineType, from, to.AddDays(1), null, filter, null),
+                new SearchQuery(_userAccessor.User.UserId, device, timelineType, from, to.AddDays(1), null, filter, null, onlyUntagged),
                 parsedExportType,
                 exportPath, cancellationToken).ConfigureAwait(false);
             return File(new FileStream(exportPath, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, FileOptions.DeleteOnClose),
@@ -69,7 +69,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Personal.Search
             DateTime from, DateTime to, bool onlyUntagged, CancellationToken cancellationToken)
         {
             await _searchService.DeleteAllAsync(
-                    new SearchQuery(_userAccessor.User.UserId, device, timelineType, from, to.AddDays(1), null, filter, null),
+                    new SearchQuery(_userAccessor.User.UserId, device, timelineType, from, to.AddDays(1), null, filter, null, onlyUntagged),
                     1000, cancellationToken)
                 .ConfigureAwait(false);
             return Ok();
@@ -82,7 +82,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Personal.Search
         {
             Enum.TryParse(tagMode, true, out TagMode parsedTagMode);
             await _searchService.TagAllAs(
-                new SearchQuery(_userAccessor.User.UserId, device, timelineType, from, to.AddDays(1), null, filter, null),
+                new SearchQuery(_userAccessor.User.UserId, device, timelineType, from, to.AddDays(1), null, filter, null, onlyUntagged),
                 activityId, notes, tagCombination, isBillable, parsedTagMode, cancellationToken)
             .ConfigureAwait(false);
 
@@ -94,7 +94,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Personal.Search
         public async Task<IActionResult> TagSelectedAs([FromBody] TagSelectedAsModel model, CancellationToken cancellationToken)
         {
             var timeIntervals = model.TimeIntervals
-                .Select(a => new Shared.Intervals.Interval<DateTimeOffset>((DateTimeOffset)a.Start, (DateTimeOffset)a.End));
+                .Select(a => new Oblatix.ManicTime.Shared.Intervals.Interval<DateTimeOffset>((DateTimeOffset)a.Start, (DateTimeOffset)a.End));
 
             cancellationToken.ThrowIfCancellationRequested();
 

@@ -1,5 +1,7 @@
 using Oblatix.ManicTime.Shared;
+using Oblatix.ManicTime.Shared.Reporting;
 using Oblatix.ManicTime.Shared.Reporting.ActivityReport;
+using Oblatix.ManicTime.Shared.Tags;
 using Oblatix.ManicTime.Shared.Timelines.ExternalSources;
 
 namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Timelines;
@@ -19,6 +21,13 @@ public class TimelineDetailsActivityViewModel
         IsActive = activity.IsActive;
         StartTime = JsonHelper.ToJsonDateTime(startTime);
         EndTime = JsonHelper.ToJsonDateTime(endTime);
+    }
+
+    /// <summary>A tag activity, named by its tags.</summary>
+    public TimelineDetailsActivityViewModel(ActivityReportActivity activity, IEnumerable<ReportGroup> tags, DateTimeOffset startTime, DateTimeOffset endTime)
+        : this(activity, startTime.DateTime, endTime.DateTime, true)
+    {
+        DisplayName = TagUtil.GetDisplayName(tags.Select(t => t.Key));
     }
 
     public TimelineDetailsActivityViewModel(ExternalSourceActivity activity, DateTime startTime, DateTime endTime, bool isTagTimeline)
