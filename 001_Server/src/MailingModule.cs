@@ -1,4 +1,5 @@
 using Autofac;
+using Oblatix.ManicTime.Server.LeaveOfAbsence.LeaveRequests;
 using Oblatix.ManicTime.Server.Mailing.Smtp;
 using Oblatix.ManicTime.Server.Timesheets.EmailReports;
 
@@ -15,7 +16,7 @@ namespace Oblatix.ManicTime.Server.Mailing
             builder.RegisterType<TimesheetMailSenderScheduler>().InstancePerLifetimeScope();
             builder.RegisterType<TimesheetReportFileGenerator>().InstancePerLifetimeScope();
             builder.RegisterType<TimesheetMailFactory>().SingleInstance();
-            builder.RegisterType<LeaveApprovalNotificationMailSender>().SingleInstance();
+            builder.RegisterType<LeaveNotificationSender>().SingleInstance();
         }
     }
 }

@@ -48,19 +48,7 @@ public class MailingTests
         var monday = DateOnly.FromDateTime(DateTime.Now).AddDays(-7);
         monday = monday.AddDays(-(((int)monday.DayOfWeek + 6) % 7));
         object Interval(int day, int from, int to) => new { start = $"{monday.AddDays(day):yyyy-MM-dd}T{from:00}:00:00+00:00", end = $"{monday.AddDays(day):yyyy-MM-dd}T{to:00}:00:00+00:00" };
-        async Task PostAsync(string path, object body)
-        {
-            var request = new HttpRequestMessage(HttpMethod.Post, path) { Content = new StringContent(JObject.FromObject(body).ToString(), System.Text.Encoding.UTF8, "application/vnd.manictime.v3+json") };
-            request.Headers.Add("Accept", "application/vnd.manictime.v3+json");
-            request.Headers.Add("ManicTime-Env-EnvironmentId", "pc-1");
-            request.Headers.Add("ManicTime-Env-DeviceName", "PC-1");
-            (await server.Client.SendAsync(request)).EnsureSuccessStatusCode();
-        }
-        async Task PublishAsync(string key, string schema, params object[] changes)
-        {
-            await PostAsync("api/timelines", new { timelineKey = key, name = key, schema = new { name = schema } });
-            await PostAsync($"api/timelines/{key}/changes", new { lastChangeId = (string)null, changes });
-        }
+        Task PublishAsync(string key, string schema, params object[] changes) => PublishTimelineAsync(server, key, schema, changes);
         await PublishAsync("usage", "ManicTime/ComputerUsage", new { entityType = "activity", values = new { isActive = true, timeInterval = Interval(0, 9, 17) } },
             new { entityType = "activity", values = new { isActive = true, timeInterval = Interval(1, 9, 12) } });
         await PublishAsync("apps", "ManicTime/Applications", new { entityType = "group", values = new { name = "Word" } }, new { entityType = "group", values = new { name = "Chrome" } },
@@ -70,6 +58,57 @@ public class MailingTests
             new { entityType = "activity", values = new { groupListId = 2, timeInterval = Interval(0, 9, 12) } });
         (await server.Client.PostAsync("ui-api/analytics/serverFolders/setServerFolder?folderName=Productive&type=1&displayKey=Word&name=Word", null)).EnsureSuccessStatusCode();
         return monday;
+    }
+
+    /// <summary>Publishes the administrator's timeline of the device PC-1 with the changes.</summary>
+    private static async Task PublishTimelineAsync(ServerRunner server, string key, string schema, params object[] changes)
+    {
+        async Task PostAsync(string path, object body)
+        {
+            var request = new HttpRequestMessage(HttpMethod.Post, path) { Content = new StringContent(JObject.FromObject(body).ToString(), System.Text.Encoding.UTF8, "application/vnd.manictime.v3+json") };
+            request.Headers.Add("Accept", "application/vnd.manictime.v3+json");
+            request.Headers.Add("ManicTime-Env-EnvironmentId", "pc-1");
+            request.Headers.Add("ManicTime-Env-DeviceName", "PC-1");
+            (await server.Client.SendAsync(request)).EnsureSuccessStatusCode();
+        }
+        await PostAsync("api/timelines", new { timelineKey = key, name = key, schema = new { name = schema } });
+        await PostAsync($"api/timelines/{key}/changes", new { lastChangeId = (string)null, changes });
+    }
+
+    /// <summary>The administrator's tag timeline: on each day from one time to another (UTC), a tag combination with notes.</summary>
+    private static Task PublishTagsAsync(ServerRunner server, params (DateTime From, DateTime To, string Tags, string Notes)[] activities)
+    {
+        var tags = activities.SelectMany(a => a.Tags.Split(", ")).Distinct().ToList();
+        var combinations = activities.Select(a => a.Tags).Distinct().ToList();
+        return PublishTimelineAsync(server, "tags", "ManicTime/Tags", tags.Select(t => (object)new { entityType = "group", values = new { name = t } })
+            .Concat(combinations.Select(c => new { entityType = "groupList", values = new { groupIds = c.Split(", ").Select(t => tags.IndexOf(t) + 1) } }))
+            .Concat(activities.Select(a => new { entityType = "activity", values = new
+            {
+                groupListId = tags.Count + combinations.IndexOf(a.Tags) + 1, notes = a.Notes,
+                timeInterval = new { start = $"{a.From:yyyy-MM-ddTHH:mm}:00+00:00", end = $"{a.To:yyyy-MM-ddTHH:mm}:00+00:00" }
+            } })).ToArray());
+    }
+
+    /// <summary>A timesheet e-mail of the web UI: the administrator's tagged time by user and tag, with the notes, to boss@example.com.</summary>
+    private static object TimesheetEmail(string name = "Weekly timesheet", string dateRange = "week", int totalBy = 0, bool onlyBillable = false, int roundType = 0,
+        int roundAccuracy = 900, string showColumns = "User,Tag", string attachmentType = "excelXml", string recipients = "boss@example.com", string id = null) => new
+    {
+        id, name, teamId = (int?)null, userIds = Array.Empty<string>(), showColumns, totalBy, includeNotes = attachmentType == "excelXml", enableRounding = true,
+        neverRoundToZero = true, roundAccuracyInSeconds = roundAccuracy, roundType, filter = "", onlyBillable, recipients, dateRange, mailingFrequency = 0,
+        month = (int?)null, day = (int?)null, daysOfWeek = Array.Empty<int>(), at = "00:00", attachmentType
+    };
+
+    /// <summary>The rows of the mail's timesheet attachment (CSV or the workbook's first sheet).</summary>
+    private static string[][] AttachedTimesheet(MimeKit.MimeMessage mail)
+    {
+        var attachment = (MimeKit.MimePart)mail.Attachments.Single();
+        var content = new MemoryStream();
+        attachment.Content.DecodeTo(content);
+        content.Position = 0;
+        if (attachment.FileName.EndsWith(".csv"))
+            return new StreamReader(content).ReadToEnd().TrimEnd().Split("\r\n").Select(l => l.Split(',')).ToArray();
+        using var workbook = new ClosedXML.Excel.XLWorkbook(content);
+        return workbook.Worksheet(1).RowsUsed().Select(r => Enumerable.Range(1, workbook.Worksheet(1).LastColumnUsed().ColumnNumber()).Select(c => r.Cell(c).GetFormattedString()).ToArray()).ToArray();
     }
 
     [Fact]
@@ -195,6 +234,83 @@ public class MailingTests
 
         Assert.Equal($"Weekly report {monday:M/d/yyyy} - {monday.AddDays(6):M/d/yyyy}", mail.Subject);
         Assert.Equal(DateTime.Now.Date, server.AppSettings.GetSnapshot().GetEmailReportingStateReports().Single().WeeklyLastSent?.Date);
+        Assert.False(sink.HasMail);
+    }
+
+    [Fact]
+    public async Task ATimesheetSentNowCarriesLastWeeksTableAsAWorkbook()
+    {
+        using var sink = new SmtpSink();
+        var (server, _) = await StartWithEmployeeAsync(new { email = new { hostName = "127.0.0.1", port = sink.Port } });
+        using var _ = server;
+        var monday = DateTime.Today.AddDays(-7 - ((int)DateTime.Today.DayOfWeek + 6) % 7);
+        await PublishTagsAsync(server, (monday.AddHours(9), monday.AddHours(11).AddMinutes(20), "Acme, Website", "home page"),
+            (monday.AddHours(33), monday.AddHours(34), "Acme, Website", "menu"), (monday.AddHours(37), monday.AddHours(38).AddMinutes(10), "Beta", null));
+
+        (await server.PostJsonAsync("ui-api/analytics/timesheet/sendEmail", TimesheetEmail())).EnsureSuccessStatusCode();
+        var mail = await sink.NextAsync();
+
+        Assert.Equal(($"Weekly timesheet ({monday:M/d/yyyy} - {monday.AddDays(6):M/d/yyyy}) - ManicTime", "Timesheet report.xlsx"), (mail.Subject, mail.Attachments.Single().ContentDisposition.FileName));
+        Assert.Equal(new[]
+        {
+            new[] { "User", "Tag 1", "Tag 2", "Total", "Notes" }, new[] { "Admin", "Acme", "Website", "3.25", "home page\nmenu" }, new[] { "Admin", "Beta", "", "1.25", "" },
+            new[] { "Total", "", "", "4.5", "" }
+        }, AttachedTimesheet(mail));
+    }
+
+    [Fact]
+    public async Task ATimesheetKeepsBillableTimeByDayCutAtMidnightAndRoundedDownButNotToNone()
+    {
+        using var sink = new SmtpSink();
+        var (server, _) = await StartWithEmployeeAsync(new { email = new { hostName = "127.0.0.1", port = sink.Port } });
+        using var _ = server;
+        var monday = DateTime.Today.AddDays(-7 - ((int)DateTime.Today.DayOfWeek + 6) % 7);
+        await PublishTagsAsync(server, (monday.AddHours(9), monday.AddHours(11).AddMinutes(20), "Acme, $billable", null), (monday.AddHours(33), monday.AddHours(34), "Beta", null),
+            (monday.AddHours(47).AddMinutes(50), monday.AddHours(48).AddMinutes(10), "Acme, $billable", null));
+
+        (await server.PostJsonAsync("ui-api/analytics/timesheet/sendEmail", TimesheetEmail(totalBy: 1, onlyBillable: true, roundType: 2, roundAccuracy: 3600, showColumns: "Tag", attachmentType: "csv"))).EnsureSuccessStatusCode();
+
+        Assert.Equal(new[]
+        {
+            new[] { "Tag 1" }.Concat(Enumerable.Range(0, 7).Select(d => $"{monday.AddDays(d):yyyy-MM-dd}")).Append("Total"),
+            new[] { "Acme", "2", "1", "1", "0", "0", "0", "0", "4" }, new[] { "Total", "2", "1", "1", "0", "0", "0", "0", "4" }
+        }, AttachedTimesheet(await sink.NextAsync()));
+    }
+
+    [Fact]
+    public async Task TimesheetEmailReportsAreCreatedUnderNewNamesEditedAndListed()
+    {
+        var (server, _) = await StartWithEmployeeAsync(new { });
+        using var _ = server;
+
+        var first = JObject.Parse(await (await server.PostJsonAsync("ui-api/analytics/timesheet/emailReports", TimesheetEmail())).Content.ReadAsStringAsync());
+        var second = JObject.Parse(await (await server.PostJsonAsync("ui-api/analytics/timesheet/emailReports", TimesheetEmail())).Content.ReadAsStringAsync());
+        (await server.PostJsonAsync("ui-api/analytics/timesheet/emailReports", TimesheetEmail(id: (string)first["id"], recipients: "ann@example.com, bob@example.com"))).EnsureSuccessStatusCode();
+        var reports = JArray.Parse(await server.Client.GetStringAsync("ui-api/analytics/timesheet/emailReports"));
+
+        Assert.Equal(new[] { ((string)first["id"], "Weekly timesheet", "ann@example.com,bob@example.com"), ((string)second["id"], "Weekly timesheet (1)", "boss@example.com") },
+            reports.Select(r => ((string)r["id"], (string)r["name"], (string)r["recipients"])));
+    }
+
+    [Fact]
+    public async Task AScheduledTimesheetGoesOncePerTimeDue()
+    {
+        using var sink = new SmtpSink();
+        var (server, _) = await StartWithEmployeeAsync(new { email = new { hostName = "127.0.0.1", port = sink.Port }, general = new { timeZoneId = "UTC" } });
+        using var _ = server;
+        var tomorrow = DateTime.UtcNow.Date.AddDays(1);
+        await PublishTagsAsync(server, (tomorrow.AddHours(9), tomorrow.AddHours(10), "Acme", null));
+        (await server.PostJsonAsync("ui-api/analytics/timesheet/emailReports", TimesheetEmail("Daily timesheet", "day", attachmentType: "csv"))).EnsureSuccessStatusCode();
+        var runner = server.Services.GetRequiredService<Oblatix.ManicTime.Server.Web.ScopedTasks.IScopedTaskRunner>();
+        Task SendScheduledAsync() => runner.ExecuteAsync<Oblatix.ManicTime.Server.Timesheets.EmailReports.TimesheetReportEmailSender>(
+            s => s.SendScheduledReportsAsync(tomorrow.AddDays(1).AddMinutes(30), CancellationToken.None));
+
+        await SendScheduledAsync();
+        var mail = await sink.NextAsync();
+        await SendScheduledAsync();
+
+        Assert.Equal($"Daily timesheet ({tomorrow:M/d/yyyy}) - ManicTime", mail.Subject);
+        Assert.Equal(new[] { "Admin", "Acme", "1" }, AttachedTimesheet(mail)[1]);
         Assert.False(sink.HasMail);
     }
 }

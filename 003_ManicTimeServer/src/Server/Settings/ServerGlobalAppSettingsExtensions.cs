@@ -1,3 +1,4 @@
+using Oblatix.ManicTime.Server.Timesheets.EmailReports;
 using Oblatix.ManicTime.Shared.AppSettings;
 
 namespace Oblatix.ManicTime.Server.Settings;
@@ -21,4 +22,15 @@ public static class ServerGlobalAppSettingsExtensions
     public static void SetWorkTimeCustomWorkTime(this IGlobalAppSettingsUpdater updater, List<CustomWorkTimeSettings> value) => updater.Update("workTime.custom", value);
 
     public static void SetWorkTimeActiveTime(this IGlobalAppSettingsUpdater updater, ServerActiveTimeSettings value) => updater.Update("workTime.activeTime", value);
+
+    /// <summary>The user's scheduled timesheet e-mails.</summary>
+    public static TimesheetEmailReportSettings[] GetEmailTimesheetReports(this IGlobalAppSettingsSnapshot snapshot) => snapshot.GetArray<TimesheetEmailReportSettings>("emailTimesheet.reports");
+
+    public static TimesheetEmailReportSettings[] GetEmailTimesheetReports(this IGlobalAppSettingsUpdater updater) => updater.Get<TimesheetEmailReportSettings[]>("emailTimesheet.reports") ?? Array.Empty<TimesheetEmailReportSettings>();
+
+    public static void SetEmailTimesheetReports(this IGlobalAppSettingsUpdater updater, TimesheetEmailReportSettings[] value) => updater.Update("emailTimesheet.reports", value);
+
+    public static TimesheetEmailReportingState[] GetEmailTimesheetReportingState(this IGlobalAppSettingsSnapshot snapshot) => snapshot.GetArray<TimesheetEmailReportingState>("emailTimesheet.reportingState");
+
+    public static void SetEmailTimesheetReportingState(this IGlobalAppSettingsUpdater updater, TimesheetEmailReportingState[] value) => updater.Update("emailTimesheet.reportingState", value);
 }

@@ -123,7 +123,7 @@ public class TimesheetReportEmailSender
             {
                 FileName = fileName,
                 ContentType = timesheetEmail.Email.AttachmentType == ExportType.Text ? "text/plain" : "application/octet-stream",
-                Name = "Timesheet report." + Path.GetExtension(fileName)
+                Name = "Timesheet report" + Path.GetExtension(fileName)
             } : null;
             var mail = await _timesheetMailFactory.Create(timesheetEmail.Email.Recipients, timesheetEmail.Name,
                     timesheetEmail.Timesheet.DateRangeType, attachment, interval, Clock.DateTimeUtcNow(),
