@@ -1,12 +1,6 @@
-using System.Text;
-using Microsoft.Extensions.DependencyInjection;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Oblatix.ManicTime.Server;
-using Oblatix.ManicTime.Server.Security;
-using Oblatix.ManicTime.Server.Security.ServerRoles;
 using Oblatix.ManicTime.Server.Settings;
-using Oblatix.ManicTime.Shared.Users;
 
 namespace ManicTimeServer.Tests;
 
@@ -22,57 +16,19 @@ public class AnalyticsTests
     private const string Ed = "ed;Ed Worker";
     private const string Range = "from=2026-12-07&to=2026-12-09";
 
-    private sealed class Team : IDisposable
+    /// <summary>Publishes a computer-usage timeline of the user's device: each (start, end, active) an activity.</summary>
+    private static Task PublishUsageAsync(TestUsersServer team, string user, string environmentId, params (string Start, string End, bool IsActive)[] activities) =>
+        team.PublishAsync(user, environmentId, "usage-" + environmentId, "ManicTime/ComputerUsage", activities
+            .Select(a => (object)new { entityType = "activity", values = new { isActive = a.IsActive, timeInterval = new { start = a.Start + "+01:00", end = a.End + "+01:00" } } })
+            .ToArray());
+
+    private static async Task<TestUsersServer> StartAsync()
     {
-        public ServerRunner Server { get; init; }
-
-        public async Task<HttpResponseMessage> SendAsync(string user, HttpMethod method, string path, object body = null, string environmentId = null)
-        {
-            var request = new HttpRequestMessage(method, path) { Headers = { { "Test-User", user } } };
-            if (environmentId != null)
-            {
-                request.Headers.Add("Accept", "application/vnd.manictime.v3+json");
-                request.Headers.Add("ManicTime-Env-EnvironmentId", environmentId);
-                request.Headers.Add("ManicTime-Env-DeviceName", environmentId.ToUpperInvariant());
-            }
-            if (body != null)
-                request.Content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, environmentId == null ? "application/json" : "application/vnd.manictime.v3+json");
-            return await Server.Client.SendAsync(request);
-        }
-
-        public async Task<JToken> GetAsync(string path, string user = Bea)
-        {
-            var response = await SendAsync(user, HttpMethod.Get, path);
-            var text = await response.Content.ReadAsStringAsync();
-            Assert.True(response.IsSuccessStatusCode, $"{path}: {(int)response.StatusCode} {text}");
-            return JToken.Parse(text);
-        }
-
-        /// <summary>Publishes a computer-usage timeline of the user's device: each (start, end, active) an activity of that day.</summary>
-        public async Task PublishUsageAsync(string user, string environmentId, params (string Start, string End, bool IsActive)[] activities)
-        {
-            (await SendAsync(user, HttpMethod.Post, "api/timelines", new { timelineKey = "usage-" + environmentId, name = "Computer usage", schema = new { name = "ManicTime/ComputerUsage" } },
-                environmentId)).EnsureSuccessStatusCode();
-            var changes = activities.Select(a => new { entityType = "activity", values = new { isActive = a.IsActive, timeInterval = new { start = a.Start + "+01:00", end = a.End + "+01:00" } } });
-            (await SendAsync(user, HttpMethod.Post, $"api/timelines/usage-{environmentId}/changes", new { lastChangeId = (string)null, changes }, environmentId)).EnsureSuccessStatusCode();
-        }
-
-        public void Dispose() => Server.Dispose();
-    }
-
-    private static async Task<Team> StartAsync()
-    {
-        var team = new Team { Server = ServerRunner.Start(null, "-testmode") };
-        await team.SendAsync(Bea, HttpMethod.Get, "ui-api/leaveType/all");
-        await team.SendAsync(Ed, HttpMethod.Get, "ui-api/leaveType/all");
-        var services = await team.Server.CreateServicesAsync();
-        var bea = (await services.GetRequiredService<IUserDatabase>().GetAllUsersAsync(CancellationToken.None)).Single(u => u.Username == "bea");
-        await services.GetRequiredService<ServerRoleDatabase>().AddMembersAsync(new ResourceRoleKey(ResourceKey.Server, ServerRole.Administrator.ServerRoleId), CancellationToken.None, bea.UserId);
-
-        await team.PublishUsageAsync(Bea, "pc-bea",
+        var team = await TestUsersServer.StartAsync(null, Bea, Bea, Ed);
+        await PublishUsageAsync(team, Bea, "pc-bea",
             ("2026-12-07T08:00:00", "2026-12-07T12:00:00", true), ("2026-12-07T12:00:00", "2026-12-07T12:30:00", false), ("2026-12-07T12:30:00", "2026-12-07T16:30:00", true),
             ("2026-12-08T10:00:00", "2026-12-08T15:00:00", true));
-        await team.PublishUsageAsync(Ed, "pc-ed", ("2026-12-07T09:00:00", "2026-12-07T17:00:00", true));
+        await PublishUsageAsync(team, Ed, "pc-ed", ("2026-12-07T09:00:00", "2026-12-07T17:00:00", true));
         return team;
     }
 
@@ -211,17 +167,12 @@ public class AnalyticsTests
     public async Task TheTagPickerAndTitlesReadTheTagsOfAllTimelines()
     {
         using var team = await StartAsync();
-        (await team.SendAsync(Bea, HttpMethod.Post, "api/timelines", new { timelineKey = "tags-bea", name = "Tags", schema = new { name = "ManicTime/Tags" } }, "pc-bea")).EnsureSuccessStatusCode();
-        (await team.SendAsync(Bea, HttpMethod.Post, "api/timelines/tags-bea/changes", new
+        await team.PublishAsync(Bea, "pc-bea", "tags-bea", "ManicTime/Tags", new object[]
         {
-            lastChangeId = (string)null,
-            changes = new object[]
-            {
-                new { entityType = "group", values = new { name = "ProjectA" } }, new { entityType = "group", values = new { name = "Design" } },
-                new { entityType = "group", values = new { name = "Build" } },
-                new { entityType = "groupList", values = new { groupIds = new[] { 1, 2 } } }, new { entityType = "groupList", values = new { groupIds = new[] { 1, 3 } } }
-            }
-        }, "pc-bea")).EnsureSuccessStatusCode();
+            new { entityType = "group", values = new { name = "ProjectA" } }, new { entityType = "group", values = new { name = "Design" } },
+            new { entityType = "group", values = new { name = "Build" } },
+            new { entityType = "groupList", values = new { groupIds = new[] { 1, 2 } } }, new { entityType = "groupList", values = new { groupIds = new[] { 1, 3 } } }
+        });
 
         Assert.Equal(new[] { "Build", "Design" },
             (await team.GetAsync("ui-api/analytics/tagPicker/get?startTags=ProjectA&sortAscending=true"))["tags"].Select(t => (string)t["name"]));

@@ -21,50 +21,14 @@ public class DayViewAndSearchTests
     private const string Bob = "bob;Bob Builder";
     private const string Monday = "from=2026-12-07&to=2026-12-07";
 
-    private sealed class Day : IDisposable
+    private static Task PublishAsync(TestUsersServer day, string timelineKey, string schema, params object[] changes) =>
+        day.PublishAsync(Ann, "pc-ann", timelineKey, schema, changes);
+
+    /// <summary>The activities of a timeline on Monday as "start-end name" (local times).</summary>
+    private static async Task<string> ActivitiesAsync(TestUsersServer day, string timelineKey)
     {
-        public ServerRunner Server { get; init; }
-
-        public async Task<HttpResponseMessage> SendAsync(string user, HttpMethod method, string path, object body = null, string environmentId = null)
-        {
-            var request = new HttpRequestMessage(method, path) { Headers = { { "Test-User", user } } };
-            if (environmentId != null)
-            {
-                request.Headers.Add("Accept", "application/vnd.manictime.v3+json");
-                request.Headers.Add("ManicTime-Env-EnvironmentId", environmentId);
-                request.Headers.Add("ManicTime-Env-DeviceName", environmentId.ToUpperInvariant());
-            }
-            if (body != null)
-                request.Content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, environmentId == null ? "application/json" : "application/vnd.manictime.v3+json");
-            return await Server.Client.SendAsync(request);
-        }
-
-        public async Task<JToken> CallAsync(HttpMethod method, string path, object body = null, string user = Ann, string environmentId = null)
-        {
-            var response = await SendAsync(user, method, path, body, environmentId);
-            var text = await response.Content.ReadAsStringAsync();
-            Assert.True(response.IsSuccessStatusCode, $"{path}: {(int)response.StatusCode} {text}");
-            return text.Length == 0 ? null : JsonConvert.DeserializeObject<JToken>(text, new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
-        }
-
-        public Task<JToken> GetAsync(string path, string user = Ann) => CallAsync(HttpMethod.Get, path, user: user);
-
-        public Task<JToken> PostAsync(string path, object body = null, string user = Ann) => CallAsync(HttpMethod.Post, path, body, user);
-
-        public async Task PublishAsync(string timelineKey, string schema, params object[] changes)
-        {
-            await CallAsync(HttpMethod.Post, "api/timelines", new { timelineKey, name = schema, schema = new { name = schema } }, Ann, "pc-ann");
-            await CallAsync(HttpMethod.Post, $"api/timelines/{timelineKey}/changes", new { lastChangeId = (string)null, changes }, Ann, "pc-ann");
-        }
-
-        /// <summary>The activities of a timeline on Monday as "start-end name" (local times).</summary>
-        public async Task<string> ActivitiesAsync(string timelineKey)
-        {
-            var details = await GetAsync($"ui-api/analytics/timelines/activities?timelineKey={timelineKey}&fromTime=2026-12-07T00:00:00&toTime=2026-12-08T00:00:00");
-            return Times(details["activities"]);
-        }
-
-        public void Dispose() => Server.Dispose();
+        var details = await day.GetAsync($"ui-api/analytics/timelines/activities?timelineKey={timelineKey}&fromTime=2026-12-07T00:00:00&toTime=2026-12-08T00:00:00");
+        return Times(details["activities"]);
     }
 
     private static object Activity(string start, string end, object values)
@@ -80,24 +44,20 @@ public class DayViewAndSearchTests
         string.Join(" ", activities.OrderBy(a => (double)a["startTime"]).Select(a => DateTime.UnixEpoch.AddMilliseconds((double)a["startTime"]).ToString("HH:mm") + "-" +
                                                                                      DateTime.UnixEpoch.AddMilliseconds((double)a["endTime"]).ToString("HH:mm") + " " + a["displayName"]));
 
-    private static async Task<Day> StartAsync()
+    private static async Task<TestUsersServer> StartAsync()
     {
-        var day = new Day { Server = ServerRunner.Start(new { general = new { timeZoneId = "Europe/Ljubljana" }, screenshots = new { enabled = true } }, "-testmode") };
-        await day.SendAsync(Bob, HttpMethod.Get, "ui-api/leaveType/all");
-        await day.SendAsync(Ann, HttpMethod.Get, "ui-api/leaveType/all");
-        var services = await day.Server.CreateServicesAsync();
-        var ann = (await services.GetRequiredService<IUserDatabase>().GetAllUsersAsync(CancellationToken.None)).Single(u => u.Username == "ann");
-        await services.GetRequiredService<ServerRoleDatabase>().AddMembersAsync(new ResourceRoleKey(ResourceKey.Server, ServerRole.Administrator.ServerRoleId), CancellationToken.None, ann.UserId);
+        // Bob comes first and takes the one seat
+        var day = await TestUsersServer.StartAsync(new { general = new { timeZoneId = "Europe/Ljubljana" }, screenshots = new { enabled = true } }, Ann, Bob, Ann);
 
-        await day.PublishAsync("usage-ann", "ManicTime/ComputerUsage", Activity("09:00", "12:00", new { isActive = true }));
-        await day.PublishAsync("apps-ann", "ManicTime/Applications",
+        await PublishAsync(day, "usage-ann", "ManicTime/ComputerUsage", Activity("09:00", "12:00", new { isActive = true }));
+        await PublishAsync(day, "apps-ann", "ManicTime/Applications",
             new { entityType = "group", values = new { name = "Chrome", key = "chrome", color = "4285f4" } }, new { entityType = "group", values = new { name = "Word", key = "word", color = "2b579a" } },
             Activity("09:00", "10:00", new { groupId = 1, name = "Inbox" }), Activity("10:00", "11:00", new { groupId = 2, name = "Report.docx" }),
             Activity("11:00", "12:00", new { groupId = 1, name = "News" }));
         return day;
     }
 
-    private static async Task<int> UserIdAsync(Day day, string username) =>
+    private static async Task<int> UserIdAsync(TestUsersServer day, string username) =>
         (await (await day.Server.CreateServicesAsync()).GetRequiredService<IUserDatabase>().GetAllUsersAsync(CancellationToken.None)).Single(u => u.Username == username).UserId;
 
     [Fact]
@@ -136,7 +96,7 @@ public class DayViewAndSearchTests
         Assert.Equal("09:30-10:00 Acme, Design 10:00-11:00 Acme, Review", Times(second["activities"]));
 
         await day.PostAsync($"ui-api/personal/dayView/deleteTag?activityId={second["activities"].Single(a => (string)a["displayName"] == "Acme, Review")["activityId"]}");
-        Assert.Equal("09:30-10:00 Acme, Design, $billable", await day.ActivitiesAsync((string)timeline["timelineKey"]));
+        Assert.Equal("09:30-10:00 Acme, Design, $billable", await ActivitiesAsync(day, (string)timeline["timelineKey"]));
     }
 
     [Fact]
@@ -150,7 +110,7 @@ public class DayViewAndSearchTests
 
         var changed = await day.PostAsync("ui-api/personal/dayView/deleteDataByDay", new { environmentIds = new[] { "pc-ann" }, timeIntervals = new[] { Interval("10:45", "11:15") } });
         Assert.Equal(new[] { "usage-ann", "apps-ann" }, changed.Select(c => (string)c["timelineKey"]));
-        Assert.Equal("09:00-10:00 Inbox 10:00-10:45 Report.docx 11:15-12:00 News", await day.ActivitiesAsync("apps-ann"));
+        Assert.Equal("09:00-10:00 Inbox 10:00-10:45 Report.docx 11:15-12:00 News", await ActivitiesAsync(day, "apps-ann"));
         Assert.Equal((long)TimeSpan.FromMinutes(90).TotalSeconds, (long)(await day.GetAsync("ui-api/personal/dayView/untagged?dayDate=2026-12-07"))["untaggedTime"]);
     }
 
@@ -198,16 +158,16 @@ public class DayViewAndSearchTests
         var tags = (string)(await day.PostAsync("ui-api/personal/dayView/createServerTagTimeline"))["timelineKey"];
 
         await day.PostAsync($"ui-api/personal/search/tagAllAs?timelineType=ManicTime/Applications&filter=chrome&{Monday}&tagCombination=Mail&notes=&isBillable=false&tagMode=overwrite");
-        Assert.Equal("09:00-10:00 Mail 11:00-12:00 Mail", await day.ActivitiesAsync(tags));
+        Assert.Equal("09:00-10:00 Mail 11:00-12:00 Mail", await ActivitiesAsync(day, tags));
         var untagged = await day.GetAsync($"ui-api/personal/search/get?timelineType=ManicTime/Applications&{Monday}&onlyUntagged=true");
         Assert.Equal(new[] { "Report.docx" }, untagged["activities"].Select(a => (string)a["title"]));
 
         // what the search shows is what is deleted
         await day.PostAsync($"ui-api/personal/search/deleteAll?timelineType=ManicTime/Applications&{Monday}&onlyUntagged=true");
-        Assert.Equal("09:00-10:00 Inbox 11:00-12:00 News", await day.ActivitiesAsync("apps-ann"));
+        Assert.Equal("09:00-10:00 Inbox 11:00-12:00 News", await ActivitiesAsync(day, "apps-ann"));
 
         await day.PostAsync("ui-api/personal/search/tagSelectedAs", new { tagCombination = "Acme", tagMode = "fillBlanks", timeIntervals = new[] { Interval("09:30", "11:30") } });
-        Assert.Equal("09:00-10:00 Mail 10:00-11:00 Acme 11:00-12:00 Mail", await day.ActivitiesAsync(tags));
+        Assert.Equal("09:00-10:00 Mail 10:00-11:00 Acme 11:00-12:00 Mail", await ActivitiesAsync(day, tags));
     }
 
     [Fact]
@@ -238,6 +198,6 @@ public class DayViewAndSearchTests
         Assert.Equal(HttpStatusCode.Forbidden, (await day.SendAsync(Bob, HttpMethod.Get, $"ui-api/personal/dayView/getTimelines?userId={annId}")).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await PostAsync("ui-api/personal/dayView/deleteDataByDay",
             new { userId = annId, environmentIds = new[] { "pc-ann" }, timeIntervals = new[] { Interval("09:00", "12:00") } }, Bob)).Item1);
-        Assert.Equal("09:00-10:00 Inbox 10:00-11:00 Report.docx 11:00-12:00 News", await day.ActivitiesAsync("apps-ann"));
+        Assert.Equal("09:00-10:00 Inbox 10:00-11:00 Report.docx 11:00-12:00 News", await ActivitiesAsync(day, "apps-ann"));
     }
 }

@@ -30,51 +30,6 @@ public class TimelinesViewTests
     private const string Bob = "bob;Bob Builder";
     private const string Monday = "fromTime=2026-12-07T00:00:00&toTime=2026-12-08T00:00:00";
 
-    private sealed class Office : IDisposable
-    {
-        public ServerRunner Server { get; init; }
-
-        public async Task<HttpResponseMessage> SendAsync(string user, HttpMethod method, string path, object body = null, string environmentId = null)
-        {
-            var request = new HttpRequestMessage(method, path) { Headers = { { "Test-User", user } } };
-            if (environmentId != null)
-            {
-                request.Headers.Add("Accept", "application/vnd.manictime.v3+json");
-                request.Headers.Add("ManicTime-Env-EnvironmentId", environmentId);
-                request.Headers.Add("ManicTime-Env-DeviceName", environmentId.ToUpperInvariant());
-            }
-            if (body is HttpContent content)
-                request.Content = content;
-            else if (body != null)
-                request.Content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, environmentId == null ? "application/json" : "application/vnd.manictime.v3+json");
-            return await Server.Client.SendAsync(request);
-        }
-
-        public async Task<JToken> CallAsync(HttpMethod method, string path, object body = null, string user = Ann, string environmentId = null)
-        {
-            var response = await SendAsync(user, method, path, body, environmentId);
-            var text = await response.Content.ReadAsStringAsync();
-            Assert.True(response.IsSuccessStatusCode, $"{path}: {(int)response.StatusCode} {text}");
-            return text.Length == 0 ? null : JsonConvert.DeserializeObject<JToken>(text, new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
-        }
-
-        public Task<JToken> GetAsync(string path, string user = Ann) => CallAsync(HttpMethod.Get, path, user: user);
-
-        /// <summary>Makes a timeline of the user's device (a server timeline when no key is given) and adds the changes; returns its key and last change id.</summary>
-        public async Task<(string Key, string LastChangeId)> PublishAsync(string user, string environmentId, string timelineKey, string schema, object[] changes,
-            object properties = null)
-        {
-            var timeline = await CallAsync(HttpMethod.Post, "api/timelines", new { timelineKey, name = schema, schema = new { name = schema }, properties }, user, environmentId);
-            var key = (string)timeline["timelineKey"];
-            if (changes.Length == 0)
-                return (key, null);
-            var added = await CallAsync(HttpMethod.Post, $"api/timelines/{key}/changes", new { lastChangeId = (string)null, changes }, user, environmentId);
-            return (key, (string)added["lastChangeId"]);
-        }
-
-        public void Dispose() => Server.Dispose();
-    }
-
     private static object Group(string name) => new { entityType = "group", values = new { name, key = name.ToLowerInvariant() } };
 
     private static object Activity(string start, string end, object values = null)
@@ -87,15 +42,10 @@ public class TimelinesViewTests
     /// <summary>A local time as the timelines view keeps it: milliseconds of the device's clock since 1970.</summary>
     private static long Ms(string localTime) => (long)(DateTime.Parse(localTime) - DateTime.UnixEpoch).TotalMilliseconds;
 
-    private static async Task<Office> StartAsync()
+    private static async Task<TestUsersServer> StartAsync()
     {
-        var office = new Office { Server = ServerRunner.Start(new { screenshots = new { enabled = true }, feature = new { autoTags = true } }, "-testmode") };
         // Bob comes first and takes the one seat
-        await office.SendAsync(Bob, HttpMethod.Get, "ui-api/leaveType/all");
-        await office.SendAsync(Ann, HttpMethod.Get, "ui-api/leaveType/all");
-        var services = await office.Server.CreateServicesAsync();
-        var ann = (await services.GetRequiredService<IUserDatabase>().GetAllUsersAsync(CancellationToken.None)).Single(u => u.Username == "ann");
-        await services.GetRequiredService<ServerRoleDatabase>().AddMembersAsync(new ResourceRoleKey(ResourceKey.Server, ServerRole.Administrator.ServerRoleId), CancellationToken.None, ann.UserId);
+        var office = await TestUsersServer.StartAsync(new { screenshots = new { enabled = true }, feature = new { autoTags = true } }, Ann, Bob, Ann);
 
         await office.PublishAsync(Ann, "pc-ann", "usage-ann", "ManicTime/ComputerUsage", new[]
         {
