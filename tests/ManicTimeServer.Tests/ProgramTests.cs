@@ -29,6 +29,19 @@ public class ProgramTests
     }
 
     [Fact]
+    public async Task SetupServesItsFirstPageAndItsScriptsUntilCtrlC()
+    {
+        using var program = new ProgramProcess("-setup");
+        using var client = new HttpClient { BaseAddress = new Uri(program.WaitForLine(l => l.StartsWith("ManicTime Server Setup: ")).Split(' ').Last()) };
+
+        Assert.Contains("<title>", await client.GetStringAsync(""));
+        Assert.Contains("Blazor", await client.GetStringAsync("_framework/blazor.web.js"));
+
+        program.Interrupt();
+        Assert.Equal(0, program.WaitForExit());
+    }
+
+    [Fact]
     public void InstallIsRefusedOffWindowsInJsonLines()
     {
         using var program = new ProgramProcess("-install", "-consoleOutputFormat", "json");

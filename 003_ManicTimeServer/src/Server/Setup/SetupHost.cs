@@ -50,27 +50,28 @@ public static class SetupHost
             Exit();
         };
 
-        var builder = WebApplication.CreateBuilder(new WebApplicationOptions { ContentRootPath = AppContext.BaseDirectory });
-        builder.Logging.ClearProviders().AddProvider(new ApplicationLogLoggerProvider(appSettings));
-        builder.WebHost.UseUrls(appSettings.GetSnapshot().Get<string>("setup.url") ?? "http://127.0.0.1:0");
-        builder.Host.UseServiceProviderFactory(new AutofacServiceProviderFactory(container => Register(container, appSettings, startupArguments)));
-        builder.Services.AddAuthentication(SetupAuthenticationHandler.SchemeName).AddScheme<AuthenticationSchemeOptions, SetupAuthenticationHandler>(SetupAuthenticationHandler.SchemeName, null);
-        builder.Services.AddAuthorization();
-        builder.Services.AddCascadingAuthenticationState();
-        builder.Services.AddRazorComponents().AddInteractiveServerComponents();
-        builder.Services.Configure<HostOptions>(options => options.ShutdownTimeout = TimeSpan.FromSeconds(2));
-        builder.WebHost.UseStaticWebAssets();
-
-        var app = builder.Build();
-        app.UseStaticFiles(new StaticFileOptions { FileProvider = new EmbeddedFileProvider(typeof(SetupHost).Assembly, "Oblatix.ManicTime.Server.Setup.wwwroot") });
-        app.UseStaticFiles();
-        app.UseAuthentication();
-        app.UseAuthorization();
-        app.UseAntiforgery();
-        app.MapRazorComponents<App>().AddInteractiveServerRenderMode();
-
+        WebApplication app;
         try
         {
+            var builder = WebApplication.CreateBuilder(new WebApplicationOptions { ContentRootPath = AppContext.BaseDirectory });
+            builder.Logging.ClearProviders().AddProvider(new ApplicationLogLoggerProvider(appSettings));
+            builder.WebHost.UseUrls(appSettings.GetSnapshot().Get<string>("setup.url") ?? "http://127.0.0.1:0");
+            builder.Host.UseServiceProviderFactory(new AutofacServiceProviderFactory(container => Register(container, appSettings, startupArguments)));
+            builder.Services.AddAuthentication(SetupAuthenticationHandler.SchemeName).AddScheme<AuthenticationSchemeOptions, SetupAuthenticationHandler>(SetupAuthenticationHandler.SchemeName, null);
+            builder.Services.AddAuthorization();
+            builder.Services.AddCascadingAuthenticationState();
+            builder.Services.AddRazorComponents().AddInteractiveServerComponents();
+            builder.Services.Configure<HostOptions>(options => options.ShutdownTimeout = TimeSpan.FromSeconds(2));
+            builder.WebHost.UseStaticWebAssets();
+
+            app = builder.Build();
+            app.UseStaticFiles(new StaticFileOptions { FileProvider = new EmbeddedFileProvider(typeof(SetupHost).Assembly, "Oblatix.ManicTime.Server.Setup.wwwroot") });
+            app.UseStaticFiles();
+            app.UseAuthentication();
+            app.UseAuthorization();
+            app.UseAntiforgery();
+            app.MapRazorComponents<App>().AddInteractiveServerRenderMode();
+
             app.Start();
         }
         catch (Exception ex)
