@@ -6,6 +6,7 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Npgsql;
+using Oblatix.ManicTime.Server;
 using Oblatix.ManicTime.Server.Licensing;
 using Oblatix.ManicTime.Server.Setup.DatabaseConnectionHandling;
 using Oblatix.ManicTime.Server.Setup.DatabaseHandling;
@@ -16,6 +17,7 @@ using Oblatix.ManicTime.Server.Setup.Pages.ConfigPages.Https;
 using Oblatix.ManicTime.Server.Setup.Pages.ConfigPages.Language;
 using Oblatix.ManicTime.Server.Setup.Pages.ConfigPages.PortNumber;
 using Oblatix.ManicTime.Server.Setup.Pages.ConfigPages.SetLicense;
+using Oblatix.ManicTime.Server.Settings;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Index = Oblatix.ManicTime.Server.Setup.Pages.Index.Index;
 
@@ -149,6 +151,9 @@ public class SetupTests
         using var server = ServerRunner.StartIn(setup.RootDir);
         var login = await server.PostJsonAsync("ui-api/account/login", new { username = "admin@example.com", password = "First1pass", rememberMe = false });
         Assert.Equal(HttpStatusCode.NoContent, login.StatusCode);
+        // the defaults of a new installation, as a server that makes its own databases gets them
+        Assert.NotNull(JObject.Parse(await server.Client.GetStringAsync("api/clientSettings"))["server"]);
+        Assert.Equal(ActiveTimeSource.Both, server.AppSettings.GetSnapshot().Get<ServerActiveTimeSettings>("workTime.activeTime").Source);
     }
 
     [Fact]

@@ -1,3 +1,4 @@
+using Oblatix.ManicTime.Server.Settings.Migrations;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.AsyncHelpers;
 using Oblatix.ManicTime.Shared.DatabaseInitialization;
@@ -59,6 +60,7 @@ public class SetupDatabaseServiceProviderInitializer : ISetupDatabaseServiceProv
                 await databaseSettingsSource.RefreshAsync(cancellationToken).ConfigureAwait(false);
                 var globalAppSettings = databaseServiceProvider.GetRequiredService<GlobalAppSettings>();
                 globalAppSettings.SetSourceUpdater(databaseSettingsSource);
+                await databaseServiceProvider.GetRequiredService<DefaultSettingsMigrationService>().MigrateAsync(cancellationToken).ConfigureAwait(false);
                 
                 _serviceProvider = databaseServiceProvider;
             }
