@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Http.Json;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Oblatix.ManicTime.Server.Security;
@@ -33,12 +34,16 @@ public class AccountTests
         Assert.Equal(HttpStatusCode.Unauthorized, (await LoginAsync(server, Admin, "wrong")).StatusCode);
         Assert.Equal(HttpStatusCode.NoContent, (await LoginAsync(server, Admin, "First1pass")).StatusCode);
         Assert.Equal(HttpStatusCode.NoContent, (await server.Client.GetAsync("ui-api/license")).StatusCode);
+        using var otherBrowser = new HttpClient { BaseAddress = server.Client.BaseAddress };
+        Assert.Equal(HttpStatusCode.NoContent, (await otherBrowser.PostAsJsonAsync("ui-api/account/login", new { username = Admin, password = "First1pass" })).StatusCode);
 
         var wrongOld = JObject.Parse(await (await server.PostJsonAsync("ui-api/account/changePassword", new { oldPassword = "nope", password = "Second2pass", confirmPassword = "Second2pass" })).Content.ReadAsStringAsync());
         var weak = JObject.Parse(await (await server.PostJsonAsync("ui-api/account/changePassword", new { oldPassword = "First1pass", password = "short", confirmPassword = "short" })).Content.ReadAsStringAsync());
         Assert.False((bool)wrongOld["oldPasswordSuccess"]);
         Assert.False((bool)weak["passwordSuccess"]);
         Assert.Equal(HttpStatusCode.NoContent, (await server.PostJsonAsync("ui-api/account/changePassword", new { oldPassword = "First1pass", password = "Second2pass", confirmPassword = "Second2pass" })).StatusCode);
+        Assert.Equal(HttpStatusCode.NoContent, (await server.Client.GetAsync("ui-api/license")).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await otherBrowser.GetAsync("ui-api/license")).StatusCode);
 
         Assert.Equal(HttpStatusCode.NoContent, (await server.PostJsonAsync("ui-api/account/logout", new { })).StatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, (await server.Client.GetAsync("ui-api/license")).StatusCode);

@@ -117,6 +117,9 @@ namespace Oblatix.ManicTime.Server.Users
                         }
                     }
 
+                    if (userSource is ManicTimeUser manicTimeUser && manicTimeUser.CookieSecret != Authentication.CookieSecretHasher.Hash(cachedUser.CookieSecret))
+                        throw new UnauthorizedAccessException("The sign-in cookie was issued before the user's password changed.");
+
                     return cachedUser;
                 }
 
