@@ -161,6 +161,7 @@ public class PersonalTests
         Assert.Equal(HttpStatusCode.NotFound, (await server.PostJsonAsync("ui-api/uiRequest/GetPersonalTagsRequest", new { })).StatusCode);
         using var anonymous = new HttpClient { BaseAddress = server.Client.BaseAddress };
         Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.PostAsync("ui-api/uiRequest/GetTagsRequest", new StringContent("{}", System.Text.Encoding.UTF8, "application/json"))).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await server.Client.PostAsync("ui-api/uiRequest/GetTagsRequest", new StringContent("not json", System.Text.Encoding.UTF8, "application/json"))).StatusCode);
     }
 
     [Fact]

@@ -36,6 +36,8 @@ public class UiRequestController : Controller
             return NotFound();
         if (requestType.Access == UiRequestAccess.SignedInUser && !_userAccessor.HasValue)
             return Unauthorized();
+        if (!ModelState.IsValid)
+            return BadRequest(ModelState);
 
         object uiRequest;
         try
