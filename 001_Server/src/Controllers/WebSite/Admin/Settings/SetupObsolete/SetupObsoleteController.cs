@@ -61,6 +61,8 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.SetupObsol
 		[RouteAttribute("checkUser")]
 		public bool CheckUser(string clientUsername, string clientPassword, bool updateClientPassword)
 		{
+			_authorizationTokenAccessor.Token.AssertAuthorized(Operation.CreateSetup);
+
 			if (_authorizationTokenAccessor.Token.IsAuthorized(Operation.ModifyNotAllowed))
             {
 				return true;
@@ -233,7 +235,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.SetupObsol
 
 			if (!updateClientPassword && newDeploymentFile.Server != null)
             {
-				newDeploymentFile.Server.Password = !string.IsNullOrEmpty(newDeploymentFile.Server.Username) ? deploymentFile?.Server.Password : null;
+				newDeploymentFile.Server.Password = !string.IsNullOrEmpty(newDeploymentFile.Server.Username) ? deploymentFile?.Server?.Password : null;
             }
 
 			if (!updatePassword)

@@ -332,7 +332,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.SetupObsol
                 if (newDeploymentFile.Server != null)
                     newDeploymentFile.Server.Password = string.IsNullOrEmpty(newDeploymentFile.Server.Username)
                         ? null
-                        : dsp?.Server.Password;
+                        : dsp?.Server?.Password;
 
             if (updatePassword)
                 if (string.IsNullOrEmpty(newDeploymentFile.Database?.Password))
