@@ -75,7 +75,7 @@ public class ActiveDaysReport
                 result.WorkedWorkDays = g.ActiveDays.Where(d => d.Day.IsWeekDay && !workFreeDays.Any(wfd => wfd == d.Day)).ToArray();
                 result.WorkedWorkFreeDays = g.ActiveDays.Where(d => !d.Day.IsWeekDay || workFreeDays.Any(wfd => wfd == d.Day)).ToArray();
                 result.AllWorkDays = rangeService.GetWorkDays((activeTimeResult.FromDate > firstActivityDate) ? activeTimeResult.FromDate : firstActivityDate.Value, activeTimeResult.ToDate, true);
-                result.WasEverActiveBeforeRange = firstActivityDate < activeTimeResult.ToDate;
+                result.WasEverActiveBeforeRange = firstActivityDate < activeTimeResult.FromDate;
                 return result;
             }).Where(x => x != null).ToArray();
         }

@@ -72,7 +72,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Dashboa
                     groupViewModel.WorkedWorkDays = g.ActiveDays.Where(a => a.Day.IsWeekDay && !workFreeDays.Any(e => e == a.Day)).ToArray();
                     groupViewModel.WorkedWorkFreeDays = g.ActiveDays.Where(a => !a.Day.IsWeekDay || workFreeDays.Any(e => e == a.Day)).ToArray();
                     groupViewModel.AllWorkDays = rangeService.GetWorkDays(activeTimeResult.FromDate > firstActivityDate ? activeTimeResult.FromDate : firstActivityDate, activeTimeResult.ToDate,true);
-                    groupViewModel.WasEverActiveBeforeRange = firstActivityDate < activeTimeResult.ToDate;
+                    groupViewModel.WasEverActiveBeforeRange = firstActivityDate < activeTimeResult.FromDate;
                     return groupViewModel;
                 })
                 .Where(a => a != null)
