@@ -114,9 +114,8 @@ public class OvertimeControllerService
             foreach (var teamId in teamIds)
             {
                 var groupSummaries = await GetOvertimeDetailsAsync(from.ToDate().ToDateOnly(), to.ToDate().ToDateOnly(), teamId, userIds, groupBy, daysOfWeek, today, cancellationToken);
-                var (key, value) = groupSummaries.Single();
-                
-                summaries.Add(key, value);
+                foreach (var (key, value) in groupSummaries)
+                    summaries.TryAdd(key, value);
             }
         }
         else

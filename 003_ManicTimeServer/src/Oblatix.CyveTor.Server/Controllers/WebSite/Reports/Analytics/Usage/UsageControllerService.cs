@@ -83,8 +83,8 @@ public class UsageControllerService
 			{
 				var vm = await GetUsageViewModelAsync(from, to, teamId, userIds, groupBy, daysOfWeek, hoursOfDay, true, cancellationToken);
 
-				var keyValuePair = vm.Single();
-				viewModels.Add(keyValuePair.Key, keyValuePair.Value);
+				foreach (var keyValuePair in vm)
+					viewModels.TryAdd(keyValuePair.Key, keyValuePair.Value);
 			}
 		}
 		else

@@ -202,8 +202,8 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.StartEn
 					var detailsForTeam = await GetDetailsAsync(from.ToDate().ToDateOnly(),
 						to.ToDate().ToDateOnly(), teamId, userIds, groupBy, daysOfWeek, hoursOfDay, cancellationToken);
 
-					var item = detailsForTeam.Single();
-					details.Add(item.Key, item.Value);
+					foreach (var item in detailsForTeam)
+						details.TryAdd(item.Key, item.Value);
 				}
 			}
 			else
