@@ -56,6 +56,7 @@ public class SetupController : Controller
     [SuppressMessage("Performance", "CA1822:Mark members as static", Justification = "Controller")]
     public async Task<object> CheckUser(string? clientUsername, string? clientPassword, bool updateClientPassword, CancellationToken cancellationToken)
     {
+        _authorizationTokenAccessor.Token.AssertAuthorized(Operation.CreateSetup);
         if (_authorizationTokenAccessor.Token.IsAuthorized(Operation.ModifyNotAllowed))
             return ClientValidStatus.Success;
 
