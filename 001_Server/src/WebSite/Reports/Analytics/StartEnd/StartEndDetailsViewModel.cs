@@ -84,7 +84,7 @@ public class StartEndDetailsViewModel
 
                 i.StartTime = (int?) summaries.AverageStartTime(c => c.ActiveStart, dayStartShift)!.Value.ToTimeSpanSeconds();
                 i.EndTime = (int?) summaries.AverageEndTime(c => c.ActiveEnd, dayStartShift)!.Value.ToTimeSpanSeconds();
-                i.AverageActiveTime = (int)summaries.Sum(c => (long) c.ActiveTime);
+                i.AverageActiveTime = (int)(summaries.Sum(c => (long) c.ActiveTime) / summaries.Length);
                 i.ExpectedStartTime = expectedPresence.Item1;
                 i.ExpectedEndTime = expectedPresence.Item2;
 

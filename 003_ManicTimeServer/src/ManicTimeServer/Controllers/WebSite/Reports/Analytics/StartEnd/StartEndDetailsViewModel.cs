@@ -109,7 +109,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.StartEn
                             vm.StartTime = (int)(long)dayWorkSummaries.AverageStartTime(x => x.ActiveStart, dayStartShift).Value.ToTimeSpanSeconds();
                             vm.EndTime = (int)(long)dayWorkSummaries.AverageEndTime(x => x.ActiveEnd, dayStartShift).Value.ToTimeSpanSeconds();
 
-                            vm.AverageActiveTime = (int)dayWorkSummaries.Sum(dto => (long)dto.ActiveTime);
+                            vm.AverageActiveTime = (int)dayWorkSummaries.Where(dto => dto.ActiveStart.HasValue).Average(dto => (long)dto.ActiveTime);
 
                             vm.ExpectedStartTime = expectedPresence.Item1;
                             vm.ExpectedEndTime = expectedPresence.Item2;
