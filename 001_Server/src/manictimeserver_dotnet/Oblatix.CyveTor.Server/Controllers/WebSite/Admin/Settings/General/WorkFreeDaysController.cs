@@ -50,7 +50,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.General
             var savedCountryCode = settings.GetWorkFreeDaysCountryCode();
             var savedManualEntryYears = settings.GetWorkFreeDaysManualEntryYears();
             var country = savedCountryCode != null
-                ? countries.FirstOrDefault(x => x.CountryCode == savedCountryCode)
+                ? countries.FirstOrDefault(x => x.CountryCode == savedCountryCode) ?? OtherCountry
                 : OtherCountry;
 
             var model = new WorkFreeDaysModel(
