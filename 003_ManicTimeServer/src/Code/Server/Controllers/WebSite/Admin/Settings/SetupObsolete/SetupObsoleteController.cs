@@ -54,6 +54,8 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.SetupObsol
         [HttpGet("checkUser")]
         public bool CheckUser(string clientUsername, string clientPassword, bool updateClientPassword)
         {
+            _authorizationTokenAccessor.Token.AssertAuthorized(Operation.CreateSetup);
+
             var success = false;
 
             if (_authorizationTokenAccessor.Token.IsAuthorized(Operation.ModifyNotAllowed))
@@ -336,7 +338,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.SetupObsol
 
             if (updatePassword)
                 if (string.IsNullOrEmpty(newDeploymentFile.Database?.Password))
-                    newDeploymentFile.Database.Password = dsp?.Database?.Password;
+                    newDeploymentFile.Database = new DatabaseSettings { Password = dsp?.Database?.Password };
 
             newDeploymentFile.UpdateHostname();
             
