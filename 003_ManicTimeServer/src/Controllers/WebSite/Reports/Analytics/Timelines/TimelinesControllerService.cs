@@ -185,7 +185,7 @@ public class TimelinesControllerService
                 var timelinesVisibleToCurrent =
                         await _timelineService.GetTimelinesAsync(cancellationToken).ConfigureAwait(false);
                 timelinesVisibleToCurrent = await _timelineServiceHelper.GetTimelinesVisibleToCurrentUserAsync(timelinesVisibleToCurrent, cancellationToken).ConfigureAwait(false); 
-                timelinesVisibleToCurrent = timelinesVisibleToCurrent.Where(a => a.OwnerId == _userAccessor.User.UserId).ToArray();
+                timelinesVisibleToCurrent = timelinesVisibleToCurrent.Where(a => a.OwnerId == timeline.OwnerId).ToArray();
 
                 var autoTagService = new AutoTagService(clientAutoTagSettings, 
                     _queryEvaluationService,
@@ -237,7 +237,7 @@ public class TimelinesControllerService
                         }
 
                         var externalSourceGroups =
-                            (await source.GetActivitiesAsync(timeline, fromTime, toTime, timezoneOffset, cancellationToken)
+                            (await source.GetActivitiesAsync(referencedTimeline, fromTime, toTime, timezoneOffset, cancellationToken)
                                 .ConfigureAwait(false));
                         var groups2 = externalSourceGroups.Groups.Values.Select(t =>
                         new ReportGroup()
