@@ -125,6 +125,7 @@ public class PortNumber : ComponentBase
             updater.Update("web.host.portNumber", PortInput);
             await updater.CommitAsync(CancellationToken.None);
 
+            ErrorMessage = null;
             if (_setFirewall)
             {
                 SetFirewall(PortInput);

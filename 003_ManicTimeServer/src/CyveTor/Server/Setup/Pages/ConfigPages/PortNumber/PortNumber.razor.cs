@@ -114,6 +114,7 @@ namespace Oblatix.ManicTime.Server.Setup.Pages.ConfigPages.PortNumber
                     updater.Update("web.host.portNumber", PortInput, UpdateOptions.FailIfNotFound);
                     await updater.CommitAsync(CancellationToken.None);
 
+                    ErrorMessage = null;
                     if (_setFirewall)
                     {
                         SetFirewall(PortInput);
