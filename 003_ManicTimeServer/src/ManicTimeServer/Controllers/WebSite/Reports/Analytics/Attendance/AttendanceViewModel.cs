@@ -36,7 +36,7 @@ public class AttendanceViewModelHeader
             .Count(d => d is var u && (a.LeaveTypesWithUsers == null ||
                                        a.LeaveTypesWithUsers.Any(c => c.Usernames?.Contains(u?.DisplayName) == true))));
 
-        TotalActiveWorkFreeDays = items.Sum(a => a.WorkFreeDay is null
+        TotalActiveWorkFreeDays = items.Sum(a => a.IsWeekend || a.WorkFreeDay is not null
             ? a.Users?.Count(c => c?.AttendanceStatus == AttendanceStatus.Active) ?? 0
             : 0);
 
