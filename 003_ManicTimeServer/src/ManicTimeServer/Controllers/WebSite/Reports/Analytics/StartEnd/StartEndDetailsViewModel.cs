@@ -82,17 +82,21 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.StartEn
                             }
 
 
+                            var expectedDurationForDiff = userIds.Length == 1
+                                ? CustomWorkTimeSettingsHelper.GetExpectedDurationForUser(userIds[0], expectedUserWorkHoursByUser) ?? expectedUserWorkInSeconds
+                                : expectedUserWorkInSeconds;
+
                             var vm = new StartEndDetailsItemViewModel
                             {
                                 Date = a.StartDateTime(),
                                 WorkFreeDay = WorkFreeDayModel.Create(workFreeDays.FirstOrDefault(gm => gm.Date == a.ToDateOnly())),
                                 IsWeekend = rangeService.IsWeekend(a),
                                 Duration = duration,
-                                DurationDiff = expectedUserWorkInSeconds == null
+                                DurationDiff = expectedDurationForDiff == null
                                     ? null
                                     : !rangeService.IsWorkDay(a)
                                         ? duration
-                                        : duration - expectedUserWorkInSeconds
+                                        : duration - expectedDurationForDiff
                             };
 
                             if (dayWorkSummaries == null) return vm;
