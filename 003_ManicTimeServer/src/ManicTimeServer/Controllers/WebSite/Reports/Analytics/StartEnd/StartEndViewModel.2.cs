@@ -21,7 +21,8 @@ public class StartEndViewModel
         return groupedDayWorkSummaries.Select(kv =>
         {
             var days = kv.Value
-                .Where(o => o.Value.Any(summary => summary.ActiveTime > TimeSpanSeconds.Zero)).SelectMany(o => o.Value).ToArray();
+                .Where(o => o.Value.Any(summary => summary.ActiveTime > TimeSpanSeconds.Zero))
+                .SelectMany(o => o.Value.Where(summary => summary.ActiveStart.HasValue && summary.ActiveEnd.HasValue)).ToArray();
 
             var result = new StartEndItemViewModel
             {
