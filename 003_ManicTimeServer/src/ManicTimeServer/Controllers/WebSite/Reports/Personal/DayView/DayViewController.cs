@@ -274,6 +274,10 @@ public class DayViewController : Controller
     [Route("deleteDataByDay")]
     public async Task<TimelineLastChangeViewModel[]> DeleteDataByDay([FromBody] DeleteDataByDayModel deleteDataByDayModel)
     {
+        if (_authorizationTokenAccessor.Token.IsAuthorized(Operation.ModifyNotAllowed))
+        {
+            return Array.Empty<TimelineLastChangeViewModel>();
+        }
         if (deleteDataByDayModel.UserId is not null && deleteDataByDayModel.UserId != _userAccessor.User.UserId)
         {
             _authorizationTokenAccessor.Token.AssertAuthorized(Operation.EditContent);
