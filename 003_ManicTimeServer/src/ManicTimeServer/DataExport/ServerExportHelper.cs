@@ -33,7 +33,8 @@ public static class ServerExportHelper
             return TimeSpan.FromSeconds(value.Value).TotalHours.ToString("F", CultureInfo.InvariantCulture).Replace(".", decimalSeparator) + "h";
         }
 
-        return (value.Value < 0 ? "-" : "") + TimeSpan.FromSeconds(value.Value).ToString(@"hh\:mm");
+        TimeSpan duration = TimeSpan.FromSeconds(value.Value).Duration();
+        return (value.Value < 0 ? "-" : "") + ((long)duration.TotalHours).ToString("00", CultureInfo.InvariantCulture) + ":" + duration.Minutes.ToString("00", CultureInfo.InvariantCulture);
     }
 
     public static string GetDateString(DateTime? value, ExportDateTimeFormat format, string? displayFormat = null)
