@@ -58,7 +58,7 @@ namespace Oblatix.ManicTime.Server.Setup.Pages.ConfigPages.Database
             CancellationTokenSource = new CancellationTokenSource();
             Translation = await TranslationService.GetTranslationWithoutInvoice("en", CancellationToken.None);
 
-            if (DatabaseSetupState.DatabaseProvider == MsSqlProvider)
+            if (SystemInfo.Current.IsWindows() && DatabaseSetupState.DatabaseProvider == MsSqlProvider)
             {
                 AuthenticationType = "Windows";
             }
