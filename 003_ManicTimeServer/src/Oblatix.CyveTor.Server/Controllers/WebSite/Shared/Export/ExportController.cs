@@ -56,11 +56,12 @@ public async Task<object> ToCsv([FromBody] ExportData exportData, CancellationTo
 {
 var stream = new MemoryStream();
 
-using var exporter = await _fileDataExportService
+using (var exporter = await _fileDataExportService
 .OpenAsync(stream, ExportType.Csv, _appSettings.GetSnapshot().GetExportSettings(), true, cancellationToken)
-.ConfigureAwait(false);
-
+.ConfigureAwait(false))
+{
 await exporter.WriteAllLinesAsync(exportData.Table, true, cancellationToken);
+}
 
 stream.Position = 0;
 return File(stream, "application/octet-stream");
