@@ -97,7 +97,7 @@ public class Https : ComponentBase
             {
                 Regex rgx = new Regex("[^0-9a-fA-F]");
 
-                var certificateThumnbrint = Certificates?.Single(a => a.Title == CertificateTitle).Certificate!.Thumbprint ?? string.Empty;
+                var certificateThumnbrint = Certificates?.First(a => a.Title == CertificateTitle).Certificate!.Thumbprint ?? string.Empty;
                 string certificateThumbprintWithoutSpaces = rgx.Replace(certificateThumnbrint, string.Empty);
                 var httpPort = SettingsFileUpdater.GetSnapshot().Get<string>("web.host.portNumber") ?? "8080";
                 httpPort = Regex.Replace(httpPort, "[^0-9]", string.Empty);
@@ -137,6 +137,10 @@ public class Https : ComponentBase
                 certProcess.BeginOutputReadLine();
                 await certProcess.WaitForExitAsync();
                 certProcess.Dispose();
+
+                if (string.IsNullOrEmpty(certificateThumbprintWithoutSpaces) ||
+                    !certOutputBuilder.ToString().Contains(certificateThumbprintWithoutSpaces, StringComparison.OrdinalIgnoreCase))
+                    throw new InvalidOperationException("The certificate could not be bound to port " + httpPort + ".");
 
             }
 
