@@ -78,6 +78,9 @@ public class LeaveTypeController : Controller
     [HttpPost, Route("saveApprovalRequired")]
     public async Task SaveApprovalRequired(bool approvalRequired)
     {
+        if (_authorizationTokenAccessor.Token.IsAuthorized(Operation.ModifyNotAllowed))
+            return;
+
         await _leaveTypeControllerService.SetLeaveApprovalRequiredAsync(approvalRequired);
     }
 
