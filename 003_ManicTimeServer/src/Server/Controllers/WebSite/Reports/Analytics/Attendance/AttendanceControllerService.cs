@@ -167,8 +167,10 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Attenda
           var detailsViewModel = await GetAttendanceAndLeaveDetailsAsync(from, to, teamId, userIds, groupBy,
             daysOfWeek, hoursOfDay, attendanceFilter, false, today, true, currentUserId, cancellationToken);
 
-          var item = detailsViewModel.Single();
-          items.Add(item.Key, item.Value);
+          foreach (var item in detailsViewModel)
+          {
+            items[item.Key] = item.Value;
+          }
         }
       }
       else
