@@ -83,7 +83,8 @@ public class TimesheetReportEmailSender
 
                         await SendTimesheetMailAsync(
                             emailTimesheetReport.CreateEmail(translation),
-                            DateOnly.FromDateTime(nextUtcTime), cancellationToken).ConfigureAwait(false);
+                            DateOnly.FromDateTime(TimeZoneInfo.ConvertTimeFromUtc(
+                                DateTime.SpecifyKind(nextUtcTime, DateTimeKind.Utc), timeZone)), cancellationToken).ConfigureAwait(false);
 
                         emailReportingState = (emailReportingState ??
                                                new TimesheetEmailReportingState(emailTimesheetReport.Id, null, null)) with
