@@ -57,6 +57,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Setup
 		[Route( "checkUser" )]
 		public async Task<object?> CheckUser( string clientUsername, string? clientPassword, bool updateClientPassword, CancellationToken cancellationToken )
 		{
+			this._authorizationTokenAccessor.Token.AssertAuthorized( Operation.CreateSetup );
 			if ( this._authorizationTokenAccessor.Token.IsAuthorized( Operation.ModifyNotAllowed ) )
 			{
 				return ClientValidStatus.Success;
