@@ -115,6 +115,8 @@ public class AddAdministrator : ComponentBase
         await InvokeAsync(StateHasChanged);
         try
         {
+            Username = null;
+            Email = null;
             await AddDbAdmin();
         }
         catch (Exception e)
