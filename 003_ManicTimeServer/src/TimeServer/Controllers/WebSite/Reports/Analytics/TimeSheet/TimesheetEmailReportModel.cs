@@ -96,7 +96,7 @@ public static class TimesheetEmailReportParsingExtensions
     public static TimesheetEmail CreateEmail(this TimesheetEmailReportSettings settings, ITranslation translation)
     {
         var showColumns = settings.Timesheet.GroupBy.Split(',', StringSplitOptions.TrimEntries)
-            .Select(Enum.Parse<ColumnType>).ToArray();
+            .Select(a => Enum.Parse<ColumnType>(a, true)).ToArray();
         var columns = ColumnOptions.GetColumns(translation, showColumns);
         var exportType = Enum.Parse<ExportType>(settings.Email.AttachmentType, true);
         var dateRange = Enum.Parse<TimesheetDateRangeType>(settings.Timesheet.DateRangeType, true);
