@@ -116,6 +116,9 @@ public class AccountTests
         Assert.Equal(HttpStatusCode.NoContent, (await server.Client.GetAsync("ui-api/license")).StatusCode);
         await server.PostJsonAsync("ui-api/license", new { licenseType = "trial" });
         Assert.Equal(HttpStatusCode.NoContent, (await server.Client.GetAsync("ui-api/license")).StatusCode);
+        var approvalRequired = (bool)(await server.GetJsonAsync<JObject>("ui-api/leaveType/allAdmin"))["isApprovalRequired"];
+        await server.Client.PostAsync($"ui-api/leaveType/saveApprovalRequired?approvalRequired={!approvalRequired}", null);
+        Assert.Equal(approvalRequired, (bool)(await server.GetJsonAsync<JObject>("ui-api/leaveType/allAdmin"))["isApprovalRequired"]);
 
         using var admin = new HttpClient { BaseAddress = server.Client.BaseAddress };
         await admin.GetAsync("ui-api/license?demoAdminKey=letmein");

@@ -1,6 +1,8 @@
+using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Oblatix.ManicTime.Server;
 using Oblatix.ManicTime.Server.Settings;
+using Oblatix.ManicTime.Shared.Teams;
 
 namespace ManicTimeServer.Tests;
 
@@ -91,6 +93,27 @@ public class AnalyticsTests
 
         var export = await team.SendAsync(Bea, HttpMethod.Post, $"ui-api/analytics/startEnd/exportDetailsForUsers?{Range}&groupBy=2&exportType=csv");
         Assert.Contains("Bea Boss,2026-12-07,08:00:00,16:30:00,08:00,00:30,08:30", await export.Content.ReadAsStringAsync());
+
+        // all users together: on Tuesday Ed's other computer was only away; a day's active time is its users' average
+        await PublishUsageAsync(team, Ed, "laptop-ed", ("2026-12-08T09:00:00", "2026-12-08T09:30:00", false));
+        Assert.Equal(32400, (int)(await team.GetAsync($"ui-api/analytics/startEnd?{Range}&groupBy=0"))["items"].Single()["averageStartTime"]);
+        Assert.Equal(new int?[] { 28800, 18000, null },
+            (await team.GetAsync($"ui-api/analytics/startEnd/details?{Range}&groupBy=0"))["items"].Select(d => (int?)d["averageActiveTime"]));
+    }
+
+    [Fact]
+    public async Task ExportsForATeamListEachOfItsMembers()
+    {
+        using var team = await StartAsync();
+        var services = await team.Server.CreateServicesAsync();
+        await services.GetRequiredService<TeamDatabase>().SaveAsync(new Team(0, "Office", new[] { new TeamMember(1), new TeamMember(2) }), CancellationToken.None);
+
+        foreach (var report in new[] { "attendance", "startEnd", "overtime", "usage" })
+        {
+            var export = await team.SendAsync(Bea, HttpMethod.Post, $"ui-api/analytics/{report}/exportDetailsForUsers?{Range}&teamIds=1&groupBy=2&today=2026-12-10&exportType=csv");
+            var rows = (await export.Content.ReadAsStringAsync()).Split("\r\n").Skip(1).Where(l => l.Length > 0);
+            Assert.Equal(new[] { "Bea Boss", "Ed Worker" }, rows.Select(l => l.Split(',')[0]).Distinct());
+        }
     }
 
     [Fact]

@@ -125,6 +125,17 @@ public class SetupTests
     }
 
     [Fact]
+    public void OffWindowsSqlServerCredentialsAreTypedIn()
+    {
+        using var setup = SetupRunner.Start();
+        setup.Get<DatabaseSetupState>().DatabaseProvider = "MsSql";
+
+        var credentials = setup.Open<DatabaseAdministratorCredentials>("databaseAdminCredentials");
+        credentials.WaitForAssertion(() => Assert.False(credentials.Find("#adminName").HasAttribute("disabled")), Wait);
+        Assert.False(credentials.Find("#adminPassword").HasAttribute("disabled"));
+    }
+
+    [Fact]
     public async Task TheFirstAdministratorAddedInSetupSignsInToTheServer()
     {
         using var setup = SetupRunner.Start(new { database = new { provider = "SQLite" }, web = new { authentication = new { type = "ManicTime" } } });
@@ -250,6 +261,12 @@ public class SetupTests
         Assert.Equal("Monday", xml.Descendants("DayOfWeek").Single().Value);
         Assert.Equal(new[] { "word.exe", "excel.exe" }, xml.Descendants("ProcessWhitelist").Single().Elements().Select(e => e.Value));
         Assert.Equal("****", (string)(await server.GetJsonAsync<JObject>("ui-api/setup-obsolete")).SelectToken("password.value"));
+        // the stored file names no server yet
+        var withServer = await server.Client.PostAsync("ui-api/setup-obsolete", new FormUrlEncodedContent(new Dictionary<string, string>
+        {
+            ["serverUrl"] = "http://timeserver:8080", ["logOnAs"] = "custom", ["clientUsername"] = @"OFFICE\tracker"
+        }));
+        Assert.Equal(HttpStatusCode.OK, withServer.StatusCode);
 
         var tracker = await server.Client.PostAsync("ui-api/setup", new FormUrlEncodedContent(new Dictionary<string, string>
         {
@@ -260,5 +277,15 @@ public class SetupTests
         Assert.Equal("forbid", (string)deployment["_override"]);
         Assert.NotNull((string)deployment.SelectToken("server.accessToken"));
         Assert.Equal("http://timeserver:8080", (string)(await server.GetJsonAsync<JObject>("ui-api/setup")).SelectToken("server.url"));
+    }
+
+    [Fact]
+    public async Task UsersWithoutTheSetupRightMayNotCheckClientAccounts()
+    {
+        using var team = await TestUsersServer.StartAsync(null, "ann;Ann Admin", "bob;Bob Worker", "ann;Ann Admin");
+
+        foreach (var setup in new[] { "ui-api/setup", "ui-api/setup-obsolete" })
+            Assert.Equal(HttpStatusCode.Forbidden,
+                (await team.SendAsync("bob;Bob Worker", HttpMethod.Get, setup + "/checkUser?clientUsername=OFFICE%5Cann&clientPassword=guess")).StatusCode);
     }
 }
