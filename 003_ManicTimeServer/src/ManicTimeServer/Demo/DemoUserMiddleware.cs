@@ -80,7 +80,7 @@ public class DemoUserMiddleware
         {
             yield return new Claim(ClaimTypes.NameIdentifier, user.UserKey);
             yield return new Claim(ClaimTypes.Name, user.DisplayName);
-            yield return new Claim(ClaimTypes.Hash, bv.bvq(user.CookieSecret!));
+            yield return new Claim(ClaimTypes.Hash, TripleDesCipher.Decrypt(user.CookieSecret!));
             if (context.Request.Query.ContainsKey("demoAdminKey") && context.Request.Query["demoAdminKey"] == appSettings.GetSnapshot().Get<string>("demo.adminKey"))
             {
                 yield return new Claim("isDemoAdmin", "1");

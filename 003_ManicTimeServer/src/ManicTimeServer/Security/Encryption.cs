@@ -14,12 +14,12 @@ class Encryption : IE
 {
     public string E(string value)
     {
-        return bv.bvp(value);
+        return TripleDesCipher.Encrypt(value);
     }
 
     public string D(string value)
     {
-        return bv.bvq(value);
+        return TripleDesCipher.Decrypt(value);
     }
 
     public string? DOrNull(string value)
