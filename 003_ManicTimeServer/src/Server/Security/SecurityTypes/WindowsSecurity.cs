@@ -5,6 +5,7 @@ using Oblatix.ManicTime.Server.Users;
 using Oblatix.ManicTime.Server.Web.ScopedTasks;
 using Oblatix.ManicTime.Shared.ConsoleWriting;
 using Oblatix.ManicTime.Shared.Profiling;
+using Oblatix.ManicTime.Shared.Users;
 
 namespace Oblatix.ManicTime.Server.Security.SecurityTypes;
 
@@ -76,7 +77,7 @@ public class WindowsSecurity : ISecurityService
 		await serverRoleDatabase.RemoveMembersAsync(new ResourceRoleKey(ResourceKey.Server, ServerRole.NoUiPermissions.ServerRoleId), cancellationToken, getOrCreateResult.ServerUser.UserId).ConfigureAwait(false);
 		await serverRoleDatabase.AddMembersAsync(new ResourceRoleKey(ResourceKey.Server, ServerRole.Administrator.ServerRoleId), cancellationToken, getOrCreateResult.ServerUser.UserId).ConfigureAwait(false);
 		ConsoleWriter.Success($"User {getOrCreateResult.ServerUser.Username} successfully set as server administrator.");
-		if (!getOrCreateResult.ExistingUserFound && getOrCreateResult.ServerUser.ActiveStatus == 4)
+		if (!getOrCreateResult.ExistingUserFound && getOrCreateResult.ServerUser.ActiveStatus == (int)ServerUserStatus.Archived)
 		{
 			ConsoleWriter.Warning("User was created as archived, because all available licenses are already in use. User can log in and administer settings, but can’t send data from ManicTime trackers to ManicTime server.");
 		}

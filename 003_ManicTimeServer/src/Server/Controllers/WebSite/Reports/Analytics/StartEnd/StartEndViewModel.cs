@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Shared;
 using Oblatix.ManicTime.Server.Reporting.ReportQueries.GroupWork;
+using Oblatix.ManicTime.Shared.Reporting.ReportQueries;
 using Oblatix.ManicTime.Shared.Time;
 
 namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.StartEnd;
@@ -68,9 +69,9 @@ public class StartEndViewModel
     {
         switch (groupBy)
         {
-            case 2:
+            case (int)GroupByUnit.User:
                 return int.Parse(groupId);
-            case 3:
+            case (int)GroupByUnit.TeamMember:
                 var splitted = groupId.Split(';');
                 return int.Parse(splitted[0]);
         }
@@ -85,7 +86,7 @@ public class StartEndViewModel
         var items = GetItems(dayStartShift, requiredPresenceFrom, requiredPresenceTo, expectedUserWorkHours, groupBy, expectedPresenceByUser,expectedDurationByUser, groupedDayWorkSummaries)
             .ToArray();
 
-        var headerOk = requiredPresenceFrom != null && requiredPresenceTo != null && groupBy != 1;
+        var headerOk = requiredPresenceFrom != null && requiredPresenceTo != null && groupBy != (int)GroupByUnit.Team;
 
         var header = CreateHeader(items, headerOk);
 
