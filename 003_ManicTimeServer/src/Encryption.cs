@@ -6,27 +6,27 @@ class EncryptionModule : Module
 {
     protected override void Load(ContainerBuilder builder)
     {
-        builder.RegisterType<Encryption>().As<IE>().SingleInstance();
+        builder.RegisterType<Encryption>().As<IEncryption>().SingleInstance();
     }
 }
 
-class Encryption : IE
+class Encryption : IEncryption
 {
-    public string E(string value)
+    public string Encrypt(string value)
     {
         return TripleDesCipher.Encrypt(value);
     }
 
-    public string D(string value)
+    public string Decrypt(string value)
     {
         return TripleDesCipher.Decrypt(value);
     }
 
-    public string? DOrNull(string value)
+    public string? DecryptOrNull(string value)
     {
         try
         {
-            return D(value);
+            return Decrypt(value);
         }
         catch (CryptographicException)
         {

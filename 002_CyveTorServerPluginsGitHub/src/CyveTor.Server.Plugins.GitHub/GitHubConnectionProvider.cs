@@ -14,13 +14,13 @@ public class GitHubConnectionProvider : IMyConnectionProvider, IConnectionConfig
     private const string Name = "GitHub";
 
     private readonly ConnectionUrls _connectionUrls;
-    private readonly IE _ie;
+    private readonly IEncryption _encryption;
     private readonly IMultitenancySettings _multitenancySettings;
 
-    public GitHubConnectionProvider(ConnectionUrls connectionUrls, IE ie, IMultitenancySettings multitenancySettings)
+    public GitHubConnectionProvider(ConnectionUrls connectionUrls, IEncryption encryption, IMultitenancySettings multitenancySettings)
     {
         _connectionUrls = connectionUrls;
-        _ie = ie;
+        _encryption = encryption;
         _multitenancySettings = multitenancySettings;
     }
 
@@ -28,7 +28,7 @@ public class GitHubConnectionProvider : IMyConnectionProvider, IConnectionConfig
     {
         var translation = context.Translation;
         var configure = new ConnectionAction(translation.GetValueOrDefault("gitHub.configure"), _connectionUrls.ConnectionsConfigurationForm("configure"), ConnectionActionType.Get);
-        if (context.AppSettingsSnapshot.GetGitHubConfiguration(_ie) == null)
+        if (context.AppSettingsSnapshot.GetGitHubConfiguration(_encryption) == null)
             return new Connection(Name, translation.GetValueOrDefault("gitHub.description"), new[] { configure }, false);
 
         return new Connection(Name, translation.GetValueOrDefault("gitHub.description"), new[]
@@ -36,13 +36,13 @@ public class GitHubConnectionProvider : IMyConnectionProvider, IConnectionConfig
             new ConnectionAction(translation.GetValueOrDefault("gitHub.settings"), _connectionUrls.ApiAction("adminConnect"), ConnectionActionType.Get),
             configure,
             new ConnectionAction(translation.GetValueOrDefault("gitHub.remove"), _connectionUrls.ApiAction("remove"), ConnectionActionType.Remove, translation.GetValueOrDefault("gitHub.removeWarning"))
-        }, context.AppSettingsSnapshot.GetGitHubAdminUser(_ie) != null);
+        }, context.AppSettingsSnapshot.GetGitHubAdminUser(_encryption) != null);
     }
 
     public Connection GetMyConnection(ConnectionContext context)
     {
         var translation = context.Translation;
-        if (context.AppSettingsSnapshot.GetGitHubConfiguration(_ie) == null)
+        if (context.AppSettingsSnapshot.GetGitHubConfiguration(_encryption) == null)
             return null;
 
         var connected = context.AppSettingsSnapshot.GetGitHubUser() != null;

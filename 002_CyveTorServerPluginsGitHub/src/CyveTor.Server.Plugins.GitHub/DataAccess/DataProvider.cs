@@ -20,13 +20,13 @@ public class DataProvider
     private static readonly JsonSerializerOptions JsonOptions = new() { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower };
 
     private readonly GlobalAppSettings _appSettings;
-    private readonly IE _ie;
+    private readonly IEncryption _encryption;
     private readonly HttpRequestSenderCache _httpRequestSenderCache;
 
-    public DataProvider(GlobalAppSettings appSettings, IE ie, HttpRequestSenderCache httpRequestSenderCache)
+    public DataProvider(GlobalAppSettings appSettings, IEncryption encryption, HttpRequestSenderCache httpRequestSenderCache)
     {
         _appSettings = appSettings;
-        _ie = ie;
+        _encryption = encryption;
         _httpRequestSenderCache = httpRequestSenderCache;
     }
 
@@ -34,7 +34,7 @@ public class DataProvider
         GetAsync<GitHubUser>("user", accessToken, cancellationToken);
 
     public IAsyncEnumerable<Repository> GetRepositoriesAsync(CancellationToken cancellationToken) =>
-        GetPagesAsync<Repository>("user/repos?sort=full_name", _appSettings.GetSnapshot().GetGitHubAdminUser(_ie)?.AccessToken, cancellationToken);
+        GetPagesAsync<Repository>("user/repos?sort=full_name", _appSettings.GetSnapshot().GetGitHubAdminUser(_encryption)?.AccessToken, cancellationToken);
 
     public IAsyncEnumerable<Issue> GetIssueForSelectedRepositoriesForAllAsync(CancellationToken cancellationToken) =>
         GetIssuesAsync(null, cancellationToken);
@@ -46,7 +46,7 @@ public class DataProvider
     {
         var snapshot = _appSettings.GetSnapshot();
         var settings = snapshot.GetGitHubSettings();
-        var accessToken = snapshot.GetGitHubAdminUser(_ie)?.AccessToken;
+        var accessToken = snapshot.GetGitHubAdminUser(_encryption)?.AccessToken;
         if (settings == null || accessToken == null)
             yield break;
 

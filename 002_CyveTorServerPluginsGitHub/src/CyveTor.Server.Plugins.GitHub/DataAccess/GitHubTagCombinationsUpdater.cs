@@ -19,7 +19,7 @@ public class GitHubTagCombinationsUpdater
 {
     private readonly DataProvider _dataProvider;
     private readonly GlobalAppSettings _appSettings;
-    private readonly IE _ie;
+    private readonly IEncryption _encryption;
     private readonly ITagCombinationStore _tagCombinationStore;
     private readonly TagCombinationsCache _tagCombinationsCache;
     private readonly IUserAccessor _userAccessor;
@@ -33,7 +33,7 @@ public class GitHubTagCombinationsUpdater
     public GitHubTagCombinationsUpdater(
         DataProvider dataProvider,
         GlobalAppSettings appSettings,
-        IE ie,
+        IEncryption encryption,
         ITagCombinationStore tagCombinationStore,
         TagCombinationsCache tagCombinationsCache,
         IUserAccessor userAccessor,
@@ -45,7 +45,7 @@ public class GitHubTagCombinationsUpdater
     {
         _dataProvider = dataProvider;
         _appSettings = appSettings;
-        _ie = ie;
+        _encryption = encryption;
         _tagCombinationStore = tagCombinationStore;
         _tagCombinationsCache = tagCombinationsCache;
         _userAccessor = userAccessor;
@@ -136,7 +136,7 @@ public class GitHubTagCombinationsUpdater
                     {
                         // Only update tag combinations if there is a token setup.
                         if (_appSettings.GetSnapshot(SettingsScopesFactory.Create(user.Key))
-                                .GetGitHubAdminUser(_ie)?.AccessToken != null)
+                                .GetGitHubAdminUser(_encryption)?.AccessToken != null)
                         {
                             await UpdateTagCombinations(cancellationToken).ConfigureAwait(false);
                         }
@@ -146,7 +146,7 @@ public class GitHubTagCombinationsUpdater
             // Otherwise update single tenant tag combinations.
             else
             {
-                var gitHubAdminUser = _appSettings.GetSnapshot().GetGitHubAdminUser(_ie);
+                var gitHubAdminUser = _appSettings.GetSnapshot().GetGitHubAdminUser(_encryption);
 
                 // Only update tag combinations if there is a token setup.
                 if (gitHubAdminUser?.AccessToken != null)

@@ -14,17 +14,17 @@ public static class GitHubSettingsExtensions
 
     public static string GitHubApiUrl(this IGlobalAppSettingsSnapshot snapshot) => snapshot.Get<string>("gitHub.apiUrl") ?? "https://api.github.com";
 
-    public static Configuration GetGitHubConfiguration(this IGlobalAppSettingsSnapshot snapshot, IE ie) =>
-        snapshot.Get<Configuration>("gitHub.configuration") is { } configuration ? configuration with { ClientSecret = ie.DOrNull(configuration.ClientSecret) } : null;
+    public static Configuration GetGitHubConfiguration(this IGlobalAppSettingsSnapshot snapshot, IEncryption encryption) =>
+        snapshot.Get<Configuration>("gitHub.configuration") is { } configuration ? configuration with { ClientSecret = encryption.DecryptOrNull(configuration.ClientSecret) } : null;
 
-    public static void SetGitHubConfiguration(this IGlobalAppSettingsUpdater updater, Configuration configuration, IE ie) =>
-        updater.Update("gitHub.configuration", configuration with { ClientSecret = configuration.ClientSecret == null ? null : ie.E(configuration.ClientSecret) });
+    public static void SetGitHubConfiguration(this IGlobalAppSettingsUpdater updater, Configuration configuration, IEncryption encryption) =>
+        updater.Update("gitHub.configuration", configuration with { ClientSecret = configuration.ClientSecret == null ? null : encryption.Encrypt(configuration.ClientSecret) });
 
-    public static AdminUser GetGitHubAdminUser(this IGlobalAppSettingsSnapshot snapshot, IE ie) =>
-        snapshot.Get<AdminUser>("gitHub.adminUser") is { } adminUser ? adminUser with { AccessToken = ie.DOrNull(adminUser.AccessToken) } : null;
+    public static AdminUser GetGitHubAdminUser(this IGlobalAppSettingsSnapshot snapshot, IEncryption encryption) =>
+        snapshot.Get<AdminUser>("gitHub.adminUser") is { } adminUser ? adminUser with { AccessToken = encryption.DecryptOrNull(adminUser.AccessToken) } : null;
 
-    public static void SetGitHubAdminUser(this IGlobalAppSettingsUpdater updater, AdminUser adminUser, IE ie) =>
-        updater.Update("gitHub.adminUser", adminUser with { AccessToken = ie.E(adminUser.AccessToken) });
+    public static void SetGitHubAdminUser(this IGlobalAppSettingsUpdater updater, AdminUser adminUser, IEncryption encryption) =>
+        updater.Update("gitHub.adminUser", adminUser with { AccessToken = encryption.Encrypt(adminUser.AccessToken) });
 
     public static GitHubUser GetGitHubUser(this IGlobalAppSettingsSnapshot snapshot) => snapshot.Get<GitHubUser>("gitHub.user");
 

@@ -37,7 +37,7 @@ public class SettingsService
     private readonly IHttpContextAccessor _httpContextAccessor;
     private readonly GlobalAppSettings _globalAppSettings;
     private readonly ConnectionUrls _connectionUrls;
-    private readonly IE _ie;
+    private readonly IEncryption _encryption;
     private readonly TranslationCache _translationCache;
     private readonly WebHostConfiguration _configuration;
     private readonly DataProvider _dataProvider;
@@ -53,7 +53,7 @@ public class SettingsService
         AuthenticationSessionService authenticationSessionService,
         IHttpContextAccessor httpContextAccessor,
         ConnectionUrls connectionUrls,
-        IE ie,
+        IEncryption encryption,
         TranslationCache translationCache,
         WebHostConfiguration configuration,
         DataProvider dataProvider,
@@ -68,7 +68,7 @@ public class SettingsService
         _httpContextAccessor = httpContextAccessor;
         _globalAppSettings = globalAppSettings;
         _connectionUrls = connectionUrls;
-        _ie = ie;
+        _encryption = encryption;
         _translationCache = translationCache;
         _configuration = configuration;
         _dataProvider = dataProvider;
@@ -92,7 +92,7 @@ public class SettingsService
         var gitHubTranslation = (await _translationCache.GetTranslationAsync(false).ConfigureAwait(false)).Mapper;
 
         var configuration = _globalAppSettings
-            .GetSnapshot().GetGitHubConfiguration(_ie);
+            .GetSnapshot().GetGitHubConfiguration(_encryption);
 
         return new ConnectionForm(
             gitHubTranslation.GetValueOrDefault("gitHub.configurationTitle"),
@@ -140,7 +140,7 @@ public class SettingsService
 
     public async Task<ConnectionAction> SaveConfigurationFormAsync(Configuration configuration)
     {
-        var config = _globalAppSettings.GetSnapshot().GetGitHubConfiguration(_ie);
+        var config = _globalAppSettings.GetSnapshot().GetGitHubConfiguration(_encryption);
         var settings = _globalAppSettings.GetSnapshot().GetGitHubSettings();
 
         if (config?.ClientSecret != null && (!config.ClientSecret.Equals(configuration.ClientSecret) ||
@@ -174,7 +174,7 @@ public class SettingsService
     {
         try
         {
-            var admin = _globalAppSettings.GetSnapshot().GetGitHubAdminUser(_ie);
+            var admin = _globalAppSettings.GetSnapshot().GetGitHubAdminUser(_encryption);
             if (admin?.AccessToken != null)
             {
                 await _dataProvider.GeUserDataAsync(admin.AccessToken, cancellationToken)
@@ -209,7 +209,7 @@ public class SettingsService
             throw new InvalidOperationException("HttpContext not set");
         }
 
-        var configuration = _globalAppSettings.GetSnapshot().GetGitHubConfiguration(_ie);
+        var configuration = _globalAppSettings.GetSnapshot().GetGitHubConfiguration(_encryption);
         if (configuration?.ClientId == null || configuration.ClientSecret == null)
         {
             throw new ArgumentException("Configuration for GitHub not set");
@@ -236,7 +236,7 @@ public class SettingsService
             await _globalAppSettings.GetUpdaterAsync().ConfigureAwait(false) : 
             await _globalAppSettings.GetUpdaterForGlobalScopeAsync().ConfigureAwait(false);
         
-        updater.SetGitHubAdminUser(new AdminUser(user.Username, accessToken), _ie);
+        updater.SetGitHubAdminUser(new AdminUser(user.Username, accessToken), _encryption);
         if (_multitenancySettings.Enabled)
         {
             updater.SetGitHubUser(user);    
@@ -279,7 +279,7 @@ public class SettingsService
     public async Task<object> GetSettingsFormAsync(CancellationToken cancellationToken)
     {
         var settings = _globalAppSettings.GetSnapshot().GetGitHubSettings();
-        var admin = _globalAppSettings.GetSnapshot().GetGitHubAdminUser(_ie);
+        var admin = _globalAppSettings.GetSnapshot().GetGitHubAdminUser(_encryption);
         try
         {
             if (admin?.AccessToken != null)
@@ -450,7 +450,7 @@ public class SettingsService
     {
         using var updater = await _globalAppSettings.GetUpdaterForGlobalScopeAsync().ConfigureAwait(false);
 
-        updater.SetGitHubConfiguration(configuration, _ie);
+        updater.SetGitHubConfiguration(configuration, _encryption);
         await updater.CommitAsync().ConfigureAwait(false);
     }
 
