@@ -73,6 +73,10 @@ public class AnalyticsTests
             attendance["items"].Select(i => $"{i["groupName"]} {i["activeWorkdayCount"]}/{i["absentWorkdayCount"]}"));
         var details = await team.GetAsync($"ui-api/analytics/attendance/getDetails?{Range}&groupBy=2&today=2026-12-10&userIds=1&singleUserDetails=true");
         Assert.Equal(new[] { "active", "active", "absent" }, details["items"].Select(d => (string)d["users"].Single()["attendanceStatus"]));
+        // over the week with a Saturday worked: the workdays are Monday to Friday, Wednesday to Friday absent
+        await PublishUsageAsync(team, Bea, "laptop-bea", ("2026-12-12T10:00:00", "2026-12-12T12:00:00", true));
+        var header = (await team.GetAsync("ui-api/analytics/attendance/getDetails?from=2026-12-07&to=2026-12-13&groupBy=2&today=2026-12-14&userIds=1&singleUserDetails=true"))["header"];
+        Assert.Equal((2, 3, 1), ((int)header["totalActiveWorkdays"], (int)header["totalAbsentWorkdays"], (int)header["totalActiveWorkFreeDays"]));
 
         var export = await team.SendAsync(Bea, HttpMethod.Post, $"ui-api/analytics/attendance/exportDetailsForUsers?{Range}&groupBy=2&today=2026-12-10&exportType=csv");
         var lines = (await export.Content.ReadAsStringAsync()).TrimStart('\uFEFF').Split("\r\n");

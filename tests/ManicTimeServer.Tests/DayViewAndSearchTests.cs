@@ -149,6 +149,9 @@ public class DayViewAndSearchTests
         var export = await day.SendAsync(Ann, HttpMethod.Post, $"ui-api/personal/search/export?timelineType=ManicTime/Applications&filter=-word&{Monday}&fileName=chrome.csv&exportType=csv");
         Assert.Equal(new[] { "Start,End,Duration,Applications,Name,Device", "2026-12-07 11:00:00,2026-12-07 12:00:00,3600,Chrome,News,PC-ANN", "2026-12-07 09:00:00,2026-12-07 10:00:00,3600,Chrome,Inbox,PC-ANN" },
             (await export.Content.ReadAsStringAsync()).TrimStart('\uFEFF').TrimEnd().Split("\r\n"));
+        // a type the user has no timelines of: the columns only
+        var none = await day.SendAsync(Ann, HttpMethod.Post, $"ui-api/personal/search/export?timelineType=ManicTime/Documents&{Monday}&fileName=none.csv&exportType=csv");
+        Assert.Equal("Start,End,Duration,Documents,Name,Device", (await none.Content.ReadAsStringAsync()).TrimStart('\uFEFF').TrimEnd());
     }
 
     [Fact]

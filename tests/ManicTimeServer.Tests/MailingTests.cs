@@ -115,7 +115,7 @@ public class MailingTests
     public async Task LeaveStepsMailTheApproverAndTheEmployee()
     {
         using var sink = new SmtpSink();
-        var (server, employee) = await StartWithEmployeeAsync(new { leave = new { approvalRequired = true }, email = new { hostName = "127.0.0.1", port = sink.Port, fromAddress = "leave@example.com" } });
+        var (server, employee) = await StartWithEmployeeAsync(new { leave = new { approvalRequired = true }, email = new { hostName = "127.0.0.1", port = sink.Port, fromAddress = "leave@example.com" }, display = new { language = "de" } });
         using var _ = server;
 
         var leave = await RequestLeaveAsync(server, employee);
@@ -126,6 +126,7 @@ public class MailingTests
         Assert.Equal((Admin, "leave@example.com", "New leave request from Ed Employee"), (request.To.Mailboxes.Single().Address, request.From.Mailboxes.Single().Address, request.Subject));
         Assert.Contains("Ed Employee", request.HtmlBody);
         Assert.Contains("/private/personal/leave-requests\"", request.HtmlBody);
+        Assert.Contains("<td>03.03.2025</td>", request.HtmlBody); // the dates in the mail's language
         Assert.Equal(("ed@example.com", "Leave request denied"), (denial.To.Mailboxes.Single().Address, denial.Subject));
         Assert.Contains("Busy week", denial.HtmlBody);
     }

@@ -15,12 +15,14 @@ public class TimelineTests
     [Fact]
     public async Task V3TimelinesAreMadeAndListedAndRefusedAsTheCodeSays()
     {
-        using var server = await ClientApi.StartSignedInAsync();
+        using var server = await ClientApi.StartSignedInAsync(new { general = new { minRepublishTime = "00:00:00" } });
         var post = (object body) => server.SendAsync(3, HttpMethod.Post, "api/timelines", body);
 
         Assert.Equal(200, (await post(new { timelineKey = "apps-1", name = "Apps", schema = new { name = "ManicTime/Applications" } })).Status);
         Assert.Equal(409, (await post(new { timelineKey = "apps-1", name = "Apps", schema = new { name = "ManicTime/Applications" } })).Status);
         Assert.Equal(422, (await post(new { timelineKey = "x-1", name = "X", schema = new { name = "Nope/Nope" } })).Status);
+        // a republish that is refused keeps the timeline
+        Assert.Equal(422, (await post(new { timelineKey = "apps-1", name = "Apps", republish = true, schema = new { name = "Nope/Nope" } })).Status);
         Assert.Equal(400, (await post(new { name = "X", schema = new { name = "ManicTime/Applications" } })).Status);
         var serverTag = await post(new { name = "Tags", schema = new { name = "ManicTime/Tags" } });
         Assert.True((bool)serverTag.Body["isServerTag"]);
@@ -89,7 +91,7 @@ public class TimelineTests
     [Fact]
     public async Task V2DevicesPublishActivityUpdatesByTheirOwnIdsAndReadThemBack()
     {
-        using var server = await ClientApi.StartSignedInAsync();
+        using var server = await ClientApi.StartSignedInAsync(new { general = new { minRepublishTime = "00:00:00" } });
         var environment = new { databaseId = "db-1", deviceName = "DESK" };
         Assert.Equal(422, (await server.SendAsync(2, HttpMethod.Post, "api/timelines", new
         {
@@ -117,6 +119,13 @@ public class TimelineTests
         Assert.Equal(422, (await update(new { activities = new[] { new { activityId = "a3", groupId = "g9", startTime = "2026-12-09T11:00:00+01:00", endTime = "2026-12-09T11:10:00+01:00" } } })).Status);
         var updated = await update(new { activities = new[] { new { activityId = "a1", displayName = "Report v2", groupId = "g1", startTime = "2026-12-09T09:00:00+01:00", endTime = "2026-12-09T09:40:00+01:00" } }, deletedActivityIds = new[] { "a2" } });
         Assert.Equal("k2", (string)updated.Body["updateState"]["updateKey"]);
+
+        // a republish with a type the server has no schema for is refused and keeps the timeline
+        Assert.Equal(422, (await server.SendAsync(2, HttpMethod.Post, "api/timelines", new
+        {
+            timelineKey = "apps-2", name = "Apps", clientEnvironment = environment,
+            timelineType = new { typeName = "ManicTime/Applications", genericTypeName = "ManicTime/Generic/GroupList" }
+        })).Status);
 
         var read = (await server.SendAsync(2, HttpMethod.Get, "api/timelines/apps-2/activities")).Body;
         var activity = read["activities"].Single();

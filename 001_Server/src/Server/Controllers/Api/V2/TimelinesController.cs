@@ -86,16 +86,16 @@ namespace Oblatix.ManicTime.Server.Controllers.Api.V2
             Timeline? timeline;
             try
             {
+                var schema = LegacyTimelineTypeSchemaMap.GetSchema(timelineResource.TimelineType.TypeName, timelineResource.TimelineType.GenericTypeName);
+                if (schema == null)
+                    return StatusCode(422, "Invalid timeline type or generic type " + $"('{timelineResource.TimelineType.TypeName}', '{timelineResource.TimelineType.GenericTypeName}'.");
+
                 timeline = await _timelineService.GetTimelineAsync(timelineResource.TimelineKey, CancellationToken.None);
                 if (timeline != null && _timelinesHandlerHelper.CanTimelineBeRepublished(timeline, _userAccessor.User.UserId))
                 {
                     await _timelineService.DeleteTimelineAsync(timelineResource.TimelineKey, "Republish",
                         SystemEnvironment.CreateFromLegacy(timelineResource.ClientEnvironment), CancellationToken.None);
                 }
-
-                var schema = LegacyTimelineTypeSchemaMap.GetSchema(timelineResource.TimelineType.TypeName, timelineResource.TimelineType.GenericTypeName);
-                if (schema == null)
-                    return StatusCode(422, "Invalid timeline type or generic type " + $"('{timelineResource.TimelineType.TypeName}', '{timelineResource.TimelineType.GenericTypeName}'.");
 
                 var createTimeline = CreateTimeline.MasterWithActivitiesUpdateProtocol(
                     timelineResource.TimelineKey, _userAccessor.User.UserId, timelineResource.Name, schema, new Change[] {},

@@ -149,6 +149,12 @@ namespace Oblatix.ManicTime.Server.Controllers.Api.V3
 
                 try
                 {
+                    var schema = timelineResource.Schema?.CreateSchema();
+                    if (schema == null)
+                    {
+                        return StatusCode(422, "Unsupported schema.");
+                    }
+
                     var existingTimeline = await _timelineService.GetTimelineAsync(timelineResource.TimelineKey);
                     if (existingTimeline != null)
                     {
@@ -166,12 +172,6 @@ namespace Oblatix.ManicTime.Server.Controllers.Api.V3
 
                             return StatusCode(409, "Timeline with the same key already exist.");
                         }
-                    }
-
-                    var schema = timelineResource.Schema?.CreateSchema();
-                    if (schema == null)
-                    {
-                        return StatusCode(422, "Unsupported schema.");
                     }
 
 

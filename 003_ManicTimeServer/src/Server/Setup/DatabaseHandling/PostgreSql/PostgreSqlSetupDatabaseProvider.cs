@@ -19,7 +19,7 @@ public class PostgreSqlSetupDatabaseProvider : ISetupDatabaseProvider
             await connection.OpenAsync(cancellationToken).ConfigureAwait(false);
             return true;
         }
-        catch (PostgresException)
+        catch (NpgsqlException)
         {
             return false;
         }

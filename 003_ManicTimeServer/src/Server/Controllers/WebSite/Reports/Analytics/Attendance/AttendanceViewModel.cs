@@ -30,11 +30,10 @@ public class AttendanceViewModelHeader
             a.Users.Count(c => a is { IsWeekend: false, WorkFreeDay: null }));
 
         TotalActiveWorkdays =
-            items.Sum(a => a.Users.Count(c => c?.AttendanceStatus == AttendanceStatus.Active));
+            items.Sum(a => a.Users.Count(c => c?.AttendanceStatus == AttendanceStatus.Active && a is { IsWeekend: false, WorkFreeDay: null }));
 
         TotalAbsentWorkdays = items.Sum(a => a.Users
-            .Count(d => d is var u && (a.LeaveTypesWithUsers == null ||
-                                       a.LeaveTypesWithUsers.Any(c => c.Usernames?.Contains(u?.DisplayName) == true))));
+            .Count(c => c?.AttendanceStatus == AttendanceStatus.Absent && a is { IsWeekend: false, WorkFreeDay: null }));
 
         TotalActiveWorkFreeDays = items.Sum(a => a.IsWeekend || a.WorkFreeDay is not null
             ? a.Users?.Count(c => c?.AttendanceStatus == AttendanceStatus.Active) ?? 0

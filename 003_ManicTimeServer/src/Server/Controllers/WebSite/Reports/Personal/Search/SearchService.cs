@@ -136,7 +136,7 @@ public class SearchService
             fileName,
             exportType,
             query.TimelineType,
-            timelines.First().Schema.Type.BaseType!.Name,
+            (timelines.FirstOrDefault()?.Schema ?? ChangeLogSchemas.Get(query.TimelineType))?.Type.BaseType?.Name ?? string.Empty,
             true,
             cancellationToken).ConfigureAwait(false);
 
